@@ -1,0 +1,77 @@
+using System;
+using System.Globalization;
+
+namespace DataAccessLibrary.Database.CommandBuilders
+{
+    /// <summary>
+    /// Oracle literal builder; the same instance serves both Oracle provider names in
+    /// ValueToVarchar.
+    /// </summary>
+    public class OracleClientValueToVarchar : DbValueToVarchar
+    {
+
+        public override string StatementTerminator => ";";
+
+        public override string GetBinaryValue(byte[] value)
+        {
+            string result = "0h";
+            // Each byte becomes two uppercase hex digits after the "0h" prefix, e.g. {0x0A, 0xFF}
+            // gives "0h0AFF".
+            for (int i = 0; i < value.Length; result += value[i].ToString("X2"), i++) ;
+
+            return result;
+        }
+
+        public override string GetBooleanValue(bool value)
+        {
+            return value ? "1" : "0";
+        }
+
+        public override string GetDateTimeValue(DateTime value)
+        {
+
+            // The "hh" pattern is a 12-hour clock on both sides with no AM/PM marker, so 14:05 and
+            // 02:05 produce the same text.
+            return string.Format("to_date('{0}','yyyy-MM-dd hh:mm:ss')", value.ToString("yyyy-MM-dd hh:mm:ss"));
+        }
+
+        public override string GetDecimalValue(object value)
+        {
+            // Invariant culture keeps the decimal point as "." whatever the machine locale is,
+            // e.g. 1,5 on a German system is written 1.5.
+            return Convert.ToDecimal(value).ToString(CultureInfo.InvariantCulture);
+        }
+
+        public override string GetIdentityType(Type dataType)
+        {
+            var actual = dataType.Name;
+            // Every identity type maps to number, whatever the CLR type.
+            const string result = "number";
+
+            return result;
+        }
+
+        public override string GetIdentityValue(string identityType)
+        {
+            // Returns null because no identity-fetch statement is built for Oracle.
+            return null;
+        }
+
+        public override string GetIntegerValue(object value)
+        {
+            return Convert.ToString(value);
+        }
+
+        public override string GetNullValue()
+        {
+            return "null";
+        }
+
+        public override string GetStringValue(object value)
+        {
+            // Single quotes are doubled so the value stays inside the literal, e.g. O'Neil becomes
+            // 'O''Neil'.
+            return string.Format("'{0}'", Convert.ToString(value).Replace("'", "''"));
+        }
+    }
+}

@@ -1,0 +1,48 @@
+namespace DataAccessLibrary.Database.DataTableViewEdit
+{
+      #region Using Directives
+
+      using System.Collections.Generic;
+      using Utility.Base.WebForms;
+
+      #endregion
+
+      /// <summary>
+      /// Singleton wrapper around the per-page "DataCommonArea" item.
+      /// </summary>
+      public class DataCommonAreaUtility
+      {
+            #region Private Constructor
+
+                  private DataCommonAreaUtility()
+                  {
+                  }
+
+            #endregion
+
+            #region Public Property
+
+                  public PageValueType DataCommonArea
+                  {
+                        get
+                        {
+                              // On first access a new Dictionary is stored, and the return casts
+                              // it to PageValueType.
+                              if (PageValueUtility.Instance.Item["DataCommonArea"] == null)
+                              {
+                                    PageValueUtility.Instance.Item["DataCommonArea"] = new Dictionary<string, object>();
+                              }
+                              return (PageValueType)PageValueUtility.Instance.Item["DataCommonArea"];
+                        }
+                        set { PageValueUtility.Instance.Item["DataCommonArea"] = value; }
+                  }
+
+            #endregion
+
+            #region Static Initialization
+
+                  public static DataCommonAreaUtility Instance { get; } = new DataCommonAreaUtility();
+
+            #endregion
+      }
+}

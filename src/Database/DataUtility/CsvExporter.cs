@@ -1,0 +1,83 @@
+using System.Data.Common;
+using System.IO;
+using DataAccessLibrary.Internals.Database.DataUtility;
+using DataAccessLibrary.HelperClasses.CsvExport;
+using CoreLibrary.Factories;
+
+namespace DataAccessLibrary.Database.DataUtility
+{
+    /// <summary>
+    /// Writes query results or worksheet contents as CSV text.
+    /// </summary>
+    public class CsvExporter
+    {
+        internal CsvExporter()
+        {
+        }
+
+		public static CsvExporter Instance { get; } = new CsvExporter();
+
+        public void ConvertExcelToCsv(string xlsFile, string workSheetName, string csvFileName)
+        {
+            // CreateText overwrites any existing file. The writer is not closed if the conversion
+            // throws.
+            StreamWriter wText1 = File.CreateText(csvFileName);
+            wText1.Write(CsvExporterInternal.Instance.ConvertExcelToCsv(xlsFile, workSheetName));
+            wText1.Close();
+        }
+
+        public void DoExport(string fileName, string sqlSelect, params DbParameter[] parameters)
+        {
+            // By default, column names and separators are written and no fixed column lengths are
+            // used.
+            DoExport(true, true, null, fileName, sqlSelect, parameters);
+        }
+
+        public void DoExport(string fileName,
+            string sqlSelect, params object[] parameters)
+        {
+            DoExport(true, true, null, fileName,
+                sqlSelect, parameters);
+        }
+
+        public void DoExport(bool putColumnNames, bool putColumnSeparators, int[] columnLengths, string fileName, string sqlSelect,
+            params DbParameter[] parameters)
+        {
+            // The writer opened here is passed on, and this method does not close it itself.
+            DoExportToStream(putColumnNames, putColumnSeparators, columnLengths, File.CreateText(fileName), sqlSelect, parameters);
+        }
+
+        public void DoExport(bool putColumnNames, bool putColumnSeparators, int[] columnLengths, string fileName, string sqlSelect,
+            params object[] parameters)
+        {
+            DoExportToStream(putColumnNames, putColumnSeparators, columnLengths, File.CreateText(fileName), sqlSelect, parameters);
+        }
+
+        public void DoExportToStream(TextWriter outputFileStream,
+            string sqlSelect, params DbParameter[] parameters)
+        {
+            DoExportToStream(true, true, null, outputFileStream,
+                 sqlSelect, parameters);
+        }
+        public void DoExportToStream(TextWriter outputFileStream,
+           string sqlSelect, params object[] parameters)
+        {
+            DoExportToStream(true, true, null, outputFileStream,
+                sqlSelect, parameters);
+        }
+
+        public void DoExportToStream(bool putColumnNames, bool putColumnSeparators, int[] columnLengths, TextWriter outputFileStream, string sqlSelect,
+            params DbParameter[] parameters)
+        {
+            CsvExporterInternal.Instance.DoExportToStreamInternal(putColumnNames, putColumnSeparators, columnLengths, outputFileStream,
+                 sqlSelect, parameters);
+        }
+
+        public void DoExportToStream(bool putColumnNames, bool putColumnSeparators, int[] columnLengths, TextWriter outputFileStream,
+            string sqlSelect, params object[] parameters)
+        {
+            CsvExporterInternal.Instance.DoExportToStreamInternal(putColumnNames, putColumnSeparators, columnLengths, outputFileStream,
+                sqlSelect, parameters);
+        }
+    }
+}

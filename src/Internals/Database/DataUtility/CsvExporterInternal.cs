@@ -1,0 +1,199 @@
+namespace DataAccessLibrary.Internals.Database.DataUtility
+{
+    using System;
+    using System.Configuration;
+    using System.Data;
+    using System.Data.Common;
+    using System.IO;
+    using System.Text;
+    using System.Threading;
+    using CoreLibrary.Conversion;
+    using DataAccessLibrary.DataAccess;
+    using Utility.HelperClasses;
+
+    /// <summary>
+    /// Writes spreadsheet contents and query results as delimited or fixed-width text.
+    /// </summary>
+    internal class CsvExporterInternal
+    {
+        private CsvExporterInternal()
+        {
+        }
+
+        public static CsvExporterInternal Instance { get; } = new CsvExporterInternal();
+
+        /// <summary>
+        /// Reads one worksheet through OLE DB and returns its rows as quoted, comma-terminated
+        /// lines.
+        /// </summary>
+        internal string ConvertExcelToCsv(string sourceFile, string worksheetName)
+        {
+            string result;
+            string connectionString;
+            DbConnection connToExcel = ExcelExporterInternal.Instance.GetExcelConnection(sourceFile, out connectionString);
+            if (connToExcel != null)
+            {
+                // Only the connection string is kept; the probing connection is released and the
+                // reader opens its own connection through OneTimeConnectionString.
+                var connStringSettings = new ConnectionStringSettings(DataBase.Instance.ConnectionStringToRead, connectionString, connToExcel.GetType().Namespace);
+                if (DataBase.Instance.DoDisposeClosingConnections)
+                {
+                    connToExcel.Dispose();
+                }
+                else
+                {
+                    connToExcel.Close();
+                }
+                DataBase.Instance.OneTimeConnectionString = connStringSettings;
+            }
+
+            StreamWriter stream = null;
+            try
+            {
+                var memStream = new MemoryStream();
+                stream = new StreamWriter(memStream);
+                // Closing brackets are removed from the sheet name so it cannot end the bracketed
+                // identifier early; a null name gives "[]".
+                DbDataReader dataReader = DataReaderUtility.Instance.GetDataReader(@"SELECT * FROM [" + (worksheetName ?? string.Empty).Replace("]", string.Empty) + "]");
+                while (dataReader.Read())
+                {
+                    string lstr = "";
+                    for (int i = 0; i < dataReader.FieldCount; i++)
+                    {
+                        // Each field is quoted, and every line ends with a trailing comma. Quotes
+                        // inside a value are not escaped.
+                        lstr += "\"" + dataReader[i] + "\",";
+                    }
+                    stream.WriteLine(lstr);
+                }
+                stream.Close();
+                memStream.Close();
+                // GetBuffer returns the whole internal buffer, so the result can carry trailing
+                // zero bytes past the written data. Non-ASCII characters become "?".
+                result = Encoding.ASCII.GetString(memStream.GetBuffer());
+            }
+            catch (Exception e)
+            {
+                throw new ExceptionThrower().CreateException("Error in Export To Csv", e);
+            }
+            finally
+            {
+                if (connToExcel != null)
+                {
+                    if (connToExcel.State == ConnectionState.Open)
+                    {
+                        connToExcel.Close();
+                    }
+
+                    connToExcel.Dispose();
+                }
+
+                if (stream != null)
+                {
+                    stream.Close();
+                }
+            }
+            return result;
+        }
+
+        internal void DoExportToStreamInternal(bool putColumnNames, bool putColumnSeparators, int[] columnLengths, TextWriter outputFileStream, string sqlSelect, DbParameter[] parameters)
+        {
+            try
+            {
+                // If the query fails, the catch closes the writer and the exception is not passed
+                // on to the caller.
+                DbDataReader dataReader = DataReaderUtility.Instance.GetDataReaderWithDbParameters(sqlSelect, parameters);
+                DoExportToStreamInternal(putColumnNames, putColumnSeparators, columnLengths, outputFileStream, dataReader);
+            }
+            catch (Exception)
+            {
+                if (outputFileStream != null)
+                {
+                    try
+                    {
+                        outputFileStream.Close();
+                    }
+                    catch (Exception e)
+                    {
+                        System.Diagnostics.Trace.Write(e);
+                    }
+                }
+            }
+        }
+
+        internal void DoExportToStreamInternal(bool putColumnNames, bool putColumnSeparators, int[] columnLengths, TextWriter outputFileStream, string sqlSelect, object[] parameters)
+        {
+            try
+            {
+                DbDataReader dataReader = DataReaderUtility.Instance.GetDataReader(sqlSelect, parameters);
+                DoExportToStreamInternal(putColumnNames, putColumnSeparators, columnLengths, outputFileStream, dataReader);
+            }
+            catch (Exception)
+            {
+                if (outputFileStream != null)
+                {
+                    outputFileStream.Close();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A column with a length entry is padded or cut to exactly that width: length 5 turns "ab"
+        /// into "ab   " and "abcdefg" into "abcde". Columns past the array are written as they are.
+        /// </summary>
+        internal void DoExportToStreamInternal(bool putColumnNames, bool putColumnSeparators, int[] columnLengths, TextWriter outputFileStream, DbDataReader dataReader)
+        {
+            if (putColumnNames)
+            {
+                for (int i = 0; i < dataReader.FieldCount; i++)
+                {
+                    string value = dataReader.GetName(i);
+                    if (columnLengths != null && i < columnLengths.Length)
+                    {
+                        value = value.PadRight(columnLengths[i], ' ');
+                        if (value.Length > columnLengths[i])
+                        {
+                            value = value.Substring(0, columnLengths[i]);
+                        }
+                    }
+
+                    outputFileStream.Write(value);
+                    if (putColumnSeparators)
+                    {
+                        // The separator follows the current culture, for example "," or ";", and
+                        // it is also written after the last column.
+                        outputFileStream.Write(Thread.CurrentThread.CurrentCulture.TextInfo.ListSeparator);
+                    }
+                }
+
+                outputFileStream.WriteLine();
+            }
+
+            while (dataReader.Read())
+            {
+                for (int i = 0; i < dataReader.FieldCount; i++)
+                {
+                    string value = DbConvert.Instance.ToString(dataReader[i]);
+                    if (columnLengths != null && i < columnLengths.Length)
+                    {
+                        value = value.PadRight(columnLengths[i], ' ');
+                        if (value.Length > columnLengths[i])
+                        {
+                            value = value.Substring(0, columnLengths[i]);
+                        }
+                    }
+
+                    outputFileStream.Write(value);
+                    if (putColumnSeparators)
+                    {
+                        outputFileStream.Write(Thread.CurrentThread.CurrentCulture.TextInfo.ListSeparator);
+                    }
+                }
+
+                outputFileStream.WriteLine();
+            }
+            // The writer is closed here, so callers must not use it after the export.
+            outputFileStream.Close();
+        }
+    }
+}

@@ -1,0 +1,130 @@
+using System;
+using DataAccessLibrary.DataAccess;
+using DataAccessLibrary.DataAccess.Types;
+using DataAccessLibrary.Database;
+using DataAccessLibrary.Database.Ddl;
+using DataAccessLibrary.Database.StatementBuilder;
+using DataAccessLibrary.Utility.HelperClasses;
+
+namespace DataAccessLibrary.Internals.Database.Utility.Serialization
+{
+    internal class BuildHelperInternal
+    {
+        private BuildHelperInternal()
+        {
+        }
+
+        public static BuildHelperInternal Instance { get; } = new BuildHelperInternal();
+
+        internal TableField[] BuildDatabaseCollectionIdsInternal(string tableName)
+        {
+
+            // The first four characters of tableName are the column prefix, so the name must be at
+            // least four characters long or Substring throws.
+            string prefix = tableName.Substring(0, 4);
+
+            TableField[] tf = new[]
+                                {
+                                    new TableField()
+                                };
+
+            tf[0].FieldName = prefix + "Id";
+            tf[0].FieldType = DatabaseTypes.Instance.IntType;
+            tf[0].AllowNull = false;
+            return tf;
+        }
+
+        internal void BuildDatabaseCollectionInternal(string tableName, Type valueType, out bool requiresSerialize, out TableField[] tf)
+        {
+            // Prefix of tableName is used for new columns. Only prefix is not sufficient because
+            // it will not indicate the type of table.
+
+            string prefix = tableName.Substring(0, 4);
+
+            // The columns are the owner id, the position and the element value, e.g. table
+            // "ListOfItems" gives ListId, ListNum and ListValue.
+            tf = new TableField[3];
+            tf[0] = new TableField { FieldName = prefix + "Id", FieldType = DatabaseTypes.Instance.IntType };
+            tf[1] = new TableField { FieldName = prefix + "Num", FieldType = DatabaseTypes.Instance.DotNetToDbType(typeof(int), out requiresSerialize) };
+            // requiresSerialize ends with the result for valueType, because this call overwrites
+            // the one made for the Num column.
+            tf[2] = new TableField { FieldName = prefix + "Value", FieldType = DatabaseTypes.Instance.DotNetToDbType(valueType, out requiresSerialize) };
+
+            // Since we are using schemaless strings. We must give a maximum string size to use.
+            if (tf[2].FieldType.ToString() == DatabaseTypes.Instance.StringType.ToString())
+                tf[2].StringSize = 800;
+            if (tf[2].FieldType.ToString() == DatabaseTypes.Instance.DecimalType.ToString())
+            {
+                // Decimal values use precision 10 with 2 decimal places, so up to 8 integer
+                // digits.
+                tf[2].TotalDecimalSize = 10;
+                tf[2].DecimalPartSize = 2;
+            }
+
+            tf[2].AllowNull = false;
+            // Only this last assignment counts, so the Value column allows nulls.
+            tf[2].AllowNull = true;
+        }
+
+        internal void BuildForeignKeysDefinitionTableInternal()
+        {
+            TableField[] paraNames = new[]
+                                         {
+                                             new TableField(),
+                                             new TableField(),
+                                             new TableField(),
+                                             new TableField(),
+                                             new TableField()
+                                         };
+
+            paraNames[0].FieldName = "FKD_PointingTable";
+            paraNames[1].FieldName = "FKD_PointingField";
+            paraNames[2].FieldName = "FKD_PointedTable";
+            paraNames[3].FieldName = "FKD_PointedField";
+            paraNames[4].FieldName = "FKD_PointedType";
+
+            paraNames[0].FieldType = DatabaseTypes.Instance.StringType;
+            paraNames[1].FieldType = DatabaseTypes.Instance.StringType;
+            paraNames[2].FieldType = DatabaseTypes.Instance.StringType;
+            paraNames[3].FieldType = DatabaseTypes.Instance.StringType;
+            paraNames[4].FieldType = DatabaseTypes.Instance.StringType;
+
+            // allow table names, field names of sufficient length
+            paraNames[0].StringSize = 200;
+            paraNames[1].StringSize = 200;
+            paraNames[2].StringSize = 200;
+            paraNames[3].StringSize = 200;
+            // The pointed type column gets 1000 characters, more than the 200 used for names.
+            paraNames[4].StringSize = 1000;
+
+            try
+            {
+                // save all foreign keys on this db, 
+                SetUtility.Instance.SetData(new DdlUtility().BuildCreateStatement("FKD_ForeignKeysDefinitions", paraNames));
+            }
+            catch (Exception e)
+            {
+                throw new ExceptionThrower().CreateException("Error in BuildForeignKeysDefinitionTable", e);
+            }
+        }
+
+        /// <summary>
+        /// The key and value columns hold ids of rows in other tables; only the value may be null.
+        /// </summary>
+        internal TableField[] BuildGenericDictionaryInternal(string prefixDictionary, string prefixKey, string prefixValue)
+        {
+            TableField[] tf = new[]
+                              {
+                                  new TableField { FieldName = prefixDictionary + "Id", FieldType = DatabaseTypes.Instance.IntType },
+                                  new TableField { FieldName = prefixKey + "Id_KeyId", FieldType = DatabaseTypes.Instance.IntType },
+                                  new TableField 
+                                      {
+                                          FieldName = prefixValue + "Id_ValueId", 
+                                          FieldType = DatabaseTypes.Instance.IntType, 
+                                          AllowNull = true
+                                      }
+                              };
+            return tf;
+        }
+    }
+}

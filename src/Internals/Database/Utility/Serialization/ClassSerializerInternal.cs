@@ -1,0 +1,474 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Drawing;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Xml.XPath;
+using System.Xml.Xsl;
+using System.Diagnostics;
+using DataAccessLibrary.DataAccess;
+using DataAccessLibrary.DataAccess.Types;
+using DataAccessLibrary.Database;
+using DataAccessLibrary.Database.Ddl;
+using DataAccessLibrary.Database.StatementBuilder;
+using DataAccessLibrary.DataAccess.DataBaseSchema;
+using DataAccessLibrary.Extenders.Base;
+using DataAccessLibrary.Utility.HelperClasses;
+using DataAccessLibrary.Utility.Reflection;
+using DataAccessLibrary.Utility.Database.Serialization;
+using DataAccessLibrary.Model.Base.Tuples;
+using DataAccessLibrary.Model.Base;
+using static System.FormattableString;
+using static DataAccessLibrary.Extenders.Base.StringHelper;
+using static DataAccessLibrary.Extenders.Base.SerializationUtility;
+
+
+namespace DataAccessLibrary.Internals.Database.Utility.Serialization
+{
+	internal class ClassSerializerInternal
+	{
+
+         private ClassSerializerInternal() {}
+
+         public static ClassSerializerInternal Instance { get; } = new ClassSerializerInternal();
+
+
+
+
+         internal string BuildCollectionTable(string tableName, ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType, string parentTable)
+         {
+             var prefix = $"{originalType.ExtractInversName(objectName).PrefixFromName()}_";
+
+             var type = originalType.GetItemType();
+
+             var tmpPrefix = $"{type.ExtractInversName("Item").PrefixFromName()}_";
+    
+
+
+
+             var tft = BuildHelper.Instance.BuildDatabaseCollection(tableName, objectName, type, out var is_base);
+
+
+             if (!ObjectSerializer.Instance.SerializedTypes.Contains(tableName))
+             {
+				 // parentTable must be at least four characters long; its first four characters
+				 // plus "Id" form the key column used to link back to it.
+				 ObjectSerializer.Instance.MakeConstraints(tableName, parentTable, parentTable.Substring(0, 4) + "Id", originalType.FullName, null, tft, false, 0, 1);
+			 }
+             
+
+
+             // The owning table's CREATE and primary key are put ahead of the DDL gathered so far,
+             // so the parent table comes before its children.
+             strOtherRet = ReturnOtherRet(strOtherRet, originalType, objectName, prefix, tft, out var tmpPrefixO);
+
+             return  ClassSerializer.Instance.CollectionTable(ref typeToSerialize, objectName, generatedTables, ref strOtherRet, originalType, prefix, tmpPrefix, tft, out tmpPrefixO);
+         }
+
+         internal string BuildCreateTable(Type typeToSerialize, string objectName, bool skipCheck, List<string> generatedTables, bool useRecurtion, string prefixToExclude)
+         {
+             return BuildCreateTable(typeToSerialize, objectName, skipCheck, generatedTables, useRecurtion, prefixToExclude, null);
+         }
+
+
+         internal string BuildCreateTable(Type typeToSerialize, string objectName, bool skipCheck, List<string> generatedTables, bool useRecurtion, string prefixToExclude, string tableNamePar)
+         {
+             // objectName must be at least four characters long, or Substring throws here.
+             var chr = objectName.Substring(0, 4)[3];
+
+             if (prefixToExclude != null)
+             {
+                 if (prefixToExclude.Length <= objectName.Length)
+                 {
+                     if (objectName.Substring(0, prefixToExclude.Length) == prefixToExclude)
+                     {
+                         objectName = objectName.Substring(prefixToExclude.Length);
+                     }
+                 }
+             }
+
+             var tableNameTmp = tableNamePar;
+
+             // tableNamePar must not be null and must be at least four characters long; its first
+             // four characters become the prefix of every column and of the Id key.
+             var tmpPrefix = tableNameTmp.Substring(0, 4);
+
+             // A table name seen before yields no DDL, which also stops recursion on types that
+             // refer to themselves.
+             if (ObjectSerializer.Instance.SerializedTypes.Contains(tableNameTmp))
+             {
+                 return "";
+             }
+
+             var strRet = "";
+
+             // The name is marked as done before its fields are read, so a recursive call for the
+             // same table returns at once.
+             ObjectSerializer.Instance.SerializedTypes.Add(tableNameTmp);
+
+             if (typeToSerialize == null)
+             {
+                 return strRet;
+             }
+
+
+             var fi = ReflectionHelper.Instance.GetAllFields(typeToSerialize, true, true, true, true);
+
+
+             // Slot 0 holds the Id key, so field i goes in slot i + 1.
+             var tft = new TableField[fi.Length + 1];
+
+             tft[0] = new TableField
+             {
+                 FieldName = $"{tmpPrefix}Id",
+                 FieldType = DatabaseTypes.Instance.IntType
+
+             };
+
+
+             for (var i = 0; i < fi.Length; i++)
+             {
+
+                 var strType = fi[i].FieldType.Name.Replace("'", "_").Replace("[]", "Array").Replace("`", "");
+
+
+                 tft[i + 1] = new TableField { AllowNull = true };
+
+                 // A field name shorter than two characters throws in Substring here.
+                 if (fi[i].Name.Substring(0, 2) == "m_")
+                 {
+                     // For an "m_" field the cut is made at the first underscore, so "m_count"
+                     // becomes "count" before the prefix and type name are added.
+                     var pos = 0;
+                     for (var j = 0; j < fi[i].Name.Length; j++)
+                     {
+                         if (fi[i].Name[j] == '_')
+                         {
+                             pos = j;
+                             break;
+                         }
+                     }
+                     tft[i + 1].FieldName =
+                         tmpPrefix + fi[i].Name.Substring(pos + 1) + strType;
+                 }
+                 else
+                 {
+                     tft[i + 1].FieldName =
+                         tmpPrefix + fi[i].Name + strType;
+                 }
+
+                 bool is_base;
+                 tft[i + 1].FieldType = DatabaseTypes.Instance.DotNetToDbType(fi[i].FieldType, out is_base);
+
+
+                 if (is_base)
+                 {
+                     var objType = fi[i].FieldType;
+                     if (useRecurtion)
+                     {
+						 var realTableName = ObjectSerializer.Instance.GenerateTableName(objectName, objType, null); 
+						 strRet = strRet + BuildCreateTable(objType, objectName, false, generatedTables, true, prefixToExclude, realTableName) + "\n";
+                     
+						 var newOjectName = strType.PrefixFromName() + "_";
+						 // The column is renamed to point at the child table, e.g. for a type
+						 // named Foo the prefix from PrefixFromName plus "_Id_" is placed before
+						 // the field part.
+						 tft[i + 1].FieldName = newOjectName + "Id_" + tft[i + 1].FieldName.Substring(tmpPrefix.Length);
+   
+						// No foreign key is emitted from GenericCollection rows to their item
+						// tables.
+						if (typeToSerialize != typeof(GenericCollection))
+						{
+							strRet += new DdlUtility().BuildForeignKey(realTableName, newOjectName + "Id", tableNameTmp, tft[i + 1].FieldName);
+						}
+
+                     }
+
+                     // A nested object is always stored as an int key, whether or not recursion
+                     // built its table.
+                     tft[i + 1].FieldType = DatabaseTypes.Instance.IntType;
+
+                 }
+
+                 // Types are compared by their string form; strings get a width of 80 and decimals
+                 // a (10,2) shape.
+                 if (tft[i + 1].FieldType.ToString() == DatabaseTypes.Instance.StringType.ToString())
+                 {
+                     tft[i + 1].StringSize = 80;
+                 }
+                 else if (tft[i + 1].FieldType.ToString() == DatabaseTypes.Instance.DecimalType.ToString())
+                 {
+                     tft[i + 1].TotalDecimalSize = 10;
+                     tft[i + 1].DecimalPartSize = 2;
+                 }
+                tft[i + 1].AllowNull = true;
+
+                 // Adds the same table name once per field, so generatedTables can hold
+                 // duplicates.
+                 generatedTables.Add(tableNamePar);
+
+             }
+
+             string tableName = tableNamePar;
+
+             // The primary key is emitted after the CREATE TABLE, and child DDL comes before both,
+             // so child tables exist before anything refers to them.
+             return strRet + new DdlUtility().BuildCreateStatement(tableName, tft) + new DdlUtility().StatementSeparator + "\n\n"
+                 + new DdlUtility().BuildPrimaryKey(tableNameTmp, $"{tmpPrefix}Id");
+         }
+
+
+         internal string BuildDictionaryTable(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType)
+         {
+             var prefix = $"{originalType.ExtractInversName(objectName).PrefixFromName()}_";
+
+             var tmpPrefix = $"{originalType.GetKeyType().ExtractInversName("Key").PrefixFromName()}_";
+             var tmpPrefix2 = $"{originalType.GetValueType().ExtractInversName("Value").PrefixFromName()}_";
+
+             var tft = BuildHelper.Instance.BuildGenericDictionary(prefix, tmpPrefix, tmpPrefix2);
+
+             strOtherRet = ReturnOtherRet(strOtherRet, originalType, objectName, prefix, tft, out var tmpPrefixO);
+
+             return DictionaryTable(ref typeToSerialize, objectName, generatedTables, ref strOtherRet, originalType, prefix, tmpPrefix, tmpPrefix2, tft);
+         }
+
+         internal bool CheckIfBaseType(Type typeToSerialize)
+         {
+             // Type.IsSubclassOf(typeof(Enum)) is true for every enum, so enums count as base
+             // types; arrays count through Array.
+             return typeToSerialize == typeof(byte) || typeToSerialize.IsSubclassOf(typeof(byte)) ||
+                    typeToSerialize == typeof(short) || typeToSerialize.IsSubclassOf(typeof(short)) ||
+                    typeToSerialize == typeof(int) || typeToSerialize.IsSubclassOf(typeof(int)) ||
+                    typeToSerialize == typeof(long) || typeToSerialize.IsSubclassOf(typeof(long)) ||
+                    typeToSerialize == typeof(Color) || typeToSerialize.IsSubclassOf(typeof(Color)) ||
+                    typeToSerialize == typeof(Type) || typeToSerialize.IsSubclassOf(typeof(Type)) ||
+                    typeToSerialize == typeof(Enum) || typeToSerialize.IsSubclassOf(typeof(Enum)) ||
+                    typeToSerialize == typeof(bool) || typeToSerialize.IsSubclassOf(typeof(bool)) ||
+                    typeToSerialize == typeof(float) || typeToSerialize.IsSubclassOf(typeof(float)) ||
+                    typeToSerialize == typeof(float) || typeToSerialize.IsSubclassOf(typeof(float)) ||
+                    typeToSerialize == typeof(decimal) || typeToSerialize.IsSubclassOf(typeof(decimal)) ||
+                    typeToSerialize == typeof(string) || typeToSerialize.IsSubclassOf(typeof(string)) ||
+
+                
+                    typeToSerialize.IsSubclassOf(typeof(Array));
+         }
+
+
+         internal void CollectionTableInternal(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType, string tmpPrefixO, string tmpPrefixT, TableField[] tft, out string tableNameTmp)
+         {
+             ObjectSerializer.Instance.SerializedTypes.Add(originalType.ExtractFullName(objectName));
+             generatedTables.Add($"{tmpPrefixO}{originalType.ExtractName(objectName)}");
+
+
+             // Collection items always get a table named from "Item", whatever the member name is.
+             tableNameTmp = ObjectSerializer.Instance.GenerateTableName("Item", typeToSerialize, null); 
+
+             strOtherRet = strOtherRet + BuildCreateTable(typeToSerialize, "Item", false, generatedTables, true, null, tableNameTmp);
+       
+             // Items typed as object get no foreign key, as no single table can be referenced.
+             if (typeToSerialize.ExtractName(objectName) != "System.Object")
+             {
+				 CreateForeignKeyForCollection(ref typeToSerialize, objectName, generatedTables, ref strOtherRet, originalType, tmpPrefixO, tmpPrefixT, tft);
+			 }
+        }
+        internal string CreateForeignKeyForCollection(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet,  Type originalType, string tmpPrefixO, string tmpPrefixT, TableField[] tft  )
+        {
+            // Passing a null table name relies on BuildCreateTable, which reads its first four
+            // characters.
+            strOtherRet = strOtherRet + BuildCreateTable(typeToSerialize, objectName, false, generatedTables, true, null, null);
+
+            ObjectSerializer.Instance.SerializedTypes.Add(originalType.ExtractFullName(objectName));
+
+            // Column 1 of tft is taken as the item reference, so tft needs at least two entries.
+            strOtherRet += $"ALTER TABLE {tmpPrefixO}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
+                                    + $" FK_{tft[1].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
+                                    + $" ({tft[1].FieldName.Replace("'", "_")}) REFERENCES " +
+                                    $"{tmpPrefixT}{typeToSerialize.ExtractName(objectName)}" +
+                                    $"({tmpPrefixT}Id){new DdlUtility().StatementSeparator}" +
+                                    "\n\n";
+
+            generatedTables.Add($"{tmpPrefixT}{originalType.ExtractName(objectName)}");
+
+            // The ref parameter is set back to the collection type, so the caller sees
+            // originalType after this call.
+            typeToSerialize = originalType;
+
+            return null;
+        }
+
+        internal string CreateForeignKeyKeys(string objectName, List<string> generatedTables, ref string strOtherRet,
+            Type originalType, string tmpPrefixT, TableField[] tft,
+            PropertyInfo keys        )
+        {
+            var kT = keys.PropertyType;
+            var tableNameKey = ObjectSerializer.Instance.GenerateTableName("Keys", kT, null);
+
+            strOtherRet = strOtherRet + BuildCreateTable(kT, "Keys", false, generatedTables, true, null, tableNameKey);
+
+            // The constraint is emitted only when a key table name was produced.
+            if (tableNameKey != null)
+            {
+                if (keys.PropertyType.FullName != null)
+                    ObjectSerializer.Instance.SerializedTypes.Add(keys.PropertyType.FullName.Replace("'", "_"));
+                // The constraint is added to the key table itself, with its reference pointing
+                // back at that same table.
+                strOtherRet += $"ALTER TABLE {tableNameKey} ADD CONSTRAINT"
+                                + $" FK_{tft[1].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
+                                + $" ({tft[1].FieldName.Replace("'", "_")})"
+                                + $" REFERENCES {tableNameKey}"
+                                + $"({tmpPrefixT}Id){new DdlUtility().StatementSeparator}" + "\n\n";
+
+                generatedTables.Add($"{tmpPrefixT}{keys.PropertyType.Name.Replace("'", "_")}");
+            }
+
+            return tableNameKey;
+        }
+        internal string CreateForeignKeyValues(string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType,   
+            string tmpPrefixT, string tmpPrefixD, TableField[] tft,    
+            PropertyInfo values  
+            )
+        {
+            var vT = values.PropertyType;
+            var tableNameVal = ObjectSerializer.Instance.GenerateTableName("Values", vT, null); 
+
+            strOtherRet = strOtherRet + BuildCreateTable(vT, "Values", false, generatedTables, true, null, tableNameVal);
+
+            if (tableNameVal != null)
+            {
+                if (values.PropertyType.FullName != null)
+                    ObjectSerializer.Instance.SerializedTypes.Add(values.PropertyType.FullName.Replace("'", "_"));
+                // The constraint name is built from column 1 while the constrained column is
+                // column 2, so tft needs at least three entries.
+                strOtherRet += $"ALTER TABLE {tableNameVal} ADD CONSTRAINT"
+                                + $" FK_{tft[1].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
+                                + $" ({tft[2].FieldName.Replace("'", "_")})"
+                                + $" REFERENCES {tableNameVal}"
+                                + $"({tmpPrefixD}Id){new DdlUtility().StatementSeparator}{"\n\n"}";
+
+                generatedTables.Add($"{tmpPrefixT}{values.PropertyType.Name.Replace("'", "_")}");
+            }
+
+            return tableNameVal;
+        }
+
+        internal string DictionaryTable(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType, string tmpPrefixO, string tmpPrefixT, string tmpPrefixD, TableField[] tft)
+         {
+
+               // Dictionary types are expected to expose Keys and Values properties; a missing one
+               // makes the later PropertyType reads throw.
+               var keys = ReflectionHelper.Instance.GetProperty(originalType, typeof(object), "Keys", null);
+               var values = ReflectionHelper.Instance.GetProperty(originalType, typeof(object), "Values", null);
+
+
+             ObjectSerializer.Instance.SerializedTypes.Add(originalType.ExtractFullName(objectName));
+             generatedTables.Add($"{tmpPrefixO}{originalType.ExtractName(objectName)}");
+            
+             // Keys or Values typed as object get no table or key.
+             if (keys.PropertyType.FullName != null && keys.PropertyType.FullName.Replace("'", "_") != "System.Object")
+                 CreateForeignKeyKeys(objectName, generatedTables, ref strOtherRet, originalType, tmpPrefixT, tft, keys);
+             if (values.PropertyType.FullName != null && values.PropertyType.FullName.Replace("'", "_") != "System.Object")
+                 CreateForeignKeyValues(objectName, generatedTables, ref strOtherRet, originalType, tmpPrefixT, tmpPrefixD, tft, values);
+            
+             return strOtherRet;
+         }
+
+         internal void DoCreateSerializationTablesInternal(Type type, string objectName, string prefixToExclude, string tableName)
+         {
+             // Simple types are skipped because they are stored inline and need no table of their
+             // own.
+             if (type.ToString() != typeof(String).ToString() &&
+                 type.ToString() != typeof(Int16).ToString() && type.ToString() != typeof(Int32).ToString()
+                 && type.ToString() != typeof(Int64).ToString() && type.ToString() != typeof(Byte).ToString() &&
+                 type.ToString() != typeof(Enum).ToString() && type.ToString() != typeof(Decimal).ToString()
+                 && type.ToString() != nameof(Color) && type.ToString() != typeof(Enum).ToString() &&
+                 type.ToString() != typeof(Char).ToString())
+             {
+                 try
+                 {
+                     var generatedTables = new List<string>();
+                     var s = ClassSerializer.Instance.BuildCreateTable(type, objectName, generatedTables, false,
+                         prefixToExclude, tableName);
+
+
+                     // Statements are told apart only by substring, so a FOREIGN KEY clause inside
+                     // a CREATE TABLE text is run as a create, and any ';' inside a name or
+                     // literal would split a statement in two.
+                     var sqls = s.Split(';');
+                     foreach (var sql in sqls)
+                     {
+                         if (sql.Contains("CREATE TABLE"))
+                             new ExecuteUtility().ExecuteCreateTable(generatedTables, sql);
+                         else if (sql.Contains("PRIMARY KEY"))
+                             new ExecuteUtility().ExecuteCreatePrimaryKey(generatedTables, sql);
+                         else if (sql.Contains("FOREIGN KEY"))
+                         {
+                             // Foreign keys are queued, not run, because the referenced tables may
+                             // not exist yet; the Contains check keeps a repeated constraint text
+                             // from being queued twice.
+                             if (!ObjectSerializer.Instance.ForeignKeyConstraints.Contains(sql))
+                                 ObjectSerializer.Instance.ForeignKeyConstraints.Add(sql);
+                             // Can't create FK constraints until all tables are created
+                         }
+                     }
+                 }
+                 catch (Exception e)
+                 {
+                     // Any failure is rethrown wrapped, with the first exception kept as the inner
+                     // cause.
+                     throw new ExceptionThrower().CreateException("Error in DoCreateSerializationTables", e);
+                 }
+             }
+         }
+
+
+         internal string ReturnOtherRet(string strOtherRet, Type originalType, string objectName, string tmpPrefixO, TableField[] tft , out string tableName)
+         {
+             tableName = ObjectSerializer.Instance.GenerateTableName(objectName, originalType, null); 
+
+             // The new table's DDL goes before the text passed in, so the parent statements run
+             // first.
+             strOtherRet = new DdlUtility().BuildCreateStatement(tableName, tft) 
+                 + new DdlUtility().StatementSeparator + "\n\n"
+                 + $"ALTER TABLE {tmpPrefixO}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
+                 + $" PK_{tmpPrefixO}{originalType.ExtractName(objectName)} PRIMARY KEY ({tmpPrefixO}Id)"
+                 + $"{new DdlUtility().StatementSeparator}\n\n" + strOtherRet;
+
+             return strOtherRet;
+         }
+
+         internal void SerializeToDatabaseInternal(object objectToSerialize, string objectName, out string insertedInTable, out int num)
+         {
+             // Serialization state is reset first so that types and constraints left by an earlier
+             // call do not suppress or repeat work here.
+             ObjectSerializer.Instance.ResetSerialization();
+
+             insertedInTable = ObjectSerializer.Instance.BuildTableName(objectToSerialize, objectName, null);
+
+             num= ObjectSerializer.Instance.DoSerialize(objectToSerialize, objectName, insertedInTable);
+
+             // Queued constraints are applied only after DoSerialize has run, so every table they
+             // name has had its chance to be created.
+             foreach (var fkConstraint in ObjectSerializer.Instance.ForeignKeyConstraints)
+             {
+                 // The schema is read again for every constraint, so each key is checked against
+                 // the current table list.
+                 var schemaTableNames = DbSchema.Instance.GetTableNames();
+                 try
+                 {
+                     var schemaTableNamesList = new List<string>();
+
+                     for (var i = 0; i < schemaTableNames.Count; i++) schemaTableNamesList.Add(schemaTableNames[i].Item1);
+                     new ExecuteUtility().ExecuteCreateForeignKey(schemaTableNamesList, fkConstraint);
+                 }
+                 catch (Exception x)
+                 {
+                     // A failed constraint is traced and skipped, so the other queued keys are
+                     // still applied and the stored object is kept.
+                     Trace.Write(x);
+                 }
+             }
+         }
+
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using System.Collections;
+using DataAccessLibrary.Base;
+
+namespace DataAccessLibrary.Model.Delegates.Database
+{
+    /// <summary>
+    /// Reads the value at position i of the list as a string.
+    /// </summary>
+    public delegate string GetStringValueDelegate(int i, IList list);
+}

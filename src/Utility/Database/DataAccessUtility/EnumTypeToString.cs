@@ -1,0 +1,90 @@
+using System;
+
+namespace DataAccessLibrary.Utility.Database.DataAccessUtility
+{ 
+	public class EnumTypeToString
+	{
+        internal EnumTypeToString()
+		{
+		}
+
+        /// <summary>
+        /// Singleton instance.
+        /// </summary>
+        public static EnumTypeToString Instance { get; } = new EnumTypeToString();
+
+        public string DoIt(Enum value)
+		{
+            return DoIt("", value);
+		}
+
+        public string DoIt(string prefix, Enum value)
+        {
+            return DoItInternal(prefix, value);
+        }
+
+        public string DoItFull(Enum value)
+        {
+            // Prefixes the full type name, so DayOfWeek.Monday gives "System.DayOfWeek.Monday".
+            return DoIt(value.GetType().FullName + ".", value);
+        }
+
+        /// <summary>
+        /// Verify that the given type is an enum and stores it's members into 
+        /// an array of integers, sets are cloned (as long as the type is an enum).
+        /// </summary>
+        /// <param name="value"></param>
+        public int[] ListEnumMembers(Type value)
+        {
+            // Get the members.
+            string[] tmp = Enum.GetNames(value);
+            int[] intToRet = new int[tmp.Length];
+            for (int i = 0; i < tmp.Length; i++)
+            {
+                // The unboxing cast to int requires an int-based enum; any other underlying type
+                // throws InvalidCastException.
+                intToRet[i] = (int)Enum.Parse(value, tmp[i]);
+            }
+            return intToRet;
+        }
+
+        internal string DoItInternal(string prefix, Enum value)
+        {
+            // Get the members.
+            string[] tmp = Enum.GetNames(value.GetType());
+            string retVal = "";
+
+            string wantedValue = value.ToString();
+            foreach (string i in tmp)
+            {
+                if (wantedValue == i)
+                    return prefix + i;
+            }
+
+
+            // Reached only when ToString gave no single name, and int.Parse needs that text to be
+            // digits. Enum.GetNames lists names by ascending value, so the loop takes the largest
+            // member that still fits. With A=1, B=2, C=4, the value 5 gives "C|A".
+            int I = int.Parse(value.ToString());
+            // Get the array and order it to check the value from the Higher to Lower.
+            // In this way the output is composed by more items rather than one.
+            int[] members = ListEnumMembers(value.GetType());
+            for (int i = members.Length - 1; i >= 0; i--)
+            {
+                if (members[i] <= I)
+                {
+                    retVal = retVal + "|" + prefix + tmp[i];
+                    I = I - members[i];
+                }
+            }
+
+            // When no member fitted, the first name is returned.
+            if (retVal=="")
+            {
+                return prefix + Enum.GetNames(value.GetType())[0]; 
+            }
+            return retVal.Substring(1);
+        }
+ 
+	}
+}
