@@ -248,6 +248,16 @@ namespace DataAccessLibrary.Database.Batch
             return this.ExecuteScriptStepByStep(WhatToDo.ReturnDataTable, beginDelimiter, endDelimiter, fileContent, longSeparatorString, shortSeparatorString, replaceParts, parameterValues);
         }
 
+        public string GetPatchedIdentifier(string identifier)
+        {
+            return this.GetPatchedIdentifier(identifier, 0, false);
+        }
+
+        public string GetPatchedIdentifier(string identifier, int skipPrefixLength)
+        {
+            return this.GetPatchedIdentifier(identifier, skipPrefixLength, false);
+        }
+
         public string GetPatchedIdentifier(string identifier, int skipPrefixLength, bool addcounter)
         {
             string patchedString = identifier;

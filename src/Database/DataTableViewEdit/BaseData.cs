@@ -6,8 +6,8 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
       using System.Collections.Generic;
       using System.Reflection;
       using Model.Models.Collections;
-      using Utility.Base.WebForms;
-      using Utility.Reflection;
+      using global::DataAccessLibrary.Utility.Base.WebForms;
+      using global::DataAccessLibrary.Utility.Reflection;
 
       #endregion
 

@@ -3,7 +3,7 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
       #region Using Directives
 
       using System.Collections.Generic;
-      using Utility.Base.WebForms;
+      using global::DataAccessLibrary.Utility.Base.WebForms;
 
       #endregion
 

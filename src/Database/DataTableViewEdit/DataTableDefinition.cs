@@ -9,7 +9,7 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
       using DataAccess;
       using DataAccess.DataBaseSchema;
       using Internals.Database.DataTableViewEdit;
-      using Utility.Database.Visualization;
+      using global::DataAccessLibrary.Utility.Database.Visualization;
 
       #endregion
 

@@ -4,7 +4,7 @@ namespace DataAccessLibrary.Database.DataUtility
 
       using System.Reflection;
       using CoreLibrary.Conversion;
-      using Utility.Base.WebForms;
+      using global::DataAccessLibrary.Utility.Base.WebForms;
 
       #endregion
 

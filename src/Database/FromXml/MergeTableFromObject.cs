@@ -453,10 +453,10 @@ namespace DataAccessLibrary.Database.FromXml
 			// Retries without the "_" plus IdSuffix ending. Example with suffix Id: Customer_Id is
 			// tried as Customer.
 			if( result == null && propertyName.EndsWith
-					( "_" + Utility.Base.StringHelpers.NameSuggester.Instance.IdSuffix ) )
+					( "_" + global::DataAccessLibrary.Utility.Base.StringHelpers.NameSuggester.Instance.IdSuffix ) )
 			{
 				string propertyNameShorter = propertyName
-						.Substring( 0, propertyName.Length - Utility.Base.StringHelpers.NameSuggester.Instance.IdSuffix.Length - 1 );
+						.Substring( 0, propertyName.Length - global::DataAccessLibrary.Utility.Base.StringHelpers.NameSuggester.Instance.IdSuffix.Length - 1 );
 				result = targetMapping.FindFieldNameByPropertyName( propertyNameShorter, false );
 				if( throwException
 				 && result == null )
@@ -468,8 +468,8 @@ namespace DataAccessLibrary.Database.FromXml
 			if( throwException
 			 && result == null )
 			{
-				throw new Utility.HelperClasses.ExceptionThrower().CreateException
-					( "Error calling: " + Utility.Base.MethodDescriber.CreateMethodStringDescribingIt
+				throw new global::DataAccessLibrary.Utility.HelperClasses.ExceptionThrower().CreateException
+					( "Error calling: " + global::DataAccessLibrary.Utility.Base.MethodDescriber.CreateMethodStringDescribingIt
 							  ( MethodBase.GetCurrentMethod(), propertyName ) );
 			}
 			return result;
@@ -583,7 +583,7 @@ namespace DataAccessLibrary.Database.FromXml
 				if( fieldNameMappingRef == fieldName
 				 && ( ( value == null && valueMappingRef == null )
 				   || ( value != null
-					 && Utility.Base.Array.DbConvertUtility.Instance.Compare( value.GetType(), value, valueMappingRef ) == 0 ) )
+					 && global::DataAccessLibrary.Utility.Base.Array.DbConvertUtility.Instance.Compare( value.GetType(), value, valueMappingRef ) == 0 ) )
 				 || getObjectValue == null )
 				{
 					found = list[ ii ];

@@ -106,11 +106,12 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
         #endregion
 
         #region CreatePermission
-
+#if NETFRAMEWORK
         public override CodeAccessPermission CreatePermission(PermissionState state)
         {
             return FactoryToWrap.CreatePermission(state);
         }
+#endif
 
         #endregion
         #endregion

@@ -9,7 +9,7 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
     using System.Threading;
     using CoreLibrary.Conversion;
     using DataAccessLibrary.DataAccess;
-    using Utility.HelperClasses;
+    using global::DataAccessLibrary.Utility.HelperClasses;
 
     /// <summary>
     /// Writes spreadsheet contents and query results as delimited or fixed-width text.

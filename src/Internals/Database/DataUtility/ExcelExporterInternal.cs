@@ -12,7 +12,7 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
     using DataAccessLibrary.Database.DataUtility;
     using DataAccessLibrary.Database.Utility.DataAccess;
     using DataAccessLibrary.DataAccess;
-    using Utility.HelperClasses.EmbeddedResources;
+    using global::DataAccessLibrary.Utility.HelperClasses.EmbeddedResources;
 
     /// <summary>
     /// Builds spreadsheet XML and reads spreadsheet files over OLE DB.

@@ -6,8 +6,8 @@ namespace DataAccessLibrary.Internals.Database.DbGenerationUtility
     using System.Data.OleDb;
     using System.Data.SqlClient;
     using DataAccessLibrary.DataAccess;
-    using Utility.CodeGeneration;
-    using Utility.Reflection;
+    using global::DataAccessLibrary.Utility.CodeGeneration;
+    using global::DataAccessLibrary.Utility.Reflection;
 
     /// <summary>
     /// Builds CodeDom fragments for the chosen ADO.NET provider: connections, commands and

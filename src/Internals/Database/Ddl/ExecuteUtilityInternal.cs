@@ -4,7 +4,7 @@ namespace DataAccessLibrary.Internals.Database.Ddl
     using System.Collections.Generic;
     using DataAccessLibrary.DataAccess;
     using DataAccessLibrary.DataAccess.DataBaseSchema;
-    using Utility.Base.WebForms;
+    using global::DataAccessLibrary.Utility.Base.WebForms;
 
     /// <summary>
     /// Runs DDL statements only when the target objects are missing, and clears the schema cache so

@@ -2,14 +2,14 @@ namespace DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing
 {
     using global::DataAccessLibrary.Database.Batch;
     using global::DataAccessLibrary.Database.FromXml.CodeGeneration;
-    using global::DataAccessLibrary.Database.FromXml.MergeTableFromObject;
+    using static global::DataAccessLibrary.Database.FromXml.MergeTableFromObject;
     using global::DataAccessLibrary.Database.FromXml.MergeTableUtility;
     using global::DataAccessLibrary.Database.FromXml.TableMappings;
     using global::DataAccessLibrary.Database.FromXml.Utility;
     using global::DataAccessLibrary.Internals.Database.FromXml.TableMappings;
     using global::DataAccessLibrary.Utility.Base.StringHelpers;
-    using Model.Base.Tuples;
-    using Model.Models.Attributes;
+    using global::DataAccessLibrary.Model.Base.Tuples;
+    using global::DataAccessLibrary.Model.Models.Attributes;
     using System;
     using System.Collections.Generic;
 
@@ -95,7 +95,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing
                 isArray = true;
                 if (foreignKeyAttribute.ManyToManyType == null)
                 {
-                    tableTypeType = CustomArrayTypeGenerator.Instance.CreateCustomTypeForArrayProcessing(useProperties, sourceType, foreignKeyAttribute, out targetTableTypePropertyName);
+                    tableTypeType = global::DataAccessLibrary.Database.FromXml.CodeGeneration.CustomArrayTypeGenerator.Instance.CreateCustomTypeForArrayProcessing(useProperties, sourceType, foreignKeyAttribute, out targetTableTypePropertyName);
                     foreignKeyAttribute.ManyToManyType = tableTypeType;
                     if (arrayTypes == null)
                     {

@@ -5,8 +5,8 @@ namespace DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing
     using global::DataAccessLibrary.Database.FromXml.MergeTableUtility;
     using DataAccessLibrary.DataAccess.DataBaseSchema;
     using DataAccessLibrary.DataAccess.Utility;
-    using Model.Base.Tuples;
-    using Model.Models.Attributes;
+    using global::DataAccessLibrary.Model.Base.Tuples;
+    using global::DataAccessLibrary.Model.Models.Attributes;
     using System;
     using System.Collections.Generic;
     using System.Reflection;

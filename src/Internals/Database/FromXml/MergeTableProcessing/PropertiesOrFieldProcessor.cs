@@ -4,7 +4,7 @@ using System.Data;
 using System.Reflection;
 using DataAccessLibrary.Database.Batch;
 using DataAccessLibrary.Database.FromXml.CodeGeneration;
-using DataAccessLibrary.Database.FromXml.MergeTableFromObject;
+using static DataAccessLibrary.Database.FromXml.MergeTableFromObject;
 using DataAccessLibrary.Database.FromXml.MergeTableUtility;
 using DataAccessLibrary.Database.FromXml.TableMappings;
 using DataAccessLibrary.Database.FromXml.Utility;
@@ -65,7 +65,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing
 
                     
                     // ocorre passar aqui apenas arrays!!
-                    arrayTypeIfPicked = new CustomArrayTypeGenerator().CreateCustomTypeForArrayProcessing(useProperties, sourceType, foreignKeyAttribute, out arrayTypeTargetPropertyName);
+                    arrayTypeIfPicked = new global::DataAccessLibrary.Database.FromXml.CodeGeneration.CustomArrayTypeGenerator().CreateCustomTypeForArrayProcessing(useProperties, sourceType, foreignKeyAttribute, out arrayTypeTargetPropertyName);
                     // The generator needs the attribute first, so the generated type and the array
                     // details are set on it afterwards.
                     foreignKeyAttribute.ManyToManyType = arrayTypeIfPicked;

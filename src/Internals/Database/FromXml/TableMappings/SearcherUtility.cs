@@ -2,7 +2,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml.TableMappings
 {
     using global::DataAccessLibrary.Database.FromXml.MergeTableUtility;
     using global::DataAccessLibrary.Database.FromXml.TableMappings;
-    using Model.Base.Tuples;
+    using global::DataAccessLibrary.Model.Base.Tuples;
     using global::DataAccessLibrary.Utility.HelperClasses;
 
     /// <summary>

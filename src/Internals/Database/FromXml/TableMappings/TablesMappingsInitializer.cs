@@ -1,13 +1,13 @@
 namespace DataAccessLibrary.Internals.Database.FromXml.TableMappings
 {
     using global::DataAccessLibrary.Database.Batch;
-    using global::DataAccessLibrary.Database.FromXml.MergeTableFromObject;
+    using static global::DataAccessLibrary.Database.FromXml.MergeTableFromObject;
     using global::DataAccessLibrary.Database.FromXml.MergeTableUtility;
     using global::DataAccessLibrary.Database.FromXml.TableMappings;
     using global::DataAccessLibrary.Database.FromXml.Utility;
     using global::DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing;
-    using Model.Base.Tuples;
-    using Model.Models.Attributes;
+    using global::DataAccessLibrary.Model.Base.Tuples;
+    using global::DataAccessLibrary.Model.Models.Attributes;
     using System;
     using System.Collections.Generic;
     using global::DataAccessLibrary.Utility.Base.StringHelpers;

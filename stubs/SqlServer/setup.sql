@@ -1,0 +1,54 @@
+-- SQL Server stand-in: what PostgreSQL answers by itself once set up, applied to template1 (so
+-- every database created later has it) and to the test database. Safe to run twice.
+create extension if not exists citext;
+create schema if not exists dbo;
+create schema if not exists sys;
+
+-- T-SQL's + on strings
+create or replace function dbo.tsql_concat(text, text) returns text
+  language sql immutable as 'select $1 || $2';
+do $$ begin
+  if not exists (select 1 from pg_operator where oprname = '+' and oprleft = 'text'::regtype and oprright = 'text'::regtype) then
+    create operator public.+ (leftarg = text, rightarg = text, function = dbo.tsql_concat);
+  end if;
+end $$;
+
+create or replace function public.getdate() returns timestamp
+  language sql stable as 'select localtimestamp';
+create or replace function public.scope_identity() returns numeric
+  language sql volatile as 'select lastval()::numeric';
+
+-- bit columns take 1 and 0, as in SQL Server
+update pg_cast set castcontext = 'a'
+ where castsource = 'int4'::regtype and casttarget = 'bool'::regtype;
+
+create or replace view sys.sysdatabases as select datname::citext as name from pg_database;
+
+-- INFORMATION_SCHEMA compared without case, as SQL Server compares it
+create schema if not exists information_schema_ci;
+create or replace view information_schema_ci.tables as
+  select table_catalog::citext, table_schema::citext, table_name::citext, table_type::citext
+    from information_schema.tables;
+create or replace view information_schema_ci.columns as
+  select table_catalog::citext, table_schema::citext, table_name::citext, column_name::citext,
+         ordinal_position, column_default, is_nullable::citext, data_type::citext,
+         character_maximum_length, numeric_precision, numeric_scale
+    from information_schema.columns;
+create or replace view information_schema_ci.table_constraints as
+  select constraint_catalog::citext, constraint_schema::citext, constraint_name::citext,
+         table_catalog::citext, table_schema::citext, table_name::citext, constraint_type::citext
+    from information_schema.table_constraints;
+create or replace view information_schema_ci.key_column_usage as
+  select constraint_catalog::citext, constraint_schema::citext, constraint_name::citext,
+         table_catalog::citext, table_schema::citext, table_name::citext, column_name::citext,
+         ordinal_position
+    from information_schema.key_column_usage;
+create or replace view information_schema_ci.referential_constraints as
+  select constraint_catalog::citext, constraint_schema::citext, constraint_name::citext,
+         unique_constraint_catalog::citext, unique_constraint_schema::citext,
+         unique_constraint_name::citext
+    from information_schema.referential_constraints;
+create or replace view information_schema_ci.constraint_column_usage as
+  select table_catalog::citext, table_schema::citext, table_name::citext, column_name::citext,
+         constraint_catalog::citext, constraint_schema::citext, constraint_name::citext
+    from information_schema.constraint_column_usage;
