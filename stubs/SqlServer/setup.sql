@@ -28,7 +28,8 @@ create or replace view sys.sysdatabases as select datname::citext as name from p
 create schema if not exists information_schema_ci;
 create or replace view information_schema_ci.tables as
   select table_catalog::citext, table_schema::citext, table_name::citext, table_type::citext
-    from information_schema.tables;
+    from information_schema.tables
+   where table_schema not in ('pg_catalog', 'information_schema', 'information_schema_ci', 'sys');
 create or replace view information_schema_ci.columns as
   select table_catalog::citext, table_schema::citext, table_name::citext, column_name::citext,
          ordinal_position, column_default, is_nullable::citext, data_type::citext,

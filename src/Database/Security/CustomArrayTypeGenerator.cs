@@ -1,7 +1,5 @@
-using DataAccessLibrary.HelperClasses;
 using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.DataAccess.Utility;
-using CoreLibrary.HelperClasses;
 
 namespace DataAccessLibrary.Database.Security
 {

@@ -15,9 +15,10 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
 
         public LoggerProviderFactory()
         {
-            // Without a public parameterless constructor, the wrapped factory stays null and later
-            // calls throw.
-            FactoryToWrap = (T)typeof(T).GetConstructor(Type.EmptyTypes)?.Invoke(null);
+            // Provider factories such as SqlClientFactory have no public constructor but a static
+            // Instance field, which is read first.
+            FactoryToWrap = (T)(typeof(T).GetField("Instance", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)?.GetValue(null)
+                                ?? typeof(T).GetConstructor(Type.EmptyTypes)?.Invoke(null));
         }
 
         #endregion

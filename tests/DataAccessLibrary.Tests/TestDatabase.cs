@@ -1,0 +1,21 @@
+using System.Data.Common;
+using DataAccessLibrary.Database.Utility.DataAccess;
+using SqlServerStandIn;
+
+namespace DataAccessLibrary.Tests
+{
+    /// <summary>
+    /// Registers the SQL Server stand-in as the host does, and points the library at the test
+    /// database through its own ConnectionStringInitializer.
+    /// </summary>
+    public static class TestDatabase
+    {
+        public const string ConnectionString = "Data Source=localhost;Initial Catalog=dal_test;User ID=dal;Password=dal";
+
+        public static void Use()
+        {
+            DbProviderFactories.RegisterFactory("System.Data.SqlClient", SqlServerFactory.Instance);
+            ConnectionStringInitializer.Instance.InitializeConnectionString(ConnectionString, "System.Data.SqlClient");
+        }
+    }
+}
