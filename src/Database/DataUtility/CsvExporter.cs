@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.IO;
 using DataAccessLibrary.Internals.Database.DataUtility;
 using DataAccessLibrary.HelperClasses.CsvExport;
-using CoreLibrary.Factories;
 
 namespace DataAccessLibrary.Database.DataUtility
 {

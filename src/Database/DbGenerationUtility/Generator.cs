@@ -3,7 +3,6 @@ using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.Internals.Database.DbGenerationUtility;
 using DataAccessLibrary.Utility.CodeGeneration;
 using DataAccessLibrary.Utility.Database.DbGenerationUtility;
-using CoreLibrary.Factories;
 
 namespace DataAccessLibrary.Database.DbGenerationUtility
 {

@@ -3,7 +3,6 @@ using DataAccessLibrary.Database.StatementBuilder;
 using DataAccessLibrary.Internals.Database.Ddl;
 using DataAccessLibrary.Utility.Base.WebForms;
 using CoreLibrary.Conversion;
-using CoreLibrary.Factories;
 
 namespace DataAccessLibrary.Database.Ddl
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.Database.Batch;
 using DataAccessLibrary.Internals.Database.Ddl;
-using CoreLibrary.Factories;
 
 namespace DataAccessLibrary.Database.Ddl
 {

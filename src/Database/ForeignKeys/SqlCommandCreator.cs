@@ -21,7 +21,6 @@ using DataAccessLibrary.Reflection;
 using DataAccessLibrary.Utility.Reflection;
 using System.IO;
 using System.Text;
-using CoreLibrary.Factories;
 
 namespace DataAccessLibrary.Database.ForeignKeys
 {

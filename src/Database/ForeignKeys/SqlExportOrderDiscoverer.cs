@@ -6,7 +6,6 @@ using DataAccessLibrary.Model.Base.Tuples;
 using DataAccessLibrary.Model.DataAccess;
 using DataAccessLibrary.Model.DataAccess.Utility;
 using CoreLibrary.Conversion;
-using CoreLibrary.Factories;
 
 namespace DataAccessLibrary.Database.ForeignKeys
 {
