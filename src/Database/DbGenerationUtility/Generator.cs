@@ -2,7 +2,6 @@ using System.CodeDom;
 using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.Internals.Database.DbGenerationUtility;
 using DataAccessLibrary.Utility.CodeGeneration;
-using DataAccessLibrary.Utility.Database.DbGenerationUtility;
 
 namespace DataAccessLibrary.Database.DbGenerationUtility
 {

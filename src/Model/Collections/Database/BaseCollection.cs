@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.Model.Base;
-using DataAccessLibrary.Model.DependancyModel;
 
 namespace DataAccessLibrary.Model.Collections.Database
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections;
-using DataAccessLibrary.Base;
 
 namespace DataAccessLibrary.Model.Delegates.Database
 {
