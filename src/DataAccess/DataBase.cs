@@ -227,13 +227,11 @@ namespace DataAccessLibrary.DataAccess
                 return;
             }
             string verb = match.Groups[1].Value.Substring(0, 6).ToLowerInvariant();
-            string table = match.Groups[2].Value.Replace(BeginDelimiter == "" ? "[" : BeginDelimiter, "").Replace(EndDelimiter == "" ? "]" : EndDelimiter, "");
+            string table = NameCleaner.Instance.CleanTableName(match.Groups[2].Value);
             string action = verb == "insert" ? "Insert" : verb == "update" ? "Update" : "Delete";
             foreach (WritableTuplet<string, bool, bool, bool> logged in LoggedTables)
             {
-                bool bareNameMatches = string.Equals(logged.Item1, table, StringComparison.OrdinalIgnoreCase) ||
-                                       table.EndsWith("." + logged.Item1, StringComparison.OrdinalIgnoreCase);
-                if (bareNameMatches && (action == "Insert" ? logged.Item2 : action == "Update" ? logged.Item3 : logged.Item4))
+                if (string.Equals(NameCleaner.Instance.CleanTableName(logged.Item1), table, StringComparison.OrdinalIgnoreCase) && (action == "Insert" ? logged.Item2 : action == "Update" ? logged.Item3 : logged.Item4))
                 {
                     ProcessActionIfNeeded(action, logged.Item1);
                 }

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Data.Common;
-using System.Linq;
 
 namespace DataAccessLibrary.DataAccess
 {
@@ -46,7 +45,7 @@ namespace DataAccessLibrary.DataAccess
 
         public DbDataReader GetDataReaderWithDbParameters(string sql, CommandType commandType, DbParameter[] parameters)
         {
-            return GetDataReader(sql, commandType, (parameters ?? new DbParameter[0]).Where(p => p != null).ToArray<object>());
+            return GetDataReader(sql, commandType, ParameterUtility.AsValues(parameters));
         }
     }
 }

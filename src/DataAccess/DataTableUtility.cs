@@ -1,6 +1,5 @@
 using System.Data;
 using System.Data.Common;
-using System.Linq;
 
 namespace DataAccessLibrary.DataAccess
 {
@@ -35,7 +34,7 @@ namespace DataAccessLibrary.DataAccess
 
         public DataTable GetDataTableFromSelectWithDbParameters(string sql, DbParameter[] parameters)
         {
-            return GetDataTableFromSelect(sql, CommandType.Text, (parameters ?? new DbParameter[0]).Where(p => p != null).ToArray<object>());
+            return GetDataTableFromSelect(sql, CommandType.Text, ParameterUtility.AsValues(parameters));
         }
     }
 }

@@ -117,6 +117,14 @@ namespace DataAccessLibrary.DataAccess
         }
 
         /// <summary>
+        /// The parameters as values to bind, leaving out the null slots that callers leave.
+        /// </summary>
+        internal static object[] AsValues(DbParameter[] parameters)
+        {
+            return (parameters ?? new DbParameter[0]).Where(p => p != null).ToArray<object>();
+        }
+
+        /// <summary>
         /// A command on the connection with the text and the values bound.
         /// </summary>
         internal DbCommand CreateCommand(DbConnection connection, string sql, CommandType commandType, object[] values)

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
-using System.Linq;
 
 namespace DataAccessLibrary.DataAccess
 {
@@ -24,7 +23,7 @@ namespace DataAccessLibrary.DataAccess
 
         public T GetScalarWithDbParameters<T>(string sql, CommandType commandType, DbParameter[] parameters)
         {
-            return Convert<T>(ParameterUtility.Instance.Execute(sql, commandType, (parameters ?? new DbParameter[0]).Where(p => p != null).ToArray<object>(),
+            return Convert<T>(ParameterUtility.Instance.Execute(sql, commandType, ParameterUtility.AsValues(parameters),
                 command => command.ExecuteScalar()));
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Data.Common;
-using System.Linq;
 using DataAccessLibrary.DataAccess.Types;
 
 namespace DataAccessLibrary.DataAccess
@@ -33,7 +32,7 @@ namespace DataAccessLibrary.DataAccess
 
         public int SetDataWithDbParameters(string sql, CommandType commandType, DbParameter[] parameters)
         {
-            return ParameterUtility.Instance.Execute(sql, commandType, (parameters ?? new DbParameter[0]).Where(p => p != null).ToArray<object>(),
+            return ParameterUtility.Instance.Execute(sql, commandType, ParameterUtility.AsValues(parameters),
                 command => command.ExecuteNonQuery());
         }
 

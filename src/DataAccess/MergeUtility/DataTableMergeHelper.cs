@@ -85,21 +85,21 @@ namespace DataAccessLibrary.DataAccess.MergeUtility
                         expressions.Add(parameter.ParameterName);
                     }
                 }
-                string where = string.Join(" AND ", primaryKeys.Select(k => Delimit(k) + "=" + expressions[columns.FindIndex(c => string.Equals(c, k, StringComparison.OrdinalIgnoreCase))]));
-                var set = columns.Select((c, i) => Delimit(c) + "=" + expressions[i]).Where((s, i) => !primaryKeys.Contains(columns[i], StringComparer.OrdinalIgnoreCase));
+                string where = string.Join(" AND ", primaryKeys.Select(k => NameCleaner.Instance.PatchNamePutDelimiters(k) + "=" + expressions[columns.FindIndex(c => string.Equals(c, k, StringComparison.OrdinalIgnoreCase))]));
+                var set = columns.Select((c, i) => NameCleaner.Instance.PatchNamePutDelimiters(c) + "=" + expressions[i]).Where((s, i) => !primaryKeys.Contains(columns[i], StringComparer.OrdinalIgnoreCase));
                 int updated = set.Any()
                     ? SetUtility.Instance.SetDataWithDbParameters("UPDATE " + targetTable + " SET " + string.Join(", ", set) + " WHERE " + where, Copy(parameters))
-                    : DbConvertCount(targetTable, where, parameters);
+                    : CountRows(targetTable, where, parameters);
                 if (updated == 0)
                 {
-                    SetUtility.Instance.SetDataWithDbParameters("INSERT INTO " + targetTable + " (" + string.Join(", ", columns.Select(Delimit)) + ") VALUES (" + string.Join(", ", expressions) + ")", Copy(parameters));
+                    SetUtility.Instance.SetDataWithDbParameters("INSERT INTO " + targetTable + " (" + string.Join(", ", columns.Select(NameCleaner.Instance.PatchNamePutDelimiters)) + ") VALUES (" + string.Join(", ", expressions) + ")", Copy(parameters));
                 }
                 merged++;
             }
             return merged;
         }
 
-        private static int DbConvertCount(string targetTable, string where, List<DbParameter> parameters)
+        private static int CountRows(string targetTable, string where, List<DbParameter> parameters)
         {
             return CoreLibrary.Conversion.DbConvert.Instance.ToInt32(ScalarUtility.Instance.GetScalarWithDbParameters<object>("SELECT COUNT(*) FROM " + targetTable + " WHERE " + where, CommandType.Text, Copy(parameters)));
         }
@@ -107,11 +107,6 @@ namespace DataAccessLibrary.DataAccess.MergeUtility
         private static DbParameter[] Copy(List<DbParameter> parameters)
         {
             return ParameterUtility.Instance.RefreshParameters(parameters.ToArray());
-        }
-
-        private static string Delimit(string name)
-        {
-            return DataBase.Instance.BeginDelimiter + name + DataBase.Instance.EndDelimiter;
         }
     }
 }

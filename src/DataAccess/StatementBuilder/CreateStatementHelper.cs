@@ -11,14 +11,9 @@ namespace DataAccessLibrary.DataAccess.StatementBuilder
         /// </summary>
         public string CreateSelectStatement(string tableName, string[] selectFields, string[] whereFields, string orderBy)
         {
-            string select = "SELECT " + string.Join(", ", selectFields.Select(Delimit)) + " FROM " + NameCleaner.Instance.PatchNamePutDelimiters(tableName) + " WHERE " +
-                            string.Join(" AND ", (whereFields ?? new string[0]).Select((field, i) => Delimit(field) + " = {" + i + "}"));
+            string select = "SELECT " + string.Join(", ", selectFields.Select(NameCleaner.Instance.PatchNamePutDelimiters)) + " FROM " + NameCleaner.Instance.PatchNamePutDelimiters(tableName) + " WHERE " +
+                            string.Join(" AND ", (whereFields ?? new string[0]).Select((field, i) => NameCleaner.Instance.PatchNamePutDelimiters(field) + " = {" + i + "}"));
             return string.IsNullOrEmpty(orderBy) || whereFields == null || whereFields.Length == 0 ? select : select + " ORDER BY " + orderBy;
-        }
-
-        private static string Delimit(string name)
-        {
-            return DataBase.Instance.BeginDelimiter + name + DataBase.Instance.EndDelimiter;
         }
     }
 }

@@ -14,8 +14,8 @@ namespace DataAccessLibrary.DataAccess.Utility
         public List<object[]> FindFieldValuesByOtherValues(string[] fieldsToRead, string tableName, Dictionary<string, object> otherValues)
         {
             string[] names = otherValues.Keys.ToArray();
-            string sql = "SELECT " + string.Join(", ", fieldsToRead.Select(Delimit)) + " FROM " + NameCleaner.Instance.PatchNamePutDelimiters(tableName) +
-                         (names.Length == 0 ? "" : " WHERE " + string.Join(" AND ", names.Select((n, i) => otherValues[n] == null || otherValues[n] is DBNull ? Delimit(n) + " IS NULL" : Delimit(n) + " = {" + i + "}")));
+            string sql = "SELECT " + string.Join(", ", fieldsToRead.Select(NameCleaner.Instance.PatchNamePutDelimiters)) + " FROM " + NameCleaner.Instance.PatchNamePutDelimiters(tableName) +
+                         (names.Length == 0 ? "" : " WHERE " + string.Join(" AND ", names.Select((n, i) => otherValues[n] == null || otherValues[n] is DBNull ? NameCleaner.Instance.PatchNamePutDelimiters(n) + " IS NULL" : NameCleaner.Instance.PatchNamePutDelimiters(n) + " = {" + i + "}")));
             DataTable rows = DataTableUtility.Instance.GetDataTableFromSelect(sql, names.Select(n => otherValues[n]).ToArray());
             return rows.Rows.Cast<DataRow>().Select(r => r.ItemArray).ToList();
         }
@@ -25,13 +25,8 @@ namespace DataAccessLibrary.DataAccess.Utility
         /// </summary>
         public object GetMaxValue(string tableName, string fieldName, Type fieldType)
         {
-            object max = ScalarUtility.Instance.GetScalar<object>("SELECT MAX(" + Delimit(fieldName) + ") FROM " + NameCleaner.Instance.PatchNamePutDelimiters(tableName));
+            object max = ScalarUtility.Instance.GetScalar<object>("SELECT MAX(" + NameCleaner.Instance.PatchNamePutDelimiters(fieldName) + ") FROM " + NameCleaner.Instance.PatchNamePutDelimiters(tableName));
             return max == null || max is DBNull ? null : fieldType == typeof(Guid) || fieldType == null ? max : Convert.ChangeType(max, fieldType);
-        }
-
-        private static string Delimit(string name)
-        {
-            return DataBase.Instance.BeginDelimiter + name + DataBase.Instance.EndDelimiter;
         }
     }
 }
