@@ -8,7 +8,6 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
       using System.Data.Common;
       using DataAccess;
       using DataAccess.DataBaseSchema;
-      using Internals.Database.DataTableViewEdit;
       using global::DataAccessLibrary.Utility.Database.Visualization;
 
       #endregion

@@ -8,10 +8,10 @@ using DataAccessLibrary.DataAccess.DataBaseSchema;
 using DataAccessLibrary.DataAccess.Utility;
 using DataAccessLibrary.Database.StatementBuilder;
 using DataAccessLibrary.Model.Base.Exceptions;
-using DataAccessLibrary.Model.Database.DataBase.DataBaseSchema;
 using DataAccessLibrary.Model.Enums.Database;
 using DataAccessLibrary.Utility.Base;
 using DataAccessLibrary.Utility.Base.WebForms;
+using DataAccessLibrary.Utility.Base.Array;
 using DataAccessLibrary.Utility.Database.Visualization;
 
 // ReSharper disable once CheckNamespace

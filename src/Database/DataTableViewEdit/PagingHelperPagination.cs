@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CoreLibrary.Conversion;
 using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.DataAccess.Utility;
-using DataAccessLibrary.Model.Database.DataBase.DataBaseSchema;
 using DataAccessLibrary.Model.Database.Providers;
 using DataAccessLibrary.Model.Enums.Database;
 using DataAccessLibrary.Utility.Base.WebForms;

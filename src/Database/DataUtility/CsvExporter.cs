@@ -1,7 +1,6 @@
 using System.Data.Common;
 using System.IO;
 using DataAccessLibrary.Internals.Database.DataUtility;
-using DataAccessLibrary.HelperClasses.CsvExport;
 
 namespace DataAccessLibrary.Database.DataUtility
 {

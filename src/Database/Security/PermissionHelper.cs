@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using CoreLibrary.Conversion;
-using CoreLibrary.HelperClasses;
 using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.Database.ForeignKeys;
 using DataAccessLibrary.DataAccess.Utility;

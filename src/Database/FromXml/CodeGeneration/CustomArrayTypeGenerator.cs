@@ -13,6 +13,7 @@ namespace DataAccessLibrary.Database.FromXml.CodeGeneration
     using DataAccessLibrary.Utility.Base;
     using DataAccessLibrary.Utility.CodeGeneration;
     using DataAccessLibrary.Utility.CodeGeneration.CodeCompilation;
+    using CodeCompiler = DataAccessLibrary.Utility.CodeGeneration.CodeCompilation.CodeCompiler;
     using DataAccessLibrary.Utility.HelperClasses;
     using DataAccessLibrary.Utility.Reflection;
 

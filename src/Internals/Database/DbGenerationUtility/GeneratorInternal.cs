@@ -79,9 +79,8 @@ namespace DataAccessLibrary.Internals.Database.DbGenerationUtility
                 }
             }
 
-            // The provider name is passed on to the field generator together with the connection
-            // type.
-            return FieldGenerator.Instance.Field(ProxyGenerator.Instance, codeTypeDeclaration, connectionType, providerName);
+            // The field is named "connection".
+            return FieldGenerator.Instance.Field(ProxyGenerator.Instance, codeTypeDeclaration, connectionType, "connection");
         }
 
         internal CodeVariableDeclarationStatement ConnectionVariableInternal(CodeMemberMethod method, string providerName, CodeExpression initialValueExpression)
@@ -108,8 +107,8 @@ namespace DataAccessLibrary.Internals.Database.DbGenerationUtility
                 }
             }
 
-            // The provider name is used as the variable name.
-            CodeVariableDeclarationStatement variable = StatementGenerator.Instance.Variable(null, connectionType, providerName);
+            // The variable is named "connection".
+            CodeVariableDeclarationStatement variable = StatementGenerator.Instance.Variable(null, connectionType, "connection");
             // If no initial expression is given, the variable is initialised with a new instance
             // of the connection type.
             variable.InitExpression = initialValueExpression ?? ExpressionGenerator.Instance.ObjectInstantiation(connectionType);
@@ -158,8 +157,7 @@ namespace DataAccessLibrary.Internals.Database.DbGenerationUtility
 
             CodeStatement codeStatement;
 
-            // The name is emitted as a variable reference, not a string literal, so the generated
-            // code refers to it as an identifier.
+            // The name is emitted as a string literal, as the parameter constructors take it.
             if (value != null)
             {
                 codeStatement =
@@ -169,7 +167,7 @@ namespace DataAccessLibrary.Internals.Database.DbGenerationUtility
                                 ExpressionGenerator.Instance.VariableReferenceExpression(commandName), "Parameters"),
                             "Add", ExpressionGenerator.Instance.ObjectInstantiation(
                                 UtilityGenerator.Instance.TypeReference(parameterTypeString),
-                                ExpressionGenerator.Instance.VariableReferenceExpression(parameterNamePrefix), value)));
+                                ExpressionGenerator.Instance.ValueExpression(parameterNamePrefix), value)));
             }
             else
             {
@@ -180,7 +178,7 @@ namespace DataAccessLibrary.Internals.Database.DbGenerationUtility
                                 ExpressionGenerator.Instance.VariableReferenceExpression(commandName), "Parameters"),
                             "Add", ExpressionGenerator.Instance.ObjectInstantiation(
                                 UtilityGenerator.Instance.TypeReference(parameterTypeString),
-                                ExpressionGenerator.Instance.VariableReferenceExpression(parameterNamePrefix))));
+                                ExpressionGenerator.Instance.ValueExpression(parameterNamePrefix))));
             }
             return codeStatement;
         }

@@ -1,4 +1,3 @@
-using DataAccessLibrary.Database.SimpleDataAccess;
 using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.Database.Ddl;
 using DataAccessLibrary.Database.StatementBuilder;

@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
-using DataAccessLibrary.CodeAttributes;
-using DataAccessLibrary.CodeGeneration;
 using DataAccessLibrary.Database.Ddl;
 using DataAccessLibrary.Database.StatementBuilder;
 using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.DataAccess.Utility;
-using DataAccessLibrary.HelperClasses;
 using DataAccessLibrary.Internals.Database.Utility.Serialization;
 using DataAccessLibrary.Model.Enums;
-using DataAccessLibrary.Internals.Model.Reflection;
 using DataAccessLibrary.Model.Enums.Database;
 using DataAccessLibrary.Interfaces.Database.Serialization;
 

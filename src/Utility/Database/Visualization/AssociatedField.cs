@@ -1,10 +1,8 @@
 using System;
 using System.CodeDom;
 using System.Collections.Generic;
-using DataAccessLibrary.CodeGeneration;
 using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.DataAccess.Utility;
-using DataAccessLibrary.Internals.Utility.CodeGeneration;
 using DataAccessLibrary.Model.Base;
 using DataAccessLibrary.Model.Collections.Database;
 using DataAccessLibrary.Model.Enums.Database;

@@ -12,7 +12,6 @@ using DataAccessLibrary.DataAccess.Utility;
 using DataAccessLibrary.Internals.Database.FromXml.TableMappings;
 using DataAccessLibrary.Model.Base.Tuples;
 using DataAccessLibrary.Model.Models.Attributes;
-using DataAccessLibrary.Utility.Attributes;
 using DataAccessLibrary.Utility.HelperClasses;
 using DataAccessLibrary.Utility.Reflection;
 

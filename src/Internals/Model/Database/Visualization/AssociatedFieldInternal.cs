@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DataAccessLibrary.Utility.Database.Visualization;
+using TableVisualization = DataAccessLibrary.Utility.Database.Visualization.TableVisualization;
 using DataAccessLibrary.Utility.CodeGeneration;
 using System.CodeDom;
 
