@@ -129,7 +129,8 @@ namespace DataAccessLibrary.DataAccess
         /// </summary>
         internal DbCommand CreateCommand(DbConnection connection, string sql, CommandType commandType, object[] values)
         {
-            DbCommand command = connection.CreateCommand();
+            DbCommand command = DataBase.Instance.Factory.CreateCommand();
+            command.Connection = connection;
             command.CommandType = commandType;
             values = values ?? new object[0];
             var created = new DbParameter[values.Length];

@@ -53,3 +53,6 @@ create or replace view information_schema_ci.constraint_column_usage as
   select table_catalog::citext, table_schema::citext, table_name::citext, column_name::citext,
          constraint_catalog::citext, constraint_schema::citext, constraint_name::citext
     from information_schema.constraint_column_usage;
+
+-- db_name(): the current database.
+create or replace function public.db_name() returns text as 'select current_database()::text' language sql stable;

@@ -59,7 +59,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             {
                 // Used when no user name is given; a password given alone is still added after
                 // this pair.
-                userPair = "Trusted Connection=True;";
+                userPair = "Trusted_Connection=True;";
             }
 
             if (!string.IsNullOrEmpty(userPassword))
