@@ -47,13 +47,13 @@ namespace SqlServerStandIn
 
         protected override DbParameter CreateDbParameter() => new NpgsqlParameter();
 
-        public override int ExecuteNonQuery() => Run(c => c.ExecuteNonQuery(), 0);
+        public override int ExecuteNonQuery() => Run(c => c.ExecuteNonQuery());
 
-        public override object ExecuteScalar() => Run(c => c.ExecuteScalar(), null);
+        public override object ExecuteScalar() => Run(c => c.ExecuteScalar());
 
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => Run<DbDataReader>(c => c.ExecuteReader(behavior), null);
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => Run<DbDataReader>(c => c.ExecuteReader(behavior));
 
-        private T Run<T>(Func<NpgsqlCommand, T> execute, T skipped)
+        private T Run<T>(Func<NpgsqlCommand, T> execute)
         {
             foreach (NpgsqlParameter parameter in inner.Parameters)
                 PrepareParameter(parameter);
@@ -64,9 +64,9 @@ namespace SqlServerStandIn
             {
                 inner.CommandText = "select case when " + condition + " then 1 else 0 end";
                 if (Convert.ToInt32(inner.ExecuteScalar()) == 0)
-                    return skipped;
+                    text = "do $$begin end$$";
             }
-            inner.CommandText = text;
+            inner.CommandText = text + TSql.KeepNameCase(CommandText);
             return execute(inner);
         }
 

@@ -57,6 +57,16 @@ namespace SqlServerStandIn
             return Restore(RewriteCode(code, tokens), tokens);
         }
 
+        private static readonly Regex CreatedTable = new Regex(@"(?i:\bcreate\s+table\s+|(?<!insert\s+)\binto\s+)(?:\[?(?i:dbo)\]?\.)?\[?(\w*[A-Z]\w*)\]?(?=\s*(?:\(|(?i:from)\b))");
+
+        // SQL Server keeps a table's name as it was written; PostgreSQL folds it. The written name
+        // is kept as the table's comment, which the catalogue views of setup.sql give back.
+        public static string KeepNameCase(string sql)
+        {
+            Match created = CreatedTable.Match(sql);
+            return created.Success ? ";\ncomment on table " + created.Groups[1].Value.ToLowerInvariant() + " is '" + created.Groups[1].Value + "'" : "";
+        }
+
         private static string RewriteCode(string code, List<string> tokens)
         {
             code = Master.Replace(code, "");

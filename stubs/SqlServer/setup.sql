@@ -27,7 +27,9 @@ create or replace view sys.sysdatabases as select datname::citext as name from p
 -- INFORMATION_SCHEMA compared without case, as SQL Server compares it
 create schema if not exists information_schema_ci;
 create or replace view information_schema_ci.tables as
-  select table_catalog::citext, table_schema::citext, table_name::citext, table_type::citext
+  select table_catalog::citext, table_schema::citext,
+         coalesce(obj_description(format('%I.%I', table_schema, table_name)::regclass, 'pg_class'), table_name)::citext as table_name,
+         table_type::citext
     from information_schema.tables
    where table_schema not in ('pg_catalog', 'information_schema', 'information_schema_ci', 'sys');
 create or replace view information_schema_ci.columns as
@@ -38,7 +40,8 @@ create or replace view information_schema_ci.columns as
 create or replace view information_schema_ci.table_constraints as
   select constraint_catalog::citext, constraint_schema::citext, constraint_name::citext,
          table_catalog::citext, table_schema::citext, table_name::citext, constraint_type::citext
-    from information_schema.table_constraints;
+    from information_schema.table_constraints
+   where not (constraint_type = 'CHECK' and constraint_name like '%\_not\_null');
 create or replace view information_schema_ci.key_column_usage as
   select constraint_catalog::citext, constraint_schema::citext, constraint_name::citext,
          table_catalog::citext, table_schema::citext, table_name::citext, column_name::citext,

@@ -291,7 +291,7 @@ namespace DataAccessLibrary.Database.Batch
         {
             sourceString = RegExReplacer.Instance.RemoveSqlComment(sourceString);
 
-            foreach (var item in replaceParts)
+            foreach (var item in replaceParts ?? new WritableTuplet<string, string, bool>[0])
             {
                 // Item3 true means Item1 is a regular expression; otherwise a leading or trailing
                 // "*" marks a wildcard pattern.
@@ -306,13 +306,13 @@ namespace DataAccessLibrary.Database.Batch
                     sourceString = item.Item2;
                 }
                 else if (item.Item1[0] != '*' && item.Item1[item.Item1.Length - 1] == '*' &&
-                         sourceString.Contains(item.Item1.Substring(0, item.Item1.Length - 2)))
+                         sourceString.Contains(item.Item1.Substring(0, item.Item1.Length - 1)))
                 {
                     // "text*": the batch is cut where text begins and Item2 is appended.
                     sourceString = sourceString.Substring(0,sourceString.IndexOf(item.Item1.Substring(0, item.Item1.Length - 1),StringComparison.Ordinal)) + item.Item2;
                 }
                 else if (item.Item1[0] == '*' && item.Item1[item.Item1.Length - 1] != '*' &&
-                         sourceString.Contains(item.Item1.Substring(0, item.Item1.Length - 2)))
+                         sourceString.Contains(item.Item1.Substring(1)))
                 {
                     // "*text": everything up to the end of text is replaced by Item2.
                     sourceString = item.Item2 + sourceString.Substring(sourceString.IndexOf(item.Item1.Substring(1, item.Item1.Length - 1), StringComparison.Ordinal) + item.Item1.Length-1);

@@ -30,9 +30,8 @@ namespace DataAccessLibrary.Database.CommandBuilders
         public override string GetDateTimeValue(DateTime value)
         {
 
-            // The "hh" pattern is a 12-hour clock on both sides with no AM/PM marker, so 14:05 and
-            // 02:05 produce the same text.
-            return string.Format("to_date('{0}','yyyy-MM-dd hh:mm:ss')", value.ToString("yyyy-MM-dd hh:mm:ss"));
+            // Both sides use the 24-hour clock.
+            return string.Format("to_date('{0}','yyyy-mm-dd hh24:mi:ss')", value.ToString("yyyy-MM-dd HH:mm:ss"));
         }
 
         public override string GetDecimalValue(object value)

@@ -12,7 +12,7 @@ namespace DataAccessLibrary.Database.CommandBuilders
 
         public override string GetBinaryValue(byte[] value)
         {
-            var result = "0h";
+            var result = "0x";
             for (var i = 0; i < value.Length; result += value[i].ToString("X2"), i++);
             
             return result;
@@ -26,9 +26,8 @@ namespace DataAccessLibrary.Database.CommandBuilders
         public override string GetDateTimeValue(DateTime value)
         {
 
-            // Style 20 is the ODBC canonical yyyy-mm-dd hh:mi:ss form; the 12-hour "hh" in the
-            // .NET pattern drops the afternoon hour, e.g. 14:05 is written 02:05.
-            return string.Format("convert(datetime,'{0}',20)", value.ToString("yyyy-MM-dd hh:mm:ss"));
+            // Style 20 is the ODBC canonical yyyy-mm-dd hh:mi:ss form, on the 24-hour clock.
+            return string.Format("convert(datetime,'{0}',20)", value.ToString("yyyy-MM-dd HH:mm:ss"));
         }
 
         public override string GetDecimalValue(object value)

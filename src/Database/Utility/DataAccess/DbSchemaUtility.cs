@@ -41,6 +41,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             try
             {
                 List<WritableTuplet<string, string[]>> newTableNames;
+                DbSchema.Instance.TablesInDatabase = null;
                 newTableNames = DbSchema.Instance.GetTableNames();
                 // Old "_BAK" tables are dropped first, so each backup replaces the previous one
                 // rather than stacking.
