@@ -67,7 +67,12 @@ namespace SqlServerStandIn
                     text = "do $$begin end$$";
             }
             inner.CommandText = text + TSql.KeepNameCase(CommandText);
-            return execute(inner);
+            T result = execute(inner);
+            // A dropped database ends the pooled connections to it, which SQL Server would refuse
+            // to drop instead; the pools are cleared so that none of them is handed out again.
+            if (text.Contains("with (force)"))
+                NpgsqlConnection.ClearAllPools();
+            return result;
         }
 
         private static void PrepareParameter(NpgsqlParameter parameter)

@@ -52,10 +52,17 @@ create or replace view information_schema_ci.referential_constraints as
          unique_constraint_catalog::citext, unique_constraint_schema::citext,
          unique_constraint_name::citext
     from information_schema.referential_constraints;
+-- SQL Server lists a key's own columns here (PostgreSQL lists the referenced ones for a foreign key)
 create or replace view information_schema_ci.constraint_column_usage as
   select table_catalog::citext, table_schema::citext, table_name::citext, column_name::citext,
          constraint_catalog::citext, constraint_schema::citext, constraint_name::citext
-    from information_schema.constraint_column_usage;
+    from information_schema.key_column_usage
+  union all
+  select u.table_catalog::citext, u.table_schema::citext, u.table_name::citext, u.column_name::citext,
+         u.constraint_catalog::citext, u.constraint_schema::citext, u.constraint_name::citext
+    from information_schema.constraint_column_usage u
+    join information_schema.table_constraints c using (constraint_schema, constraint_name)
+   where c.constraint_type = 'CHECK';
 
 -- db_name(): the current database.
 create or replace function public.db_name() returns text as 'select current_database()::text' language sql stable;

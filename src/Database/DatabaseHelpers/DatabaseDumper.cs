@@ -44,12 +44,12 @@ namespace DataAccessLibrary.Database.DatabaseHelpers
         }
 
         /// <summary>
-        /// Only the header gets the caller's separator here; the content always uses ", " through
-        /// the one-argument overload.
+        /// Output is the field header followed by the row content, both joined with the same
+        /// separator.
         /// </summary>
         public string DumpTable(DataTable table, string separator)
         {
-            return this.DumpTableFields(table, separator) + this.DumpTableContent(table);
+            return this.DumpTableFields(table, separator) + this.DumpTableContent(table, separator);
         }
 
         public string DumpTableContent(DataTable table)

@@ -26,9 +26,9 @@ namespace DataAccessLibrary.Internals.Database.DatabaseHelpers
 
             foreach (var tName in new SqlExportOrderDiscoverer().GetTablesInRightOrderForExport())
             {
-                // Table names are wrapped in the provider's delimiters so that names with spaces
-                // or reserved words still work.
-                DbDataReader reader = DataReaderUtility.Instance.GetDataReader($"select * from {DataBase.Instance.BeginDelimiter}{tName.Item1}{DataBase.Instance.EndDelimiter}");
+                // Schema and table are each wrapped in the provider's delimiters so that names with
+                // spaces or reserved words still work.
+                DbDataReader reader = DataReaderUtility.Instance.GetDataReader($"select * from {NameCleaner.Instance.PatchNamePutDelimiters(tName.Item1)}");
                 tablesDump.Append(new SqlInsertGenerator().MakeInsertsFromDataReader(reader, tName.Item1));
             }
             return tablesDump.ToString();
