@@ -60,17 +60,16 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
                     string lstr = "";
                     for (int i = 0; i < dataReader.FieldCount; i++)
                     {
-                        // Each field is quoted, and every line ends with a trailing comma. Quotes
-                        // inside a value are not escaped.
-                        lstr += "\"" + dataReader[i] + "\",";
+                        // Each field is quoted, with its quotes doubled, and every line ends with a
+                        // trailing comma.
+                        lstr += "\"" + dataReader[i].ToString().Replace("\"", "\"\"") + "\",";
                     }
                     stream.WriteLine(lstr);
                 }
                 stream.Close();
                 memStream.Close();
-                // GetBuffer returns the whole internal buffer, so the result can carry trailing
-                // zero bytes past the written data. Non-ASCII characters become "?".
-                result = Encoding.ASCII.GetString(memStream.GetBuffer());
+                // Only the written bytes are read. Non-ASCII characters become "?".
+                result = Encoding.ASCII.GetString(memStream.ToArray());
             }
             catch (Exception e)
             {
@@ -157,6 +156,10 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
                         }
                     }
 
+                    // A value holding the separator, a quote or a line break is quoted, with its
+                    // quotes doubled, so that it reads back as one field.
+                    if (putColumnSeparators && value.IndexOfAny((Thread.CurrentThread.CurrentCulture.TextInfo.ListSeparator + "\"\r\n").ToCharArray()) >= 0)
+                        value = "\"" + value.Replace("\"", "\"\"") + "\"";
                     outputFileStream.Write(value);
                     if (putColumnSeparators)
                     {
@@ -183,6 +186,10 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
                         }
                     }
 
+                    // A value holding the separator, a quote or a line break is quoted, with its
+                    // quotes doubled, so that it reads back as one field.
+                    if (putColumnSeparators && value.IndexOfAny((Thread.CurrentThread.CurrentCulture.TextInfo.ListSeparator + "\"\r\n").ToCharArray()) >= 0)
+                        value = "\"" + value.Replace("\"", "\"\"") + "\"";
                     outputFileStream.Write(value);
                     if (putColumnSeparators)
                     {

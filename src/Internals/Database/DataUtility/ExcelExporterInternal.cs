@@ -34,8 +34,8 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
             outputFileStream.Write(ExcelHeader());
             outputFileStream.Write(ExcelStyles("Styles.config"));
             outputFileStream.Write(ExcelWorkSheetOptions());
-            // The worksheet name is not escaped, so a quote in it breaks the attribute.
-            outputFileStream.Write(@"<Worksheet ss:Name=""" + workSheetName + @""">");
+            // The worksheet name is escaped like the cells, so a quote in it keeps the attribute whole.
+            outputFileStream.Write(@"<Worksheet ss:Name=""" + SecurityElement.Escape(workSheetName) + @""">");
             outputFileStream.Write(@"<Table>");
 
             outputFileStream.Write(@"<Row ss:AutoFitHeight=""1"" >" + "\n");
@@ -64,6 +64,7 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
             outputFileStream.Write(@"</Table>");
             outputFileStream.Write(@"</Worksheet>");
             outputFileStream.Write("</Workbook>\n");
+            dataReader.Close();
         }
 
         internal string ExcelHeader()
@@ -94,8 +95,8 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
             ResourcesHelper.Instance.LoadedAssembly = typeof(ExcelExporter).Assembly;
             ResourcesHelper.Instance.SaveResource(filename, tmpStream);
             tmpStream.Close();
-            // GetBuffer can include trailing zero bytes after the resource text.
-            var sry = new StringReader(Encoding.ASCII.GetString(tmpStream.GetBuffer()));
+            // Only the written bytes of the resource are read.
+            var sry = new StringReader(Encoding.ASCII.GetString(tmpStream.ToArray()));
             string line = sry.ReadLine();
             // The first line is kept without a newline, and the loop also appends the final null
             // line as an empty string followed by "\n".
@@ -119,6 +120,9 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
             string connectionString;
 
             OleDbConnection connToExcel = GetExcelConnection(excelFilePath, out connectionString);
+            // The sheet name is read while the connection is still open; when no engine opened,
+            // connToExcel is null here.
+            string query = $"select * from [{new ExcelExporter().GetFirstExcelSheetName(connToExcel)}]";
             if (connToExcel != null)
             {
                 var connStringSettings = new ConnectionStringSettings(DataBase.Instance.ConnectionStringToRead, connectionString, connToExcel.GetType().Namespace);
@@ -133,9 +137,6 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
                 DataBase.Instance.OneTimeConnectionString = connStringSettings;
             }
 
-            // The connection was already disposed or closed above, so the sheet name lookup runs
-            // on that connection; when no engine opened, connToExcel is null here.
-            string query = $"select * from [{new ExcelExporter().GetFirstExcelSheetName(connToExcel)}]";
 
             OleDbDataReader dr = (OleDbDataReader)DataReaderUtility.Instance.GetDataReader(query);
 

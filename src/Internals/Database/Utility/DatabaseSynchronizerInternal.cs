@@ -68,9 +68,7 @@ namespace DataAccessLibrary.Internals.Database.Utility
                 string[][] fieldNames = new string[tableNames.Count][];
                 var originalTableNames = GetOriginalTableNames(allDataTableFiles);
 
-                // The loop stops at Count - 1, so the last entry of tableNames is never read or
-                // merged in a pass.
-                for (int i = 0; i < tableNames.Count - 1; i++)
+                for (int i = 0; i < tableNames.Count; i++)
                 {
                     DataTable dataTableFromSourceDatabase; DataSet dataSetContainingColumnNames;
                     ReadAndArrangeTableFromSourceDatabase(allDataTableFiles, tableNames, primaryKeys, fieldTypes, fieldNames, originalTableNames, i, out dataSetContainingColumnNames, out dataTableFromSourceDatabase);
@@ -156,12 +154,12 @@ namespace DataAccessLibrary.Internals.Database.Utility
                 dataSetContainingColumnNames.Tables[0].Columns[iColumn].MaxLength = -1;
             }
 
-            if (new DatabaseSynchronizer().ReadDataFromSourceDatabase == null)
+            if (DatabaseSynchronizerField.ReadDataFromSourceDatabase == null)
             {
                 throw new ExceptionThrower().CreateException("You must give a value for ReadDataFromSourceDatabase!");
             }
 
-            DataTable dtf = new DatabaseSynchronizer().ReadDataFromSourceDatabase(allDataTableFiles[i], dataSetContainingColumnNames, DatabaseSynchronizerField);
+            DataTable dtf = DatabaseSynchronizerField.ReadDataFromSourceDatabase(allDataTableFiles[i], dataSetContainingColumnNames, DatabaseSynchronizerField);
 
             // required for catching inserted other fields default values.
             dtf.TableName = originalTableNames[i];

@@ -62,16 +62,16 @@ namespace DataAccessLibrary.Utility.Database.DataAccessUtility
             }
 
 
-            // Reached only when ToString gave no single name, and int.Parse needs that text to be
-            // digits. Enum.GetNames lists names by ascending value, so the loop takes the largest
-            // member that still fits. With A=1, B=2, C=4, the value 5 gives "C|A".
-            int I = int.Parse(value.ToString());
+            // Reached only when ToString gave no single name (digits, or "A, C" for a [Flags]
+            // enum). Enum.GetNames lists names by ascending value, so the loop takes the largest
+            // member that still fits, a zero member being no part. With A=1, B=2, C=4, 5 gives "C|A".
+            int I = Convert.ToInt32(value);
             // Get the array and order it to check the value from the Higher to Lower.
             // In this way the output is composed by more items rather than one.
             int[] members = ListEnumMembers(value.GetType());
             for (int i = members.Length - 1; i >= 0; i--)
             {
-                if (members[i] <= I)
+                if (0 < members[i] && members[i] <= I)
                 {
                     retVal = retVal + "|" + prefix + tmp[i];
                     I = I - members[i];
