@@ -30,9 +30,9 @@ namespace DataAccessLibrary.DataAccess
                 DbCommandBuilder builder = DataBase.Instance.Factory.CreateCommandBuilder();
                 builder.DataAdapter = adapter;
                 builder.ConflictOption = doResolveConflicts ? ConflictOption.OverwriteChanges : ConflictOption.CompareAllSearchableValues;
-                adapter.InsertCommand = builder.GetInsertCommand(true);
-                adapter.UpdateCommand = builder.GetUpdateCommand(true);
-                adapter.DeleteCommand = builder.GetDeleteCommand(true);
+                adapter.InsertCommand = builder.GetInsertCommand();
+                adapter.UpdateCommand = builder.GetUpdateCommand();
+                adapter.DeleteCommand = builder.GetDeleteCommand();
                 return adapter.Update(table);
             });
         }

@@ -3,6 +3,7 @@
 namespace SqlServerStandIn
 {
     using System;
+using System.Linq;
     using System.Collections.Generic;
     using System.Text;
     using System.Text.RegularExpressions;
@@ -57,14 +58,24 @@ namespace SqlServerStandIn
             return Restore(RewriteCode(code, tokens), tokens);
         }
 
-        private static readonly Regex CreatedTable = new Regex(@"(?i:\bcreate\s+table\s+|(?<!insert\s+)\binto\s+)(?:\[?(?i:dbo)\]?\.)?\[?(\w*[A-Z]\w*)\]?(?=\s*(?:\(|(?i:from)\b))");
+        private static readonly Regex CreatedTable = new Regex(@"(?i:\bcreate\s+table\s+|(?<!insert\s+)\binto\s+)(?:\[?(?i:dbo)\]?\.)?\[?(\w+)\]?(?=\s*(?:\(|(?i:from)\b))");
+        private static readonly Regex ColumnDefinition = new Regex(@"[(,]\s*\[?(\w*[A-Z]\w*)\]?\s+\[?(?i:int|bigint|smallint|tinyint|bit|decimal|numeric|float|real|money|datetime2?|date|time|n?char|n?varchar|n?text|varbinary|binary|image|uniqueidentifier)\b");
 
-        // SQL Server keeps a table's name as it was written; PostgreSQL folds it. The written name
-        // is kept as the table's comment, which the catalogue views of setup.sql give back.
+        // SQL Server keeps the names of a table and its columns as they were written; PostgreSQL
+        // folds them. The written names are kept as comments, which the catalogue views of
+        // setup.sql give back.
         public static string KeepNameCase(string sql)
         {
             Match created = CreatedTable.Match(sql);
-            return created.Success ? ";\ncomment on table " + created.Groups[1].Value.ToLowerInvariant() + " is '" + created.Groups[1].Value + "'" : "";
+            if (!created.Success)
+                return "";
+            string table = created.Groups[1].Value, comments = "";
+            if (table.Any(char.IsUpper))
+                comments += ";\ncomment on table " + table.ToLowerInvariant() + " is '" + table + "'";
+            if (Regex.IsMatch(sql, @"^\s*(?i:create)\b"))
+                foreach (Match column in ColumnDefinition.Matches(sql, created.Index + created.Length))
+                    comments += ";\ncomment on column " + table.ToLowerInvariant() + "." + column.Groups[1].Value.ToLowerInvariant() + " is '" + column.Groups[1].Value + "'";
+            return comments;
         }
 
         private static string RewriteCode(string code, List<string> tokens)

@@ -26,25 +26,34 @@ create or replace view sys.sysdatabases as select datname::citext as name from p
 
 -- INFORMATION_SCHEMA compared without case, as SQL Server compares it
 create schema if not exists information_schema_ci;
+-- The names as they were written (see TSql.KeepNameCase), else the folded ones
+create or replace function public.written_name(s text, t text, c text) returns text as $$
+  select coalesce(case when c is null then obj_description(r.oid, 'pg_class')
+                       else col_description(r.oid, (select attnum from pg_attribute where attrelid = r.oid and attname = c)) end,
+                  coalesce(c, t))
+    from (select to_regclass(format('%I.%I', s, t)) as oid) r
+$$ language sql stable;
 create or replace view information_schema_ci.tables as
   select table_catalog::citext, table_schema::citext,
-         coalesce(obj_description(format('%I.%I', table_schema, table_name)::regclass, 'pg_class'), table_name)::citext as table_name,
+         written_name(table_schema, table_name, null)::citext as table_name,
          table_type::citext
     from information_schema.tables
    where table_schema not in ('pg_catalog', 'information_schema', 'information_schema_ci', 'sys');
 create or replace view information_schema_ci.columns as
-  select table_catalog::citext, table_schema::citext, table_name::citext, column_name::citext,
+  select table_catalog::citext, table_schema::citext, written_name(table_schema, table_name, null)::citext as table_name,
+         written_name(table_schema, table_name, column_name)::citext as column_name,
          ordinal_position, column_default, is_nullable::citext, data_type::citext,
          character_maximum_length, numeric_precision, numeric_scale
     from information_schema.columns;
 create or replace view information_schema_ci.table_constraints as
   select constraint_catalog::citext, constraint_schema::citext, constraint_name::citext,
-         table_catalog::citext, table_schema::citext, table_name::citext, constraint_type::citext
+         table_catalog::citext, table_schema::citext, written_name(table_schema, table_name, null)::citext as table_name, constraint_type::citext
     from information_schema.table_constraints
    where not (constraint_type = 'CHECK' and constraint_name like '%\_not\_null');
 create or replace view information_schema_ci.key_column_usage as
   select constraint_catalog::citext, constraint_schema::citext, constraint_name::citext,
-         table_catalog::citext, table_schema::citext, table_name::citext, column_name::citext,
+         table_catalog::citext, table_schema::citext, written_name(table_schema, table_name, null)::citext as table_name,
+         written_name(table_schema, table_name, column_name)::citext as column_name,
          ordinal_position
     from information_schema.key_column_usage;
 create or replace view information_schema_ci.referential_constraints as
@@ -54,11 +63,13 @@ create or replace view information_schema_ci.referential_constraints as
     from information_schema.referential_constraints;
 -- SQL Server lists a key's own columns here (PostgreSQL lists the referenced ones for a foreign key)
 create or replace view information_schema_ci.constraint_column_usage as
-  select table_catalog::citext, table_schema::citext, table_name::citext, column_name::citext,
+  select table_catalog::citext, table_schema::citext, written_name(table_schema, table_name, null)::citext as table_name,
+         written_name(table_schema, table_name, column_name)::citext as column_name,
          constraint_catalog::citext, constraint_schema::citext, constraint_name::citext
     from information_schema.key_column_usage
   union all
-  select u.table_catalog::citext, u.table_schema::citext, u.table_name::citext, u.column_name::citext,
+  select u.table_catalog::citext, u.table_schema::citext, written_name(u.table_schema, u.table_name, null)::citext,
+         written_name(u.table_schema, u.table_name, u.column_name)::citext,
          u.constraint_catalog::citext, u.constraint_schema::citext, u.constraint_name::citext
     from information_schema.constraint_column_usage u
     join information_schema.table_constraints c using (constraint_schema, constraint_name)

@@ -176,10 +176,12 @@ namespace DataAccessLibrary.DataAccess.DataBaseSchema
                 return null;
             }
             var metadata = new TableMetadata { SchemaName = (string)found.Rows[0][0], TableName = (string)found.Rows[0][1] };
+            var columnNames = new List<string>();
             foreach (DataRow column in DataTableUtility.Instance.GetDataTableFromSelect(
                          "SELECT COLUMN_NAME, CHARACTER_MAXIMUM_LENGTH, IS_NULLABLE FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA = {0} AND TABLE_NAME = {1} ORDER BY ORDINAL_POSITION",
                          metadata.SchemaName, metadata.TableName).Rows)
             {
+                columnNames.Add(DbConvert.Instance.ToString(column[0]));
                 metadata.ColumnSizes.Add(DbConvert.Instance.ToInt32(column[1]));
                 metadata.AllowNulls.Add(string.Equals(DbConvert.Instance.ToString(column[2]), "YES", StringComparison.OrdinalIgnoreCase));
             }
@@ -192,7 +194,8 @@ namespace DataAccessLibrary.DataAccess.DataBaseSchema
                     metadata.fieldNames = new string[reader.FieldCount];
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        metadata.fieldNames[i] = reader.GetName(i);
+                        // The catalogue gives the names as the table declares them.
+                        metadata.fieldNames[i] = i < columnNames.Count ? columnNames[i] : reader.GetName(i);
                         metadata.FieldTypes.Add(reader.GetFieldType(i));
                         metadata.IsIdentity.Add(schemaTable.Columns.Contains("IsAutoIncrement") && schemaTable.Rows[i]["IsAutoIncrement"] is bool identity && identity);
                         metadata.FieldType[metadata.fieldNames[i]] = metadata.FieldTypes[i];

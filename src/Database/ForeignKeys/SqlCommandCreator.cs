@@ -235,16 +235,11 @@ namespace DataAccessLibrary.Database.ForeignKeys
 
                 BatchDataBaseUtility bdu = new BatchDataBaseUtility();
 
-                // The script runner receives an empty tag list first and then the key values
-                // collected while building the WHERE clauses.
-                object[] parValueObjects = new object[2];
-                WritableTuplet<string, string, bool>[] parTags = new WritableTuplet<string, string, bool>[0];
-                parValueObjects[0] = parTags;
-                parValueObjects[1] = keyValues.ToArray();
-
+                // The script runner gets no replace parts, and the key values collected while
+                // building the WHERE clauses fill their {0}..{n} placeholders.
                 bdu.ExecuteScriptStepByStep(whatToDo,  DataBase.Instance.BeginDelimiter, DataBase.Instance.EndDelimiter, commandString,
                     new BatchDataBaseUtility().LongSeparatorString, new BatchDataBaseUtility().ShortSeparatorString, null,
-                    parValueObjects);
+                    keyValues.ToArray());
             }
             catch (Exception er)
             {

@@ -78,11 +78,11 @@ namespace DataAccessLibrary.Database.FromXml
 		/// </summary>
 		public bool CreateImmediatly
 		{
-			// Most settings here go through MergeTableFromObjectInternal.Instance, while CheckDone
-			// and NameSuggesterGetTableOrFieldName read the instance field directly and need it to
-			// have been created first.
-			get => MergeTableFromObjectInternal.Instance.CreateImmediatlyField;
-			set => MergeTableFromObjectInternal.Instance.CreateImmediatlyField = value;
+			// Most settings here go through the MergeTableFromObjectInternal property, which creates
+			// the engine on first use, while CheckDone and NameSuggesterGetTableOrFieldName read the
+			// instance field directly and need it to have been created first.
+			get => MergeTableFromObjectInternal.CreateImmediatlyField;
+			set => MergeTableFromObjectInternal.CreateImmediatlyField = value;
 		}
 
 		/// <summary>
@@ -99,7 +99,7 @@ namespace DataAccessLibrary.Database.FromXml
 		/// </summary>
 		public StringBuilder SqlBuffer
 		{
-			get => MergeTableFromObjectInternal.Instance.SqlBufferField;
+			get => MergeTableFromObjectInternal.SqlBufferField;
 		}
 
 		/// <summary>
@@ -110,8 +110,8 @@ namespace DataAccessLibrary.Database.FromXml
 		/// </summary>
 		public bool UseProperties
 		{
-			get => MergeTableFromObjectInternal.Instance.UsePropertiesField;
-			set => MergeTableFromObjectInternal.Instance.UsePropertiesField = value;
+			get => MergeTableFromObjectInternal.UsePropertiesField;
+			set => MergeTableFromObjectInternal.UsePropertiesField = value;
 		}
 
 		/// <summary>
@@ -119,8 +119,8 @@ namespace DataAccessLibrary.Database.FromXml
 		/// </summary>
 		public bool UsePrefix
 		{
-			get => MergeTableFromObjectInternal.Instance.UsePrefixField;
-			set => MergeTableFromObjectInternal.Instance.UsePrefixField = value;
+			get => MergeTableFromObjectInternal.UsePrefixField;
+			set => MergeTableFromObjectInternal.UsePrefixField = value;
 		}
 
 		/// <summary>
@@ -128,8 +128,8 @@ namespace DataAccessLibrary.Database.FromXml
 		/// </summary>
 		public string ErrorDetails
 		{
-			get => MergeTableFromObjectInternal.Instance.ErrorDetailsField;
-			set => MergeTableFromObjectInternal.Instance.ErrorDetailsField = value;
+			get => MergeTableFromObjectInternal.ErrorDetailsField;
+			set => MergeTableFromObjectInternal.ErrorDetailsField = value;
 		}
 
 		/// <summary>
@@ -141,12 +141,12 @@ namespace DataAccessLibrary.Database.FromXml
 			{
 				// Table names are read from the schema once and cached; later schema changes are
 				// not seen until TableNamesField is reset.
-				if( MergeTableFromObjectInternal.Instance.TableNamesField == null )
+				if( MergeTableFromObjectInternal.TableNamesField == null )
 				{
 					WritableTuplet< string, string[] >[] tableNames = DbSchema.Instance.GetTableNames().ToArray();
-					MergeTableFromObjectInternal.Instance.TableNamesField = tableNames;
+					MergeTableFromObjectInternal.TableNamesField = tableNames;
 				}
-				return MergeTableFromObjectInternal.Instance.TableNamesField;
+				return MergeTableFromObjectInternal.TableNamesField;
 			}
 		}
 
@@ -155,7 +155,7 @@ namespace DataAccessLibrary.Database.FromXml
 		/// </summary>
 		public TableMappingsType TableMappings
 		{
-			get => MergeTableFromObjectInternal.Instance.TablesMappingsField;
+			get => MergeTableFromObjectInternal.TablesMappingsField;
 		}
 
 		/// <summary>
@@ -179,16 +179,16 @@ namespace DataAccessLibrary.Database.FromXml
 			{
 				// The handler is added on every call and never removed here, so repeated calls
 				// with the same handler raise it more than once.
-				MergeTableFromObjectInternal.Instance.TablesCreated += mergeTableFromObjectTablesCreated;
+				MergeTableFromObjectInternal.TablesCreated += mergeTableFromObjectTablesCreated;
 			}
-			MergeTableFromObjectInternal.Instance
+			MergeTableFromObjectInternal
 					.BuildStatementsForDatabase( sourceType, doCreateTables );
 			infoMessage = "Done Statements for Database";
 			new MergeTableFromObjectUtility()
 					.RaiseInfoMessage( InfoMessage, this, infoMessage );
 			// Returns the whole buffer, including statements from earlier calls unless
 			// ClearSqlBuffer was called in between.
-			return MergeTableFromObjectInternal.Instance.SqlBufferField.ToString();
+			return MergeTableFromObjectInternal.SqlBufferField.ToString();
 		}
 
 		/// <summary>
@@ -216,7 +216,7 @@ namespace DataAccessLibrary.Database.FromXml
 												   , params object[] values
 												   )
 		{
-			return MergeTableFromObjectInternal.Instance
+			return MergeTableFromObjectInternal
 											   .CreateAndValorizeTargetObjectInternal
 													( localMergeTableFromObject
 													, sourceType, sourceTypeName, primaryKeys
@@ -271,7 +271,7 @@ namespace DataAccessLibrary.Database.FromXml
 		/// <param name="fields">Output fields reflection informations collected</param>
 		public void GetTypePropertiesOrFields( Type sourceType, out PropertyInfo[] properties, out FieldInfo[] fields )
 		{
-			MergeTableFromObjectInternal.Instance.GetTypePropertiesOrFields( UseProperties, sourceType, out properties, out fields );
+			MergeTableFromObjectInternal.GetTypePropertiesOrFields( UseProperties, sourceType, out properties, out fields );
 		}
 
 		/// <summary>
@@ -392,7 +392,7 @@ namespace DataAccessLibrary.Database.FromXml
 		public List< WritableTuplet< string, object > > ProcessTableGivenNames( object sourceObject
 																			  , Type   sourceType, bool doCreateTables )
 		{
-			return MergeTableFromObjectInternal.Instance
+			return MergeTableFromObjectInternal
 											   .ProcessTableGivenNamesInternal( sourceObject, sourceType, doCreateTables );
 		}
 

@@ -235,9 +235,9 @@ namespace DataAccessLibrary.Database.ToFromDatabase
 
         private void SaveScript(string fileName)
         {
-            // A name with no drive letter and no leading UNC "\\" is taken as relative to the
-            // current directory, so Out.sql becomes <current>\Out.sql.
-            if (fileName.Length >= 2 && fileName[1] != ':' && !fileName.StartsWith("\\\\")) fileName = Environment.CurrentDirectory + "\\" + fileName;
+            // A name that is not rooted on this machine is taken as relative to the current
+            // directory, so Out.sql becomes <current>/Out.sql.
+            if (!Path.IsPathRooted(fileName)) fileName = Path.Combine(Environment.CurrentDirectory, fileName);
             if (File.Exists(fileName)) File.Delete(fileName);
             StreamWriter wr = new StreamWriter(File.OpenWrite(fileName));
             wr.Write(new BatchDataBaseUtility().GetCreatedScript());

@@ -26,6 +26,8 @@ namespace DataAccessLibrary.Database.FromXml.Utility
         {
         }
 
+        public static DeleteFromTablesUtility Instance { get; } = new DeleteFromTablesUtility();
+
         private DeleteFromTablesUtility(
             Type sourceType,
             bool askPrimaryKeyValues,

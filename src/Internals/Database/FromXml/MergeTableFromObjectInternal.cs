@@ -382,12 +382,15 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 			string sqlSelect = @"SELECT ";
             for (int i = 0; i < propertyTableFields.Count; i++)
             {
+                // An array property has no column here: its rows are in its link table.
+                if (CheckIfPropertyIsArrayType (tableMapping.ArrayProperties, propertyTableFields[i].Item1)) continue;
                 sqlSelect += propertyTableFields[i].Item2;
                 if (i != propertyTableFields.Count - 1)
                 {
                     sqlSelect += ", ";
                 }
             }
+			sqlSelect = sqlSelect.TrimEnd (',', ' ');
 			sqlSelect += " FROM " + DataBase.Instance.BeginDelimiter + tableMapping.TableName + DataBase.Instance.EndDelimiter + " WHERE ";
             for (int i = 0; i < primaryKeys.Length; i++)
             {
@@ -932,10 +935,10 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 					}
 				}
 			}
-			else if (new SearcherUtility ().FindTableMappingByTableName (TablesMappingsField, targetTableName) != null)
+			else if (new SearcherUtility ().FindTableMappingByTableName (TablesMappingsField, targetTableName) is TableMapping targetMapping)
 			{
-				if (new TableMapping().FindFieldNameByPropertyName(
-					new TableMapping().PrimaryKeyPropertyName) == targetFieldName)
+				if (targetMapping.FindFieldNameByPropertyName(
+					targetMapping.PrimaryKeyPropertyName) == targetFieldName)
 				{
 					found = true;
 				}
@@ -1694,8 +1697,8 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 						for (int i = 0; i < thisPropertyArrayProperties[key].Item3.Count; i++)
 						{
 							Dictionary<string, object> currentValues = thisPropertyArrayProperties[key].Item3[i];
-							string sourceTableTypeName = new TableMapping().FindFieldNameByPropertyName(
-								new TableMapping().PrimaryKeyPropertyName);
+							string sourceTableTypeName = MergeTableFromObjectField.TableMappings[sourceTypeName].FindFieldNameByPropertyName(
+								MergeTableFromObjectField.TableMappings[sourceTypeName].PrimaryKeyPropertyName);
 							object sourceTableTypeValue;
 							// In upper-case mode the parent value and the key names are read in
 							// upper case. The key array is changed in place for every later row.
@@ -1907,7 +1910,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 						Type elementTYpe = element.GetType ();
 						string typeOfElement = new MergeTableFromObjectUtility().GetListTypeName(elementTYpe);
 						string primaryKeyFieldName = 
-							new TableMapping().PropertyTableFields[2].Item2;
+							TablesMappingsField[propertyOrFieldTypeName].PropertyTableFields[2].Item2;
 						ProcessValue (propertyOrFieldTypeName, subValues, manyToMany: null, propertyOrFieldTypeName: 
 						typeOfElement, value: element, fieldName: ref fieldName, flagInserted: out flagInserted);
 

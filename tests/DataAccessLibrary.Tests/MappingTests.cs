@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
+using DataAccessLibrary.DataAccess;
+using DataAccessLibrary.DataAccess.DataBaseSchema;
+using DataAccessLibrary.Database.Batch;
+using DataAccessLibrary.Database.FromXml;
+using DataAccessLibrary.Database.FromXml.Utility;
+using DataAccessLibrary.Database.ToFromDatabase;
+using DataAccessLibrary.Model.Base.Tuples;
+using DataAccessLibrary.Model.Models.Attributes;
+using Xunit;
+
+namespace DataAccessLibrary.Tests
+{
+    public class ShopAddress
+    {
+        public string Street { get; set; }
+        public string City { get; set; }
+    }
+
+    public class ShopOrder
+    {
+        public string Product { get; set; }
+        public int Quantity { get; set; }
+    }
+
+    public class ShopCustomer
+    {
+        public string Name { get; set; }
+        public ShopAddress Address { get; set; }
+        public ShopOrder[] Orders { get; set; }
+    }
+
+    [ForeignKey("ShopInvoiceLines", "ShopInvoice_ID", typeof(ShopOrder[]), "ShopInvoice_ID", null, null, TypeHavingArray = typeof(ShopInvoice), ArrayTypePropertyName = "Lines")]
+    public class ShopInvoice
+    {
+        public string Number { get; set; }
+        public ShopOrder[] Lines { get; set; }
+    }
+
+    public class MappingTests
+    {
+        private static readonly string[] Tables = { "ShopInvoiceLines", "ShopInvoice", "ShopOrderList", "ShopCustomer", "ShopOrder", "ShopAddress" };
+
+        public MappingTests()
+        {
+            TestDatabase.Use();
+            foreach (string table in Tables)
+                SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = {0}) drop table " + table, table);
+            // Dropped behind the library's back, so its schema cache is cleared.
+            SchemaUtility.Instance.Clear();
+            DbSchema.Instance.TablesInDatabase = null;
+        }
+
+        private static ShopCustomer Ann()
+        {
+            return new ShopCustomer
+            {
+                Name = "Ann",
+                Address = new ShopAddress { Street = "Main 1", City = "Rome" },
+                Orders = new[] { new ShopOrder { Product = "pen", Quantity = 2 }, new ShopOrder { Product = "ink", Quantity = 1 } }
+            };
+        }
+
+        private static int Count(string table)
+        {
+            return ScalarUtility.Instance.GetScalar<int>("select count(*) from " + table);
+        }
+
+        [Fact]
+        public void TablesKeysAndLinkTablesAreBuiltFromTheTypeGraph()
+        {
+            var merge = new MergeTableFromObject { UseProperties = true };
+            bool raised = false;
+            string sql = merge.BuildStatementsForDatabase((sender, e) => raised = e.Mappings == merge.TableMappings, typeof(ShopInvoice), true);
+            Assert.True(raised);
+            Assert.Contains("CREATE TABLE ShopInvoice\n(\n [ShopInvoice_ID] int NOT NULL, \n [Number] varchar(25) NULL\n)", sql);
+            Assert.Contains("ALTER TABLE ShopInvoiceLines ADD CONSTRAINT FK_ShopInvoiceLinesShopInvoice_IDShopInvoiceShopInvoice_ID FOREIGN KEY (ShopInvoice_ID) REFERENCES ShopInvoice(ShopInvoice_ID)", sql);
+            // The link class is compiled at run time; the mapper reads the table name it carries.
+            Assert.Equal("ShopInvoiceLines", merge.TableMappings["ShopOrderList"].TableName);
+            Assert.Equal(0, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'ShopInvoice'"));
+
+            merge = new MergeTableFromObject { UseProperties = true, CreateImmediatly = true };
+            merge.BuildStatementsForDatabase(null, typeof(ShopInvoice), true);
+            Assert.Equal(0, Count("ShopInvoiceLines"));
+        }
+
+        [Fact]
+        public void ObjectGraphsAreStoredOnceAndReadBack()
+        {
+            var merge = new MergeTableFromObject { UseProperties = true, CreateImmediatly = true };
+            merge.BuildStatementsForDatabase(null, typeof(ShopCustomer), true);
+            List<WritableTuplet<string, object>> keys = merge.ProcessTableGivenNames(Ann(), typeof(ShopCustomer), false);
+            Assert.Equal(new object[] { "ShopCustomer_ID", 1 }, new[] { keys[0].Item1, keys[0].Item2 });
+            merge.ProcessTableGivenNames(new ShopCustomer { Name = "Bob" }, typeof(ShopCustomer), false);
+            merge.ProcessTableGivenNames(Ann(), typeof(ShopCustomer), false);
+            Assert.Equal(new[] { 2, 2, 1, 2 }, new[] { "ShopCustomer", "ShopOrder", "ShopAddress", "ShopOrderList" }.Select(Count));
+            Assert.Equal(2, ScalarUtility.Instance.GetScalar<int>("select max(ShopCustomer_ID) from ShopCustomer"));
+
+            var read = (ShopCustomer)merge.CreateAndValorizeTargetObject(merge, typeof(ShopCustomer), "ShopCustomer",
+                new[] { WritableTuplet<string, Type>.Create("ShopCustomer_ID", typeof(int)) }, keys[0].Item2);
+            Assert.Equal("Ann", read.Name);
+            Assert.Equal(new[] { "Main 1", "Rome" }, new[] { read.Address.Street, read.Address.City });
+            Assert.Equal(new[] { "pen 2", "ink 1" }, read.Orders.Select(order => order.Product + " " + order.Quantity));
+        }
+
+        [Fact]
+        public void MappedTablesAreCreatedImportedEmptiedAndDropped()
+        {
+            ImportExportUtility utility = ImportExportUtility.Instance;
+            var noPrefixes = new List<string>();
+            WritableTuplet<string, Type>[] keys = utility.CreateTables(null, typeof(ShopCustomer), WhatToDo.DoSetData, null, noPrefixes, null, false, true);
+            Assert.Equal("ShopCustomer_ID", keys.Single().Item1);
+            Assert.Equal(keys.Single().Item1, utility.GetTablePrimaryKeys("ShopCustomer").Single().Item1);
+
+            string file = Path.Combine(Path.GetTempPath(), "customer.xml");
+            ShopCustomer single = Ann();
+            single.Orders = single.Orders.Take(1).ToArray();
+            using (var writer = File.CreateText(file))
+                new XmlSerializer(typeof(ShopCustomer)).Serialize(writer, single);
+            Assert.False(utility.CreateTablesAndImport(file, typeof(ShopCustomer),
+                (fileName, type, merge) => { using (var reader = File.OpenText(fileName)) return new XmlSerializer(type).Deserialize(reader); },
+                noPrefixes, false, true, out List<WritableTuplet<string, object>> imported));
+            Assert.Equal(1, imported.Single().Item2);
+            Assert.Equal(1, Count("ShopOrderList"));
+
+            // The deletes and drops walk the mappings of a merge object that has built them; the
+            // key values asked for stay on its mappings.
+            Func<MergeTableFromObject> mapped = () =>
+            {
+                MergeTableFromObject merge = utility.CreateMergeTableFromObject(noPrefixes, false, true, true);
+                merge.BuildStatementsForDatabase(null, typeof(ShopCustomer), false);
+                return merge;
+            };
+            DeleteFromTablesUtility.Instance.DeleteFromTablesAskingPrimaryKeyValues(null, typeof(ShopCustomer), false, WhatToDo.DoSetData, null, true, mapped(),
+                table => new[] { WritableTuplet<string, object>.Create("ShopCustomer_ID", (object)1) });
+            Assert.Equal(0, Count("ShopCustomer"));
+
+            utility.CreateTablesAndImport(file, typeof(ShopCustomer), (fileName, type, merge) => Ann(), noPrefixes, false, true, out imported);
+            utility.DeleteFromTables(null, typeof(ShopCustomer), WhatToDo.DoSetData, null, mapped(), noPrefixes, null);
+            Assert.Equal(new[] { 0, 0 }, new[] { Count("ShopCustomer"), Count("ShopOrderList") });
+            utility.DropTables(null, typeof(ShopCustomer), WhatToDo.DoSetData, mapped(), noPrefixes, null);
+            Assert.Equal(0, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLES where TABLE_NAME like 'Shop%' and TABLE_NAME not like '%BAK'"));
+
+            string script = Path.Combine(Path.GetTempPath(), "create_user.sql");
+            utility.CreateUser(script, WhatToDo.CreateScript, "dal_scripted", "user", "secret");
+            Assert.Contains("create database dal_scripted", File.ReadAllText(script));
+        }
+    }
+}
