@@ -52,7 +52,9 @@ namespace DataAccessLibrary.DataAccess.Types
             type = Nullable.GetUnderlyingType(type) ?? type;
             if (type.IsEnum)
             {
-                type = Enum.GetUnderlyingType(type);
+                // The serializer stores an enum by its full name (EnumTypeToString.DoItFull).
+                requiresSerialize = false;
+                return StringType;
             }
             requiresSerialize = !Types.ContainsKey(type);
             return requiresSerialize ? IntType : Types[type];

@@ -34,9 +34,9 @@ namespace DataAccessLibrary.Utility.Database.Serialization
                     ObjectSerializer.Instance.MakeConstraints(
                         tableName,
                         parentTable,
+                        parentTable.Substring(0, 4) + "Id",
                         tableType,
                         parentTableType,
-                        parentTable.Substring(0, 4) + "Id",
                         tft,
                         false,
                         0,

@@ -62,11 +62,11 @@ namespace DataAccessLibrary.Utility.Database.Serialization
         }
 
         /// <summary>
-        /// Empty Method
+        /// Reads an object back from the tables DoSerialize wrote, by its id and table.
         /// </summary>
         public object DoDeserialize(object objectId, Type deserializationType, string sourceTableName)
         {
-            return null;
+            return DataAccessLibrary.Internals.Database.Utility.Serialization.ObjectSerializerInternal.Instance.DoDeserializeInternal(objectId, deserializationType, sourceTableName, new Dictionary<string, object>());
         }
 
         /// <summary>

@@ -254,6 +254,112 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             }
         }
 
+        /// <summary>
+        /// Reads back what DoSerializeInternal wrote: the row with the given id in tableName, as
+        /// an object, a list (its item rows by position) or a dictionary (its key and value lists).
+        /// An object read once in this call is returned again for the same table and id.
+        /// </summary>
+        internal object DoDeserializeInternal(object objectId, Type deserializationType, string tableName, Dictionary<string, object> deserialized)
+        {
+            if (objectId == null || objectId == DBNull.Value || DbConvert.Instance.ToInt32(objectId) < 0)
+            {
+                return null;
+            }
+            string key = tableName + "|" + objectId;
+            if (deserialized.TryGetValue(key, out object done))
+            {
+                return done;
+            }
+            string tableTypePrefix = tableName.Substring(0, 4);
+            if (deserializationType.GetInterface("System.Collections.IDictionary") != null)
+            {
+                // Columns 1 and 2 of the dictionary row hold the ids of its key and value arrays.
+                DataRow row = DataTableUtility.Instance.GetDataTableFromSelect("SELECT * FROM " + tableName + " WHERE " + tableTypePrefix + "Id = {0}", objectId).Rows[0];
+                Type[] keyValueTypes = deserializationType.GetGenericArguments();
+                string[] fieldNames = SchemaUtility.Instance.Metadata[tableName].FieldNames;
+                IList keys = (IList)DoDeserializeInternal(row[1], keyValueTypes[0].MakeArrayType(),
+                    GenerateTableNameInternal("Keys" + tableName.Substring(4), keyValueTypes[0].MakeArrayType(), fieldNames[1].Substring(0, 4)), deserialized);
+                IList values = (IList)DoDeserializeInternal(row[2], keyValueTypes[1].MakeArrayType(),
+                    GenerateTableNameInternal("Values" + tableName.Substring(4), keyValueTypes[1].MakeArrayType(), fieldNames[2].Substring(0, 4)), deserialized);
+                var dictionary = (IDictionary)Activator.CreateInstance(deserializationType);
+                for (int i = 0; i < keys.Count; i++)
+                {
+                    dictionary[keys[i]] = values[i];
+                }
+                return deserialized[key] = dictionary;
+            }
+            if (deserializationType.GetInterface("System.Collections.IEnumerable") != null)
+            {
+                // Item rows are (list id, position, value); the value column names a nested table.
+                Type elementType = deserializationType.IsArray ? deserializationType.GetElementType() : deserializationType.GetGenericArguments()[0];
+                string valueField = SchemaUtility.Instance.Metadata[tableName].FieldNames[2];
+                var items = new ArrayList();
+                foreach (DataRow item in DataTableUtility.Instance.GetDataTableFromSelect("SELECT * FROM " + tableName + " WHERE " + tableTypePrefix + "Id = {0} ORDER BY 2", objectId).Rows)
+                {
+                    items.Add(ReadValue(item[2], elementType, valueField, deserialized));
+                }
+                object list = deserializationType.IsArray ? (object)items.ToArray(elementType) : Activator.CreateInstance(deserializationType);
+                if (!deserializationType.IsArray)
+                {
+                    foreach (object item in items)
+                    {
+                        ((IList)list).Add(item);
+                    }
+                }
+                return deserialized[key] = list;
+            }
+            DataTable rows = DataTableUtility.Instance.GetDataTableFromSelect("SELECT * FROM " + tableName + " WHERE " + tableTypePrefix + "Id = {0}", objectId);
+            if (rows.Rows.Count == 0)
+            {
+                return null;
+            }
+            object result = Activator.CreateInstance(deserializationType, true);
+            deserialized[key] = result;
+            foreach (FieldInfo field in ReflectionHelper.Instance.GetAllFields(deserializationType, true, true, true, false))
+            {
+                // The column is found as AppendRightValueType names it.
+                string cleanFieldName = CleanFieldName(field.Name) + field.FieldType.Name.Replace("'", "_").Replace("[]", "Array").Replace("`", "");
+                cleanFieldName = new CommandTextBuilder().GetColumnContainingName(tableName, cleanFieldName);
+                field.SetValue(result, ReadValue(rows.Rows[0][cleanFieldName], field.FieldType, cleanFieldName, deserialized));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The inverse of ExtractValueInternal for one stored value.
+        /// </summary>
+        private object ReadValue(object value, Type type, string fieldName, Dictionary<string, object> deserialized)
+        {
+            if (value == null || value == DBNull.Value)
+            {
+                return null;
+            }
+            Type valueType = Nullable.GetUnderlyingType(type) ?? type;
+            if (valueType == typeof(Color))
+            {
+                return Color.FromArgb(DbConvert.Instance.ToInt32(value));
+            }
+            if (valueType == typeof(bool))
+            {
+                return DbConvert.Instance.ToInt32(value) != 0;
+            }
+            if (valueType.IsEnum)
+            {
+                // Stored as "Full.Type.Name.Member", or members joined by "|".
+                string prefix = valueType.FullName + ".";
+                return Enum.Parse(valueType, string.Join(",", DbConvert.Instance.ToString(value).Split('|')).Replace(prefix, ""));
+            }
+            if (valueType == typeof(Type))
+            {
+                return Type.GetType(DbConvert.Instance.ToString(value));
+            }
+            if (valueType == typeof(string) || valueType.IsPrimitive || valueType == typeof(decimal) || valueType == typeof(DateTime))
+            {
+                return Convert.ChangeType(value, valueType, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            return DoDeserializeInternal(value, type, GenerateTableNameInternal(fieldName, type, fieldName.Substring(0, 4)), deserialized);
+        }
+
         internal void EnsureSerializationId(string tableName)
         {
             if (!ObjectSerializer.Instance.SerializedId.ContainsKey(tableName))

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataAccessLibrary.DataAccess;
+using DataAccessLibrary.DataAccess.DataBaseSchema;
+using DataAccessLibrary.Database.ForeignKeys;
+using DataAccessLibrary.Utility.Database.Serialization;
+using Xunit;
+
+namespace DataAccessLibrary.Tests
+{
+    public class SerialPart
+    {
+        public string Label;
+        public int Size;
+    }
+
+    public enum SerialKind { Plain, Fancy }
+
+    public class SerialThing
+    {
+        public int Number;
+        public string Text;
+        public DateTime When;
+        public bool Done;
+        public SerialKind Kind;
+        public List<string> Tags = new List<string>();
+        public Dictionary<string, int> Scores = new Dictionary<string, int>();
+        public SerialPart Part;
+    }
+
+    public class SerializationTests
+    {
+        public SerializationTests()
+        {
+            TestDatabase.Use();
+            // Serialization ids start at 1 in every call, so earlier runs' tables are dropped.
+            foreach (var table in SqlExportOrderDiscoverer.Instance.GetPatchedTableNamesInRightOrderForDrop())
+                if (new[] { "Ser_", "Lis_", "Dic_", "Str_", "Int_" }.Any(prefix => table.Item1.StartsWith("[dbo].[" + prefix)))
+                    SetUtility.Instance.SetData("drop table " + table.Item1);
+            SchemaUtility.Instance.Clear();
+        }
+
+        [Fact]
+        public void ObjectsAreSerializedIntoTablesAndReadBackEqual()
+        {
+            var thing = new SerialThing { Number = 7, Text = "it's", When = new DateTime(2026, 1, 2, 15, 4, 5), Done = true, Kind = SerialKind.Fancy, Part = new SerialPart { Label = "p", Size = 3 } };
+            thing.Tags.AddRange(new[] { "a", "b" });
+            thing.Scores["x"] = 1;
+            thing.Scores["y"] = 2;
+
+            int id = ClassSerializer.Instance.SerializeToDatabase(thing, "thing", out string table);
+            Assert.Equal(1, ScalarUtility.Instance.GetScalar<int>("select count(*) from " + table + " where Ser_Id = {0}", id));
+            Assert.Equal(2, ScalarUtility.Instance.GetScalar<int>("select count(*) from Lis_List1TagsList1"));
+
+            var read = (SerialThing)ClassSerializer.Instance.DeserializeFromDatabase(id, typeof(SerialThing), table);
+            Assert.Equal(new object[] { 7, "it's", thing.When, true, SerialKind.Fancy }, new object[] { read.Number, read.Text, read.When, read.Done, read.Kind });
+            Assert.Equal(thing.Tags, read.Tags);
+            Assert.Equal(thing.Scores, read.Scores);
+            Assert.Equal(new object[] { "p", 3 }, new object[] { read.Part.Label, read.Part.Size });
+        }
+
+        [Fact]
+        public void CreateTableTextIsBuiltForAType()
+        {
+            string ddl = ClassSerializer.Instance.BuildCreateTable(typeof(SerialPart), "part", new List<string>(), false, null, "Ser_SerialPartpart");
+            Assert.Contains("CREATE TABLE Ser_SerialPartpart", ddl);
+            Assert.Contains("[Ser_LabelString] varchar", ddl);
+            Assert.Contains("[Ser_SizeInt32] int", ddl);
+        }
+
+        [Fact]
+        public void StringCollectionTablesAreSetUpOnceWithTheirKeys()
+        {
+            SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'Own_Owner') drop table Own_Owner");
+            SetUtility.Instance.SetData("create table Own_Owner (Own_Id int not null primary key)");
+            SetUtility.Instance.SetData("insert into Own_Owner values (1)");
+            var types = new List<string>();
+            Assert.True(CollectionHelper.Instance.EnsureStringCollection(types, "Str_Names", "Own_Owner", "System.String", "Owner"));
+            Assert.False(CollectionHelper.Instance.EnsureStringCollection(types, "Str_Names", "Own_Owner", "System.String", "Owner"));
+            Assert.Equal(1, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLE_CONSTRAINTS where TABLE_NAME = 'Str_Names' and CONSTRAINT_TYPE = 'PRIMARY KEY'"));
+            Assert.Contains(ObjectSerializer.Instance.ForeignKeyConstraints, fk => fk.StartsWith("ALTER TABLE Str_Names ") && fk.EndsWith("FOREIGN KEY (Str_Id) REFERENCES Own_Owner(Own_Id)"));
+        }
+    }
+}
