@@ -162,7 +162,7 @@ using System.Linq;
             Match match;
             while ((match = Top.Match(code)).Success)
             {
-                code = code.Substring(0, match.Index) + "select" + match.Groups[1].Value + code.Substring(match.Index + match.Length);
+                code = code.Substring(0, match.Index) + "select" + match.Groups[1].Value + " " + code.Substring(match.Index + match.Length);
                 var end = ScopeEnd(code, match.Index + 6);
                 code = code.Substring(0, end) + " LIMIT " + match.Groups[2].Value + " " + code.Substring(end);
             }

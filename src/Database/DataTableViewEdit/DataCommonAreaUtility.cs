@@ -26,11 +26,10 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                   {
                         get
                         {
-                              // On first access a new Dictionary is stored, and the return casts
-                              // it to PageValueType.
+                              // On first access a new PageValueType is stored.
                               if (PageValueUtility.Instance.Item["DataCommonArea"] == null)
                               {
-                                    PageValueUtility.Instance.Item["DataCommonArea"] = new Dictionary<string, object>();
+                                    PageValueUtility.Instance.Item["DataCommonArea"] = new PageValueType();
                               }
                               return (PageValueType)PageValueUtility.Instance.Item["DataCommonArea"];
                         }

@@ -76,7 +76,7 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
 
         #endregion
 
-        internal PagingHelper Create()
+        internal static PagingHelper Create()
         {
             return new PagingHelper();
         }

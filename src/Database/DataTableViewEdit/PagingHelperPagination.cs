@@ -134,12 +134,11 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
             //devo ri-ordinare la riga del valore
             tmpSelect = PostArrangeSelect(tmpSelect, strSelectTemp, false, primaryKeys);
 
-            // A registered provider with a custom value limits rows itself, with the row count
-            // from the session; otherwise the query is wrapped in SELECT TOP n over the result,
-            // with n read from session RowsPerPage.
+            // A registered provider with a custom value limits rows itself; otherwise the query is
+            // wrapped in SELECT TOP n over the result, n being the rows per page.
             if (DataBase.Instance.AddedProviders.ContainsKey(DataBase.Instance.ProviderName) && DataBase.Instance.AddedProviders[DataBase.Instance.ProviderName].CustomValue != null)
             {
-                int maxNumber = DbConvert.Instance.ToInt32(HttpContext.Instance.Session["RowsPerPage"]);
+                int maxNumber = numberOfRows;
                 tmpSelect = DataBase.Instance.AddedProviders[DataBase.Instance.ProviderName].CustomValue.CustomMoveFirstCore(tmpSelect
                     .Replace("§§§_TABLE_§§§", "BASE_SQL_TABLE")
                     .Replace(" ROWNUM <= " + DbConvert.Instance.ToString(maxNumber), "(1=1)"), maxNumber);
@@ -148,8 +147,8 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
             {
                 // Any " ROWNUM <= n" condition is neutralised to (1=1) because the row limit is
                 // applied by the outer TOP.
-                tmpSelect = "SELECT TOP " + DbConvert.Instance.ToString(PageValueUtility.Instance.SessionValue["RowsPerPage"]) +
-                            "* FROM (" + tmpSelect.Replace("§§§_TABLE_§§§", "BASE_SQL_TABLE").Replace(" ROWNUM <= " + DbConvert.Instance.ToString(PageValueUtility.Instance.SessionValue["RowsPerPage"]), "(1=1)") + ") ROWSLIMITED ";
+                tmpSelect = "SELECT TOP " + numberOfRows +
+                            " * FROM (" + tmpSelect.Replace("§§§_TABLE_§§§", "BASE_SQL_TABLE").Replace(" ROWNUM <= " + numberOfRows, "(1=1)") + ") ROWSLIMITED ";
             }
 
             //carico la variabile di sessione con la stringa creata

@@ -129,8 +129,9 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
                 strSelect = "SELECT TOP " + numberOfRows + " ";
             }
 
-            // Costruisce la stringa di SELECT in base al valore del parametro Move
-            if (minValues == null || move == MoveTo.All)
+            // Costruisce la stringa di SELECT in base al valore del parametro Move; the first page
+            // does not depend on the current bounds.
+            if (minValues == null || move == MoveTo.All || move == MoveTo.First)
             {
                 strSelect += impaginatedFieldList + " FROM " + DataBase.Instance.BeginDelimiter +
                     tableName + DataBase.Instance.EndDelimiter + " WHERE ({1})" + hintClause + " ORDER BY {0}";

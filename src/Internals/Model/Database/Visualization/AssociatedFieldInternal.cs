@@ -79,7 +79,7 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
         }
 
         /// <summary>
-        /// Emits AssociatedField.Create(key, table, descriptionFields, selectExpression,
+        /// Emits new AssociatedField().Create(key, table, descriptionFields, selectExpression,
         /// originalField). When the database converts names to upper case, every argument is
         /// upper-cased so it matches the stored names.
         /// </summary>
@@ -88,7 +88,7 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
             if (DataAccessLibrary.DataAccess.DataBase.Instance.ConvertNamesToUpperCase)
             {
                 return ExpressionGenerator.Instance.MethodInvocation(
-                                            ExpressionGenerator.Instance.VariableReferenceExpression("AssociatedField")
+                                            ExpressionGenerator.Instance.ObjectInstantiation(UtilityGenerator.Instance.TypeReference(typeof(AssociatedField)))
                                             , "Create"
                                             , ExpressionGenerator.Instance.ValueExpression(this.Key.ToUpper())
                                             , ExpressionGenerator.Instance.ValueExpression(this.AssociatedTable.ToUpper())
@@ -98,7 +98,7 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
             }
 
             return ExpressionGenerator.Instance.MethodInvocation(
-                                            ExpressionGenerator.Instance.VariableReferenceExpression("AssociatedField")
+                                            ExpressionGenerator.Instance.ObjectInstantiation(UtilityGenerator.Instance.TypeReference(typeof(AssociatedField)))
                                             , "Create"
                                             , ExpressionGenerator.Instance.ValueExpression(this.Key)
                                             , ExpressionGenerator.Instance.ValueExpression(this.AssociatedTable)
@@ -116,7 +116,7 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
             if (DataAccessLibrary.DataAccess.DataBase.Instance.ConvertNamesToUpperCase)
             {
                 return ExpressionGenerator.Instance.MethodInvocation(
-                                            ExpressionGenerator.Instance.VariableReferenceExpression("AssociatedField")
+                                            ExpressionGenerator.Instance.ObjectInstantiation(UtilityGenerator.Instance.TypeReference(typeof(AssociatedField)))
                                             , "Create"
                                             , ExpressionGenerator.Instance.ValueExpression(originalFieldName.ToUpper())
                                             , ExpressionGenerator.Instance.ValueExpression(this.AssociatedTable.ToUpper())
@@ -126,7 +126,7 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
             }
 
             return ExpressionGenerator.Instance.MethodInvocation(
-                                            ExpressionGenerator.Instance.VariableReferenceExpression("AssociatedField")
+                                            ExpressionGenerator.Instance.ObjectInstantiation(UtilityGenerator.Instance.TypeReference(typeof(AssociatedField)))
                                             , "Create"
                                             , ExpressionGenerator.Instance.ValueExpression(originalFieldName)
                                             , ExpressionGenerator.Instance.ValueExpression(this.AssociatedTable)
@@ -136,8 +136,8 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
         }
 
         /// <summary>
-        /// Emits Decodes["&lt;OriginalTableField&gt;"] = AssociatedField.Create(..., ValueField,
-        /// false). The indexer key is never upper-cased, even when the arguments are.
+        /// Emits Decodes["&lt;OriginalTableField&gt;"] = new AssociatedField().Create(...,
+        /// ValueField). The indexer key is never upper-cased, even when the arguments are.
         /// </summary>
         internal CodeStatement GenerateDecodeInternal(CodeMemberMethod method)
         {
@@ -146,27 +146,25 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
                 return StatementGenerator.Instance.AssignementFromExpression(method
                                                     , ExpressionGenerator.Instance.PropertyReferenceExpression(null, "Decodes", ExpressionGenerator.Instance.ValueExpression(this.OriginalTableField))
                                                     , ExpressionGenerator.Instance.MethodInvocation(
-                                                        ExpressionGenerator.Instance.VariableReferenceExpression("AssociatedField")
+                                                        ExpressionGenerator.Instance.ObjectInstantiation(UtilityGenerator.Instance.TypeReference(typeof(AssociatedField)))
                                                         , "Create"
                                                         , ExpressionGenerator.Instance.ValueExpression(this.Key.ToUpper())
                                                         , ExpressionGenerator.Instance.ValueExpression(this.AssociatedTable.ToUpper())
                                                         , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFields.ToUpper())
                                                         , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFieldsSelectProperty.ToUpper())
-                                                        , ExpressionGenerator.Instance.ValueExpression(this.ValueField.ToUpper())
-                                                        , ExpressionGenerator.Instance.ValueExpression(false)));
+                                                        , ExpressionGenerator.Instance.ValueExpression(this.ValueField.ToUpper())));
             }
             else
                 return StatementGenerator.Instance.AssignementFromExpression(method
                                                                 , ExpressionGenerator.Instance.PropertyReferenceExpression(null, "Decodes", ExpressionGenerator.Instance.ValueExpression(this.OriginalTableField))
                                                                 , ExpressionGenerator.Instance.MethodInvocation(
-                                                                    ExpressionGenerator.Instance.VariableReferenceExpression("AssociatedField")
+                                                                    ExpressionGenerator.Instance.ObjectInstantiation(UtilityGenerator.Instance.TypeReference(typeof(AssociatedField)))
                                                                     , "Create"
                                                                     , ExpressionGenerator.Instance.ValueExpression(this.Key)
                                                                     , ExpressionGenerator.Instance.ValueExpression(this.AssociatedTable)
                                                                     , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFields)
                                                                     , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFieldsSelectProperty)
-                                                                    , ExpressionGenerator.Instance.ValueExpression(this.ValueField)
-                                                                    , ExpressionGenerator.Instance.ValueExpression(false)));
+                                                                    , ExpressionGenerator.Instance.ValueExpression(this.ValueField)));
         }
 
         /// <summary>
