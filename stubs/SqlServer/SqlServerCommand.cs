@@ -80,6 +80,12 @@ namespace SqlServerStandIn
             var value = parameter.Value;
             if (value == null || value is DBNull || parameter.NpgsqlDbType == NpgsqlDbType.Unknown)
                 return;
+            // SQL Server's datetime carries no time zone.
+            if (value is DateTime && !(parameter.DbType == DbType.AnsiString || parameter.DbType == DbType.String))
+            {
+                parameter.NpgsqlDbType = NpgsqlDbType.Timestamp;
+                return;
+            }
             var textType = parameter.DbType == DbType.AnsiString || parameter.DbType == DbType.String ||
                            parameter.DbType == DbType.AnsiStringFixedLength || parameter.DbType == DbType.StringFixedLength;
             if (value is string || (textType && !(value is byte[])))

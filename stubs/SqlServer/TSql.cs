@@ -58,7 +58,7 @@ using System.Linq;
             return Restore(RewriteCode(code, tokens), tokens);
         }
 
-        private static readonly Regex CreatedTable = new Regex(@"(?i:\bcreate\s+table\s+|(?<!insert\s+)\binto\s+)(?:\[?(?i:dbo)\]?\.)?\[?(\w+)\]?(?=\s*(?:\(|(?i:from)\b))");
+        private static readonly Regex CreatedTable = new Regex(@"(?i:\bcreate\s+table\s+|(?<!insert\s+)\binto\s+)(?:\[?(\w+)\]?\.)?\[?(\w+)\]?(?=\s*(?:\(|(?i:from)\b))");
         private static readonly Regex ColumnDefinition = new Regex(@"[(,]\s*\[?(\w*[A-Z]\w*)\]?\s+\[?(?i:int|bigint|smallint|tinyint|bit|decimal|numeric|float|real|money|datetime2?|date|time|n?char|n?varchar|n?text|varbinary|binary|image|uniqueidentifier)\b");
 
         // SQL Server keeps the names of a table and its columns as they were written; PostgreSQL
@@ -69,12 +69,13 @@ using System.Linq;
             Match created = CreatedTable.Match(sql);
             if (!created.Success)
                 return "";
-            string table = created.Groups[1].Value, comments = "";
+            string table = created.Groups[2].Value, comments = "";
+            string name = (created.Groups[1].Success ? created.Groups[1].Value + "." : "").ToLowerInvariant() + table.ToLowerInvariant();
             if (table.Any(char.IsUpper))
-                comments += ";\ncomment on table " + table.ToLowerInvariant() + " is '" + table + "'";
+                comments += ";\ncomment on table " + name + " is '" + table + "'";
             if (Regex.IsMatch(sql, @"^\s*(?i:create)\b"))
                 foreach (Match column in ColumnDefinition.Matches(sql, created.Index + created.Length))
-                    comments += ";\ncomment on column " + table.ToLowerInvariant() + "." + column.Groups[1].Value.ToLowerInvariant() + " is '" + column.Groups[1].Value + "'";
+                    comments += ";\ncomment on column " + name + "." + column.Groups[1].Value.ToLowerInvariant() + " is '" + column.Groups[1].Value + "'";
             return comments;
         }
 

@@ -56,6 +56,8 @@ create or replace view information_schema_ci.key_column_usage as
          written_name(table_schema, table_name, column_name)::citext as column_name,
          ordinal_position
     from information_schema.key_column_usage;
+create or replace view information_schema_ci.schemata as
+  select catalog_name::citext, schema_name::citext from information_schema.schemata;
 create or replace view information_schema_ci.referential_constraints as
   select constraint_catalog::citext, constraint_schema::citext, constraint_name::citext,
          unique_constraint_catalog::citext, unique_constraint_schema::citext,

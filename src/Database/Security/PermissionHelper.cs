@@ -44,6 +44,8 @@ namespace DataAccessLibrary.Database.Security
             if (DbConvert.Instance.ToBoolean(ScalarUtility.Instance.GetScalar<object>("select count(*) from " + ret, roles)))
             {
                 DataBase.Instance.IsLoggingEnabled = true;
+                // A change the library makes to a logged table is written to the log for this user.
+                DataBase.Instance.ProcessActionIfNeeded = (action, tableName) => LogAction(userName, action, tableName);
                 DbDataReader reader =
                 DataReaderUtility.Instance.GetDataReader("select Tbl_Name, Tbr_LogInsert, Tbr_LogUpdate, Tbr_LogDelete, Tbr_UseWhereInIUD from " + ret, roles);
                 while (reader.Read())
@@ -187,7 +189,7 @@ namespace DataAccessLibrary.Database.Security
         {
             string app = CurrentApplication;
             roles = GetUserRoles(userName, app, null, out var applications);
-            return GetSchemaPrefix() + "TbR_TableRights join " + GetSchemaPrefix() + "Rls_Roles on TbR_TableRights.Rls_Id=Rls_Roles.Rls_id where Tbr_LogInsert is not null or Tbr_LogInsert <>'' or Tbr_LogUpdate is not null or Tbr_LogUpdate <>'' or Tbr_LogDelete is not null or Tbr_LogDelete <>'' and Rls_Name in " + ParameterManipulation.Instance.GetWhereWithIn(roles);
+            return GetSchemaPrefix() + "TbR_TableRights join " + GetSchemaPrefix() + "Rls_Roles on TbR_TableRights.Rls_Id=Rls_Roles.Rls_id where (Tbr_LogInsert is not null or Tbr_LogInsert <>'' or Tbr_LogUpdate is not null or Tbr_LogUpdate <>'' or Tbr_LogDelete is not null or Tbr_LogDelete <>'') and Rls_Name in " + ParameterManipulation.Instance.GetWhereWithIn(roles);
         }
 
         private bool? GetValue(string userName, string tableName, string applicationName, string action, ref bool ret, DbDataReader reader)
@@ -425,7 +427,7 @@ namespace DataAccessLibrary.Database.Security
             DbParameter act = ParameterUtility.Instance.GetParameter<DbParameter>("WbL_Action", DbType.AnsiString, action);
             DbParameter ip = ParameterUtility.Instance.GetParameter<DbParameter>("WbL_RemoteIp", DbType.AnsiString, HttpContext.Instance.Request.ServerVariables["REMOTE_ADDR"]);
             DbParameter tbl = ParameterUtility.Instance.GetParameter<DbParameter>("WbL_TableName", DbType.AnsiString, tableName);
-            string commandText = "INSERT INTO WbL_WebLog(WbL_Date,WbL_UserName,WbL_Action,WbL_RemoteIp,WbL_TableName)VALUES (" + date.ParameterName + " ," + usrName.ParameterName + " ," + act.ParameterName + " ," + ip.ParameterName + " ," + tbl.ParameterName + " )";
+            string commandText = "INSERT INTO " + GetSchemaPrefix() + "WbL_WebLog(WbL_Date,WbL_UserName,WbL_Action,WbL_RemoteIp,WbL_TableName)VALUES (" + date.ParameterName + " ," + usrName.ParameterName + " ," + act.ParameterName + " ," + ip.ParameterName + " ," + tbl.ParameterName + " )";
             SetUtility.Instance.SetData(commandText, date, usrName, act, ip, tbl);
             ProcessActionIfNeeded(action, tableName);
         }
@@ -451,12 +453,12 @@ namespace DataAccessLibrary.Database.Security
             {
                 string safeUserName = EscapeSqlLiteral(userName);
                 string safeApplicationName = EscapeSqlLiteral(applicationName);
-                select = "SELECT * FROM (SELECT     '" + safeUserName + "' Usr_Name, TbR_TableRights.Tbl_Name,  TbR_TableRights.Tbr_OtherTables,  TbR_TableRights.TbR_Where, TbR_TableRights.Tbr_CanInsert,  TbR_TableRights.Tbr_CanUpdate, TbR_TableRights.Tbr_CanDelete, TbR_TableRights.Tbr_UseWhereInIUD  FROM         " + GetSchemaPrefix() + "Rls_Roles INNER JOIN " +
+                select = "SELECT * FROM (SELECT     Usr_Users.Usr_Name, TbR_TableRights.Tbl_Name,  TbR_TableRights.Tbr_OtherTables,  TbR_TableRights.TbR_Where, TbR_TableRights.Tbr_CanInsert,  TbR_TableRights.Tbr_CanUpdate, TbR_TableRights.Tbr_CanDelete, TbR_TableRights.Tbr_UseWhereInIUD, TbR_TableRights.Tbr_LogInsert, TbR_TableRights.Tbr_LogUpdate, TbR_TableRights.Tbr_LogDelete  FROM         " + GetSchemaPrefix() + "Rls_Roles INNER JOIN " +
                          GetSchemaPrefix() + "UHS_UserHasRole ON Rls_Roles.Rls_Id = UHS_UserHasRole.Rls_Id INNER JOIN " +
                          GetSchemaPrefix() + "Usr_Users ON UHS_UserHasRole.Usr_Name = Usr_Users.Usr_Name INNER JOIN " +
                          GetSchemaPrefix() + "TbR_TableRights ON Rls_Roles.Rls_Id = TbR_TableRights.Rls_Id WHERE UHS_UserHasRole.Apl_Id = TbR_TableRights.Apl_Id AND " +
                 " (UHS_UserHasRole.Apl_Id = (SELECT Apl_Id FROM " + GetSchemaPrefix() + "Apl_Applications where Apl_Name='" + safeApplicationName + "') or UHS_UserHasRole.Apl_Id = 0) UNION " +
-                "SELECT '" + safeUserName + "', Tbl_Name,Tbr_OtherTables, Tbr_Where, TbR_TableRights.Tbr_CanInsert,  TbR_TableRights.Tbr_CanUpdate, TbR_TableRights.Tbr_CanDelete, TbR_TableRights.Tbr_UseWhereInIUD FROM " + GetSchemaPrefix() + "Tbr_TableRights WHERE Tbr_TableRights.Rls_Id=1 AND (Tbr_TableRights.Apl_Id = (SELECT Apl_Id FROM " + GetSchemaPrefix() + "Apl_Applications where Apl_Name='" + safeApplicationName + "') or Tbr_TableRights.Apl_Id = 0)) T ";
+                "SELECT '" + safeUserName + "', Tbl_Name,Tbr_OtherTables, Tbr_Where, TbR_TableRights.Tbr_CanInsert,  TbR_TableRights.Tbr_CanUpdate, TbR_TableRights.Tbr_CanDelete, TbR_TableRights.Tbr_UseWhereInIUD, TbR_TableRights.Tbr_LogInsert, TbR_TableRights.Tbr_LogUpdate, TbR_TableRights.Tbr_LogDelete FROM " + GetSchemaPrefix() + "Tbr_TableRights WHERE Tbr_TableRights.Rls_Id=1 AND (Tbr_TableRights.Apl_Id = (SELECT Apl_Id FROM " + GetSchemaPrefix() + "Apl_Applications where Apl_Name='" + safeApplicationName + "') or Tbr_TableRights.Apl_Id = 0)) T ";
             }
             var parameters = new List<DbParameter>();
             usrName = ParameterUtility.Instance.GetParameter<DbParameter>("Usr_Name", DbType.AnsiString, userName);
@@ -477,7 +479,7 @@ namespace DataAccessLibrary.Database.Security
           "SELECT     Rls_Roles.Rls_Name FROM         " + GetSchemaPrefix() + "UHS_UserHasRole INNER JOIN" +
                             "                       " + GetSchemaPrefix() + "Rls_Roles ON UHS_UserHasRole.Rls_Id = Rls_Roles.Rls_Id INNER JOIN" +
                             "                       " + GetSchemaPrefix() + "Usr_Users ON UHS_UserHasRole.Usr_Name = Usr_Users.Usr_Name WHERE     (Usr_Users.Usr_Name = {0})";
-            string[] roles = aplId != null ? new SqlCommandCreator().GetStringArrayFromSelect(sql + " AND (UHS_UserHasRole.Apl_Id=({1})) or UHS_UserHasRole.Apl_Id = 0", userName, aplId)
+            string[] roles = aplId != null ? new SqlCommandCreator().GetStringArrayFromSelect(sql + " AND (UHS_UserHasRole.Apl_Id=({1}) or UHS_UserHasRole.Apl_Id = 0)", userName, aplId)
                 : new SqlCommandCreator().GetStringArrayFromSelect(sql, userName);
             if (!string.IsNullOrEmpty(roleFilter))
                 applications = new SqlCommandCreator().GetStringArrayFromSelect(sql.Replace("SELECT     Rls_Roles.Rls_Name", "SELECT     (select apl_Name from "
@@ -495,13 +497,13 @@ namespace DataAccessLibrary.Database.Security
 
         private void ProcessActionIfNeeded(string action, string tableName)
         {
-            DbDataReader logTriggerReader = DataReaderUtility.Instance.GetDataReader("select * from Security.[WLT_WebLogTriggers] where WLT_TableName={0}", tableName);
+            DbDataReader logTriggerReader = DataReaderUtility.Instance.GetDataReader("select * from " + GetSchemaPrefix() + "[WLT_WebLogTriggers] where WLT_TableName={0}", tableName);
             DataTable dt = null;
             int num = 0;
             if (logTriggerReader.Read())
             {
                 dt = DataTableUtility.Instance.GetDataTableFromSelect(
-                        "select * from Security.WbL_WebLog where Table_Name={0} and WbL_Date>=dateadd(millisecond,-{0},{1})", CommandType.Text, tableName, logTriggerReader["WLT_Milliseconds"], DateTime.Now);
+                        "select * from " + GetSchemaPrefix() + "WbL_WebLog where WbL_TableName={0} and WbL_Date>=dateadd(millisecond,-{1},{2})", CommandType.Text, tableName, logTriggerReader["WLT_Milliseconds"], DateTime.Now);
                 string actionToCall = DbConvert.Instance.ToString(logTriggerReader["WLT_ActionToCall"]);
                 num = DbConvert.Instance.ToInt32(logTriggerReader["WLT_Number"]);
             }
