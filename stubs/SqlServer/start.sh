@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # SQL Server stand-in: installs and starts a local PostgreSQL, creates the login and the test
-# database, and applies setup.sql (the T-SQL functions and views) to template1 and to it.
+# and example databases, and applies setup.sql (the T-SQL functions and views) to template1
+# and to them.
 # Safe to run twice.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -19,7 +20,9 @@ for i in $(seq 1 30); do psql_su -c 'select 1' >/dev/null 2>&1 && break; sleep 1
 [ -n "$(psql_su -c "select 1 from pg_roles where rolname='$(id -un)'")" ] ||
   psql_su -c "create role \"$(id -un)\" login superuser"
 psql_su -d template1 -f "$here/setup.sql" >/dev/null
-[ -n "$(psql_su -c "select 1 from pg_database where datname='dal_test'")" ] ||
-  psql_su -c 'create database dal_test owner dal'
-psql_su -d dal_test -f "$here/setup.sql" >/dev/null
-echo "SQL Server stand-in: PostgreSQL $ver on localhost:$(pg_lsclusters -h | awk 'NR==1{print $3}'), database dal_test"
+for db in dal_test dal_example; do
+  [ -n "$(psql_su -c "select 1 from pg_database where datname='$db'")" ] ||
+    psql_su -c "create database $db owner dal"
+  psql_su -d "$db" -f "$here/setup.sql" >/dev/null
+done
+echo "SQL Server stand-in: PostgreSQL $ver on localhost:$(pg_lsclusters -h | awk 'NR==1{print $3}'), databases dal_test and dal_example"
