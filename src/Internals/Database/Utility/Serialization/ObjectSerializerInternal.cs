@@ -117,15 +117,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             serializedIn = null;
             insertedAsId = -1;
 
-            string cleanFieldName = CleanFieldName(fieldName);
-            if (appendTypeToFieldName)
-            {
-                // Appends the field type name so fields that share a name but differ in type get
-                // separate columns. For example, List`1 becomes List1 and Int32[] becomes
-                // Int32Array.
-                cleanFieldName += fieldType.Name.Replace("'", "_").Replace("[]", "Array").Replace("`", "");
-            }
-            cleanFieldName = new CommandTextBuilder().GetColumnContainingName(tableName, cleanFieldName);
+            string cleanFieldName = GetColumnName(tableName, fieldName, fieldType, appendTypeToFieldName);
 
             // Column names start with a four-character table prefix, so the resolved name must be
             // at least four characters long.
@@ -171,6 +163,22 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 }
             }
             return ParameterUtility.Instance.GetParameter<DbParameter>(cleanFieldName, DbType.AnsiString, value);
+        }
+
+        /// <summary>
+        /// The column of tableName that holds the field.
+        /// </summary>
+        internal string GetColumnName(string tableName, string fieldName, Type fieldType, bool appendTypeToFieldName)
+        {
+            string cleanFieldName = CleanFieldName(fieldName);
+            if (appendTypeToFieldName)
+            {
+                // Appends the field type name so fields that share a name but differ in type get
+                // separate columns. For example, List`1 becomes List1 and Int32[] becomes
+                // Int32Array.
+                cleanFieldName += fieldType.Name.Replace("'", "_").Replace("[]", "Array").Replace("`", "");
+            }
+            return new CommandTextBuilder().GetColumnContainingName(tableName, cleanFieldName);
         }
 
         /// <summary>
@@ -270,11 +278,12 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             {
                 return done;
             }
-            string tableTypePrefix = tableName.Substring(0, 4);
+            // The object's row, a dictionary's row, or a list's item rows by position.
+            DataTable rows = DataTableUtility.Instance.GetDataTableFromSelect("SELECT * FROM " + tableName + " WHERE " + tableName.Substring(0, 4) + "Id = {0} ORDER BY 2", objectId);
             if (deserializationType.GetInterface("System.Collections.IDictionary") != null)
             {
                 // Columns 1 and 2 of the dictionary row hold the ids of its key and value arrays.
-                DataRow row = DataTableUtility.Instance.GetDataTableFromSelect("SELECT * FROM " + tableName + " WHERE " + tableTypePrefix + "Id = {0}", objectId).Rows[0];
+                DataRow row = rows.Rows[0];
                 Type[] keyValueTypes = deserializationType.GetGenericArguments();
                 string[] fieldNames = SchemaUtility.Instance.Metadata[tableName].FieldNames;
                 IList keys = (IList)DoDeserializeInternal(row[1], keyValueTypes[0].MakeArrayType(),
@@ -293,22 +302,13 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 // Item rows are (list id, position, value); the value column names a nested table.
                 Type elementType = deserializationType.IsArray ? deserializationType.GetElementType() : deserializationType.GetGenericArguments()[0];
                 string valueField = SchemaUtility.Instance.Metadata[tableName].FieldNames[2];
-                var items = new ArrayList();
-                foreach (DataRow item in DataTableUtility.Instance.GetDataTableFromSelect("SELECT * FROM " + tableName + " WHERE " + tableTypePrefix + "Id = {0} ORDER BY 2", objectId).Rows)
+                IList items = deserializationType.IsArray ? new ArrayList() : (IList)Activator.CreateInstance(deserializationType);
+                foreach (DataRow item in rows.Rows)
                 {
                     items.Add(ReadValue(item[2], elementType, valueField, deserialized));
                 }
-                object list = deserializationType.IsArray ? (object)items.ToArray(elementType) : Activator.CreateInstance(deserializationType);
-                if (!deserializationType.IsArray)
-                {
-                    foreach (object item in items)
-                    {
-                        ((IList)list).Add(item);
-                    }
-                }
-                return deserialized[key] = list;
+                return deserialized[key] = deserializationType.IsArray ? ((ArrayList)items).ToArray(elementType) : items;
             }
-            DataTable rows = DataTableUtility.Instance.GetDataTableFromSelect("SELECT * FROM " + tableName + " WHERE " + tableTypePrefix + "Id = {0}", objectId);
             if (rows.Rows.Count == 0)
             {
                 return null;
@@ -317,10 +317,8 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             deserialized[key] = result;
             foreach (FieldInfo field in ReflectionHelper.Instance.GetAllFields(deserializationType, true, true, true, false))
             {
-                // The column is found as AppendRightValueType names it.
-                string cleanFieldName = CleanFieldName(field.Name) + field.FieldType.Name.Replace("'", "_").Replace("[]", "Array").Replace("`", "");
-                cleanFieldName = new CommandTextBuilder().GetColumnContainingName(tableName, cleanFieldName);
-                field.SetValue(result, ReadValue(rows.Rows[0][cleanFieldName], field.FieldType, cleanFieldName, deserialized));
+                string column = GetColumnName(tableName, field.Name, field.FieldType, true);
+                field.SetValue(result, ReadValue(rows.Rows[0][column], field.FieldType, column, deserialized));
             }
             return result;
         }
