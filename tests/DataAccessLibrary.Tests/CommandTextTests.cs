@@ -14,7 +14,7 @@ namespace DataAccessLibrary.Tests
         public CommandTextTests()
         {
             TestDatabase.Use();
-            SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'cmd_item') drop table cmd_item");
+            TestDatabase.DropTables("cmd_item");
             SetUtility.Instance.SetData("create table cmd_item (id int not null primary key, name varchar(20), qty int)");
         }
 

@@ -20,7 +20,7 @@ namespace DataAccessLibrary.Tests
         {
             TestDatabase.Use();
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-            SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'export_item') drop table export_item");
+            TestDatabase.DropTables("export_item");
             SetUtility.Instance.SetData("create table export_item (id int, name varchar(30), parent_id int)");
             SetUtility.Instance.SetData("insert into export_item values (1, 'plain', null), (2, 'a,b \"q\"', 1), (3, 'c<d', 2), (4, 'e', 1)");
         }
@@ -88,7 +88,7 @@ namespace DataAccessLibrary.Tests
         [Fact]
         public void SynchronizerMergesTheSourceTablesOfAPass()
         {
-            SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'sync_item') drop table sync_item");
+            TestDatabase.DropTables("sync_item");
             SetUtility.Instance.SetData("create table sync_item (id int not null primary key, name varchar(20))");
             SetUtility.Instance.SetData("insert into sync_item values (1, 'old')");
             string readFile = null;

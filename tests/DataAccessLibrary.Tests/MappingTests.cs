@@ -48,8 +48,7 @@ namespace DataAccessLibrary.Tests
         public MappingTests()
         {
             TestDatabase.Use();
-            foreach (string table in Tables)
-                SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = {0}) drop table " + table, table);
+            TestDatabase.DropTables(Tables);
             // Dropped behind the library's back, so its schema cache is cleared.
             SchemaUtility.Instance.Clear();
             DbSchema.Instance.TablesInDatabase = null;

@@ -33,8 +33,7 @@ namespace DataAccessLibrary.Tests
         public PagingTests()
         {
             TestDatabase.Use();
-            foreach (string table in new[] { "page_item", "page_group" })
-                SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = {0}) drop table " + table, table);
+            TestDatabase.DropTables("page_item", "page_group");
             SetUtility.Instance.SetData("create table page_group (grp int not null primary key, label varchar(20))");
             SetUtility.Instance.SetData("insert into page_group values (0, 'even'), (1, 'odd')");
             SetUtility.Instance.SetData("create table page_item (id int not null primary key, name varchar(20), grp int references page_group(grp))");

@@ -75,8 +75,7 @@ namespace DataAccessLibrary.Tests
         [Fact]
         public void DdlIsBuiltAndRunOnlyWhenMissing()
         {
-            SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'ddl_line') drop table ddl_line");
-            SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'ddl_head') drop table ddl_head");
+            TestDatabase.DropTables("ddl_line", "ddl_head");
             DdlUtility ddl = DdlUtility.Instance;
             ddl.DoRemovePrefix = true;
             try
@@ -131,7 +130,7 @@ namespace DataAccessLibrary.Tests
         {
             DbValueToVarchar literal = ValueToVarchar.Instance.CurrentValueToVarchar;
             var when = new DateTime(2026, 3, 4, 14, 5, 6);
-            SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'literal_row') drop table literal_row");
+            TestDatabase.DropTables("literal_row");
             SetUtility.Instance.SetData("create table literal_row (s varchar(20), i int, d decimal(9,2), t datetime, b bit, v varbinary(10), n varchar(5))");
             SetUtility.Instance.SetData("insert into literal_row values (" + string.Join(", ", literal.GetStringValue("O'Hara"), literal.GetIntegerValue(-7),
                 literal.GetDecimalValue(12.5m), literal.GetDateTimeValue(when), literal.GetBooleanValue(true), literal.GetBinaryValue(new byte[] { 0x0A, 0xFF }), literal.GetNullValue()) + ")");
@@ -144,8 +143,7 @@ namespace DataAccessLibrary.Tests
         [Fact]
         public void BackupCopiesEveryTableAndReplacesOldBackups()
         {
-            SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'backed') drop table backed");
-            SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'backed_BAK') drop table backed_BAK");
+            TestDatabase.DropTables("backed", "backed_BAK");
             SetUtility.Instance.SetData("create table backed (id int)");
             SetUtility.Instance.SetData("insert into backed values (1)");
             DbSchemaUtility.Instance.BackupTables();

@@ -32,7 +32,7 @@ namespace DataAccessLibrary.Tests
                 SetUtility.Instance.SetData("drop table " + table.Item1);
             SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.SCHEMATA where SCHEMA_NAME = 'Security') drop schema Security");
             SchemaUtility.Instance.Clear();
-            DbSchemaReset();
+            DbSchema.Instance.TablesInDatabase = null;
             BatchDataBaseUtility.Instance.ExecuteResourceFileStepByStep(typeof(PermissionHelper).Assembly, WhatToDo.DoSetData, false, "SecuritySchema.sql", "[", "]");
             foreach (string sql in new[]
             {
@@ -52,11 +52,6 @@ namespace DataAccessLibrary.Tests
             }
             // The answers are kept in the session, which is one user's.
             HttpContext.Instance.Session.Clear();
-        }
-
-        private static void DbSchemaReset()
-        {
-            DbSchema.Instance.TablesInDatabase = null;
         }
 
         [Fact]

@@ -72,7 +72,7 @@ namespace DataAccessLibrary.Tests
         [Fact]
         public void StringCollectionTablesAreSetUpOnceWithTheirKeys()
         {
-            SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'Own_Owner') drop table Own_Owner");
+            TestDatabase.DropTables("Own_Owner");
             SetUtility.Instance.SetData("create table Own_Owner (Own_Id int not null primary key)");
             SetUtility.Instance.SetData("insert into Own_Owner values (1)");
             var types = new List<string>();

@@ -1,4 +1,5 @@
 using System.Data.Common;
+using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.Database.Utility.DataAccess;
 using SqlServerStandIn;
 
@@ -16,6 +17,15 @@ namespace DataAccessLibrary.Tests
         {
             DbProviderFactories.RegisterFactory("System.Data.SqlClient", SqlServerFactory.Instance);
             ConnectionStringInitializer.Instance.InitializeConnectionString(ConnectionString, "System.Data.SqlClient");
+        }
+
+        /// <summary>
+        /// Drops the tables that exist, in the order given.
+        /// </summary>
+        public static void DropTables(params string[] tables)
+        {
+            foreach (string table in tables)
+                SetUtility.Instance.SetData("if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = {0}) drop table " + table, table);
         }
     }
 }
