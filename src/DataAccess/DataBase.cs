@@ -56,12 +56,14 @@ namespace DataAccessLibrary.DataAccess
 
         public DbProviderFactory Factory
         {
-            get { return GetFactory(ProviderName); }
+            get { return GetFactory(DbProviderFactories.GetFactory(ProviderName)); }
         }
 
-        private static DbProviderFactory GetFactory(string providerName)
+        /// <summary>
+        /// The factory, wrapped for logging when LogEnabled is set.
+        /// </summary>
+        internal static DbProviderFactory GetFactory(DbProviderFactory factory)
         {
-            DbProviderFactory factory = DbProviderFactories.GetFactory(providerName);
             if (string.Equals(Settings.Default.LogEnabled, "True", StringComparison.OrdinalIgnoreCase))
             {
                 factory = (DbProviderFactory)Activator.CreateInstance(typeof(LoggerProviderFactory<>).MakeGenericType(factory.GetType()));
@@ -80,7 +82,7 @@ namespace DataAccessLibrary.DataAccess
             {
                 throw new ConfigurationErrorsException("No connection string named " + ConnectionStringToRead);
             }
-            DbConnection connection = GetFactory(settings.ProviderName).CreateConnection();
+            DbConnection connection = GetFactory(DbProviderFactories.GetFactory(settings.ProviderName)).CreateConnection();
             connection.ConnectionString = PatchConnectionStringValue(settings.ConnectionString);
             connection.Open();
             lock (savedConnections)

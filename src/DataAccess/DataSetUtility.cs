@@ -1,5 +1,6 @@
 using System.Data;
 using System.Data.Common;
+using DataAccessLibrary.Database.Utility.DataAccess;
 
 namespace DataAccessLibrary.DataAccess
 {
@@ -20,7 +21,7 @@ namespace DataAccessLibrary.DataAccess
             {
                 var dataSet = new DataSet();
                 DbDataAdapter adapter = DataBase.Instance.Factory.CreateDataAdapter();
-                adapter.SelectCommand = command;
+                adapter.SelectCommand = LoggerDbCommand.ForDataAdapter(command);
                 adapter.Fill(dataSet);
                 return dataSet;
             });

@@ -129,7 +129,9 @@ namespace DataAccessLibrary.DataAccess
         /// </summary>
         internal DbCommand CreateCommand(DbConnection connection, string sql, CommandType commandType, object[] values)
         {
-            DbCommand command = DataBase.Instance.Factory.CreateCommand();
+            // The command comes from the factory of the connection it runs on, which may be a
+            // one-time connection of another provider.
+            DbCommand command = DataBase.GetFactory(DbProviderFactories.GetFactory(connection)).CreateCommand();
             command.Connection = connection;
             command.CommandType = commandType;
             values = values ?? new object[0];

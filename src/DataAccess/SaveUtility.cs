@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using DataAccessLibrary.Database.Utility.DataAccess;
 
 namespace DataAccessLibrary.DataAccess
 {
@@ -26,7 +27,7 @@ namespace DataAccessLibrary.DataAccess
             return ParameterUtility.Instance.Execute(sql, CommandType.Text, null, command =>
             {
                 DbDataAdapter adapter = DataBase.Instance.Factory.CreateDataAdapter();
-                adapter.SelectCommand = command;
+                adapter.SelectCommand = LoggerDbCommand.ForDataAdapter(command);
                 DbCommandBuilder builder = DataBase.Instance.Factory.CreateCommandBuilder();
                 builder.DataAdapter = adapter;
                 builder.ConflictOption = doResolveConflicts ? ConflictOption.OverwriteChanges : ConflictOption.CompareAllSearchableValues;

@@ -51,7 +51,7 @@ namespace SqlServerStandIn
 
         public override object ExecuteScalar() => Run(c => c.ExecuteScalar());
 
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => Run<DbDataReader>(c => c.ExecuteReader(behavior));
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => Run<DbDataReader>(c => new SqlServerDataReader(c.ExecuteReader(behavior)));
 
         private T Run<T>(Func<NpgsqlCommand, T> execute)
         {

@@ -66,6 +66,8 @@ namespace SqlServerStandIn
 
         protected override DbCommand CreateDbCommand() => new SqlServerCommand { Connection = this };
 
+        protected override DbProviderFactory DbProviderFactory => SqlServerFactory.Instance;
+
         protected override void Dispose(bool disposing)
         {
             if (disposing)

@@ -3,6 +3,7 @@
 // T-SQL and hand the work on to a local PostgreSQL through Npgsql.
 namespace SqlServerStandIn
 {
+    using System.Data;
     using System.Data.Common;
     using System.Data.SqlClient;
     using Npgsql;
@@ -29,8 +30,18 @@ namespace SqlServerStandIn
     }
 
     // SQL Server stand-in: the data adapter; the base class does the work through the commands.
-    public sealed class SqlServerDataAdapter : DbDataAdapter
+    // Like SqlClient's, it takes only commands of its own provider.
+    public sealed class SqlServerDataAdapter : DbDataAdapter, IDbDataAdapter
     {
+        private SqlServerCommand select, insert, update, delete;
+
+        IDbCommand IDbDataAdapter.SelectCommand { get => select; set => select = (SqlServerCommand)value; }
+
+        IDbCommand IDbDataAdapter.InsertCommand { get => insert; set => insert = (SqlServerCommand)value; }
+
+        IDbCommand IDbDataAdapter.UpdateCommand { get => update; set => update = (SqlServerCommand)value; }
+
+        IDbCommand IDbDataAdapter.DeleteCommand { get => delete; set => delete = (SqlServerCommand)value; }
     }
 
     // SQL Server stand-in: builds insert, update and delete commands with T-SQL delimiters and

@@ -31,8 +31,8 @@ namespace DataAccessLibrary.Tests
             Assert.Equal(1, SetUtility.Instance.SetDataWithDbParameters(sql, parameters));
             SetUtility.Instance.SetData("insert into cmd_item values (2, 'second', 5)");
 
-            // The update reads which fields to consider from the row's parameters, here those of the insert.
             var changed = new Hashtable { { "id", 1 }, { "name", "changed" }, { "qty", 3 } };
+            parameters = new DbParameter[0];
             builder.GetSqlRowUpdate("cmd_item", changed, row, false, out sql, ref parameters, new[] { "id" }, shown, none, counters);
             Assert.Equal(1, SetUtility.Instance.SetDataWithDbParameters(sql, parameters));
 

@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
 using DataAccessLibrary.DataAccess;
@@ -68,6 +69,8 @@ namespace DataAccessLibrary.Tests
 
             persister.GetPartsFromConectionString(persister.ConnectionString, out string dataSource, out string catalog, out string user, out string password);
             Assert.Equal(new[] { "localhost", "dal_test", "dal", "dal" }, new[] { dataSource, catalog, user, password });
+            persister.GetPartsFromConectionString(new ConnectionStringSettings("Eq", "Data Source=h;Password=a=b"), out dataSource, out catalog, out user, out password);
+            Assert.Equal("a=b", password);
         }
 
         [Fact]
@@ -94,13 +97,25 @@ namespace DataAccessLibrary.Tests
             var log = new StringWriter();
             var listener = new TextWriterTraceListener(log);
             Trace.Listeners.Add(listener);
+            TestDatabase.DropTables("logged_item");
+            SetUtility.Instance.SetData("create table logged_item (id int not null primary key, name varchar(20))");
+            SetUtility.Instance.SetData("insert into logged_item values (1, 'a')");
             settings["LogEnabled"] = "True";
             try
             {
                 Assert.IsType<LoggerProviderFactory<SqlServerFactory>>(DataBase.Instance.Factory);
                 Assert.Equal(42, ScalarUtility.Instance.GetScalar<int>("select 40 + {0}", 2));
+                Assert.Equal("a", DataSetUtility.Instance.GetDataSet("select name from logged_item where id = {0}", 1).Tables[0].Rows[0][0]);
+
+                // A table read by a plain select is changed and saved back.
+                DataTable table = DataTableUtility.Instance.GetDataTableFromSelect("select * from logged_item");
+                table.Rows[0]["name"] = "b";
+                Assert.Equal(1, SaveUtility.Instance.SaveDataTable(table, "logged_item", false));
+                Assert.Equal("b", ScalarUtility.Instance.GetScalar<string>("select name from logged_item"));
                 Trace.Flush();
                 Assert.Contains("select 40 + @", log.ToString());
+                Assert.Contains("select name from logged_item where id = @", log.ToString());
+                Assert.Contains("SELECT * FROM [logged_item]", log.ToString());
             }
             finally
             {

@@ -1,4 +1,7 @@
 using System;
+using System.Configuration;
+using System.Data.Common;
+using System.Data.Odbc;
 using System.Data;
 using System.Globalization;
 using System.IO;
@@ -29,8 +32,8 @@ namespace DataAccessLibrary.Tests
         public void CsvHoldsDelimitedAndFixedWidthRows()
         {
             var delimited = new StringWriter();
-            CsvExporter.Instance.DoExportToStream(delimited, "select id, name from export_item where id < {0} order by id", 3);
-            Assert.Equal("id,name,\r\n1,plain,\r\n2,\"a,b \"\"q\"\"\",\r\n".Replace("\r\n", Environment.NewLine), delimited.ToString());
+            CsvExporter.Instance.DoExportToStream(delimited, "select id, name, parent_id from export_item where id < {0} order by id", 3);
+            Assert.Equal("id,name,parent_id,\r\n1,plain,,\r\n2,\"a,b \"\"q\"\"\",1,\r\n".Replace("\r\n", Environment.NewLine), delimited.ToString());
 
             string file = Path.GetTempFileName();
             CsvExporter.Instance.DoExport(false, false, new[] { 3, 4 }, file, "select id, name from export_item where id < {0} order by id", 3);
@@ -47,6 +50,12 @@ namespace DataAccessLibrary.Tests
             Assert.Equal("Items \"all\"", (string)sheet.Attribute(ss + "Name"));
             Assert.Equal(5, sheet.Descendants(ss + "Row").Count());
             Assert.Equal("c<d", sheet.Descendants(ss + "Data").ElementAt(7).Value);
+
+            // Reading a workbook runs on a one-time connection of another provider than the main one.
+            DbProviderFactories.RegisterFactory("System.Data.Odbc", OdbcFactory.Instance);
+            ConnectionStringInitializer.Instance.InitializeConnectionString(TestDatabase.ConnectionString, "System.Data.Odbc");
+            DataBase.Instance.OneTimeConnectionString = new ConnectionStringSettings("Workbook", TestDatabase.ConnectionString, "System.Data.SqlClient");
+            Assert.Equal(4, DataTableUtility.Instance.GetDataTableFromSelect("select * from export_item").Rows.Count);
         }
 
         [Fact]

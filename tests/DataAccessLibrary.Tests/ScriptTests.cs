@@ -123,6 +123,9 @@ namespace DataAccessLibrary.Tests
             string script = CreateUserUtility.Instance.BuildCreateUserStatement(replaceParts, "CreateUser.sql", "user", "secret", "db", out string longSeparator, out string shortSeparator);
             Assert.Contains("{0}", script);
             Assert.Equal(new[] { "user", "secret" }, replaceParts.ConvertAll(part => part.Item2));
+            string file = Path.GetTempFileName();
+            ImportExportUtility.Instance.CreateUser(file, WhatToDo.CreateScript, "db", "scott", "tiger");
+            Assert.Contains("CREATE USER scott IDENTIFIED BY tiger", File.ReadAllText(file));
         }
 
         [Fact]
@@ -143,7 +146,8 @@ namespace DataAccessLibrary.Tests
         [Fact]
         public void BackupCopiesEveryTableAndReplacesOldBackups()
         {
-            TestDatabase.DropTables("backed", "backed_BAK");
+            TestDatabase.DropTables("backed", "backed_BAK", "bs1", "bs1_BAK");
+            SetUtility.Instance.SetData("create table bs1 (id int)");
             SetUtility.Instance.SetData("create table backed (id int)");
             SetUtility.Instance.SetData("insert into backed values (1)");
             DbSchemaUtility.Instance.BackupTables();
@@ -152,6 +156,13 @@ namespace DataAccessLibrary.Tests
 
             Assert.Equal(2, ScalarUtility.Instance.GetScalar<int>("select count(*) from backed_BAK"));
             Assert.Equal(0, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLES where TABLE_NAME like '%_BAK_BAK'"));
+            Assert.Equal(1, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'bs1_BAK'"));
+
+            // A database with no tables has nothing to back up.
+            ImportExportUtility.Instance.CreateUser(null, WhatToDo.DoSetData, "dal_empty", "user", "secret");
+            ConnectionStringInitializer.Instance.InitializeConnectionString(TestDatabase.ConnectionString.Replace("dal_test", "dal_empty"), "System.Data.SqlClient");
+            DbSchemaUtility.Instance.BackupTables();
+            Assert.Equal(0, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLES"));
         }
 
         [Fact]

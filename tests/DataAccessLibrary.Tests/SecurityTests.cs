@@ -73,6 +73,14 @@ namespace DataAccessLibrary.Tests
             PageValueUtility.Instance.SessionValue["User"] = "ann";
             Assert.Equal("owner = 'ann'", security.WhereGetter("ann", "sec_order", "Shop", out string otherTables));
             Assert.Equal("", otherTables);
+
+            // Rows with no filter or no other tables add nothing to the others.
+            SetUtility.Instance.SetData("insert into Security.UHS_UserHasRole values ('ann', 1, 1)");
+            SetUtility.Instance.SetData("insert into Security.TbR_TableRights (Rls_Id, Apl_Id, Tbl_Name, Tbr_OtherTables, TbR_Where) values (1, 1, 'sec_order', 'sec_owner', null)");
+            HttpContext.Instance.Session.Clear();
+            PageValueUtility.Instance.SessionValue["User"] = "ann";
+            Assert.Equal("owner = 'ann'", security.WhereGetter("ann", "sec_order", "Shop", out otherTables));
+            Assert.Equal("sec_owner", otherTables);
         }
 
         [Fact]

@@ -112,13 +112,15 @@ namespace DataAccessLibrary.Database.Security
                 }
                 do
                 {
-                    if (otherTables != null)
-                        otherTables += ", " + DbConvert.Instance.ToString(reader[reader.GetOrdinal("Tbr_OtherTables")]);
-                    else
-                        otherTables = DbConvert.Instance.ToString(reader.GetValue(reader.GetOrdinal("Tbr_OtherTables")));
-                    if (ret != "")
-                        ret += " AND ";
-                    ret += reader.GetString(reader.GetOrdinal("TbR_Where"));
+                    // A row with no other tables or no filter adds nothing.
+                    string others = DbConvert.Instance.ToString(reader.GetValue(reader.GetOrdinal("Tbr_OtherTables")));
+                    if (string.IsNullOrEmpty(otherTables))
+                        otherTables = others ?? otherTables;
+                    else if (!string.IsNullOrEmpty(others))
+                        otherTables += ", " + others;
+                    string where = DbConvert.Instance.ToString(reader.GetValue(reader.GetOrdinal("TbR_Where")));
+                    if (!string.IsNullOrEmpty(where))
+                        ret += (ret != "" ? " AND " : "") + where;
                 } while (reader.Read());
                 reader.Close();
             }

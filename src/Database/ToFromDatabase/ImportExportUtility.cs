@@ -149,7 +149,7 @@ namespace DataAccessLibrary.Database.ToFromDatabase
                 new BatchDataBaseUtility().ExecuteScriptStepByStep(whatToDo, DataBase.Instance.BeginDelimiter, DataBase.Instance.EndDelimiter,
                     createUserScript,
                     before,
-                    after, null);
+                    after, strsOut.ToArray());
 
                 // The script is saved only after it has run, so an exception while running leaves
                 // no file.

@@ -101,7 +101,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                 // key.
                 if (!string.IsNullOrEmpty(connectionStringParts[connectionStringPartsIndex]))
                 {
-                    string[] connectionStringParameter = connectionStringParts[connectionStringPartsIndex].Split('=');
+                    string[] connectionStringParameter = connectionStringParts[connectionStringPartsIndex].Split('=', 2);
                     connectionStringParameters[connectionStringPartsIndex, 0] = connectionStringParameter[0].Trim().ToLower();
                     connectionStringParameters[connectionStringPartsIndex, 1] = connectionStringParameter[1].Trim();
                 }

@@ -79,14 +79,11 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             {
                 int tablesCounter = tables.Count;
                 int tablesIndex = 0;
-                // Runs the body at least once, so an empty list throws on the index and is
-                // reported as a drop failure.
-                do
+                while (tablesIndex < tablesCounter)
                 {
                     string tableName = tables[tablesIndex].Item1;
 
-                    // Names shorter than four characters make Substring throw.
-                    if (tableName.Substring(tableName.Length - 4) == "_BAK")
+                    if (tableName.EndsWith("_BAK"))
                     {
                         SetUtility.Instance.SetData("DROP TABLE " + tableName);
                         tables.RemoveAt(tablesIndex);
@@ -96,7 +93,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                         tablesCounter--;
                     }
                     tablesIndex++;
-                } while (tablesIndex < tablesCounter);
+                }
             }
             catch (Exception ex)
             {
@@ -137,7 +134,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                 string backupTableName = tableNames[tableIndex].Item1;
                 // Tables whose names end in "_BAK" are left out, and backupPresent records whether
                 // any were seen.
-                if (backupTableName.Substring(backupTableName.Length - 4, 4) != "_BAK")
+                if (!backupTableName.EndsWith("_BAK"))
                 {
                     realTableNames.Add(tableNames[tableIndex]);
                 }

@@ -39,6 +39,20 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             }
         }
 
+        /// <summary>
+        /// A provider's data adapter takes only its own command type: the select is logged here
+        /// and the wrapped command is what the adapter is given.
+        /// </summary>
+        internal static DbCommand ForDataAdapter(DbCommand command)
+        {
+            if (!(command is LoggerDbCommand logged))
+            {
+                return command;
+            }
+            logged._logger.Info(CommandDescriber.Instance.GetCommandDescription(logged._wrappedCommand));
+            return logged._wrappedCommand;
+        }
+
         public override int CommandTimeout
         {
             get

@@ -176,7 +176,7 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
             {
                 for (int i = 0; i < dataReader.FieldCount; i++)
                 {
-                    string value = DbConvert.Instance.ToString(dataReader[i]);
+                    string value = DbConvert.Instance.ToString(dataReader[i]) ?? "";
                     if (columnLengths != null && i < columnLengths.Length)
                     {
                         value = value.PadRight(columnLengths[i], ' ');

@@ -153,6 +153,7 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
                 }
                 dataToReadAndReturn.Append("\r\n");
             }
+            dr.Close();
 
             if (connToExcel != null)
             {

@@ -596,9 +596,8 @@ namespace DataAccessLibrary.Internals.Database.Utility
             valuesEnum.MoveNext();
             for (int i = 0; i <= newFieldValues.Count - 1; i++)
             {
-                // Whether a field is considered is decided from the incoming parameters array at
-                // the same index i, not from the key.
-                if (this.HaveToProcessField(parameters, visualizations, i))
+                // Whether a field is considered is decided by its key in visualizations.
+                if (visualizations != null && visualizations[valuesEnum.Current.ToString()])
                 {
                     if (valuesEnum.Current != null)
                     {
