@@ -78,6 +78,9 @@ namespace SqlServerStandIn
         private static void PrepareParameter(NpgsqlParameter parameter)
         {
             var value = parameter.Value;
+            // SQL Server takes a NULL for a column of any type: it goes without a type.
+            if (value == null || value is DBNull)
+                parameter.NpgsqlDbType = NpgsqlDbType.Unknown;
             if (value == null || value is DBNull || parameter.NpgsqlDbType == NpgsqlDbType.Unknown)
                 return;
             // SQL Server's datetime carries no time zone.

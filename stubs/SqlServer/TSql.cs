@@ -30,7 +30,7 @@ using System.Linq;
         };
 
         private static readonly Regex Ddl = new Regex(@"^\s*(create|alter)\s+table\b", Options);
-        private static readonly Regex AlterColumn = new Regex(@"\balter\s+column\s+(\S+)\s+(?!type\b)", Options);
+        private static readonly Regex AlterColumn = new Regex(@"\balter\s+column\s+(\S+)\s+(?!type\b)(.*?)(\s+(not\s+)?null)?\s*$", Options | RegexOptions.Singleline);
         private static readonly Regex TopPercent = new Regex(@"\btop\s+100\s+percent\b", Options);
         private static readonly Regex Top = new Regex(@"\bselect(\s+distinct)?\s+top\s*\(?\s*(\d+)\s*\)?", Options);
         private static readonly Regex Convert = new Regex(@"\bconvert\s*\(", Options);
@@ -90,7 +90,9 @@ using System.Linq;
             if (Ddl.IsMatch(code))
             {
                 code = MapTypes(code);
-                code = AlterColumn.Replace(code, "alter column $1 type ");
+                // The nullability that T-SQL writes after the type is a clause of its own here.
+                code = AlterColumn.Replace(code, m => "alter column " + m.Groups[1].Value + " type " + m.Groups[2].Value +
+                    (m.Groups[3].Success ? ", alter column " + m.Groups[1].Value + (m.Groups[4].Success ? " set" : " drop") + " not null" : ""));
             }
             if (DropDatabase.IsMatch(code))
                 code += " with (force)";

@@ -108,6 +108,11 @@ namespace DataAccessLibrary.Tests
             }
             Assert.Equal(4, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLE_CONSTRAINTS where TABLE_NAME in ('ddl_head', 'ddl_line')"));
             SetUtility.Instance.SetData("insert into ddl_head values (1, 'a')");
+
+            // A column grows, its nullability as written.
+            SetUtility.Instance.SetData(SetUtility.Instance.AlterColumnSize("ddl_head", "code", typeof(string), 60));
+            SetUtility.Instance.SetData("insert into ddl_head values (3, {0})", new string('c', 60));
+            Assert.Equal("YES", ScalarUtility.Instance.GetScalar<string>("select IS_NULLABLE from INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = 'ddl_head' and COLUMN_NAME = 'code'"));
             Assert.ThrowsAny<Exception>(() => SetUtility.Instance.SetData("insert into ddl_line values (1, 2)"));
         }
             [Fact]

@@ -58,6 +58,19 @@ namespace DataAccessLibrary.Tests
             Assert.Equal(thing.Tags, read.Tags);
             Assert.Equal(thing.Scores, read.Scores);
             Assert.Equal(new object[] { "p", 3 }, new object[] { read.Part.Label, read.Part.Size });
+
+
+            // A second object goes into the same tables under an id of its own; a nested reference
+            // that is null is stored as NULL and read back as null.
+            var other = new SerialThing { Number = 8, Text = "second", Tags = { "c" }, Scores = { { "z", 3 } } };
+            int otherId = ClassSerializer.Instance.SerializeToDatabase(other, "thing", out string otherTable);
+            Assert.Equal(table, otherTable);
+            Assert.NotEqual(id, otherId);
+            read = (SerialThing)ClassSerializer.Instance.DeserializeFromDatabase(otherId, typeof(SerialThing), table);
+            Assert.Equal(new object[] { 8, "second", null }, new object[] { read.Number, read.Text, read.Part });
+            Assert.Equal(other.Tags, read.Tags);
+            Assert.Equal(other.Scores, read.Scores);
+            Assert.Equal(thing.Tags, ((SerialThing)ClassSerializer.Instance.DeserializeFromDatabase(id, typeof(SerialThing), table)).Tags);
         }
 
         [Fact]

@@ -148,16 +148,18 @@ namespace DataAccessLibrary.Utility.Database.Serialization
         public string MakeConstraintsNoForeignKeys(string tableName, string tableType, TableField[] tableFields, params int[] primarykeyIndexes)
         {
             // The table has to exist before its primary key can be added. MakeConstraints adds
-            // foreign keys only after this method returns, since they need both.
+            // foreign keys only after this method returns, since they need both. Each is made
+            // only where it is missing.
+            var tableNames = new List<string> { tableName };
             string tmp = new DdlUtility().BuildCreateStatement(tableName, tableFields);
-            new ExecuteUtility().ExecuteCreateTable(null, tmp);
+            new ExecuteUtility().ExecuteCreateTable(tableNames, tmp);
             // To create the primary key it needs the field part.
             string partialFields = DataAccessLibrary.Internals.Database.Utility.Serialization.ObjectSerializerInternal.Instance.GetFields(tableFields, primarykeyIndexes);
 
             // primarykeyIndexes are positions in tableFields, and GetFields turns them into the
             // key's column list.
             tmp = new DdlUtility().BuildPrimaryKey(tableName, partialFields);
-            new ExecuteUtility().ExecuteCreatePrimaryKey(null, tmp);
+            new ExecuteUtility().ExecuteCreatePrimaryKey(tableNames, tmp);
 
             // Returns the primary key statement, not the create table statement.
             return tmp;

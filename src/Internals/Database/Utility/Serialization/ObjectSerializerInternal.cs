@@ -546,9 +546,10 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
         /// <summary>
         /// Gives each object a per-table id that stays the same once assigned. A new id is one more
-        /// than the number of objects of the same runtime type already registered for the table;
-        /// with two Foo objects registered, the third gets 3. Lookup uses the object's Equals and
-        /// GetHashCode, so equal values share one id.
+        /// than the number of objects of the same runtime type already registered for the table,
+        /// counted on from the highest id the table already holds; with two Foo objects registered
+        /// in an empty table, the third gets 3. Lookup uses the object's Equals and GetHashCode, so
+        /// equal values share one id.
         /// </summary>
         internal int GetNextObjectSerializationIdInternal(object objectToSerialize,
                                                           string tableName)
@@ -580,6 +581,11 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
 
                     settingId = result + 1;
+                }
+                // Ids go on from those that earlier calls stored in the table.
+                if (SchemaUtility.Instance.CheckTableExistance(tableName))
+                {
+                    settingId += Math.Max(0, DbConvert.Instance.ToInt32(ScalarUtility.Instance.GetScalar<object>("SELECT MAX(" + tableName.Substring(0, 4) + "Id) FROM " + tableName)));
                 }
 
                 ObjectSerializer.Instance.SerializedId[tableName].Add(objectToSerialize,
@@ -809,34 +815,11 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 DbParameter keyTypeParam = ParameterUtility.Instance.GetParameter<DbParameter>(dictionaryTable[1].FieldName, DbType.AnsiString, pkSerializedKey);
                 DbParameter keyTypeParamNull = ParameterUtility.Instance.GetParameter<DbParameter>(dictionaryTable[1].FieldName, DbType.AnsiString, pkSerializedKey);
                 DbParameter valueTypeParam = ParameterUtility.Instance.GetParameter<DbParameter>(dictionaryTable[2].FieldName, DbType.AnsiString, pkSerializedValue);
+                // The key and value rows are written before the dictionary row, so the keys that
+                // link them are those DoSerialize queues from the dictionary row to them.
                 if (!serializedTypes.Contains(tableName))
                 {
                     serializedTypes.Add(tableName);
-
-                    var fkKeyPref = fkKey.Substring(0, 4);
-                    var fkValuePref = fkValue.Substring(0, 4);
-                    if (keyTypeSerialized != SerializationType.BaseType)
-                    {
-
-                        fkKey = new DdlUtility().BuildForeignKey(fkKey, fkKeyPref + "Id",
-                                                                 tableName,
-                                                                 dictionaryTable[1].FieldName);
-                        if (!ObjectSerializer.Instance.ForeignKeyConstraints.Contains(fkKey))
-                        {
-                            ObjectSerializer.Instance.ForeignKeyConstraints.Add(fkKey);
-                        }
-                    }
-                    if (valueTypeSerialized != SerializationType.BaseType)
-                    {
-                        fkValue = new DdlUtility().BuildForeignKey(fkValue,
-                                                                   fkValuePref + "Id",
-                                                                   tableName,
-                                                                   dictionaryTable[2].FieldName);
-                        if (!ObjectSerializer.Instance.ForeignKeyConstraints.Contains(fkValue))
-                        {
-                            ObjectSerializer.Instance.ForeignKeyConstraints.Add(fkValue);
-                        }
-                    }
                 }
                 // Skips the insert when a row with this id and key-array id already exists, so
                 // repeating a write does not duplicate the row.
