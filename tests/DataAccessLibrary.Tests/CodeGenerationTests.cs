@@ -52,12 +52,14 @@ namespace DataAccessLibrary.Tests
       <xs:sequence>
         <xs:element name='name' type='xs:string' />
         <xs:element name='birthDate' type='xs:date' />
+        <xs:element ref='note' />
         <xs:element name='order' maxOccurs='unbounded'>
           <xs:complexType><xs:attribute name='amount' type='xs:decimal' /></xs:complexType>
         </xs:element>
       </xs:sequence>
     </xs:complexType>
   </xs:element>
+  <xs:element name='note' type='xs:string' />
 </xs:schema>";
             StringWriter output = new StringWriter();
             CodeCompileUnit unit;
@@ -71,7 +73,17 @@ namespace DataAccessLibrary.Tests
             Assert.Contains("public decimal amount", code);
             Assert.Contains("class order", echoed);
             Assert.Equal(output.ToString(), echoed);
-            Assert.Empty(Compile(unit).Errors);
+            Assert.Contains("public string note", code);
+            CompilerResults compiled = Compile(unit);
+            Assert.Empty(compiled.Errors);
+
+            // The classes write what the schema takes: a date without its time.
+            System.Type customer = System.Reflection.Assembly.LoadFrom(compiled.PathToAssembly).GetType("customer");
+            object instance = System.Activator.CreateInstance(customer);
+            customer.GetProperty("birthDate").SetValue(instance, new System.DateTime(1987, 5, 20));
+            StringWriter xml = new StringWriter();
+            new XmlSerializer(customer).Serialize(xml, instance);
+            Assert.Contains("<birthDate>1987-05-20</birthDate>", xml.ToString());
         }
     }
 }

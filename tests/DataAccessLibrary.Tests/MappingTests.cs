@@ -25,6 +25,8 @@ namespace DataAccessLibrary.Tests
     {
         public string Product { get; set; }
         public int Quantity { get; set; }
+        public decimal Price { get; set; }
+        public bool Paid { get; set; }
     }
 
     public class ShopCustomer
@@ -60,7 +62,7 @@ namespace DataAccessLibrary.Tests
             {
                 Name = "Ann",
                 Address = new ShopAddress { Street = "Main 1", City = "Rome" },
-                Orders = new[] { new ShopOrder { Product = "pen", Quantity = 2 }, new ShopOrder { Product = "ink", Quantity = 1 } }
+                Orders = new[] { new ShopOrder { Product = "pen", Quantity = 2, Price = 1.5m, Paid = true }, new ShopOrder { Product = "ink", Quantity = 1 } }
             };
         }
 
@@ -85,6 +87,14 @@ namespace DataAccessLibrary.Tests
             merge = new MergeTableFromObject { UseProperties = true, CreateImmediatly = true };
             merge.BuildStatementsForDatabase(null, typeof(ShopInvoice), true);
             Assert.Equal(0, Count("ShopInvoiceLines"));
+
+            // The array that the class-level attribute names is stored through its link table.
+            var invoice = new ShopInvoice { Number = "A1", Lines = new[] { new ShopOrder { Product = "pen", Quantity = 2 }, new ShopOrder { Product = "ink", Quantity = 1 } } };
+            List<WritableTuplet<string, object>> keys = merge.ProcessTableGivenNames(invoice, typeof(ShopInvoice), false);
+            Assert.Equal(2, Count("ShopInvoiceLines"));
+            var read = (ShopInvoice)merge.CreateAndValorizeTargetObject(merge, typeof(ShopInvoice), "ShopInvoice",
+                new[] { WritableTuplet<string, Type>.Create("ShopInvoice_ID", typeof(int)) }, keys[0].Item2);
+            Assert.Equal(new[] { "pen 2", "ink 1" }, read.Lines.Select(order => order.Product + " " + order.Quantity));
         }
 
         [Fact]
@@ -103,7 +113,7 @@ namespace DataAccessLibrary.Tests
                 new[] { WritableTuplet<string, Type>.Create("ShopCustomer_ID", typeof(int)) }, keys[0].Item2);
             Assert.Equal("Ann", read.Name);
             Assert.Equal(new[] { "Main 1", "Rome" }, new[] { read.Address.Street, read.Address.City });
-            Assert.Equal(new[] { "pen 2", "ink 1" }, read.Orders.Select(order => order.Product + " " + order.Quantity));
+            Assert.Equal(new[] { "pen 2 1.50 True", "ink 1 0.00 False" }, read.Orders.Select(order => order.Product + " " + order.Quantity + " " + order.Price.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + order.Paid));
         }
 
         [Fact]
@@ -116,15 +126,13 @@ namespace DataAccessLibrary.Tests
             Assert.Equal(keys.Single().Item1, utility.GetTablePrimaryKeys("ShopCustomer").Single().Item1);
 
             string file = Path.Combine(Path.GetTempPath(), "customer.xml");
-            ShopCustomer single = Ann();
-            single.Orders = single.Orders.Take(1).ToArray();
             using (var writer = File.CreateText(file))
-                new XmlSerializer(typeof(ShopCustomer)).Serialize(writer, single);
+                new XmlSerializer(typeof(ShopCustomer)).Serialize(writer, Ann());
             Assert.False(utility.CreateTablesAndImport(file, typeof(ShopCustomer),
                 (fileName, type, merge) => { using (var reader = File.OpenText(fileName)) return new XmlSerializer(type).Deserialize(reader); },
                 noPrefixes, false, true, out List<WritableTuplet<string, object>> imported));
             Assert.Equal(1, imported.Single().Item2);
-            Assert.Equal(1, Count("ShopOrderList"));
+            Assert.Equal(2, Count("ShopOrderList"));
 
             // The deletes and drops walk the mappings of a merge object that has built them; the
             // key values asked for stay on its mappings.
@@ -136,7 +144,7 @@ namespace DataAccessLibrary.Tests
             };
             DeleteFromTablesUtility.Instance.DeleteFromTablesAskingPrimaryKeyValues(null, typeof(ShopCustomer), false, WhatToDo.DoSetData, null, true, mapped(),
                 table => new[] { WritableTuplet<string, object>.Create("ShopCustomer_ID", (object)1) });
-            Assert.Equal(0, Count("ShopCustomer"));
+            Assert.Equal(new[] { 0, 0, 0 }, new[] { Count("ShopCustomer"), Count("ShopOrderList"), Count("ShopOrder") });
 
             utility.CreateTablesAndImport(file, typeof(ShopCustomer), (fileName, type, merge) => Ann(), noPrefixes, false, true, out imported);
             utility.DeleteFromTables(null, typeof(ShopCustomer), WhatToDo.DoSetData, null, mapped(), noPrefixes, null);

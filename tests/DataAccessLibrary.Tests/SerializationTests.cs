@@ -80,6 +80,14 @@ namespace DataAccessLibrary.Tests
             Assert.Contains("CREATE TABLE Ser_SerialPartpart", ddl);
             Assert.Contains("[Ser_LabelString] varchar", ddl);
             Assert.Contains("[Ser_SizeInt32] int", ddl);
+
+            // With recursion a nested class gets its own table, which the column refers to; lists
+            // and dictionaries are no nested tables here. A short object name is taken too.
+            ddl = ClassSerializer.Instance.BuildCreateTable(typeof(SerialThing), "kid", new List<string>(), true, null, "Ser_SerialThingkid");
+            Assert.DoesNotContain("_items", ddl);
+            foreach (string statement in ddl.Split(';').Where(statement => statement.Trim() != "").OrderBy(statement => statement.Contains("FOREIGN KEY")))
+                SetUtility.Instance.SetData(statement);
+            Assert.Equal("Ser_SerialPartkid", ScalarUtility.Instance.GetScalar<string>("select u.TABLE_NAME from INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS r join INFORMATION_SCHEMA.TABLE_CONSTRAINTS t on t.CONSTRAINT_NAME = r.CONSTRAINT_NAME join INFORMATION_SCHEMA.TABLE_CONSTRAINTS u on u.CONSTRAINT_NAME = r.UNIQUE_CONSTRAINT_NAME where t.TABLE_NAME = 'Ser_SerialThingkid'"));
         }
 
         [Fact]
@@ -91,6 +99,11 @@ namespace DataAccessLibrary.Tests
             var types = new List<string>();
             Assert.True(CollectionHelper.Instance.EnsureStringCollection(types, "Str_Names", "Own_Owner", "System.String", "Owner"));
             Assert.False(CollectionHelper.Instance.EnsureStringCollection(types, "Str_Names", "Own_Owner", "System.String", "Owner"));
+            // A fresh memory finds the tables there; strings go in at the next position of their id.
+            Assert.True(CollectionHelper.Instance.EnsureStringCollection(new List<string>(), "Str_Names", "Own_Owner", "System.String", "Owner"));
+            CollectionHelper.Instance.SerializeString(1, "O'Neil", types, "Str_Names", "Own_Owner", "System.String", "Owner");
+            CollectionHelper.Instance.SerializeString(1, "Ann", types, "Str_Names", "Own_Owner", "System.String", "Owner");
+            Assert.Equal(new[] { "O'Neil", "Ann" }, DataTableUtility.Instance.GetDataTableFromSelect("select Str_Value from Str_Names where Str_Id = 1 order by Str_Num").Rows.Cast<System.Data.DataRow>().Select(row => row[0]));
             Assert.Equal(1, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLE_CONSTRAINTS where TABLE_NAME = 'Str_Names' and CONSTRAINT_TYPE = 'PRIMARY KEY'"));
             Assert.Contains(ObjectSerializer.Instance.ForeignKeyConstraints, fk => fk.StartsWith("ALTER TABLE Str_Names ") && fk.EndsWith("FOREIGN KEY (Str_Id) REFERENCES Own_Owner(Own_Id)"));
         }

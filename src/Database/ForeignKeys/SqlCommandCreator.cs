@@ -334,8 +334,9 @@ namespace DataAccessLibrary.Database.ForeignKeys
 
         /// <summary>
         /// Returns the separator alone when the mapping has no key values. For example, with two
-        /// values already collected and keys Id and Code, it gives " WHERE Id={2} AND Code={3}"
-        /// followed by the separator.
+        /// values already collected and keys Id and Code, it gives " WHERE (Id={2} AND Code={3})"
+        /// followed by the separator; a key column named again starts another row's key, as in
+        /// " WHERE (Id={0}) OR (Id={1})".
         /// </summary>
         private string BuildWhere(string separator, TableMapping mapping, List<object> keyValues)
         {
@@ -343,16 +344,23 @@ namespace DataAccessLibrary.Database.ForeignKeys
             if (mapping != null && mapping.KeyValues.Count > 0)
             {
                 string inWhere = "";
+                var rowColumns = new List<string>();
                 for (int i = 0; i < mapping.KeyValues.Count; i++)
                 {
-                    inWhere += mapping.KeyValues[i].Item1 + "={" + (i + keyValues.Count) + "}";
-                    keyValues.Add(mapping.KeyValues[i].Item2);
-                    if (i < mapping.KeyValues.Count - 1)
+                    if (rowColumns.Contains(mapping.KeyValues[i].Item1))
+                    {
+                        inWhere += ") OR (";
+                        rowColumns.Clear();
+                    }
+                    else if (i > 0)
                     {
                         inWhere += " AND ";
                     }
+                    rowColumns.Add(mapping.KeyValues[i].Item1);
+                    inWhere += mapping.KeyValues[i].Item1 + "={" + keyValues.Count + "}";
+                    keyValues.Add(mapping.KeyValues[i].Item2);
                 }
-                whereClause = " WHERE " + inWhere + whereClause;
+                whereClause = " WHERE (" + inWhere + ")" + whereClause;
             }
             return whereClause;
         }

@@ -418,6 +418,10 @@ namespace DataAccessLibrary.Internals.Database.FromXml
                 (type == typeof(long)) ||
                 (type == typeof(byte)) ||
                 (type == typeof(DateTime)) ||
+                (type == typeof(bool)) ||
+                (type == typeof(decimal)) ||
+                (type == typeof(double)) ||
+                (type == typeof(float)) ||
                 (type == typeof(UInt32)) ||
                 (type == typeof(UInt16)) ||
                 (type == typeof(UInt64)))

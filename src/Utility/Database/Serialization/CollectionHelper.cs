@@ -26,7 +26,7 @@ namespace DataAccessLibrary.Utility.Database.Serialization
                 DdlUtility ddlUtility = new DdlUtility();
                 string createStatement = ddlUtility.BuildCreateStatement ("Str_Strings", tft);
 
-                DataAccessLibrary.DataAccess.SetUtility.Instance.SetData(createStatement);
+                new ExecuteUtility().ExecuteCreateTable(new List<string> { "Str_Strings" }, createStatement);
                 // If the key table is not defined it is time to create.
                 if (!ObjectSerializer.Instance.SerializedTypes.Contains(tableName))
                 {
@@ -59,8 +59,9 @@ namespace DataAccessLibrary.Utility.Database.Serialization
         {
             // The first time is necessary to configure the data tables.
             EnsureStringCollection(serializedTypes, insertedInTable, parentTable, tableType, parentTableType);
-            // Inseriisce nella tabella di valori stringa.
-            SetUtility.Instance.SetData(string.Format("Insert into " + insertedInTable + " values({0},'{1}')", fieldId, fieldValue?.Replace("'", "''")));
+            // Inseriisce nella tabella di valori stringa, at the next position of fieldId.
+            int num = ScalarUtility.Instance.GetScalar<int>("select count(*) from " + insertedInTable + " where " + insertedInTable.Substring(0, 4) + "Id = {0}", fieldId) + 1;
+            SetUtility.Instance.SetData(string.Format("Insert into " + insertedInTable + " values({0},{2},'{1}')", fieldId, fieldValue?.Replace("'", "''"), num));
             // Aggiorna il registro interno con la serializzazione effettuata.
             ObjectSerializer.Instance.SerializedObjects.Add(fieldValue);
             // Il valore è ritornato attraverso il campo fieldId.

@@ -103,12 +103,14 @@ namespace DataAccessLibrary.Internals.Database.FromXml.CodeGeneration
             }
             else if (particle is XmlSchemaElement element)
             {
+                // An element given by ref= has its name only in the qualified name.
+                string name = element.QualifiedName.Name;
                 CodeTypeReference type;
                 if (element.ElementSchemaType is XmlSchemaComplexType complexType)
                 {
                     string className;
                     if (!this.generatedTypes.TryGetValue(complexType, out className))
-                        className = this.ImportComplexType(outputWriter, complexType, element.Name).Name;
+                        className = this.ImportComplexType(outputWriter, complexType, name).Name;
                     type = UtilityGenerator.Instance.TypeReference(className);
                 }
                 else
@@ -117,8 +119,11 @@ namespace DataAccessLibrary.Internals.Database.FromXml.CodeGeneration
                 }
                 if (repeated || element.MaxOccurs > 1)
                     type = new CodeTypeReference(type, 1);
-                CodeMemberProperty property = this.AddProperty(codeClass, type, element.Name);
-                AddAttribute(property.CustomAttributes, typeof(XmlElementAttribute), element.Name);
+                CodeMemberProperty property = this.AddProperty(codeClass, type, name);
+                AddAttribute(property.CustomAttributes, typeof(XmlElementAttribute), name);
+                // An xs:date is written without its time only when the attribute says so.
+                if (element.ElementSchemaType.TypeCode == XmlTypeCode.Date)
+                    property.CustomAttributes[property.CustomAttributes.Count - 1].Arguments.Add(new CodeAttributeArgument("DataType", new CodePrimitiveExpression("date")));
             }
         }
 

@@ -133,9 +133,9 @@ namespace DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing
             }
             string typeHavingArrayTypeName = foreignKeyAttribute.TypeHavingArray.Name;
             TableMapping targetTableTypeMapping = tablesMappings[tableTypeType.Name];
-            // Throws if TypeHavingArray is not mapped yet or if sourceType's name is already
-            // registered there.
-            tablesMappings[typeHavingArrayTypeName].ArrayProperties.Add(sourceType.Name, new WritableTuplet<string, TableMapping, List<Dictionary<string, object>>>(arrayTypePropertyName, targetTableTypeMapping, null));
+            // Keyed by the array's type name, from which the link type's name follows. Throws if
+            // TypeHavingArray is not mapped yet or if that name is already registered there.
+            tablesMappings[typeHavingArrayTypeName].ArrayProperties.Add(foreignKeyAttribute.TargetTableType.Name, new WritableTuplet<string, TableMapping, List<Dictionary<string, object>>>(arrayTypePropertyName, targetTableTypeMapping, null));
 
             if (!isArray)
             {

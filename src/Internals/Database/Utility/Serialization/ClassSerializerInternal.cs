@@ -74,9 +74,6 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
          internal string BuildCreateTable(Type typeToSerialize, string objectName, bool skipCheck, List<string> generatedTables, bool useRecurtion, string prefixToExclude, string tableNamePar)
          {
-             // objectName must be at least four characters long, or Substring throws here.
-             var chr = objectName.Substring(0, 4)[3];
-
              if (prefixToExclude != null)
              {
                  if (prefixToExclude.Length <= objectName.Length)
@@ -165,7 +162,9 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                  if (is_base)
                  {
                      var objType = fi[i].FieldType;
-                     if (useRecurtion)
+                     // Lists and dictionaries get their tables when they are serialized; their
+                     // private fields are no part of the schema.
+                     if (useRecurtion && objType.GetInterface("System.Collections.IEnumerable") == null)
                      {
 						 var realTableName = ObjectSerializer.Instance.GenerateTableName(objectName, objType, null); 
 						 strRet = strRet + BuildCreateTable(objType, objectName, false, generatedTables, true, prefixToExclude, realTableName) + "\n";
@@ -177,10 +176,10 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 						 tft[i + 1].FieldName = newOjectName + "Id_" + tft[i + 1].FieldName.Substring(tmpPrefix.Length);
    
 						// No foreign key is emitted from GenericCollection rows to their item
-						// tables.
+						// tables. The column refers to the child table's key.
 						if (typeToSerialize != typeof(GenericCollection))
 						{
-							strRet += new DdlUtility().BuildForeignKey(realTableName, newOjectName + "Id", tableNameTmp, tft[i + 1].FieldName);
+							strRet += new DdlUtility().BuildForeignKey(tableNameTmp, tft[i + 1].FieldName, realTableName, newOjectName + "Id") + new DdlUtility().StatementSeparator + "\n";
 						}
 
                      }
@@ -215,7 +214,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
              // The primary key is emitted after the CREATE TABLE, and child DDL comes before both,
              // so child tables exist before anything refers to them.
              return strRet + new DdlUtility().BuildCreateStatement(tableName, tft) + new DdlUtility().StatementSeparator + "\n\n"
-                 + new DdlUtility().BuildPrimaryKey(tableNameTmp, $"{tmpPrefix}Id");
+                 + new DdlUtility().BuildPrimaryKey(tableNameTmp, $"{tmpPrefix}Id") + new DdlUtility().StatementSeparator;
          }
 
 
