@@ -344,15 +344,15 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                         throw DataBase.Instance.DbError;
                   }
 
-                  var currData = PagingHelper.DataSet;
-                  // The reader is closed before returning, so the out value is always closed when
-                  // not null.
-                  if (dataReader != null && !dataReader.IsClosed)
+                  // The page's rows are loaded as the four-argument GetDataSet loads them, which
+                  // closes the reader, so the out value is always closed when not null.
+                  if (dataReader != null)
                   {
-                        dataReader.Close();
+                        GetDataSet(PagingHelper.SqlSelect, dataReader, ref dataSet, out _);
+                        PagingHelper.DataSet = dataSet;
                   }
 
-                  return currData;
+                  return PagingHelper.DataSet;
             }
 
             /// <summary>Provides the default OrderBy value to be used for a DataTable in its constructor</summary>

@@ -538,7 +538,7 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
         /// <summary>
         /// Keeps only the field names that exist as columns in the page, stores them in page
         /// values, and takes MinValues from the first row and MaxValues from the last. With no rows
-        /// both arrays stay all null.
+        /// both arrays keep the bounds they had.
         /// </summary>
         public void LoadMinMaxValues(DataTable dataTable)
         {
@@ -556,6 +556,10 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
             // "MinValue0" + TableName, so several views on one page stay apart.
             PageValueType.Instance.PageValue["FieldNames" + TableName] = FieldNames;
             int length = FieldNames != null ? FieldNames.Length : 0;
+            if (dataTable.Rows.Count == 0)
+            {
+                return;
+            }
             MinValues = new object[length];
             MaxValues = new object[length];
 
@@ -579,70 +583,58 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
         /// </summary>
         public void MoveCurrent(bool haveToResetPageValue, string[] primaryKeys, Dictionary<string, AssociatedField> decodes)
         {
-            if (MaxValues == null && MinValues == null)
+            bool retVal = true;
+            // ReSharper disable once LoopCanBeConvertedToQuery
+            foreach (string fieldName in FieldNames)
             {
-                bool retVal = true;
-                // ReSharper disable once LoopCanBeConvertedToQuery
-                foreach (string fieldName in FieldNames)
+                if (!DataCommonAreaUtility.Instance.DataCommonArea.ContainsKey(fieldName))
                 {
-                    if (!DataCommonAreaUtility.Instance.DataCommonArea.ContainsKey(fieldName))
-                    {
-                        retVal = false;
-                        break;
-                    }
+                    retVal = false;
+                    break;
                 }
-                if (retVal)
-                {
-                    MinValues = new object[FieldNames.Length];
-                    MaxValues = new object[FieldNames.Length];
-                    for (int i = 0; i < FieldNames.Length; i++)
-                    {
-                        // Only one bound is seeded from the current record: MinValues when
-                        // descending, MaxValues when ascending.
-                        if (SortDirection == SortDirection.Descending)
-                        {
-                            if (DataCommonAreaUtility.Instance.DataCommonArea.ContainsKey(FieldNames[i]))
-                            {
-                                MinValues[i] = DataCommonAreaUtility.Instance.DataCommonArea[FieldNames[i]];
-                            }
-                        }
-                        else
-                        {
-                            if (DataCommonAreaUtility.Instance.DataCommonArea.ContainsKey(FieldNames[i]))
-                            {
-                                MaxValues[i] = DataCommonAreaUtility.Instance.DataCommonArea[FieldNames[i]];
-                            }
-                        }
-                    }
-
-                    if (haveToResetPageValue)
-                    {
-                        PageValueUtility.Instance.PageValueDataSet = null;
-                    }
-
-                    MoveNextIncludeCurrent(decodes, primaryKeys);
-
-                    return;
-                }
-
-                PrepareDoMove(false, OrderBy);
-                string selectTmp;
-                DbParameter[] parametersTmp;
-                DoMoveFirst(out selectTmp, out parametersTmp, Where, SqlSelectBase,
-                    TableName, GeneratedFieldNames, FieldNames,
-                    MinValues, MaxValues, RowsPerPage, primaryKeys, decodes);
-                Select = selectTmp;
-                Parameters = parametersTmp;
             }
-            else
+            if (retVal)
             {
+                MinValues = new object[FieldNames.Length];
+                MaxValues = new object[FieldNames.Length];
+                for (int i = 0; i < FieldNames.Length; i++)
+                {
+                    // Only one bound is seeded from the current record: MinValues when
+                    // descending, MaxValues when ascending.
+                    if (SortDirection == SortDirection.Descending)
+                    {
+                        if (DataCommonAreaUtility.Instance.DataCommonArea.ContainsKey(FieldNames[i]))
+                        {
+                            MinValues[i] = DataCommonAreaUtility.Instance.DataCommonArea[FieldNames[i]];
+                        }
+                    }
+                    else
+                    {
+                        if (DataCommonAreaUtility.Instance.DataCommonArea.ContainsKey(FieldNames[i]))
+                        {
+                            MaxValues[i] = DataCommonAreaUtility.Instance.DataCommonArea[FieldNames[i]];
+                        }
+                    }
+                }
+
                 if (haveToResetPageValue)
                 {
                     PageValueUtility.Instance.PageValueDataSet = null;
                 }
 
                 MoveNextIncludeCurrent(decodes, primaryKeys);
+
+                return;
             }
+
+            PrepareDoMove(false, OrderBy);
+            string selectTmp;
+            DbParameter[] parametersTmp;
+            DoMoveFirst(out selectTmp, out parametersTmp, Where, SqlSelectBase,
+                TableName, GeneratedFieldNames, FieldNames,
+                MinValues, MaxValues, RowsPerPage, primaryKeys, decodes);
+            Select = selectTmp;
+            Parameters = parametersTmp;
         }
 
         /// <summary>
@@ -673,6 +665,7 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
 
             string tmpSelect = _tableUtil.GetCommandTextAndParameters(out parameters, MoveTo.Current, _tableUtil.MakeFieldListNoNull(GeneratedFieldNames),
                 FieldNames, decodes, MinValues, MaxValues, RowsPerPage, "§§§_TABLE_§§§", tmpWh);
+            ReturnRefreshedParameters(parameters);
 
             // devo re-ordinare la riga del valore
             tmpSelect = PostArrangeSelect(tmpSelect, strSelectTemp, false, primaryKeys);
@@ -952,10 +945,10 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
         /// </summary>
         protected void CompleteSelect(string where, string orderBy)
         {
-            // alla fine del SELECT devo aggiungere il where
+            // alla fine del SELECT devo aggiungere il where; a bare filter gets its keyword.
             if (!string.IsNullOrEmpty(where))
             {
-                SqlSelectBase += where;
+                SqlSelectBase += where.TrimStart().StartsWith("WHERE ", StringComparison.OrdinalIgnoreCase) ? where : " WHERE " + where;
             }
 
             string sessionWhere = CoreLibrary.Conversion.DbConvert.Instance.ToString(PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "WHERE"]);

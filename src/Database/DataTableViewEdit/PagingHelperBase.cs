@@ -89,7 +89,7 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
         {
             object[] parameterValues = SortDirection == SortDirection.Ascending ? MaxValues : MinValues;
 
-            ValorizeParameters(dbParameters, parameterValues);
+            ValorizeParameters(dbParameters, parameterValues, false);
         }
     }
 }

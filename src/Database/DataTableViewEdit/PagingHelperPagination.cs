@@ -50,6 +50,12 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                 //toglie and
                 tmpWh = tmpWh.Substring(5);
             }
+            // A filter given with its WHERE keyword leaves the bare keyword once its text is
+            // taken out.
+            if (tmpWh.Trim() == "WHERE")
+            {
+                tmpWh = "";
+            }
 
             tmpWh = tmpWh.Replace(tableName + ".", "§§§_TABLE_§§§.");
 
@@ -195,11 +201,11 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
             {
                 dbParameters = ParameterUtility.Instance.RefreshParameters(
                     (DbParameter[])PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveNextCoreParameters" + includeCurrent + Where]);
-                // Cached next-page parameters take their values from MaxValues, then from
-                // DataCommonArea where a field is there, so the cached SQL continues from the
-                // current bounds.
+                // Cached next-page parameters take their values from MaxValues, then, when the
+                // current record is included, from DataCommonArea where a field is there, so the
+                // cached SQL continues from the current bounds.
                 object[] parameterValues = MaxValues;
-                ValorizeParameters(dbParameters, parameterValues);
+                ValorizeParameters(dbParameters, parameterValues, includeCurrent);
                 return (string)PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveNextCore" + includeCurrent + Where];
             }
 
@@ -210,6 +216,7 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
 
             string tmpSelect = _tableUtil.GetCommandTextAndParameters(out dbParameters, includeCurrent ? MoveTo.NextIncludeCurrent : MoveTo.Next, _tableUtil.MakeFieldListNoNull(GeneratedFieldNames),
                 FieldNames, decodes, MinValues, MaxValues, RowsPerPage, "§§§_TABLE_§§§", tmpWh);
+            ValorizeParameters(dbParameters, MaxValues, includeCurrent);
 
             // devo ri-ordinare la riga del valore
             tmpSelect = PostArrangeSelect(tmpSelect, strSelectTemp, false, primaryKeys);
@@ -229,9 +236,9 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                 parameters = ParameterUtility.Instance.RefreshParameters(
                     (DbParameter[])PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MovePreviousCoreParameters" + includeCurrent + Where]);
                 // Previous-page parameters use MinValues as the bound, then are overridden from
-                // DataCommonArea.
+                // DataCommonArea when the current record is included.
                 object[] parameterValues = MinValues;
-                ValorizeParameters(parameters, parameterValues);
+                ValorizeParameters(parameters, parameterValues, includeCurrent);
                 return (string)PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MovePreviousCore" + includeCurrent + Where];
             }
 
@@ -242,6 +249,7 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
 
             string tmpSelect = _tableUtil.GetCommandTextAndParameters(out parameters, includeCurrent ? MoveTo.PreviousIncludeCurrent : MoveTo.Previous, _tableUtil.MakeFieldListNoNull(GeneratedFieldNames), FieldNames, decodes,
                 MinValues, MaxValues, RowsPerPage, "§§§_TABLE_§§§", tmpWh);
+            ValorizeParameters(parameters, MinValues, includeCurrent);
 
             //devo ri-ordinare la riga del valore
             tmpSelect = PostArrangeSelect(tmpSelect, strSelectTemp, false, primaryKeys);
@@ -336,9 +344,9 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
 
         /// <summary>
         /// Each parameter whose source column matches a field name gets the value at that index;
-        /// values from DataCommonArea then take precedence.
+        /// when the current record is included, values from DataCommonArea then take precedence.
         /// </summary>
-        private void ValorizeParameters(DbParameter[] dbParameters, object[] parameterValues)
+        private void ValorizeParameters(DbParameter[] dbParameters, object[] parameterValues, bool includeCurrent)
         {
             foreach (DbParameter parameter in dbParameters)
             {
@@ -351,7 +359,10 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                 }
             }
 
-            ReturnRefreshedParameters(dbParameters);
+            if (includeCurrent)
+            {
+                ReturnRefreshedParameters(dbParameters);
+            }
         }
         #endregion
     }

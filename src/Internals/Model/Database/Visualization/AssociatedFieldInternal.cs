@@ -79,8 +79,8 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
         }
 
         /// <summary>
-        /// Emits new AssociatedField().Create(key, table, descriptionFields, selectExpression,
-        /// originalField). When the database converts names to upper case, every argument is
+        /// Emits new AssociatedField().Create(originalField, table, descriptionFields,
+        /// selectExpression, valueField). When the database converts names to upper case, every argument is
         /// upper-cased so it matches the stored names.
         /// </summary>
         internal CodeMethodInvokeExpression CreateAssociatedFieldInternal()
@@ -90,21 +90,21 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
                 return ExpressionGenerator.Instance.MethodInvocation(
                                             ExpressionGenerator.Instance.ObjectInstantiation(UtilityGenerator.Instance.TypeReference(typeof(AssociatedField)))
                                             , "Create"
-                                            , ExpressionGenerator.Instance.ValueExpression(this.Key.ToUpper())
+                                            , ExpressionGenerator.Instance.ValueExpression(this.OriginalTableField.ToUpper())
                                             , ExpressionGenerator.Instance.ValueExpression(this.AssociatedTable.ToUpper())
                                             , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFields.ToUpper())
                                             , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFieldsSelectProperty.ToUpper())
-                                            , ExpressionGenerator.Instance.ValueExpression(this.OriginalTableField.ToUpper()));
+                                            , ExpressionGenerator.Instance.ValueExpression(this.ValueField.ToUpper()));
             }
 
             return ExpressionGenerator.Instance.MethodInvocation(
                                             ExpressionGenerator.Instance.ObjectInstantiation(UtilityGenerator.Instance.TypeReference(typeof(AssociatedField)))
                                             , "Create"
-                                            , ExpressionGenerator.Instance.ValueExpression(this.Key)
+                                            , ExpressionGenerator.Instance.ValueExpression(this.OriginalTableField)
                                             , ExpressionGenerator.Instance.ValueExpression(this.AssociatedTable)
                                             , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFields)
                                             , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFieldsSelectProperty)
-                                            , ExpressionGenerator.Instance.ValueExpression(this.OriginalTableField));
+                                            , ExpressionGenerator.Instance.ValueExpression(this.ValueField));
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
                                                     , ExpressionGenerator.Instance.MethodInvocation(
                                                         ExpressionGenerator.Instance.ObjectInstantiation(UtilityGenerator.Instance.TypeReference(typeof(AssociatedField)))
                                                         , "Create"
-                                                        , ExpressionGenerator.Instance.ValueExpression(this.Key.ToUpper())
+                                                        , ExpressionGenerator.Instance.ValueExpression(this.OriginalTableField.ToUpper())
                                                         , ExpressionGenerator.Instance.ValueExpression(this.AssociatedTable.ToUpper())
                                                         , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFields.ToUpper())
                                                         , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFieldsSelectProperty.ToUpper())
@@ -160,7 +160,7 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
                                                                 , ExpressionGenerator.Instance.MethodInvocation(
                                                                     ExpressionGenerator.Instance.ObjectInstantiation(UtilityGenerator.Instance.TypeReference(typeof(AssociatedField)))
                                                                     , "Create"
-                                                                    , ExpressionGenerator.Instance.ValueExpression(this.Key)
+                                                                    , ExpressionGenerator.Instance.ValueExpression(this.OriginalTableField)
                                                                     , ExpressionGenerator.Instance.ValueExpression(this.AssociatedTable)
                                                                     , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFields)
                                                                     , ExpressionGenerator.Instance.ValueExpression(this.DescriptionFieldsSelectProperty)
@@ -168,8 +168,9 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
         }
 
         /// <summary>
-        /// Emits one this.AddLoadedField(original, other) call per loaded field, in collection
-        /// order. An empty collection gives an empty list.
+        /// Emits one Decodes["&lt;OriginalTableField&gt;"].LoadedFields.Add(new
+        /// OtherFieldDefinition(other, original)) call per loaded field, in collection order. An
+        /// empty collection gives an empty list.
         /// </summary>
         internal List<CodeStatement> GenerateLoadedFieldsStatementInternal(CodeMemberMethod method)
         {
@@ -180,10 +181,11 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
                 statements.Add(
                     StatementGenerator.Instance.MethodInvocation(
                         method
-                        , ExpressionGenerator.Instance.ThisExpression()
-                        , "AddLoadedField"
-                        , ExpressionGenerator.Instance.ValueExpression(this.LoadedFields[i].OriginalFieldName)
-                        , ExpressionGenerator.Instance.ValueExpression(this.LoadedFields[i].OtherFieldName)));
+                        , ExpressionGenerator.Instance.PropertyReferenceExpression(ExpressionGenerator.Instance.PropertyReferenceExpression(null, "Decodes", ExpressionGenerator.Instance.ValueExpression(this.OriginalTableField)), "LoadedFields")
+                        , "Add"
+                        , ExpressionGenerator.Instance.ObjectInstantiation(UtilityGenerator.Instance.TypeReference(typeof(TableVisualization.OtherFieldDefinition))
+                            , ExpressionGenerator.Instance.ValueExpression(this.LoadedFields[i].OtherFieldName)
+                            , ExpressionGenerator.Instance.ValueExpression(this.LoadedFields[i].OriginalFieldName))));
             }
 
             return statements;
