@@ -216,7 +216,10 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
 
             string tmpSelect = _tableUtil.GetCommandTextAndParameters(out dbParameters, includeCurrent ? MoveTo.NextIncludeCurrent : MoveTo.Next, _tableUtil.MakeFieldListNoNull(GeneratedFieldNames),
                 FieldNames, decodes, MinValues, MaxValues, RowsPerPage, "§§§_TABLE_§§§", tmpWh);
-            ValorizeParameters(dbParameters, MaxValues, includeCurrent);
+            if (includeCurrent)
+            {
+                ReturnRefreshedParameters(dbParameters);
+            }
 
             // devo ri-ordinare la riga del valore
             tmpSelect = PostArrangeSelect(tmpSelect, strSelectTemp, false, primaryKeys);
@@ -249,7 +252,10 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
 
             string tmpSelect = _tableUtil.GetCommandTextAndParameters(out parameters, includeCurrent ? MoveTo.PreviousIncludeCurrent : MoveTo.Previous, _tableUtil.MakeFieldListNoNull(GeneratedFieldNames), FieldNames, decodes,
                 MinValues, MaxValues, RowsPerPage, "§§§_TABLE_§§§", tmpWh);
-            ValorizeParameters(parameters, MinValues, includeCurrent);
+            if (includeCurrent)
+            {
+                ReturnRefreshedParameters(parameters);
+            }
 
             //devo ri-ordinare la riga del valore
             tmpSelect = PostArrangeSelect(tmpSelect, strSelectTemp, false, primaryKeys);
