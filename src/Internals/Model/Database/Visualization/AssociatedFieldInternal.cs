@@ -80,8 +80,8 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
 
         /// <summary>
         /// Emits new AssociatedField().Create(originalField, table, descriptionFields,
-        /// selectExpression, valueField). When the database converts names to upper case, every argument is
-        /// upper-cased so it matches the stored names.
+        /// selectExpression, valueField). When the database converts names to upper case, every
+        /// argument is upper-cased so it matches the stored names.
         /// </summary>
         internal CodeMethodInvokeExpression CreateAssociatedFieldInternal()
         {
