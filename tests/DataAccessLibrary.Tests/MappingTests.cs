@@ -114,6 +114,15 @@ namespace DataAccessLibrary.Tests
             Assert.Equal("Ann", read.Name);
             Assert.Equal(new[] { "Main 1", "Rome" }, new[] { read.Address.Street, read.Address.City });
             Assert.Equal(new[] { "pen 2 1.50 True", "ink 1 0.00 False" }, read.Orders.Select(order => order.Product + " " + order.Quantity + " " + order.Price.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + order.Paid));
+
+            // Longer strings grow the column to the next step of 25 above their length.
+            foreach (string name in new[] { new string('n', 60), "a reading lamp with a long brass arm, 40" })
+            {
+                keys = merge.ProcessTableGivenNames(new ShopCustomer { Name = name }, typeof(ShopCustomer), false);
+                Assert.Equal(name, ((ShopCustomer)merge.CreateAndValorizeTargetObject(merge, typeof(ShopCustomer), "ShopCustomer",
+                    new[] { WritableTuplet<string, Type>.Create("ShopCustomer_ID", typeof(int)) }, keys[0].Item2)).Name);
+            }
+            Assert.Equal(75, ScalarUtility.Instance.GetScalar<int>("select CHARACTER_MAXIMUM_LENGTH from INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = 'ShopCustomer' and COLUMN_NAME = 'Name'"));
         }
 
         [Fact]

@@ -1574,12 +1574,13 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 				{
 					if (values.ContainsKey (key) && values[key] != null && values[key] != DBNull.Value)
 					{
-						if ((dataRow.Table.Columns[key].DataType == typeof (string) && DbConvert.Instance.ToString (values[key]).Length > dataRow.Table.Columns[key].MaxLength) || 
-							(dataRow.Table.Columns[key].DataType == typeof (byte[]) && ((byte[]) values[key]).Length > dataRow.Table.Columns[key].MaxLength))
+						if (dataRow.Table.Columns[key].MaxLength >= 0 && ((dataRow.Table.Columns[key].DataType == typeof (string) && DbConvert.Instance.ToString (values[key]).Length > dataRow.Table.Columns[key].MaxLength) || 
+							(dataRow.Table.Columns[key].DataType == typeof (byte[]) && ((byte[]) values[key]).Length > dataRow.Table.Columns[key].MaxLength)))
 						{
 							// Widens the DataTable column before the value is assigned, because
-							// setting a string longer than MaxLength on a DataRow throws. The
-							// matching ALTER statement is only appended to the buffer.
+							// setting a string longer than MaxLength on a DataRow throws. A
+							// MaxLength of -1 sets no limit. The matching ALTER statement is only
+							// appended to the buffer.
 							string strSqlT = EnsureFieldSize (values, tableName, dataRow, key);
 							SqlBufferField.Append (strSqlT);
 						}
@@ -1641,9 +1642,15 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 						// exactly 50.
 						int columnSize = (((string) value).Length / StringSizeProperty + 1) * StringSizeProperty;
 						string strSqlT = SetUtility.Instance.AlterColumnSize (tableName, fieldNames[i], typeof (string), columnSize);
-						// The ALTER statement is only buffered here, never executed, so it takes
-						// effect only when the buffer is run.
-						SqlBufferField.Append (strSqlT);
+						// Run at once, the ALTER also drops the cached schema, so the next value
+						// is compared with the grown size.
+						if (CreateImmediatlyField)
+						{
+							SetUtility.Instance.SetData (strSqlT);
+							SchemaUtility.Instance.Clear ();
+						}
+						else
+							SqlBufferField.Append (strSqlT);
 					}
 				}
 			}
