@@ -13,6 +13,7 @@ namespace DataAccessLibrary.Tests
     {
         public string Label;
         public int Size;
+        public SerialPart Next;
     }
 
     public enum SerialKind { Plain, Fancy }
@@ -27,6 +28,7 @@ namespace DataAccessLibrary.Tests
         public List<string> Tags = new List<string>();
         public Dictionary<string, int> Scores = new Dictionary<string, int>();
         public SerialPart Part;
+        public List<SerialPart> Spares = new List<SerialPart>();
     }
 
     public class SerializationTests
@@ -44,8 +46,9 @@ namespace DataAccessLibrary.Tests
         [Fact]
         public void ObjectsAreSerializedIntoTablesAndReadBackEqual()
         {
-            var thing = new SerialThing { Number = 7, Text = "it's", When = new DateTime(2026, 1, 2, 15, 4, 5), Done = true, Kind = SerialKind.Fancy, Part = new SerialPart { Label = "p", Size = 3 } };
+            var thing = new SerialThing { Number = 7, Text = "it's", When = new DateTime(2026, 1, 2, 15, 4, 5), Done = true, Kind = SerialKind.Fancy, Part = new SerialPart { Label = "p", Size = 3, Next = new SerialPart { Label = "q", Next = new SerialPart { Label = "r" } } } };
             thing.Tags.AddRange(new[] { "a", "b" });
+            thing.Spares.AddRange(new[] { new SerialPart { Label = "s1" }, new SerialPart { Label = "s2" }, new SerialPart { Label = "s3" } });
             thing.Scores["x"] = 1;
             thing.Scores["y"] = 2;
 
@@ -57,12 +60,15 @@ namespace DataAccessLibrary.Tests
             Assert.Equal(new object[] { 7, "it's", thing.When, true, SerialKind.Fancy }, new object[] { read.Number, read.Text, read.When, read.Done, read.Kind });
             Assert.Equal(thing.Tags, read.Tags);
             Assert.Equal(thing.Scores, read.Scores);
-            Assert.Equal(new object[] { "p", 3 }, new object[] { read.Part.Label, read.Part.Size });
+            Assert.Equal(new object[] { "p", 3, "q", "r" }, new object[] { read.Part.Label, read.Part.Size, read.Part.Next.Label, read.Part.Next.Next.Label });
+            // Objects of one type stored in one call get the ids 1, 2, 3.
+            Assert.Equal(new[] { "s1 1", "s2 2", "s3 3" }, DataTableUtility.Instance.GetDataTableFromSelect("select Ser_LabelString, Ser_Id from Ser_SerialPartValue")
+                .Rows.Cast<System.Data.DataRow>().Select(row => row[0] + " " + row[1]).OrderBy(label => label));
 
 
             // A second object goes into the same tables under an id of its own; a nested reference
             // that is null is stored as NULL and read back as null.
-            var other = new SerialThing { Number = 8, Text = "second", Tags = { "c" }, Scores = { { "z", 3 } } };
+            var other = new SerialThing { Number = 8, Text = "second", Tags = { "c" }, Scores = { { "z", 3 } }, Spares = { new SerialPart { Label = "s4", Next = new SerialPart { Label = "q2", Next = new SerialPart { Label = "r2" } } } } };
             int otherId = ClassSerializer.Instance.SerializeToDatabase(other, "thing", out string otherTable);
             Assert.Equal(table, otherTable);
             Assert.NotEqual(id, otherId);
@@ -70,6 +76,10 @@ namespace DataAccessLibrary.Tests
             Assert.Equal(new object[] { 8, "second", null }, new object[] { read.Number, read.Text, read.Part });
             Assert.Equal(other.Tags, read.Tags);
             Assert.Equal(other.Scores, read.Scores);
+            Assert.Equal(new[] { "s4", "q2", "r2" }, new[] { read.Spares[0].Label, read.Spares[0].Next.Label, read.Spares[0].Next.Next.Label });
+            // Ids go on from the stored ones, also along a chain whose ids are taken before its rows are written.
+            Assert.Equal(new[] { 4, 3, 4 }, new[] { "Value where Ser_LabelString = 's4'", "NextSerialPart where Ser_LabelString = 'q2'", "NextSerialPart where Ser_LabelString = 'r2'" }
+                .Select(part => ScalarUtility.Instance.GetScalar<int>("select Ser_Id from Ser_SerialPart" + part)));
             Assert.Equal(thing.Tags, ((SerialThing)ClassSerializer.Instance.DeserializeFromDatabase(id, typeof(SerialThing), table)).Tags);
         }
 
@@ -85,7 +95,7 @@ namespace DataAccessLibrary.Tests
             // and dictionaries are no nested tables here. A short object name is taken too.
             ddl = ClassSerializer.Instance.BuildCreateTable(typeof(SerialThing), "kid", new List<string>(), true, null, "Ser_SerialThingkid");
             Assert.DoesNotContain("_items", ddl);
-            foreach (string statement in ddl.Split(';').Where(statement => statement.Trim() != "").OrderBy(statement => statement.Contains("FOREIGN KEY")))
+            foreach (string statement in ddl.Split(';').Where(statement => statement.Trim() != ""))
                 SetUtility.Instance.SetData(statement);
             Assert.Equal("Ser_SerialPartkid", ScalarUtility.Instance.GetScalar<string>("select u.TABLE_NAME from INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS r join INFORMATION_SCHEMA.TABLE_CONSTRAINTS t on t.CONSTRAINT_NAME = r.CONSTRAINT_NAME join INFORMATION_SCHEMA.TABLE_CONSTRAINTS u on u.CONSTRAINT_NAME = r.UNIQUE_CONSTRAINT_NAME where t.TABLE_NAME = 'Ser_SerialThingkid'"));
         }

@@ -66,6 +66,7 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
                     }
                     stream.WriteLine(lstr);
                 }
+                dataReader.Close();
                 stream.Close();
                 memStream.Close();
                 // Only the written bytes are read. Non-ASCII characters become "?".

@@ -99,6 +99,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
              }
 
              var strRet = "";
+             var strFk = "";
 
              // The name is marked as done before its fields are read, so a recursive call for the
              // same table returns at once.
@@ -176,10 +177,10 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 						 tft[i + 1].FieldName = newOjectName + "Id_" + tft[i + 1].FieldName.Substring(tmpPrefix.Length);
    
 						// No foreign key is emitted from GenericCollection rows to their item
-						// tables. The column refers to the child table's key.
+						// tables. The column refers to the child table's key, once this table exists.
 						if (typeToSerialize != typeof(GenericCollection))
 						{
-							strRet += new DdlUtility().BuildForeignKey(tableNameTmp, tft[i + 1].FieldName, realTableName, newOjectName + "Id") + new DdlUtility().StatementSeparator + "\n";
+							strFk += "\n" + new DdlUtility().BuildForeignKey(tableNameTmp, tft[i + 1].FieldName, realTableName, newOjectName + "Id") + new DdlUtility().StatementSeparator;
 						}
 
                      }
@@ -211,10 +212,10 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
              string tableName = tableNamePar;
 
-             // The primary key is emitted after the CREATE TABLE, and child DDL comes before both,
-             // so child tables exist before anything refers to them.
+             // The primary key is emitted after the CREATE TABLE, child DDL comes before both and
+             // the foreign keys to the children after them, so every table a statement refers to exists.
              return strRet + new DdlUtility().BuildCreateStatement(tableName, tft) + new DdlUtility().StatementSeparator + "\n\n"
-                 + new DdlUtility().BuildPrimaryKey(tableNameTmp, $"{tmpPrefix}Id") + new DdlUtility().StatementSeparator;
+                 + new DdlUtility().BuildPrimaryKey(tableNameTmp, $"{tmpPrefix}Id") + new DdlUtility().StatementSeparator + strFk;
          }
 
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
+using System.Linq;
 using System.Data.Common;
 using System.Reflection;
 using System.Text;
@@ -547,9 +548,9 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
         /// <summary>
         /// Gives each object a per-table id that stays the same once assigned. A new id is one more
         /// than the number of objects of the same runtime type already registered for the table,
-        /// counted on from the highest id the table already holds; with two Foo objects registered
-        /// in an empty table, the third gets 3. Lookup uses the object's Equals and GetHashCode, so
-        /// equal values share one id.
+        /// and above the highest id the table holds or this memory has given; with two Foo objects
+        /// registered in an empty table, the third gets 3. Lookup uses the object's Equals and
+        /// GetHashCode, so equal values share one id.
         /// </summary>
         internal int GetNextObjectSerializationIdInternal(object objectToSerialize,
                                                           string tableName)
@@ -582,10 +583,12 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
                     settingId = result + 1;
                 }
-                // Ids go on from those that earlier calls stored in the table.
+                // Ids go on from those that earlier calls stored in the table and from those
+                // given here to objects whose rows are not written yet.
                 if (SchemaUtility.Instance.CheckTableExistance(tableName))
                 {
-                    settingId += Math.Max(0, DbConvert.Instance.ToInt32(ScalarUtility.Instance.GetScalar<object>("SELECT MAX(" + tableName.Substring(0, 4) + "Id) FROM " + tableName)));
+                    settingId = Math.Max(settingId, 1 + Math.Max(ObjectSerializer.Instance.SerializedId[tableName].Values.DefaultIfEmpty(0).Max(),
+                        DbConvert.Instance.ToInt32(ScalarUtility.Instance.GetScalar<object>("SELECT MAX(" + tableName.Substring(0, 4) + "Id) FROM " + tableName))));
                 }
 
                 ObjectSerializer.Instance.SerializedId[tableName].Add(objectToSerialize,
