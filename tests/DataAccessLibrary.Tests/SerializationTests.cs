@@ -81,6 +81,13 @@ namespace DataAccessLibrary.Tests
             Assert.Equal(new[] { 4, 3, 4 }, new[] { "Value where Ser_LabelString = 's4'", "NextSerialPart where Ser_LabelString = 'q2'", "NextSerialPart where Ser_LabelString = 'r2'" }
                 .Select(part => ScalarUtility.Instance.GetScalar<int>("select Ser_Id from Ser_SerialPart" + part)));
             Assert.Equal(thing.Tags, ((SerialThing)ClassSerializer.Instance.DeserializeFromDatabase(id, typeof(SerialThing), table)).Tags);
+
+            // Empty lists stored after lists with items read back empty, and later lists go on after them.
+            foreach (var next in new[] { new SerialThing { Number = 9 }, new SerialThing { Number = 10, Spares = { new SerialPart { Label = "s5" } } } })
+            {
+                read = (SerialThing)ClassSerializer.Instance.DeserializeFromDatabase(ClassSerializer.Instance.SerializeToDatabase(next, "thing", out _), typeof(SerialThing), table);
+                Assert.Equal(new object[] { next.Number, next.Tags.Count, string.Join(",", next.Spares.Select(part => part.Label)) }, new object[] { read.Number, read.Tags.Count, string.Join(",", read.Spares.Select(part => part.Label)) });
+            }
         }
 
         [Fact]

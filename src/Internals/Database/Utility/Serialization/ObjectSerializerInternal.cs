@@ -583,12 +583,14 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
                     settingId = result + 1;
                 }
-                // Ids go on from those that earlier calls stored in the table and from those
-                // given here to objects whose rows are not written yet.
+                // Ids go on from those that earlier calls stored in the table, or in a list's
+                // "Ids" table, which also holds empty lists, and from those given here to objects
+                // whose rows are not written yet.
                 if (SchemaUtility.Instance.CheckTableExistance(tableName))
                 {
+                    string idTable = SchemaUtility.Instance.CheckTableExistance(tableName + "Ids") ? tableName + "Ids" : tableName;
                     settingId = Math.Max(settingId, 1 + Math.Max(ObjectSerializer.Instance.SerializedId[tableName].Values.DefaultIfEmpty(0).Max(),
-                        DbConvert.Instance.ToInt32(ScalarUtility.Instance.GetScalar<object>("SELECT MAX(" + tableName.Substring(0, 4) + "Id) FROM " + tableName))));
+                        DbConvert.Instance.ToInt32(ScalarUtility.Instance.GetScalar<object>("SELECT MAX(" + tableName.Substring(0, 4) + "Id) FROM " + idTable))));
                 }
 
                 ObjectSerializer.Instance.SerializedId[tableName].Add(objectToSerialize,
@@ -932,7 +934,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 {
 
                     // An empty list still creates its tables with object-typed items. It writes
-                    // only a -1 row in "Ids", once per table, which a parent can reference.
+                    // only its own row in "Ids", which its parent references.
                     listFields = BuildHelper.Instance.BuildDatabaseCollection(originalTableName, "Item" + objectName, typeof(object), out nullable);
                     listFieldsIds = BuildHelper.Instance.BuildDatabaseCollectionIds(originalTableName + "Ids");
                     if (!serializedTables.Contains(originalTableName))
@@ -953,10 +955,8 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                     }
                     serializedTables.Add(originalTableName);
 
-                    if (DbConvert.Instance.ToInt32(ScalarUtility.Instance.GetScalar<object>("SELECT COUNT(*) FROM " + originalTableName + "Ids WHERE " + listFields[0].FieldName + "=-1")) == 0)
-                    {
-                        SetUtility.Instance.SetData("INSERT INTO " + originalTableName + "Ids VALUES ( -1)");
-                    }
+                    DbParameter idParameter = ParameterUtility.Instance.GetParameter<DbParameter>(listFieldsIds[0].FieldName, DbType.Int32, ObjectSerializer.Instance.GetNextObjectSerializationId(objectToSerialize, originalTableName));
+                    SetUtility.Instance.SetData("INSERT INTO " + originalTableName + "Ids VALUES (" + idParameter.ParameterName + ")", idParameter);
                     ObjectSerializer.Instance.SerializedObjects.Add(objectToSerialize);
                 }
                 serialized = ObjectSerializer.Instance.GetNextObjectSerializationId(objectToSerialize, originalTableName);
