@@ -29,6 +29,8 @@ namespace DataAccessLibrary.Tests
         public Dictionary<string, int> Scores = new Dictionary<string, int>();
         public SerialPart Part;
         public List<SerialPart> Spares = new List<SerialPart>();
+        public int? Rank;
+        public Dictionary<string, string> Notes = new Dictionary<string, string>();
     }
 
     public class SerializationTests
@@ -46,7 +48,7 @@ namespace DataAccessLibrary.Tests
         [Fact]
         public void ObjectsAreSerializedIntoTablesAndReadBackEqual()
         {
-            var thing = new SerialThing { Number = 7, Text = "it's", When = new DateTime(2026, 1, 2, 15, 4, 5), Done = true, Kind = SerialKind.Fancy, Part = new SerialPart { Label = "p", Size = 3, Next = new SerialPart { Label = "q", Next = new SerialPart { Label = "r" } } } };
+            var thing = new SerialThing { Number = 7, Rank = 5, Notes = { { "b", "x" } }, Text = "it's", When = new DateTime(2026, 1, 2, 15, 4, 5), Done = true, Kind = SerialKind.Fancy, Part = new SerialPart { Label = "p", Size = 3, Next = new SerialPart { Label = "q", Next = new SerialPart { Label = "r" } } } };
             thing.Tags.AddRange(new[] { "a", "b" });
             thing.Spares.AddRange(new[] { new SerialPart { Label = "s1" }, new SerialPart { Label = "s2" }, new SerialPart { Label = "s3" } });
             thing.Scores["x"] = 1;
@@ -60,6 +62,7 @@ namespace DataAccessLibrary.Tests
             Assert.Equal(new object[] { 7, "it's", thing.When, true, SerialKind.Fancy }, new object[] { read.Number, read.Text, read.When, read.Done, read.Kind });
             Assert.Equal(thing.Tags, read.Tags);
             Assert.Equal(thing.Scores, read.Scores);
+            Assert.Equal(new object[] { 5, "x" }, new object[] { read.Rank, read.Notes["b"] });
             Assert.Equal(new object[] { "p", 3, "q", "r" }, new object[] { read.Part.Label, read.Part.Size, read.Part.Next.Label, read.Part.Next.Next.Label });
             // Objects of one type stored in one call get the ids 1, 2, 3.
             Assert.Equal(new[] { "s1 1", "s2 2", "s3 3" }, DataTableUtility.Instance.GetDataTableFromSelect("select Ser_LabelString, Ser_Id from Ser_SerialPartValue")
@@ -88,6 +91,9 @@ namespace DataAccessLibrary.Tests
                 read = (SerialThing)ClassSerializer.Instance.DeserializeFromDatabase(ClassSerializer.Instance.SerializeToDatabase(next, "thing", out _), typeof(SerialThing), table);
                 Assert.Equal(new object[] { next.Number, next.Tags.Count, string.Join(",", next.Spares.Select(part => part.Label)) }, new object[] { read.Number, read.Tags.Count, string.Join(",", read.Spares.Select(part => part.Label)) });
             }
+            // A dictionary whose first value is null is written too.
+            ClassSerializer.Instance.SerializeToDatabase(new SerialThing { Number = 11, Notes = { { "a", null }, { "c", "y" } } }, "thing", out _);
+            Assert.Equal(1, ScalarUtility.Instance.GetScalar<int>("select count(*) from " + table + " where Ser_NumberInt32 = 11"));
         }
 
         [Fact]

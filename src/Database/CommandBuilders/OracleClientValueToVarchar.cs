@@ -14,12 +14,12 @@ namespace DataAccessLibrary.Database.CommandBuilders
 
         public override string GetBinaryValue(byte[] value)
         {
-            string result = "0h";
-            // Each byte becomes two uppercase hex digits after the "0h" prefix, e.g. {0x0A, 0xFF}
-            // gives "0h0AFF".
+            string result = "hextoraw('";
+            // Each byte becomes two uppercase hex digits inside hextoraw, e.g. {0x0A, 0xFF}
+            // gives "hextoraw('0AFF')".
             for (int i = 0; i < value.Length; result += value[i].ToString("X2"), i++) ;
 
-            return result;
+            return result + "')";
         }
 
         public override string GetBooleanValue(bool value)

@@ -36,12 +36,15 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
             }
 
             /// <summary>
-            /// The constructor ignores its arguments; it only hooks up PagingHelper, and callers
-            /// must set Where, WhereParameters and the order through properties.
+            /// Hooks up PagingHelper, on the definition's own table, with the order, the filter and
+            /// its parameters.
             /// </summary>
             public DataTableDefinition(Type dataTableRowType, string orderBy, string where, DbParameter[] whereParameters)
             {
                   Construct();
+                  PagingHelper.OrderBy = orderBy;
+                  Where = where;
+                  WhereParameters = whereParameters;
             }
 
             public DataTableDefinition(Type rigaTabella, string where, DbParameter[] whereParameters)

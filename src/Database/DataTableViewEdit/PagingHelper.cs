@@ -638,21 +638,21 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
         }
 
         /// <summary>
-        /// The SQL and parameters are cached in session under the type name plus Where; a cached
+        /// The SQL and parameters are cached in session under the type name, table and Where; a cached
         /// entry is reused with its parameter values refreshed from DataCommonArea. A change that
-        /// alters the SQL for the same Where will not be seen until those session entries are
+        /// alters the SQL for the same table and Where will not be seen until those session entries are
         /// cleared.
         /// </summary>
         public string MoveCurrentCore(out DbParameter[] parameters, string[] primaryKeys, Dictionary<string, AssociatedField> decodes)
         {
             // meccanismo che evita l'esecuzione del codice se già eseguito
-            if (PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveCurrentCore" + Where] != null)
+            if (PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveCurrentCore" + TableName + Where] != null)
             {
                 parameters = ParameterUtility.Instance.RefreshParameters(
-                    (DbParameter[])PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveCurrentCoreParameters" + Where]);
+                    (DbParameter[])PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveCurrentCoreParameters" + TableName + Where]);
                 ReturnRefreshedParameters(parameters);
 
-                return (string)PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveCurrentCore" + Where];
+                return (string)PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveCurrentCore" + TableName + Where];
             }
 
             string strSelectTemp;
@@ -672,8 +672,8 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
 
             tmpSelect = tmpSelect.Replace("§§§_TABLE_§§§", "BASE_SQL_TABLE");
             // carico la variabile di sessione con la stringa creata
-            PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveCurrentCore" + Where] = tmpSelect;
-            PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveCurrentCoreParameters" + Where] = parameters;
+            PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveCurrentCore" + TableName + Where] = tmpSelect;
+            PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveCurrentCoreParameters" + TableName + Where] = parameters;
 
             return tmpSelect;
         }

@@ -17,11 +17,8 @@ namespace DataAccessLibrary.Database.DataUtility
 
         public void ConvertExcelToCsv(string xlsFile, string workSheetName, string csvFileName)
         {
-            // CreateText overwrites any existing file. The writer is not closed if the conversion
-            // throws.
-            StreamWriter wText1 = File.CreateText(csvFileName);
-            wText1.Write(CsvExporterInternal.Instance.ConvertExcelToCsv(xlsFile, workSheetName));
-            wText1.Close();
+            // Any existing file is overwritten, and only once the conversion has succeeded.
+            File.WriteAllText(csvFileName, CsvExporterInternal.Instance.ConvertExcelToCsv(xlsFile, workSheetName));
         }
 
         public void DoExport(string fileName, string sqlSelect, params DbParameter[] parameters)

@@ -214,7 +214,7 @@ namespace DataAccessLibrary.Database.ForeignKeys
                         sourceType, namesToExcludeInPrefixes, command, fileName, (bool) useExportOrder,
                         mergeTableFromObjectTablesCreated,
                         mergeTableFromObject, tableOrderDiscovered, out firstMapping, keyValues,
-                        mergeTableFromObject.UsePrefix, mergeTableFromObject.UseProperties);
+                        mergeTableFromObject?.UsePrefix ?? false, mergeTableFromObject?.UseProperties ?? false);
                 }
                 else
                 {
@@ -308,10 +308,12 @@ namespace DataAccessLibrary.Database.ForeignKeys
         {
             bool doMore;
             string initialTargetTableTypeName = targetTableTypeName;
+            // Tables that point at each other stop the climb at the first name seen again.
+            var visited = new HashSet<string> { targetTableTypeName };
             do
             {
                 doMore = DiscoverIfIsPointed(mappings, ref targetTableTypeName, tables);
-            } while (doMore);
+            } while (doMore && visited.Add(targetTableTypeName));
             if (initialTargetTableTypeName != targetTableTypeName)
             {
                 if (mappings.ContainsKey(targetTableTypeName))
@@ -440,14 +442,21 @@ namespace DataAccessLibrary.Database.ForeignKeys
                 return;
             }
             m_TypesInProcessing.Push(sourceTypeName);
-            string tableName = mapping.TableName;
-            if (SchemaUtility.Instance.CheckTableExistance(tableName))
+            // The name leaves the stack whatever happens, or the session would skip its type.
+            try
             {
-                tables.Add(WritableTuplet<string, string[]>.Create(tableName, SchemaUtility.Instance.Metadata[tableName].
-                    PrimaryKeys));
+                string tableName = mapping.TableName;
+                if (SchemaUtility.Instance.CheckTableExistance(tableName))
+                {
+                    tables.Add(WritableTuplet<string, string[]>.Create(tableName, SchemaUtility.Instance.Metadata[tableName].
+                        PrimaryKeys));
+                }
+                tableMappingsType.Remove(mapping.SourceType.Name);
             }
-            tableMappingsType.Remove(mapping.SourceType.Name);
-            m_TypesInProcessing.Pop();
+            finally
+            {
+                m_TypesInProcessing.Pop();
+            }
         }
 
         private void ProcessMappingWithForeignKeys(TableMapping mapping, List<WritableTuplet<string, string[]>> tables,
@@ -459,22 +468,28 @@ namespace DataAccessLibrary.Database.ForeignKeys
                 return;
             }
             m_TypesInProcessing.Push(sourceTypeName);
-            foreach (ForeignKeyDefinition def in mapping.ForeignKeys.Values)
+            try
             {
-                string targetTableTypeName = def.TargetTableType.Name;
-                // Self-references are skipped, since following them would not change the order.
-                if (sourceTypeName == targetTableTypeName)
+                foreach (ForeignKeyDefinition def in mapping.ForeignKeys.Values)
                 {
-                    continue;
+                    string targetTableTypeName = def.TargetTableType.Name;
+                    // Self-references are skipped, since following them would not change the order.
+                    if (sourceTypeName == targetTableTypeName)
+                    {
+                        continue;
+                    }
+                    // A target that was already placed has no mapping left and is skipped.
+                    if (!tableMappingsType.ContainsKey(targetTableTypeName))
+                    {
+                        continue;
+                    }
+                    ProcessTableMapping(tableMappingsType[targetTableTypeName], tables, tableMappingsType, useExportOrder);
                 }
-                // A target that was already placed has no mapping left and is skipped.
-                if (!tableMappingsType.ContainsKey(targetTableTypeName))
-                {
-                    continue;
-                }
-                ProcessTableMapping(tableMappingsType[targetTableTypeName], tables, tableMappingsType, useExportOrder);
             }
-            m_TypesInProcessing.Pop();
+            finally
+            {
+                m_TypesInProcessing.Pop();
+            }
         }
 
         private void ProcessTableMapping(TableMapping mapping, List<WritableTuplet<string, string[]>> tables,

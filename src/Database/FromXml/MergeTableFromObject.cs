@@ -252,11 +252,11 @@ namespace DataAccessLibrary.Database.FromXml
 				{
 					whereSql += " + ";
 				}
-				// {0} is left in place for a later string.Format with the key value. Example with
-				// two referencing keys: ((select count(*) from T where A={0}) + (select count(*)
-				// from T where B={0}))=0.
-				whereSql += "(select count(*) from " + tableName + " where "
-						  + mappings[ targetType ].FindFieldNameByPropertyName( f.TargetTableTypePropertyName )
+				// {0} is left in place for a later string.Format with the key value. Each term counts
+				// the rows of a referencing table: ((select count(*) from A where T_ID={0}) +
+				// (select count(*) from B where T_ID={0}))=0.
+				whereSql += "(select count(*) from " + f.TableMappingProp.TableName + " where "
+						  + f.TableMappingProp.FindFieldNameByPropertyName( f.SourcePropertyName )
 						  + "={0})";
 			}
 			return "(" + whereSql + ")=0";
@@ -311,6 +311,7 @@ namespace DataAccessLibrary.Database.FromXml
 					// Array properties whose mapping has already been removed from mappings are
 					// skipped, so each mapping is processed at most once.
 					if( !mappings.ContainsValue( kvListProp.Value.Item2 ) ) continue;
+					var childKeyValues = new List< WritableTuplet< string, object, List< WritableTuplet< string, object > > > >();
 					foreach( var keyValue in mapping.KeyValues )
 					{
 						// The child mapping briefly holds this one key value so BuildWhere and
@@ -340,8 +341,12 @@ namespace DataAccessLibrary.Database.FromXml
 						{
 							kvListProp.Value.Item2.KeyValues.RemoveAt( 0 );
 						}
+						// Those rows are kept aside, so the next parent key is again the only value.
+						childKeyValues.AddRange( kvListProp.Value.Item2.KeyValues );
+						kvListProp.Value.Item2.KeyValues.Clear();
 						fkEnumerator.Dispose();
 					}
+					kvListProp.Value.Item2.KeyValues.AddRange( childKeyValues );
 					string targetTableTypeName = kvListProp.Key;
 					string targetTableTypeNamePlural = new MergeTableFromObjectUtility()
 							.GetListTypeName( targetTableTypeName );
@@ -461,8 +466,8 @@ namespace DataAccessLibrary.Database.FromXml
 				if( throwException
 				 && result == null )
 				{
-					// The return value of this call is not used, so it does not affect result.
-					targetMapping.FindFieldNameByPropertyNameContaining( propertyNameShorter, false );
+					// Last, a field whose name contains the shorter name.
+					result = targetMapping.FindFieldNameByPropertyNameContaining( propertyNameShorter, false );
 				}
 			}
 			if( throwException
@@ -522,7 +527,7 @@ namespace DataAccessLibrary.Database.FromXml
 			mapping.SourceSelects[ lastIndex ].Item2 += whereString;
 			object[]      parameterValues = BuildValuesFromKeyValues( mapping );
 			// Values fill the {n} placeholders of the WHERE ... in (...) list in KeyValues order.
-			DbDataReader  dataReader      = DataReaderUtility.Instance.GetDataReader( mapping.SourceSelects[ lastIndex ].Item2, parameterValues );
+			using DbDataReader dataReader = DataReaderUtility.Instance.GetDataReader( mapping.SourceSelects[ lastIndex ].Item2, parameterValues );
 			while( dataReader.Read() )
 			{
 				object keyValue = dataReader[ 0 ];

@@ -130,6 +130,9 @@ namespace DataAccessLibrary.Database.Security
                     DisplaySecurityError(ex);
                 if (reader != null && !reader.IsClosed)
                     reader.Close();
+                // Rights that could not be read show no row, and nothing is kept for the session.
+                otherTables = null;
+                return "1=0";
             }
             ret = ArrangeWhereParameters(ret);
             PageValueUtility.Instance.SessionValue["OtherTables" + tableName] = otherTables;
@@ -182,6 +185,8 @@ namespace DataAccessLibrary.Database.Security
                     DisplaySecurityError(ex);
                 if (reader != null && !reader.IsClosed)
                     reader.Close();
+                // Rights that could not be read grant nothing, and nothing is kept for the session.
+                return false;
             }
             PageValueUtility.Instance.SessionValue[action + tableName] = ret;
             return ret;
@@ -215,7 +220,7 @@ namespace DataAccessLibrary.Database.Security
                     DisplaySecurityError(ex);
                 if (reader != null && !reader.IsClosed)
                     reader.Close();
-                return true;
+                return false;
             }
             return null;
         }

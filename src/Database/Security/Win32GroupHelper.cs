@@ -23,11 +23,13 @@ namespace DataAccessLibrary.Database.Security
 			ManagementScope msc = new ManagementScope( "\\\\" + servername + "\\root\\cimv2" );
 			ObjectQuery     oq = new ObjectQuery( "SELECT * FROM Win32_GroupUser WHERE (PartComponent = \"" +
 												  "Win32_Account.Domain=\\\"" + EscapeWqlPathValue( domainName ) + "\\\",Name=\\\"" + EscapeWqlPathValue( userName ) + "\\\"" + "\" )" );
-			ManagementObjectSearcher query = new ManagementObjectSearcher( msc, oq );
+			using ManagementObjectSearcher query = new ManagementObjectSearcher( msc, oq );
+			using ManagementObjectCollection groups = query.Get();
 
-			foreach( var o in query.Get() )
+			foreach( var o in groups )
 			{
-				string path = ((ManagementObject) o)[ "GroupComponent" ].ToString();
+				using ManagementObject row = (ManagementObject) o;
+				string path = row[ "GroupComponent" ].ToString();
 				// 20 is the length of Win32_Group.Domain=" so the text left starts at the group's
 				// domain value.
 				path = path.Substring( path.LastIndexOf( "Win32_Group.Domain=\"", System.StringComparison.Ordinal ) + 20 );

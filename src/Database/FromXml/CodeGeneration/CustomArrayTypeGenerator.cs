@@ -153,8 +153,8 @@ namespace DataAccessLibrary.Database.FromXml.CodeGeneration
 
         public CompilerResults GenerateCode(CodeDomProvider codeDomProvider, CodeCompileUnit unit, string outputFileName, params Assembly[] otherAssembly)
         {
-            // Returns null on success; it returns results only when they hold errors, or whatever
-            // was there when an exception was logged.
+            // Returns null on success and the results only when they hold errors; an exception is
+            // logged and thrown.
             if (otherAssembly == null)
                 otherAssembly = new Assembly[0];
 
@@ -209,10 +209,9 @@ namespace DataAccessLibrary.Database.FromXml.CodeGeneration
             }
             catch (Exception e)
             {
-                // Exceptions are logged and not rethrown, so the caller sees null or partial
-                // results.
+                // Exceptions are logged and passed on, as null would read as a built assembly.
                 LoggerFactory.Instance.GetLogger().Error(e.ToString());
-                return compilerResults;
+                throw;
             }
         }
     }

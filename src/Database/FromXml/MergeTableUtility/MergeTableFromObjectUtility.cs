@@ -141,7 +141,7 @@ namespace DataAccessLibrary.Database.FromXml.MergeTableUtility
                 {
                     // Every clash builds a new prefix and restarts the scan from the first table,
                     // so the loop ends only when no table shares the prefix.
-                    prefix = prefix.Substring(prefix.Length - 2) + numToPatch + "_";
+                    prefix = prefix.Substring(0, prefix.Length - 2) + numToPatch + "_";
                     i = -1;
                     numToPatch++;
                 }
@@ -383,14 +383,11 @@ namespace DataAccessLibrary.Database.FromXml.MergeTableUtility
                 }
             }
 
-            int numDupSuffixes = 0;
-            while (fieldName.EndsWith(dupSuffix))
+            int numDupSuffixes = fieldName.EndsWith(dupSuffix) ? 1 : 0;
+            while (fieldName.EndsWith(dupSuffix + dupSuffix))
             {
                 numDupSuffixes++;
-                if (numDupSuffixes > 1)
-                {
-                    fieldName = fieldName.Substring(0, fieldName.Length - dupSuffix.Length); // reduce to only one dup suffix
-                }
+                fieldName = fieldName.Substring(0, fieldName.Length - dupSuffix.Length); // reduce to only one dup suffix
             }
 
             // With more than one suffix, the trailing suffix is replaced by the number of
@@ -452,14 +449,14 @@ namespace DataAccessLibrary.Database.FromXml.MergeTableUtility
 
             if (usePrefix)
             {
-                // The name must be longer than PrefixLenght, otherwise the indexer throws.
-                if (nameForPrefix[NameSuggester.Instance.PrefixLenght] == '_')
+                // A name no longer than PrefixLenght has no prefix.
+                if (nameForPrefix.Length > NameSuggester.Instance.PrefixLenght && nameForPrefix[NameSuggester.Instance.PrefixLenght] == '_')
                 {
                     prefix = nameForPrefix.Substring(0, NameSuggester.Instance.PrefixLenght);
                 }
 
                 // A name that already has a prefix and no other underscore is kept as it is.
-                if (name[NameSuggester.Instance.PrefixLenght] == '_' && !name.Substring(NameSuggester.Instance.PrefixLenght + 1).Contains("_"))
+                if (name.Length > NameSuggester.Instance.PrefixLenght && name[NameSuggester.Instance.PrefixLenght] == '_' && !name.Substring(NameSuggester.Instance.PrefixLenght + 1).Contains("_"))
                 {
                     return name;
                 }

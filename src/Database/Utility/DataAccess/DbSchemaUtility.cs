@@ -117,7 +117,18 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             // Walks the drop order backwards.
             for (int tableIndex = (restoreOrder.Count - 1); tableIndex >= 0; tableIndex += -1)
             {
-                SetUtility.Instance.SetData("DELETE FROM " + restoreOrder[tableIndex]);
+                SetUtility.Instance.SetData("DELETE FROM " + restoreOrder[tableIndex].Item1);
+            }
+            // The rows read are written back the other way round, each table under its name in the file.
+            for (int tableIndex = 0; tableIndex < restoreOrder.Count; tableIndex++)
+            {
+                foreach (DataTable importTable in importSet.Tables)
+                {
+                    if (restoreOrder[tableIndex].Item1.EndsWith(NameCleaner.Instance.PatchNamePutDelimiters(importTable.TableName)))
+                    {
+                        SaveUtility.Instance.SaveDataTable(importTable, importTable.TableName, false);
+                    }
+                }
             }
         }
 
@@ -132,9 +143,9 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             for (int tableIndex = 0; tableIndex <= tableNames.Count - 1; tableIndex++)
             {
                 string backupTableName = tableNames[tableIndex].Item1;
-                // Tables whose names end in "_BAK" are left out, and backupPresent records whether
-                // any were seen.
-                if (!backupTableName.EndsWith("_BAK"))
+                // Tables whose names end in "_BAK", delimited or not, are left out, and
+                // backupPresent records whether any were seen.
+                if (!backupTableName.EndsWith("_BAK") && !backupTableName.EndsWith("_BAK" + DataBase.Instance.EndDelimiter))
                 {
                     realTableNames.Add(tableNames[tableIndex]);
                 }
@@ -185,6 +196,11 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                     for (int tableIndex = (restoreOrder.Count - 1); tableIndex >= 0; tableIndex += -1)
                     {
                         SetUtility.Instance.SetData("DELETE FROM " + restoreOrder[tableIndex].Item1);
+                    }
+                    // The rows are copied back from each backup the other way round.
+                    for (int tableIndex = 0; tableIndex < restoreOrder.Count; tableIndex++)
+                    {
+                        SetUtility.Instance.SetData("INSERT INTO " + restoreOrder[tableIndex].Item1 + " SELECT * FROM " + NameCleaner.Instance.PatchNamePutDelimiters(restoreOrder[tableIndex].Item1 + "_BAK"));
                     }
                 }
             }

@@ -27,7 +27,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             // delimiter.
             string bracketedName = EscapeIdentifier(databaseNameToCreate, "]");
             StringBuilder scriptToBuild = new StringBuilder();
-            scriptToBuild.AppendFormat("if (select count(*) from master.sys.sysdatabases where name='{0}')>0 \n\t drop database " + DataBase.Instance.BeginDelimiter + delimitedName + DataBase.Instance.EndDelimiter+new BatchDataBaseUtility().ShortSeparatorString + "\n", literalName);
+            scriptToBuild.AppendFormat("if (select count(*) from master.sys.sysdatabases where name='{0}')>0 \n\t drop database " + DataBase.Instance.BeginDelimiter + "{1}" + DataBase.Instance.EndDelimiter+new BatchDataBaseUtility().ShortSeparatorString + "\n", literalName, delimitedName);
             scriptToBuild.Append("create database [" + bracketedName+ "]" + new BatchDataBaseUtility().ShortSeparatorString);
             return scriptToBuild.ToString();
         }

@@ -17,6 +17,8 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
 
         private Thread _refreshThread ;
 
+        private Exception _refreshError;
+
         internal TreeRefresher(){}
         public void RefreshTreeGenerateFile(string pathToSave, string tableName,string nodeName,string rootName,string elementName,string idAttributeName, string idParentName)
         {
@@ -38,11 +40,15 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                     IdParentName = idParentName
                 };
                 threadToJoin = _refreshThread;
+                _refreshError = null;
                 _refreshThread.Start(ParsOfThreads);
             }
-            // Join waits without a timeout, and RefreshMain keeps retrying until it succeeds, so
-            // this can block for good if the file can never be written.
+            // Join waits until the refresh has written the file or failed; a failure is thrown here.
             threadToJoin.Join();
+            if (_refreshError != null)
+            {
+                throw _refreshError;
+            }
         }
 
         private void RefreshMain(object refreshPars) 
@@ -63,7 +69,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                     this._refreshThread = null;
                     break;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     try
                     {
@@ -72,9 +78,10 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                     catch (Exception)
                     {
                     }
-                    // Any failure retries the whole generation after a second, with no limit on
-                    // the number of attempts.
-                    Thread.Sleep(1000);
+                    // A failure ends the refresh, and the callers that join it are told of it.
+                    _refreshError = ex;
+                    this._refreshThread = null;
+                    break;
                 }
             }
         }

@@ -34,7 +34,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             DbParameter par = ParameterUtility.Instance.GetParameter<DbParameter>(null, "Par", System.Data.DbType.AnsiString, parentValue);
             // The parent value is passed as a parameter, but a null parent needs "is null" because
             // "= NULL" matches no row.
-            System.Data.Common.DbDataReader rd = DataReaderUtility.Instance.GetDataReader("select " + Delimit(elementName) + ", " + Delimit(idAttributeName) + " from " + Delimit(tableName) + " where " + Delimit(idParentName) + ((parentValue == DBNull.Value) ? " is null" : "=" + par.ParameterName), par);
+            using System.Data.Common.DbDataReader rd = DataReaderUtility.Instance.GetDataReader("select " + Delimit(elementName) + ", " + Delimit(idAttributeName) + " from " + Delimit(tableName) + " where " + Delimit(idParentName) + ((parentValue == DBNull.Value) ? " is null" : "=" + par.ParameterName), par);
             string retVal = "";
             // Spaces are removed so the column names can serve as XML attribute names; the rows
             // are still read with the original names.
@@ -42,7 +42,8 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             string elementName2 = elementName.Replace(" ", "");    
             
             // Each row recurses while its reader is still open, so one reader stays open for every
-            // level of depth; a cycle in the parent ids never ends.
+            // level of depth, and each is closed when its level ends or fails; a cycle in the
+            // parent ids never ends.
             while (rd.Read())
             {
                 retVal += "<" + nodeName + " " + elementName2 + "=\"" + SecurityElement.Escape(DbConvert.Instance.ToString(rd[elementName])) + "\" " + idAttributeName2 + "=\"" + SecurityElement.Escape(DbConvert.Instance.ToString(rd[idAttributeName])) + "\" >" 

@@ -54,7 +54,7 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
                 stream = new StreamWriter(memStream);
                 // Closing brackets are removed from the sheet name so it cannot end the bracketed
                 // identifier early; a null name gives "[]".
-                DbDataReader dataReader = DataReaderUtility.Instance.GetDataReader(@"SELECT * FROM [" + (worksheetName ?? string.Empty).Replace("]", string.Empty) + "]");
+                using DbDataReader dataReader = DataReaderUtility.Instance.GetDataReader(@"SELECT * FROM [" + (worksheetName ?? string.Empty).Replace("]", string.Empty) + "]");
                 while (dataReader.Read())
                 {
                     string lstr = "";
@@ -100,8 +100,7 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
         {
             try
             {
-                // If the query fails, the catch closes the writer and the exception is not passed
-                // on to the caller.
+                // If the query fails, the catch closes the writer and passes the exception on.
                 DbDataReader dataReader = DataReaderUtility.Instance.GetDataReaderWithDbParameters(sqlSelect, parameters);
                 DoExportToStreamInternal(putColumnNames, putColumnSeparators, columnLengths, outputFileStream, dataReader);
             }
@@ -118,6 +117,7 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
                         System.Diagnostics.Trace.Write(e);
                     }
                 }
+                throw;
             }
         }
 
@@ -134,6 +134,7 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
                 {
                     outputFileStream.Close();
                 }
+                throw;
             }
         }
 
@@ -200,7 +201,8 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
 
                 outputFileStream.WriteLine();
             }
-            // The writer is closed here, so callers must not use it after the export.
+            // The reader and the writer are closed here, so callers must not use them after the export.
+            dataReader.Close();
             outputFileStream.Close();
         }
     }

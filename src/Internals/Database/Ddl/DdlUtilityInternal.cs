@@ -42,15 +42,19 @@ namespace DataAccessLibrary.Internals.Database.Ddl
             // patching.
             var foreignKeyName = "FK_" + RemoveNamePrefix(tableName) + RemoveNamePrefix(sourceField) +
                                  RemoveNamePrefix(targetTableName) + RemoveNamePrefix(targetTableField);
+            var tableName2 = RemoveNamePrefix(tableName);
+            var sourceField2 = RemoveNamePrefix(sourceField);
             var targetTableName2 = RemoveNamePrefix(targetTableName);
             var targetTableField2 = RemoveNamePrefix(targetTableField);
             DataBase.Instance.PatchIdentifier(ref foreignKeyName, 3, true);
+            DataBase.Instance.PatchIdentifier(ref tableName2, 0, false);
+            DataBase.Instance.PatchIdentifier(ref sourceField2, 0, false);
             DataBase.Instance.PatchIdentifier(ref targetTableName2, 0, false);
             DataBase.Instance.PatchIdentifier(ref targetTableField2, 0, false);
 
-            // The source table and field get only prefix stripping, with no PatchIdentifier call.
-            var result = "ALTER TABLE " + RemoveNamePrefix(tableName) + " ADD CONSTRAINT " + foreignKeyName +
-                         " FOREIGN KEY (" + RemoveNamePrefix(sourceField) +
+            // The source table and field are stripped and patched as the target ones are.
+            var result = "ALTER TABLE " + tableName2 + " ADD CONSTRAINT " + foreignKeyName +
+                         " FOREIGN KEY (" + sourceField2 +
                          ") REFERENCES " + targetTableName2 + "(" + targetTableField2 + ")";
 
             return result;
@@ -86,8 +90,13 @@ namespace DataAccessLibrary.Internals.Database.Ddl
 
             DataBase.Instance.PatchIdentifier(ref uniqueKeyName, 3, false);
 
-            var uniqueKeyColumns = RemoveNamePrefix(primaryKeyColumns);
-            DataBase.Instance.PatchIdentifier(ref uniqueKeyColumns, 0, false);
+            // Each column is stripped and patched on its own.
+            var uniqueKeyColumns = string.Join(", ", Array.ConvertAll(primaryKeyColumns.Split(new[] { ", " }, StringSplitOptions.None), column =>
+            {
+                var column2 = RemoveNamePrefix(column);
+                DataBase.Instance.PatchIdentifier(ref column2, 0, false);
+                return column2;
+            }));
             var result = "ALTER TABLE " + tableName2 + " ADD CONSTRAINT " + uniqueKeyName + " UNIQUE (" + uniqueKeyColumns +
                          ")";
             return result;

@@ -109,7 +109,7 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
         /// </summary>
         internal WritableTuplet<string, string>[] GetForeignKeysReferencingTableInternal(string tableName)
         {
-            var reader =
+            using var reader =
                 DataReaderUtility.Instance.GetDataReader(
                     SqlSelectsField[DataBase.Instance.ProviderName]
                         .SelectForeignKeysReferencingTable,
@@ -331,7 +331,7 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
                     "SELECT CONSTRAINT_SCHEMA+'.'+CONSTRAINT_NAME FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS where (CONSTRAINT_TYPE='Primary Key' or CONSTRAINT_TYPE='UNIQUE') and TABLE_SCHEMA+'.'+TABLE_NAME={0}",
                     "SELECT b.TABLE_SCHEMA+'.'+b.TABLE_NAME  FROM INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS a join INFORMATION_SCHEMA.TABLE_CONSTRAINTS b on a.CONSTRAINT_SCHEMA+'.'+ a.CONSTRAINT_NAME=b.CONSTRAINT_SCHEMA+'.'+b.CONSTRAINT_NAME where a.UNIQUE_CONSTRAINT_SCHEMA+'.'+ a.UNIQUE_CONSTRAINT_NAME={0}",
                     "SELECT TABLE_SCHEMA+'.'+TABLE_NAME FROM INFORMATION_SCHEMA.TABLES where table_type='base table'",
-                    "SELECT '' + c.TABLE_SCHEMA + '.' + c.TABLE_NAME + '' FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS AS a INNER JOIN INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS AS b ON '' + b.CONSTRAINT_SCHEMA + '.' + b.CONSTRAINT_NAME + '' = '' + a.CONSTRAINT_SCHEMA + '.' + a.CONSTRAINT_NAME + '' INNER JOIN INFORMATION_SCHEMA.TABLE_CONSTRAINTS AS c ON '' + b.UNIQUE_CONSTRAINT_SCHEMA + '.' + b.UNIQUE_CONSTRAINT_NAME + '' = '' + c.CONSTRAINT_SCHEMA + '.' + c.CONSTRAINT_NAME + '' WHERE     (a.CONSTRAINT_TYPE = 'foreign key') AND ('' + a.TABLE_SCHEMA + '.' + a.TABLE_NAME + '' = {0}) AND (c.CONSTRAINT_TYPE = 'primary key' OR c.CONSTRAINT_TYPE = 'unique key')",
+                    "SELECT '' + c.TABLE_SCHEMA + '.' + c.TABLE_NAME + '' FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS AS a INNER JOIN INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS AS b ON '' + b.CONSTRAINT_SCHEMA + '.' + b.CONSTRAINT_NAME + '' = '' + a.CONSTRAINT_SCHEMA + '.' + a.CONSTRAINT_NAME + '' INNER JOIN INFORMATION_SCHEMA.TABLE_CONSTRAINTS AS c ON '' + b.UNIQUE_CONSTRAINT_SCHEMA + '.' + b.UNIQUE_CONSTRAINT_NAME + '' = '' + c.CONSTRAINT_SCHEMA + '.' + c.CONSTRAINT_NAME + '' WHERE     (a.CONSTRAINT_TYPE = 'foreign key') AND ('' + a.TABLE_SCHEMA + '.' + a.TABLE_NAME + '' = {0}) AND (c.CONSTRAINT_TYPE = 'primary key' OR c.CONSTRAINT_TYPE = 'unique')",
                     "SELECT A.ForeignKeyConstraint, A.UniqueConstraint FROM (SELECT '' + CONSTRAINT_SCHEMA + '.' + CONSTRAINT_NAME + '' AS ForeignKeyConstraint, '' + UNIQUE_CONSTRAINT_SCHEMA + '.' + UNIQUE_CONSTRAINT_NAME + '' AS UniqueConstraint FROM INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS) AS A INNER JOIN (SELECT '' + CONSTRAINT_SCHEMA + '.' + CONSTRAINT_NAME + '' AS ForeignKeyConstraint FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS WHERE (TABLE_SCHEMA + '.' + TABLE_NAME = {0})) AS b ON A.UniqueConstraint = b.ForeignKeyConstraint ",
                     "select COLUMN_NAME from INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE where CONSTRAINT_SCHEMA+'.'+CONSTRAINT_NAME={0}",
                     "select TABLE_CONSTRAINTS.TABLE_SCHEMA+'.'+TABLE_CONSTRAINTS.TABLE_NAME from INFORMATION_SCHEMA.TABLE_CONSTRAINTS where CONSTRAINT_SCHEMA+'.'+CONSTRAINT_NAME={0}",

@@ -291,7 +291,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml
                                 if (dbDataReaderChilds.Read())
                                 {
                                     ProcessPropertyOrField(localMergeTableFromObject, returnValue, name, fields, j, elementType,
-                                        dbDataReader, fieldType);
+                                        dbDataReaderChilds, fieldType);
                                 }
                                 dbDataReaderChilds.Close();
 							}
@@ -1448,7 +1448,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 					{
 						for (int j = 0; j < pkValues[0].Length; j++)
 						{
-							values.Add (DataBase.Instance.ConvertNamesToUpperCase ? primaryKeys[j].ToUpper () : primaryKeys[j], pkValues[0][j]);
+							ValuesAdd (values, primaryKeys[j], pkValues[0][j]);
 						}
 						break;
 					}
@@ -1465,7 +1465,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 					}
 					// create primaryKeyValue
 					object validColumnValue = new ValueSearcherUtility().GetMaxValue (tableName, primaryKeys[i], 
-						fieldTypes[i]);
+						fieldTypes[Array.IndexOf (fieldNames, primaryKeys[i])]);
 					int index = 0;
 					for (; index < fieldNames.Length; index++)
 					{
@@ -1735,7 +1735,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml
                                     tableMap.PropertyTableFields[1].Item2,
                                 sourceTableTypeValue);
 							List <int> primaryKeyInserted = 
-								CompletePrimaryKeyValues (tableName, fieldTypes, primaryKeys, fieldNames, 
+								CompletePrimaryKeyValues (tableName, SchemaUtility.Instance.Metadata[tableName].FieldTypes.ToArray (), primaryKeys, fieldNames, 
 								currentValues);
 							SaveToDatabase (elementType, currentValues, primaryKeyInserted, out tableName);
 						}
@@ -1884,12 +1884,13 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 					}
 					flagInserted = true;
 				}
-			}
-			else
-			{
-				if (TablesMappingsField[sourceTypeName].FindIndexByPropertyName (fieldName) >= 0)
+				else
 				{
-					fieldName = TablesMappingsField[sourceTypeName].FindFieldNameByPropertyName (fieldName);
+					// A member that is no foreign key gets its field name from the mapping.
+					if (TablesMappingsField[sourceTypeName].FindIndexByPropertyName (fieldName, false) >= 0)
+					{
+						fieldName = TablesMappingsField[sourceTypeName].FindFieldNameByPropertyName (fieldName);
+					}
 				}
 			}
 		}

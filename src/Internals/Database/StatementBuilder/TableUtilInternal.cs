@@ -310,12 +310,13 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
                 {
                     string filteredCommand = sqlCommand.CommandText;
                     sqlCommand.CommandText = DataBase.Instance.FilterCommandInternal(filteredCommand);
-                    //reset real command text for possible get of the command
-                    sqlCommand.CommandText = filteredCommand;
 
                     // CloseConnection ties the connection's life to the reader, so the caller must
                     // close the reader to release it.
-                    return sqlCommand.ExecuteReader(CommandBehavior.CloseConnection);
+                    DbDataReader reader = sqlCommand.ExecuteReader(CommandBehavior.CloseConnection);
+                    //reset real command text for possible get of the command
+                    sqlCommand.CommandText = filteredCommand;
+                    return reader;
                 }
             }
             catch (Exception error)
@@ -392,7 +393,7 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
                     fieldInfos[0] = fields[i].Substring(0, fields[i].LastIndexOf(" AS ", StringComparison.Ordinal));
                     // A "Table." prefix on the source column is removed, so only the bare column
                     // name replaces the alias.
-                    if (fieldInfos[0].Substring(0, table.Length) == table)
+                    if (fieldInfos[0].StartsWith(table + ".", StringComparison.Ordinal))
                         fieldInfos[0] = fieldInfos[0].Substring(table.Length + 1);
                     fieldInfos[1] = fields[i].Substring(fields[i].LastIndexOf(" AS ", StringComparison.Ordinal) + 4);
                     if (conditionTmp.LastIndexOf(fieldInfos[1], StringComparison.Ordinal) >= 0)

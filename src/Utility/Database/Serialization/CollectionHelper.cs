@@ -24,9 +24,9 @@ namespace DataAccessLibrary.Utility.Database.Serialization
                 // Creates the table used to store the values.
                 TableField[] tft = BuildHelper.Instance.BuildDatabaseCollection(tableName, "Value", typeof(string), out bool notRequiresSerialize);
                 DdlUtility ddlUtility = new DdlUtility();
-                string createStatement = ddlUtility.BuildCreateStatement ("Str_Strings", tft);
+                string createStatement = ddlUtility.BuildCreateStatement (tableName, tft);
 
-                new ExecuteUtility().ExecuteCreateTable(new List<string> { "Str_Strings" }, createStatement);
+                new ExecuteUtility().ExecuteCreateTable(new List<string> { tableName }, createStatement);
                 // If the key table is not defined it is time to create.
                 if (!ObjectSerializer.Instance.SerializedTypes.Contains(tableName))
                 {

@@ -97,7 +97,7 @@ namespace DataAccessLibrary.Utility.Database.Visualization
             {
                 // DescriptionFields must be set, because a null value throws on Contains. Example:
                 // "Code: cast(P.Id as varchar(10))" loses everything up to the last ": " and
-                // becomes "cast(P.Id as varchar(10))".
+                // becomes "cast(P.Id as varchar(10))", then "P.Id", whatever type it is cast to.
                 string tmp = _associatedFieldInternal.DescriptionFields;
                 if (tmp.Contains(": "))
                 {
@@ -106,7 +106,7 @@ namespace DataAccessLibrary.Utility.Database.Visualization
                 if (tmp.ToLower().Contains("cast("))
                 {
                     tmp = tmp.Substring(tmp.ToLower().IndexOf("cast(", System.StringComparison.Ordinal) + "cast(".Length);
-                    tmp = tmp.Substring(0, tmp.Length - tmp.Substring(tmp.ToLower().LastIndexOf (" as varchar", System.StringComparison.Ordinal)).Length); 
+                    tmp = tmp.Substring(0, tmp.Length - tmp.Substring(tmp.ToLower().LastIndexOf (" as ", System.StringComparison.Ordinal)).Length); 
                 }
 
                 return tmp;

@@ -154,10 +154,10 @@ namespace DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing
                 if (tablesMappings.ContainsKey(foreignKeyAttribute.TargetTableType.Name))
                 {
                     string sourceTablePropertyName2 = foreignKeyAttribute.TargetTableTypePropertyName;
-                    // Here the name is null, so GetPatchedIdentifier receives null.
+                    // Without a name in the attribute, the target property found above names it.
                     if (sourceTablePropertyName2 == null)
                     {
-                        sourceTablePropertyName2 = foreignKeyAttribute.TargetTableTypePropertyName;
+                        sourceTablePropertyName2 = targetTableTypePropertyName;
                         sourceTablePropertyName2 = new BatchDataBaseUtility().GetPatchedIdentifier(sourceTablePropertyName2, 0);
                         sourceTablePropertyName2 = new MergeTableFromObjectUtility().GetFieldNameRemovingCollision(thisTableMappingPropertyTableFields, sourceTablePropertyName2);
                         thisTableMappingPropertyTableFields.Add(new WritableTuplet<string, string, System.Data.DbType, int>(foreignKeyAttribute.SourceTypePropertyName, sourceTablePropertyName2, targetTableTypeMapping.FindFieldTypeByPropertyName(tablesMappings[foreignKeyAttribute.TargetTableType.Name].PrimaryKeyPropertyName), targetTableTypeMapping.FindFieldSizeByPropertyName(tablesMappings[foreignKeyAttribute.TargetTableType.Name].PrimaryKeyPropertyName)));

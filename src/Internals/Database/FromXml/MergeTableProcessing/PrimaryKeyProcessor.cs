@@ -66,11 +66,12 @@ namespace DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing
                             // "abc_Code" on type Order becomes "Order_Code".
                             primaryKeyPropertyName = sourceType.Name + "_" + primaryKeyPropertyName.Substring(NameSuggester.Instance.PrefixLenght + 1);
                         }
-                        if (primaryKeyPropertyName.EndsWith(NameSuggester.Instance.IdSuffix))
+                        if (primaryKeyPropertyName.EndsWith(NameSuggester.Instance.IdSuffix) && primaryKeyPropertyName.Length > NameSuggester.Instance.IdSuffix.Length)
                         {
-                            // Cuts the suffix plus the single character before it and rejoins with
-                            // "_", keeping separators consistent.
-                            primaryKeyPropertyName = primaryKeyPropertyName.Substring(0, primaryKeyPropertyName.Length - NameSuggester.Instance.IdSuffix.Length - 1) + "_" + NameSuggester.Instance.IdSuffix;
+                            // Cuts the suffix, and the separator before it if there is one, and
+                            // rejoins with "_", keeping separators consistent.
+                            string baseName = primaryKeyPropertyName.Substring(0, primaryKeyPropertyName.Length - NameSuggester.Instance.IdSuffix.Length);
+                            primaryKeyPropertyName = (char.IsLetterOrDigit(baseName[baseName.Length - 1]) ? baseName : baseName.Substring(0, baseName.Length - 1)) + "_" + NameSuggester.Instance.IdSuffix;
                         }
                     }
                     primaryKeyPropertyType = SchemaUtility.Instance.Metadata[tableName].FieldType[selectedPrimaryKeyFieldName];

@@ -133,8 +133,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
                  tft[i + 1] = new TableField { AllowNull = true };
 
-                 // A field name shorter than two characters throws in Substring here.
-                 if (fi[i].Name.Substring(0, 2) == "m_")
+                 if (fi[i].Name.StartsWith("m_"))
                  {
                      // For an "m_" field the cut is made at the first underscore, so "m_count"
                      // becomes "count" before the prefix and type name are added.
@@ -246,7 +245,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                     typeToSerialize == typeof(Enum) || typeToSerialize.IsSubclassOf(typeof(Enum)) ||
                     typeToSerialize == typeof(bool) || typeToSerialize.IsSubclassOf(typeof(bool)) ||
                     typeToSerialize == typeof(float) || typeToSerialize.IsSubclassOf(typeof(float)) ||
-                    typeToSerialize == typeof(float) || typeToSerialize.IsSubclassOf(typeof(float)) ||
+                    typeToSerialize == typeof(double) || typeToSerialize.IsSubclassOf(typeof(double)) ||
                     typeToSerialize == typeof(decimal) || typeToSerialize.IsSubclassOf(typeof(decimal)) ||
                     typeToSerialize == typeof(string) || typeToSerialize.IsSubclassOf(typeof(string)) ||
 
@@ -274,9 +273,8 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
         }
         internal string CreateForeignKeyForCollection(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet,  Type originalType, string tmpPrefixO, string tmpPrefixT, TableField[] tft  )
         {
-            // Passing a null table name relies on BuildCreateTable, which reads its first four
-            // characters.
-            strOtherRet = strOtherRet + BuildCreateTable(typeToSerialize, objectName, false, generatedTables, true, null, null);
+            // The item table is the one the foreign key below refers to.
+            strOtherRet = strOtherRet + BuildCreateTable(typeToSerialize, objectName, false, generatedTables, true, null, $"{tmpPrefixT}{typeToSerialize.ExtractName(objectName)}");
 
             ObjectSerializer.Instance.SerializedTypes.Add(originalType.ExtractFullName(objectName));
 
@@ -298,7 +296,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
         }
 
         internal string CreateForeignKeyKeys(string objectName, List<string> generatedTables, ref string strOtherRet,
-            Type originalType, string tmpPrefixT, TableField[] tft,
+            Type originalType, string tmpPrefixO, string tmpPrefixT, TableField[] tft,
             PropertyInfo keys        )
         {
             var kT = keys.PropertyType;
@@ -311,13 +309,12 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             {
                 if (keys.PropertyType.FullName != null)
                     ObjectSerializer.Instance.SerializedTypes.Add(keys.PropertyType.FullName.Replace("'", "_"));
-                // The constraint is added to the key table itself, with its reference pointing
-                // back at that same table.
-                strOtherRet += $"ALTER TABLE {tableNameKey} ADD CONSTRAINT"
+                // The dictionary table's key column refers to the key table's id.
+                strOtherRet += $"ALTER TABLE {tmpPrefixO}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
                                 + $" FK_{tft[1].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
                                 + $" ({tft[1].FieldName.Replace("'", "_")})"
                                 + $" REFERENCES {tableNameKey}"
-                                + $"({tmpPrefixT}Id){new DdlUtility().StatementSeparator}" + "\n\n";
+                                + $"({tableNameKey.Substring(0, 4)}Id){new DdlUtility().StatementSeparator}" + "\n\n";
 
                 generatedTables.Add($"{tmpPrefixT}{keys.PropertyType.Name.Replace("'", "_")}");
             }
@@ -325,7 +322,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             return tableNameKey;
         }
         internal string CreateForeignKeyValues(string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType,   
-            string tmpPrefixT, string tmpPrefixD, TableField[] tft,    
+            string tmpPrefixO, string tmpPrefixT, string tmpPrefixD, TableField[] tft,    
             PropertyInfo values  
             )
         {
@@ -338,13 +335,12 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             {
                 if (values.PropertyType.FullName != null)
                     ObjectSerializer.Instance.SerializedTypes.Add(values.PropertyType.FullName.Replace("'", "_"));
-                // The constraint name is built from column 1 while the constrained column is
-                // column 2, so tft needs at least three entries.
-                strOtherRet += $"ALTER TABLE {tableNameVal} ADD CONSTRAINT"
-                                + $" FK_{tft[1].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
+                // The dictionary table's value column, column 2, refers to the value table's id.
+                strOtherRet += $"ALTER TABLE {tmpPrefixO}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
+                                + $" FK_{tft[2].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
                                 + $" ({tft[2].FieldName.Replace("'", "_")})"
                                 + $" REFERENCES {tableNameVal}"
-                                + $"({tmpPrefixD}Id){new DdlUtility().StatementSeparator}{"\n\n"}";
+                                + $"({tableNameVal.Substring(0, 4)}Id){new DdlUtility().StatementSeparator}{"\n\n"}";
 
                 generatedTables.Add($"{tmpPrefixT}{values.PropertyType.Name.Replace("'", "_")}");
             }
@@ -366,9 +362,9 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             
              // Keys or Values typed as object get no table or key.
              if (keys.PropertyType.FullName != null && keys.PropertyType.FullName.Replace("'", "_") != "System.Object")
-                 CreateForeignKeyKeys(objectName, generatedTables, ref strOtherRet, originalType, tmpPrefixT, tft, keys);
+                 CreateForeignKeyKeys(objectName, generatedTables, ref strOtherRet, originalType, tmpPrefixO, tmpPrefixT, tft, keys);
              if (values.PropertyType.FullName != null && values.PropertyType.FullName.Replace("'", "_") != "System.Object")
-                 CreateForeignKeyValues(objectName, generatedTables, ref strOtherRet, originalType, tmpPrefixT, tmpPrefixD, tft, values);
+                 CreateForeignKeyValues(objectName, generatedTables, ref strOtherRet, originalType, tmpPrefixO, tmpPrefixT, tmpPrefixD, tft, values);
             
              return strOtherRet;
          }

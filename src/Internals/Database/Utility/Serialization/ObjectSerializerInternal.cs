@@ -137,8 +137,10 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             else
             {
                 SerializationType typeFound;
-                string valueToSerializeTypeName = fieldType.FullName;
-                if (fieldType.IsSubclassOf(typeof(System.Enum)))
+                // A nullable field holding a value is stored as its underlying type.
+                Type valueType = Nullable.GetUnderlyingType(fieldType) ?? fieldType;
+                string valueToSerializeTypeName = valueType.FullName;
+                if (valueType.IsSubclassOf(typeof(System.Enum)))
                 {
                     valueToSerializeTypeName = "System.Enum";
                 }
@@ -390,15 +392,11 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 valueEnumerator.MoveNext();
                 if (keyEnumerator.Current != null)
                 {
-                    // The element type is taken from the first entry. A later entry of a type that
-                    // cannot be assigned to it makes SetValue throw. If the first key is null,
-                    // neither array is built; if the first value is null, only the values array is
-                    // left unbuilt.
+                    // The element type is taken from the first entry, and for the values from the first
+                    // one that is not null. A later entry of a type that cannot be assigned to it
+                    // makes SetValue throw. If the first key is null, neither array is built.
                     keyElements = Array.CreateInstance(keyEnumerator.Current.GetType(), keys.Count);
-                    if (valueEnumerator.Current != null)
-                    {
-                        valueElements = Array.CreateInstance(valueEnumerator.Current.GetType(), values.Count);
-                    }
+                    valueElements = Array.CreateInstance((values.Cast<object>().FirstOrDefault(value => value != null) ?? new object()).GetType(), values.Count);
                 }
                 bool hasMore;
                 int indexer = 0;
@@ -710,7 +708,8 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 }
                 else
                 {
-                    valueType = valueElements.GetValue(0).GetType();
+                    // The array's own type, as the first value may be null.
+                    valueType = valueElements.GetType().GetElementType();
                     ObjectSerializer.Instance.ValueTypes.Add(tableName, valueType);
                 }
                 tmpPrefixV = StringHelper.PrefixFromName(SerializationUtility.ExtractInversName(valueType, "Value"), 3) + "_";
