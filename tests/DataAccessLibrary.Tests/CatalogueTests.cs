@@ -72,6 +72,15 @@ namespace DataAccessLibrary.Tests
             Assert.Equal("dbo.order_line", discoverer.GetTableHavingConstraint(foreignKey));
             Assert.Equal("order_line", discoverer.GetTableNameUsedByConstraint(foreignKey));
             Assert.Equal("dbo", discoverer.GetTableSchemaUsedByConstraint(foreignKey));
+
+            // A key to a unique column of another table orders them too, also where that table
+            // waits for a third.
+            SetUtility.Instance.SetData("create table zone (id int not null primary key, code varchar(10) unique, base_id int)");
+            SetUtility.Instance.SetData("create table area (id int not null primary key, zone_code varchar(10) references zone(code))");
+            SetUtility.Instance.SetData("create table base (id int not null primary key)");
+            SetUtility.Instance.SetData("alter table zone add constraint fk_zone_base foreign key (base_id) references base(id)");
+            export = Names(discoverer.GetTablesInRightOrderForExport());
+            Assert.True(Array.IndexOf(export, "dbo.zone") < Array.IndexOf(export, "dbo.area"));
         }
 
         [Fact]

@@ -38,6 +38,10 @@ namespace DataAccessLibrary.Tests
             string file = Path.GetTempFileName();
             CsvExporter.Instance.DoExport(false, false, new[] { 3, 4 }, file, "select id, name from export_item where id < {0} order by id", 3);
             Assert.Equal("1  plai\r\n2  a,b \r\n".Replace("\r\n", Environment.NewLine), File.ReadAllText(file));
+
+            // A query that fails reaches the caller.
+            Assert.ThrowsAny<Exception>(() => CsvExporter.Instance.DoExport(file, "select id from no_such_table", new object[0]));
+            Assert.ThrowsAny<Exception>(() => CsvExporter.Instance.DoExport(file, "select id from no_such_table", new DbParameter[0]));
         }
 
         [Fact]
@@ -69,6 +73,10 @@ namespace DataAccessLibrary.Tests
             string file = Path.GetTempFileName();
             TreeRefresher.Instance.RefreshTreeGenerateFile(file, "export_item", "node", "tree", "name", "id", "parent_id");
             Assert.Equal(xml, File.ReadAllText(file));
+
+            // A refresh that cannot be done tells its caller.
+            var missing = System.Threading.Tasks.Task.Run(() => TreeRefresher.Instance.RefreshTreeGenerateFile(file, "no_such_table", "node", "tree", "name", "id", "parent_id"));
+            Assert.NotNull(Record.Exception(() => missing.Wait(TimeSpan.FromSeconds(30))));
         }
 
         private int calls;

@@ -6,6 +6,8 @@ using System.Xml.Serialization;
 using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.DataAccess.DataBaseSchema;
 using DataAccessLibrary.Database.Batch;
+using DataAccessLibrary.Database.ForeignKeys;
+using DataAccessLibrary.Database.FromXml.TableMappings;
 using DataAccessLibrary.Database.FromXml;
 using DataAccessLibrary.Database.FromXml.Utility;
 using DataAccessLibrary.Database.ToFromDatabase;
@@ -41,6 +43,22 @@ namespace DataAccessLibrary.Tests
     {
         public string Number { get; set; }
         public ShopOrder[] Lines { get; set; }
+    }
+
+    public class Pen
+    {
+        public string Label { get; set; }
+    }
+
+    public class ShopLoopA
+    {
+        public string Name { get; set; }
+        public ShopLoopB Other { get; set; }
+    }
+
+    public class ShopLoopB
+    {
+        public ShopLoopA Back { get; set; }
     }
 
     public class MappingTests
@@ -95,6 +113,27 @@ namespace DataAccessLibrary.Tests
             var read = (ShopInvoice)merge.CreateAndValorizeTargetObject(merge, typeof(ShopInvoice), "ShopInvoice",
                 new[] { WritableTuplet<string, Type>.Create("ShopInvoice_ID", typeof(int)) }, keys[0].Item2);
             Assert.Equal(new[] { "pen 2", "ink 1" }, read.Lines.Select(order => order.Product + " " + order.Quantity));
+
+            // Prefixes: tables that share one get numbered ones, and a short type name is a prefix itself.
+            Assert.Contains("CREATE TABLE Sh0_", new MergeTableFromObject { UseProperties = true, UsePrefix = true }.BuildStatementsForDatabase(null, typeof(ShopCustomer), true));
+            Assert.Contains("CREATE TABLE Pen_Pen", new MergeTableFromObject { UseProperties = true, UsePrefix = true }.BuildStatementsForDatabase(null, typeof(Pen), true));
+
+            // Types that refer to each other are put in export order too, with a merge object of the script's own.
+            var ordered = System.Threading.Tasks.Task.Run(() =>
+            {
+                SqlCommandCreator.Instance.GenerateAndExecuteScript(WhatToDo.DoSetData, typeof(ShopLoopA), true, null, "delete from", null, null, null, out TableMapping first, new List<string>());
+                return first.TableName;
+            });
+            Assert.True(ordered.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal("ShopLoopA", ordered.Result);
+
+            // A table that is there keeps its key column, even one named just ID.
+            SetUtility.Instance.SetData("create table ShopAddress (ID int not null primary key, Street varchar(25), City varchar(25))");
+            SchemaUtility.Instance.Clear();
+            DbSchema.Instance.TablesInDatabase = null;
+            merge = new MergeTableFromObject { UseProperties = true };
+            merge.BuildStatementsForDatabase(null, typeof(ShopAddress), false);
+            Assert.Equal("ID", merge.TableMappings["ShopAddress"].FindFieldNameByPropertyName(merge.TableMappings["ShopAddress"].PrimaryKeyPropertyName));
         }
 
         [Fact]
@@ -108,6 +147,10 @@ namespace DataAccessLibrary.Tests
             merge.ProcessTableGivenNames(Ann(), typeof(ShopCustomer), false);
             Assert.Equal(new[] { 2, 2, 1, 2 }, new[] { "ShopCustomer", "ShopOrder", "ShopAddress", "ShopOrderList" }.Select(Count));
             Assert.Equal(2, ScalarUtility.Instance.GetScalar<int>("select max(ShopCustomer_ID) from ShopCustomer"));
+            // An address is deletable while no customer refers to it.
+            SetUtility.Instance.SetData("insert into ShopAddress values (2, 'Side 2', 'Pisa')");
+            string deletable = merge.CreateIfDeletableWhere(merge.TableMappings, "ShopAddress", null);
+            Assert.Equal(new[] { 0, 1 }, new[] { 1, 2 }.Select(address => ScalarUtility.Instance.GetScalar<int>("select case when " + string.Format(deletable, address) + " then 1 else 0 end")));
 
             var read = (ShopCustomer)merge.CreateAndValorizeTargetObject(merge, typeof(ShopCustomer), "ShopCustomer",
                 new[] { WritableTuplet<string, Type>.Create("ShopCustomer_ID", typeof(int)) }, keys[0].Item2);
@@ -151,8 +194,11 @@ namespace DataAccessLibrary.Tests
                 merge.BuildStatementsForDatabase(null, typeof(ShopCustomer), false);
                 return merge;
             };
+            // Every customer asked for goes with its rows.
+            utility.CreateTablesAndImport(file, typeof(ShopCustomer), (fileName, type, merge) => new ShopCustomer { Name = "Cid", Orders = new[] { new ShopOrder { Product = "cap", Quantity = 3 } } },
+                noPrefixes, false, true, out imported);
             DeleteFromTablesUtility.Instance.DeleteFromTablesAskingPrimaryKeyValues(null, typeof(ShopCustomer), false, WhatToDo.DoSetData, null, true, mapped(),
-                table => new[] { WritableTuplet<string, object>.Create("ShopCustomer_ID", (object)1) });
+                table => new[] { WritableTuplet<string, object>.Create("ShopCustomer_ID", (object)1), WritableTuplet<string, object>.Create("ShopCustomer_ID", (object)2) });
             Assert.Equal(new[] { 0, 0, 0 }, new[] { Count("ShopCustomer"), Count("ShopOrderList"), Count("ShopOrder") });
 
             utility.CreateTablesAndImport(file, typeof(ShopCustomer), (fileName, type, merge) => Ann(), noPrefixes, false, true, out imported);

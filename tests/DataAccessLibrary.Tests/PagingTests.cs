@@ -24,6 +24,10 @@ namespace DataAccessLibrary.Tests
         public PageItems() : base(typeof(PageItems), "[id]", "", null)
         {
         }
+
+        public PageItems(string where) : base(typeof(PageItems), "[id]", where, null)
+        {
+        }
     }
 
     public class PagingTests
@@ -149,6 +153,20 @@ namespace DataAccessLibrary.Tests
             PageValueUtility.Instance.Item.Clear();
             items.MoveCurrent(true);
             Assert.Equal(new object[] { 1, 2, 3, 4, 5 }, items.GetDataSet(null, out reader).Tables[0].Rows.Cast<DataRow>().Select(row => row["id"]));
+
+            // The order and the filter given to the constructor are kept.
+            var odd = new PageItems("[grp] = 1");
+            odd.PagingHelper.FieldNames = Keys;
+            odd.GenerateSelect();
+            odd.RowsPerPageNoMoveFirst = 5;
+            odd.MoveFirst();
+            Assert.Equal(new object[] { 1, 3, 5, 7, 9 }, odd.GetList().Cast<DataRowView>().Select(row => row["id"]));
+
+            // The current record's statement is kept per table, whatever the filter.
+            var groups = new PagingHelper("page_group") { OrderBy = "[code]", FieldNames = new[] { "code" } };
+            groups.GenerateSelect();
+            items.MoveCurrentCore(out _);
+            Assert.Contains("page_group", groups.MoveCurrentCore(out _, new[] { "code" }, NoDecodes));
         }
 
         [Fact]
@@ -157,6 +175,7 @@ namespace DataAccessLibrary.Tests
             AssociatedField decode = new AssociatedField().Create("grp", "page_group", "label", "code");
             Assert.Equal("page_item LEFT JOIN page_group ON page_item.grp = page_group.code", decode.GenerateJoin("page_item", "grp", null));
             string description = string.Format(decode.DescriptionFieldsSelect, "page_item", "grp");
+            Assert.Equal("page_group.code", new AssociatedField { DescriptionFields = "Code: cast(page_group.code as int)" }.DescriptionFieldNoCode);
             Assert.Equal(new object[] { "odd", "even" }, DataTableUtility.Instance.GetDataTableFromSelect(
                 "select " + description + " from page_item where id < 3 order by id").Rows.Cast<DataRow>().Select(row => row[0]));
 

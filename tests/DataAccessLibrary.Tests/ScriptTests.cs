@@ -101,12 +101,13 @@ namespace DataAccessLibrary.Tests
                     ExecuteUtility.Instance.ExecuteCreateForeignKey(tables, ddl.BuildForeignKey("t_ddl_line", "headid", "t_ddl_head", "id"));
                 }
                 SetUtility.Instance.SetData(ddl.BuildUniqueConstraint("t_ddl_head", "code"));
+                SetUtility.Instance.SetData(ddl.BuildUniqueConstraint("t_ddl_line", "t_id, t_headid"));
             }
             finally
             {
                 ddl.DoRemovePrefix = false;
             }
-            Assert.Equal(4, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLE_CONSTRAINTS where TABLE_NAME in ('ddl_head', 'ddl_line')"));
+            Assert.Equal(5, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLE_CONSTRAINTS where TABLE_NAME in ('ddl_head', 'ddl_line')"));
             SetUtility.Instance.SetData("insert into ddl_head values (1, 'a')");
 
             // A column grows, its nullability as written.
@@ -146,6 +147,7 @@ namespace DataAccessLibrary.Tests
             DataRow row = DataTableUtility.Instance.GetDataTableFromSelect("select * from literal_row").Rows[0];
             Assert.Equal(new object[] { "O'Hara", -7, 12.5m, when, true, new byte[] { 0x0A, 0xFF }, DBNull.Value }, row.ItemArray);
             Assert.Equal("to_date('2026-03-04 14:05:06','yyyy-mm-dd hh24:mi:ss')", new OracleClientValueToVarchar().GetDateTimeValue(when));
+            Assert.Equal("hextoraw('0AFF')", new OracleClientValueToVarchar().GetBinaryValue(new byte[] { 0x0A, 0xFF }));
         }
 
         [Fact]

@@ -65,6 +65,22 @@ namespace DataAccessLibrary.Tests
             Assert.True(security.LogInsert("ann", "sec_order", "Shop"));
             HttpContext.Instance.Session.Clear();
             Assert.True(security.CanDelete("bob", "sec_order", "Shop"));
+
+            // Rights that cannot be read grant nothing and show no row, and nothing is kept.
+            SetUtility.Instance.SetData("update Security.TbR_TableRights set Tbr_UseWhereInIUD = 1, Tbr_CanUpdate = 'no_such_column' where Rls_Id = 3");
+            Assert.False(security.CanUpdate("bob", "sec_order", "Shop"));
+            HttpContext.Instance.Session.Clear();
+            security.CustomSecuritySelect = (user, application) => "SELECT * FROM sec_missing T";
+            try
+            {
+                Assert.False(security.CanInsert("ann", "sec_order", "Shop"));
+                Assert.Equal("1=0", security.WhereGetter("ann", "sec_order", "Shop", out _));
+            }
+            finally
+            {
+                security.CustomSecuritySelect = null;
+            }
+            Assert.True(security.CanInsert("ann", "sec_order", "Shop"));
         }
 
         [Fact]

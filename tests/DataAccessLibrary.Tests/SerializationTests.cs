@@ -4,6 +4,7 @@ using System.Linq;
 using DataAccessLibrary.DataAccess;
 using DataAccessLibrary.DataAccess.DataBaseSchema;
 using DataAccessLibrary.Database.ForeignKeys;
+using DataAccessLibrary.Database.StatementBuilder;
 using DataAccessLibrary.Utility.Database.Serialization;
 using Xunit;
 
@@ -13,6 +14,7 @@ namespace DataAccessLibrary.Tests
     {
         public string Label;
         public int Size;
+        public int N;
         public SerialPart Next;
     }
 
@@ -103,6 +105,15 @@ namespace DataAccessLibrary.Tests
             Assert.Contains("CREATE TABLE Ser_SerialPartpart", ddl);
             Assert.Contains("[Ser_LabelString] varchar", ddl);
             Assert.Contains("[Ser_SizeInt32] int", ddl);
+            Assert.Contains("[Ser_NInt32] int", ddl);
+
+            // A list's item table is built and referred to under the name the list gives it.
+            Type itemType = typeof(SerialPart);
+            string listDdl = "";
+            ClassSerializer.Instance.CollectionTable(ref itemType, "spares", new List<string>(), ref listDdl, typeof(List<SerialPart>), "Lis_", "Ser_",
+                new[] { new TableField { FieldName = "Lis_Id" }, new TableField { FieldName = "Lis_SparesId" } }, out _);
+            Assert.Contains("CREATE TABLE Ser_spares", listDdl);
+            Assert.Contains("REFERENCES Ser_spares(Ser_Id)", listDdl);
 
             // With recursion a nested class gets its own table, which the column refers to; lists
             // and dictionaries are no nested tables here. A short object name is taken too.
@@ -129,6 +140,7 @@ namespace DataAccessLibrary.Tests
             Assert.Equal(new[] { "O'Neil", "Ann" }, DataTableUtility.Instance.GetDataTableFromSelect("select Str_Value from Str_Names where Str_Id = 1 order by Str_Num").Rows.Cast<System.Data.DataRow>().Select(row => row[0]));
             Assert.Equal(1, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLE_CONSTRAINTS where TABLE_NAME = 'Str_Names' and CONSTRAINT_TYPE = 'PRIMARY KEY'"));
             Assert.Contains(ObjectSerializer.Instance.ForeignKeyConstraints, fk => fk.StartsWith("ALTER TABLE Str_Names ") && fk.EndsWith("FOREIGN KEY (Str_Id) REFERENCES Own_Owner(Own_Id)"));
+            Assert.Equal(0, ScalarUtility.Instance.GetScalar<int>("select count(*) from INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'Str_Strings'"));
         }
     }
 }

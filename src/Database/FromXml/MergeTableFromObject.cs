@@ -243,8 +243,9 @@ namespace DataAccessLibrary.Database.FromXml
 			{
 				ForeignKeyDefinition f = allForeignKeyDefinitions[ prop ];
 				string targetType = f.TargetTableType.Name;
-				// Only foreign keys whose target table is tableName add a count term.
-				if( mappings[ targetType ].TableName != tableName )
+				// Only foreign keys whose target table is tableName add a count term; an array type
+				// has no mapping of its own.
+				if( !mappings.ContainsKey( targetType ) || mappings[ targetType ].TableName != tableName )
 				{
 					continue;
 				}
@@ -252,11 +253,16 @@ namespace DataAccessLibrary.Database.FromXml
 				{
 					whereSql += " + ";
 				}
+				else
+				{
+					// The first term takes the place of the neutral one.
+					whereSql = "";
+				}
 				// {0} is left in place for a later string.Format with the key value. Each term counts
 				// the rows of a referencing table: ((select count(*) from A where T_ID={0}) +
 				// (select count(*) from B where T_ID={0}))=0.
 				whereSql += "(select count(*) from " + f.TableMappingProp.TableName + " where "
-						  + f.TableMappingProp.FindFieldNameByPropertyName( f.SourcePropertyName )
+						  + f.TableMappingProp.FindFieldNameByPropertyName( prop.Substring( prop.IndexOf( '.' ) + 1 ) )
 						  + "={0})";
 			}
 			return "(" + whereSql + ")=0";
