@@ -63,7 +63,7 @@ namespace DataAccessLibrary.Tests
         }
 
         [Fact]
-        public void TreeBecomesNestedXmlAndIsWrittenToAFile()
+        public async System.Threading.Tasks.Task TreeBecomesNestedXmlAndIsWrittenToAFile()
         {
             string xml = XmlGenerator.Instance.GetFullXml("export_item", "node", "tree", "name", "id", "parent_id");
             XElement root = XDocument.Parse(xml).Root;
@@ -76,7 +76,7 @@ namespace DataAccessLibrary.Tests
 
             // A refresh that cannot be done tells its caller.
             var missing = System.Threading.Tasks.Task.Run(() => TreeRefresher.Instance.RefreshTreeGenerateFile(file, "no_such_table", "node", "tree", "name", "id", "parent_id"));
-            Assert.NotNull(Record.Exception(() => missing.Wait(TimeSpan.FromSeconds(30))));
+            Assert.True(await System.Threading.Tasks.Task.WhenAny(missing, System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(30))) == missing && missing.IsFaulted);
         }
 
         private int calls;

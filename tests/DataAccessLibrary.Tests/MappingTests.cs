@@ -50,6 +50,13 @@ namespace DataAccessLibrary.Tests
         public string Label { get; set; }
     }
 
+    public class ShopLabel
+    {
+        public string Code { get; set; }
+        public string CODE { get; set; }
+        public string code { get; set; }
+    }
+
     public class ShopLoopA
     {
         public string Name { get; set; }
@@ -90,7 +97,7 @@ namespace DataAccessLibrary.Tests
         }
 
         [Fact]
-        public void TablesKeysAndLinkTablesAreBuiltFromTheTypeGraph()
+        public async System.Threading.Tasks.Task TablesKeysAndLinkTablesAreBuiltFromTheTypeGraph()
         {
             var merge = new MergeTableFromObject { UseProperties = true };
             bool raised = false;
@@ -117,15 +124,19 @@ namespace DataAccessLibrary.Tests
             // Prefixes: tables that share one get numbered ones, and a short type name is a prefix itself.
             Assert.Contains("CREATE TABLE Sh0_", new MergeTableFromObject { UseProperties = true, UsePrefix = true }.BuildStatementsForDatabase(null, typeof(ShopCustomer), true));
             Assert.Contains("CREATE TABLE Pen_Pen", new MergeTableFromObject { UseProperties = true, UsePrefix = true }.BuildStatementsForDatabase(null, typeof(Pen), true));
+            // A name that collides keeps its whole base and one duplicate suffix.
+            Assert.Contains("[code_Dup] varchar", new MergeTableFromObject { UseProperties = true }.BuildStatementsForDatabase(null, typeof(ShopLabel), true));
 
-            // Types that refer to each other are put in export order too, with a merge object of the script's own.
+            // Types that refer to each other are put in export order too, and so are they with a merge object of the script's own.
             var ordered = System.Threading.Tasks.Task.Run(() =>
             {
-                SqlCommandCreator.Instance.GenerateAndExecuteScript(WhatToDo.DoSetData, typeof(ShopLoopA), true, null, "delete from", null, null, null, out TableMapping first, new List<string>());
-                return first.TableName;
+                var loops = new MergeTableFromObject { UseProperties = true };
+                loops.BuildStatementsForDatabase(null, typeof(ShopLoopA), false);
+                SqlCommandCreator.Instance.GenerateAndExecuteScript(WhatToDo.DoSetData, typeof(ShopLoopA), true, null, "delete from", null, loops, null, out TableMapping first, new List<string>());
+                SqlCommandCreator.Instance.GenerateAndExecuteScript(WhatToDo.DoSetData, typeof(ShopLoopA), true, null, "delete from", null, null, null, out TableMapping own, new List<string>());
+                return first.TableName + " " + own.TableName;
             });
-            Assert.True(ordered.Wait(TimeSpan.FromSeconds(30)));
-            Assert.Equal("ShopLoopA", ordered.Result);
+            Assert.Equal("ShopLoopA ShopLoopA", await ordered.WaitAsync(TimeSpan.FromSeconds(30)));
 
             // A table that is there keeps its key column, even one named just ID.
             SetUtility.Instance.SetData("create table ShopAddress (ID int not null primary key, Street varchar(25), City varchar(25))");

@@ -114,13 +114,13 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             var restoreOrder = RestoreOrder();
             bool backupPresent;
             restoreOrder = RemoveBackupTableNames(restoreOrder, out backupPresent);
-            // Walks the drop order backwards.
-            for (int tableIndex = (restoreOrder.Count - 1); tableIndex >= 0; tableIndex += -1)
+            // Walks the drop order, so referencing tables are emptied first.
+            for (int tableIndex = 0; tableIndex < restoreOrder.Count; tableIndex++)
             {
                 SetUtility.Instance.SetData("DELETE FROM " + restoreOrder[tableIndex].Item1);
             }
             // The rows read are written back the other way round, each table under its name in the file.
-            for (int tableIndex = 0; tableIndex < restoreOrder.Count; tableIndex++)
+            for (int tableIndex = (restoreOrder.Count - 1); tableIndex >= 0; tableIndex += -1)
             {
                 foreach (DataTable importTable in importSet.Tables)
                 {
@@ -193,12 +193,13 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                 }
                 else
                 {
-                    for (int tableIndex = (restoreOrder.Count - 1); tableIndex >= 0; tableIndex += -1)
+                    // Referencing tables are emptied first, and filled again last.
+                    for (int tableIndex = 0; tableIndex < restoreOrder.Count; tableIndex++)
                     {
                         SetUtility.Instance.SetData("DELETE FROM " + restoreOrder[tableIndex].Item1);
                     }
                     // The rows are copied back from each backup the other way round.
-                    for (int tableIndex = 0; tableIndex < restoreOrder.Count; tableIndex++)
+                    for (int tableIndex = (restoreOrder.Count - 1); tableIndex >= 0; tableIndex += -1)
                     {
                         SetUtility.Instance.SetData("INSERT INTO " + restoreOrder[tableIndex].Item1 + " SELECT * FROM " + NameCleaner.Instance.PatchNamePutDelimiters(restoreOrder[tableIndex].Item1 + "_BAK"));
                     }
