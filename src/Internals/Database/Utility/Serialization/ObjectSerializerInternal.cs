@@ -396,7 +396,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                     // one that is not null. A later entry of a type that cannot be assigned to it
                     // makes SetValue throw. If the first key is null, neither array is built.
                     keyElements = Array.CreateInstance(keyEnumerator.Current.GetType(), keys.Count);
-                    valueElements = Array.CreateInstance((values.Cast<object>().FirstOrDefault(value => value != null) ?? new object()).GetType(), values.Count);
+                    valueElements = Array.CreateInstance(values.Cast<object>().FirstOrDefault(value => value != null)?.GetType() ?? typeof(object), values.Count);
                 }
                 bool hasMore;
                 int indexer = 0;
