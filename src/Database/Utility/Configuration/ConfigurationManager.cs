@@ -22,17 +22,17 @@ namespace DataAccessLibrary.Database.Utility.Configuration
             {
                 // Builds a new collection, so changing what is returned does not change the
                 // application's configuration.
-                ConnectionStringSettingsCollection sett = System.Configuration.ConfigurationManager.ConnectionStrings;
+                ConnectionStringSettingsCollection configuredSettings = System.Configuration.ConfigurationManager.ConnectionStrings;
                 ConnectionStringSettingsCollection retVal = new ConnectionStringSettingsCollection();
-                foreach (ConnectionStringSettings sett1 in sett)
+                foreach (ConnectionStringSettings settings in configuredSettings)
                 {
-                    string cnnString = sett1.ConnectionString;
+                    string connectionString = settings.ConnectionString;
                     // Empty or whitespace strings are copied without patching.
-                    if (cnnString != null && cnnString.Trim() != "")
+                    if (connectionString != null && connectionString.Trim() != "")
                     {
-                        cnnString = DataBase.Instance.PatchConnectionStringValue(sett1.ConnectionString);
+                        connectionString = DataBase.Instance.PatchConnectionStringValue(settings.ConnectionString);
                     }
-                    retVal.Add(new ConnectionStringSettings(sett1.Name, cnnString, sett1.ProviderName));
+                    retVal.Add(new ConnectionStringSettings(settings.Name, connectionString, settings.ProviderName));
                 }
                 return retVal;
             }

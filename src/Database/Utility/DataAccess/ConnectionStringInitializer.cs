@@ -83,25 +83,25 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             // Source=;".
             string dataSourcePair = "Data Source=" + dataSourceName + ";";
 
-            string databaseIdentityPair = "";
+            string initialCatalogPair = "";
             if (!string.IsNullOrEmpty(databaseName))
             {
-                databaseIdentityPair = "Initial Catalog=" + databaseName + ";";
+                initialCatalogPair = "Initial Catalog=" + databaseName + ";";
             }
 
-            string persistSecurityInfoSPair = "Persist Security Info=";
+            string persistSecurityInfoPair = "Persist Security Info=";
             if (usePersistSecurityInfo)
             {
-                persistSecurityInfoSPair += "True;";
+                persistSecurityInfoPair += "True;";
             }
             else
             {
-                persistSecurityInfoSPair += "False;";
+                persistSecurityInfoPair += "False;";
             }
 
             // For example, ("sa","pw","srv","db",false) gives "User ID=sa;Password=pw;Data
             // Source=srv;Initial Catalog=db;Persist Security Info=False;".
-            string connectionString = userPair + passwordPair + oleDbProviderPair + dataSourcePair + databaseIdentityPair + persistSecurityInfoSPair;
+            string connectionString = userPair + passwordPair + oleDbProviderPair + dataSourcePair + initialCatalogPair + persistSecurityInfoPair;
             return connectionString;
         }
 

@@ -26,7 +26,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
 
         #endregion
 
-        #region BuildCreateUsetStatement
+        #region BuildCreateUserStatement
 
         /// <summary>
         /// For SqlClient, a generated create-database script is used and replaceParts is left as it

@@ -120,7 +120,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                 SetUtility.Instance.SetData("DELETE FROM " + restoreOrder[tableIndex].Item1);
             }
             // The rows read are written back the other way round, each table under its name in the file.
-            for (int tableIndex = (restoreOrder.Count - 1); tableIndex >= 0; tableIndex += -1)
+            for (int tableIndex = restoreOrder.Count - 1; tableIndex >= 0; tableIndex--)
             {
                 foreach (DataTable importTable in importSet.Tables)
                 {
@@ -154,8 +154,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                     backupPresent = true;
                 }
             }
-            tableNames = realTableNames;
-            return tableNames;
+            return realTableNames;
         }
 
         #endregion
@@ -199,7 +198,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                         SetUtility.Instance.SetData("DELETE FROM " + restoreOrder[tableIndex].Item1);
                     }
                     // The rows are copied back from each backup the other way round.
-                    for (int tableIndex = (restoreOrder.Count - 1); tableIndex >= 0; tableIndex += -1)
+                    for (int tableIndex = restoreOrder.Count - 1; tableIndex >= 0; tableIndex--)
                     {
                         SetUtility.Instance.SetData("INSERT INTO " + restoreOrder[tableIndex].Item1 + " SELECT * FROM " + NameCleaner.Instance.PatchNamePutDelimiters(restoreOrder[tableIndex].Item1 + "_BAK"));
                     }
@@ -228,8 +227,8 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                 for (int tableIndex = 0; tableIndex <= tableNames.Count - 1; tableIndex++)
                 {
                     string tableName = tableNames[tableIndex].Item1;
-                    DbDataReader readerToDB = DataReaderUtility.Instance.GetDataReader("SELECT * FROM " + tableName);
-                    exportSet.Load(readerToDB, LoadOption.OverwriteChanges, new[] {
+                    DbDataReader reader = DataReaderUtility.Instance.GetDataReader("SELECT * FROM " + tableName);
+                    exportSet.Load(reader, LoadOption.OverwriteChanges, new[] {
                         tableName
                     });
                     // The last table added is renamed, so each table keeps its database name in

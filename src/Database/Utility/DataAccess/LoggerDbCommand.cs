@@ -194,18 +194,14 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
 
         public override int ExecuteNonQuery()
         {
-#pragma warning disable 618
             // Logging happens before execution, so a command that then fails is still logged.
             _logger.Info(CommandDescriber.Instance.GetCommandDescription(this._wrappedCommand));
-#pragma warning restore 618
             return this._wrappedCommand.ExecuteNonQuery();
         }
 
         public new DbDataReader ExecuteReader()
         {
-#pragma warning disable 618
             _logger.Info(CommandDescriber.Instance.GetCommandDescription(this._wrappedCommand));
-#pragma warning restore 618
             // Goes straight to the wrapped command, so ExecuteDbDataReader is not reached and the
             // command is logged only once.
             return this._wrappedCommand.ExecuteReader(CommandBehavior.Default);
@@ -213,17 +209,13 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
 
         public new DbDataReader ExecuteReader(CommandBehavior behavior)
         {
-#pragma warning disable 618
             _logger.Info(CommandDescriber.Instance.GetCommandDescription(this._wrappedCommand));
-#pragma warning restore 618
             return this._wrappedCommand.ExecuteReader(behavior);
         }
 
         public override object ExecuteScalar()
         {
-#pragma warning disable 618
             _logger.Info(CommandDescriber.Instance.GetCommandDescription(this._wrappedCommand));
-#pragma warning restore 618
             return this._wrappedCommand.ExecuteScalar();
         }
 
@@ -243,9 +235,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
         /// </summary>
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-#pragma warning disable 618
             _logger.Info(CommandDescriber.Instance.GetCommandDescription(this._wrappedCommand));
-#pragma warning restore 618
             return this._wrappedCommand.ExecuteReader(behavior);
         }
     }

@@ -21,7 +21,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             // The name goes into a quoted string literal, so each quote is doubled: O'Hara becomes
             // O''Hara.
             string literalName = databaseNameToCreate?.Replace("'", "''");
-            string delimitedName = EscapeIdentifier(databaseNameToCreate, Convert.ToString(DataBase.Instance.EndDelimiter));
+            string delimitedName = EscapeIdentifier(databaseNameToCreate, DataBase.Instance.EndDelimiter);
             // The create statement always uses square brackets, whatever delimiters are
             // configured, so the bracketed form escapes "]" rather than the configured end
             // delimiter.

@@ -29,7 +29,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             {
                 _refreshThread = new Thread(RefreshMain);
                 _refreshThread.IsBackground = true;
-                RepreshParameters ParsOfThreads = new RepreshParameters()
+                RepreshParameters refreshParameters = new RepreshParameters()
                 {
                     PathToSave = pathToSave,
                     TableName = tableName,
@@ -41,7 +41,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                 };
                 threadToJoin = _refreshThread;
                 _refreshError = null;
-                _refreshThread.Start(ParsOfThreads);
+                _refreshThread.Start(refreshParameters);
             }
             // Join waits until the refresh has written the file or failed; a failure is thrown here.
             threadToJoin.Join();
@@ -56,15 +56,15 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             RepreshParameters pars = (RepreshParameters) refreshPars;
             while (true)
             {
-                System.IO.TextWriter wrt = null;
+                System.IO.TextWriter writer = null;
                 try
                 {
                     // The old file is deleted first because OpenWrite does not truncate, and a
                     // shorter output would otherwise leave stale bytes at the end.
                     if (System.IO.File.Exists(pars.PathToSave)) System.IO.File.Delete(pars.PathToSave);
-                    wrt = new System.IO.StreamWriter(System.IO.File.OpenWrite(pars.PathToSave));
-                    wrt.Write(new XmlGenerator().GetFullXml(pars.TableName, pars.NodeName, pars.RootName, pars.ElementName, pars.IdAttributeName, pars.IdParentName));
-                    wrt.Close();
+                    writer = new System.IO.StreamWriter(System.IO.File.OpenWrite(pars.PathToSave));
+                    writer.Write(new XmlGenerator().GetFullXml(pars.TableName, pars.NodeName, pars.RootName, pars.ElementName, pars.IdAttributeName, pars.IdParentName));
+                    writer.Close();
                     // Clearing the field lets the next call start a fresh thread.
                     this._refreshThread = null;
                     break;
@@ -73,7 +73,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
                 {
                     try
                     {
-                        if (wrt != null) wrt.Close();
+                        if (writer != null) writer.Close();
                     }
                     catch (Exception)
                     {

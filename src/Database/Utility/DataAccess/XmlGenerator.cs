@@ -38,15 +38,15 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
             string retVal = "";
             // Spaces are removed so the column names can serve as XML attribute names; the rows
             // are still read with the original names.
-            string idAttributeName2 = idAttributeName.Replace(" ", "");
-            string elementName2 = elementName.Replace(" ", "");    
+            string idAttributeXmlName = idAttributeName.Replace(" ", "");
+            string elementXmlName = elementName.Replace(" ", "");    
             
             // Each row recurses while its reader is still open, so one reader stays open for every
             // level of depth, and each is closed when its level ends or fails; a cycle in the
             // parent ids never ends.
             while (rd.Read())
             {
-                retVal += "<" + nodeName + " " + elementName2 + "=\"" + SecurityElement.Escape(DbConvert.Instance.ToString(rd[elementName])) + "\" " + idAttributeName2 + "=\"" + SecurityElement.Escape(DbConvert.Instance.ToString(rd[idAttributeName])) + "\" >" 
+                retVal += "<" + nodeName + " " + elementXmlName + "=\"" + SecurityElement.Escape(DbConvert.Instance.ToString(rd[elementName])) + "\" " + idAttributeXmlName + "=\"" + SecurityElement.Escape(DbConvert.Instance.ToString(rd[idAttributeName])) + "\" >" 
                         + GetTreeAsXml(nodeName, tableName, elementName, idAttributeName, idParentName, rd[idAttributeName]) 
                         + " </" + nodeName + ">";
             }
@@ -60,7 +60,7 @@ namespace DataAccessLibrary.Database.Utility.DataAccess
         /// </summary>
         private string Delimit(string name)
         {
-            string endDelimiter = Convert.ToString(DataBase.Instance.EndDelimiter);
+            string endDelimiter = DataBase.Instance.EndDelimiter;
             if (name != null && !string.IsNullOrEmpty(endDelimiter))
             {
                 name = name.Replace(endDelimiter, endDelimiter + endDelimiter);

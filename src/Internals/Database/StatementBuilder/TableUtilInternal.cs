@@ -9,8 +9,6 @@ using DataAccessLibrary.DataAccess.Utility;
 using DataAccessLibrary.Model.Enums.Database;
 using DataAccessLibrary.Utility.Database.Visualization;
 using DataAccessLibrary.Database.StatementBuilder;
-using System.Xml.Serialization;
-using System.Data.SqlClient;
 
 
 namespace DataAccessLibrary.Internals.Database.StatementBuilder
@@ -55,7 +53,7 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
         {
             object[] values;
             string fieldList, orderby;
-            string whereContents2 = string.Empty;
+            string whereContents = string.Empty;
 
 
             // The trimmed names are written back into the caller's array, so the caller sees the
@@ -158,15 +156,15 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
                                 " WHERE ({1}) AND ({4}) ORDER BY {2}) T " +
                                 hintClause + " ORDER BY {3}";
 
-                    whereContents2 = MakeWhereBwInternal(tableName, keyNames, decodes, 0, values);
+                    whereContents = MakeWhereBwInternal(tableName, keyNames, decodes, 0, values);
                     // PreviousIncludeCurrent adds the exact-key match, so the current row can be
                     // part of the page.
                     if (move == MoveTo.PreviousIncludeCurrent)
                     {
-                        whereContents2 += " OR " + MakeWhereStandByKeyInternal(tableName, keyNames, decodes, values);
+                        whereContents += " OR " + MakeWhereStandByKeyInternal(tableName, keyNames, decodes, values);
                     }
 
-                    strSelect = string.Format(strSelect, impaginatedFieldList, whereContents2, orderby, orderbyrev, condition);
+                    strSelect = string.Format(strSelect, impaginatedFieldList, whereContents, orderby, orderbyrev, condition);
                 }
                 else if (move == MoveTo.Last)
                 {
@@ -178,9 +176,9 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
                                 " WHERE ({4}) ORDER BY {2}) T " +
                                 hintClause + " ORDER BY {3}";
 
-                    whereContents2 = MakeWhereBwInternal(tableName, keyNames, decodes, 0, values);
+                    whereContents = MakeWhereBwInternal(tableName, keyNames, decodes, 0, values);
 
-                    strSelect = string.Format(strSelect, impaginatedFieldList, whereContents2, orderby, orderbyrev, condition);
+                    strSelect = string.Format(strSelect, impaginatedFieldList, whereContents, orderby, orderbyrev, condition);
                 }
                 else
                 {
@@ -194,18 +192,18 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
                     // Costruisce where contents
                     if (move == MoveTo.Next || move == MoveTo.NextIncludeCurrent)
                     {
-                        whereContents2 = MakeWhereFwInternal(tableName, keyNames, decodes, 0, values);
+                        whereContents = MakeWhereFwInternal(tableName, keyNames, decodes, 0, values);
                         if (move == MoveTo.NextIncludeCurrent)
                         {
-                            whereContents2 += " OR " + MakeWhereStandByKeyInternal(tableName, keyNames, decodes, values);
+                            whereContents += " OR " + MakeWhereStandByKeyInternal(tableName, keyNames, decodes, values);
                         }
                     }
                     else
                     {
-                        whereContents2 = TableUtil.MakeWhereStand(tableName, keyNames, decodes, 0, values);
+                        whereContents = TableUtil.MakeWhereStand(tableName, keyNames, decodes, 0, values);
                     }
 
-                    strSelect = string.Format(strSelect, impaginatedFieldList, whereContents2, orderbyrev, condition);
+                    strSelect = string.Format(strSelect, impaginatedFieldList, whereContents, orderbyrev, condition);
                 }
             }
 
@@ -218,7 +216,7 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
                 // One slot per key, named P0, P1, and so on, to match the @P placeholders. A slot
                 // stays null when its value is DBNull, because that key was written as "is null"
                 // or left out.
-                if (!string.IsNullOrEmpty(whereContents2))
+                if (!string.IsNullOrEmpty(whereContents))
                 {
                     if (move == MoveTo.Last || move == MoveTo.All)
                     {
@@ -260,7 +258,7 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
                     {
                         //in this case, same dbparameters are empty because are different from Access,
                         //so i must delete those useless empty dbparameters
-                        DbParameter[] tempdbParameters = new DbParameter[dbParameters.Length - numNull];
+                        DbParameter[] nonNullParameters = new DbParameter[dbParameters.Length - numNull];
                         numNull = 0;
                         for (int i = 0; i < dbParameters.Length - numNull; i++)
                         {
@@ -268,10 +266,10 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
                             {
                                 numNull++;
                             }
-                            if (i < tempdbParameters.Length)
-                                tempdbParameters[i] = dbParameters[i + numNull];
+                            if (i < nonNullParameters.Length)
+                                nonNullParameters[i] = dbParameters[i + numNull];
                         }
-                        dbParameters = tempdbParameters;
+                        dbParameters = nonNullParameters;
                     }
 
                     //change Order from P[N] -> @P[N]
@@ -362,15 +360,15 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
             if (DataBase.Instance.ProviderName == "System.Data.SqlClient")
                 commandText += " CountTab ";
 
-            int pos1 = tableName.LastIndexOf(" WHERE ", StringComparison.Ordinal);
-            int pos2 = tableName.LastIndexOf(" ORDER BY ", StringComparison.Ordinal);
+            int wherePosition = tableName.LastIndexOf(" WHERE ", StringComparison.Ordinal);
+            int orderByPosition = tableName.LastIndexOf(" ORDER BY ", StringComparison.Ordinal);
             // Runs only when the source holds both WHERE and ORDER BY and there is no outer
             // filter. The inner condition may refer to output aliases, which are not valid inside
             // the inner WHERE, so each "[Alias]" is swapped for its source column. For example,
             // with "SELECT T.A AS X FROM T WHERE [X] > 1 ORDER BY ...", "[X]" becomes "A".
-            if (pos1 >= 0 && pos2 >= 0 && condition == "1=1")
+            if (wherePosition >= 0 && orderByPosition >= 0 && condition == "1=1")
             { //Removing ORDER BY
-                var innerCondition = tableName.Substring(pos1 + 6, pos2 - pos1 - 6);
+                var innerCondition = tableName.Substring(wherePosition + 6, orderByPosition - wherePosition - 6);
                 //Removing Alias
                 var table = tableName.Substring(tableName.LastIndexOf(" FROM ", StringComparison.Ordinal) + 6);
                 // Cuts the table name at the first space, so a trailing alias is dropped.
@@ -382,7 +380,7 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
                         break;
                     }
                 }
-                var conditionTmp = innerCondition;
+                var conditionWithoutAliases = innerCondition;
                 // Skips the leading "SELECT " (7 characters). Every selected field must contain "
                 // AS "; otherwise Substring throws.
                 var fields = tableName.Substring(7, tableName.LastIndexOf(" FROM ", StringComparison.Ordinal) - 7).Trim().Split(',');
@@ -396,17 +394,16 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
                     if (fieldInfos[0].StartsWith(table + ".", StringComparison.Ordinal))
                         fieldInfos[0] = fieldInfos[0].Substring(table.Length + 1);
                     fieldInfos[1] = fields[i].Substring(fields[i].LastIndexOf(" AS ", StringComparison.Ordinal) + 4);
-                    if (conditionTmp.LastIndexOf(fieldInfos[1], StringComparison.Ordinal) >= 0)
-                        conditionTmp = conditionTmp.Replace(DataBase.Instance.BeginDelimiter + fieldInfos[1] + DataBase.Instance.EndDelimiter, fieldInfos[0]);
+                    if (conditionWithoutAliases.LastIndexOf(fieldInfos[1], StringComparison.Ordinal) >= 0)
+                        conditionWithoutAliases = conditionWithoutAliases.Replace(DataBase.Instance.BeginDelimiter + fieldInfos[1] + DataBase.Instance.EndDelimiter, fieldInfos[0]);
                 }
-                tableName = tableName.Replace(innerCondition, conditionTmp);
+                tableName = tableName.Replace(innerCondition, conditionWithoutAliases);
             }
 
             // {0} is the source (table or statement) and {1} is the filter. The parameters must
             // match the names used in the filter.
-            Object temp = ScalarUtility.Instance.GetScalarWithDbParameters<object>(string.Format(commandText + " WHERE ({1})", tableName, condition),
-                CommandType.Text, parameters);
-            return DbConvert.Instance.ToInt32(temp);
+            return DbConvert.Instance.ToInt32(ScalarUtility.Instance.GetScalarWithDbParameters<object>(string.Format(commandText + " WHERE ({1})", tableName, condition),
+                CommandType.Text, parameters));
         }
 
         #endregion
@@ -417,37 +414,37 @@ namespace DataAccessLibrary.Internals.Database.StatementBuilder
         /// If either list is null, the other array is returned as is (the same reference, possibly
         /// null). Otherwise a new array holds the first list followed by the second, in order.
         /// </summary>
-        internal DbParameter[] JoinParametersInternal(DbParameter[] firstsParameters, DbParameter[] secondsParameters)
+        internal DbParameter[] JoinParametersInternal(DbParameter[] firstParameters, DbParameter[] secondParameters)
         {
             int numberOfParameters = 0;
-            if (firstsParameters != null)
+            if (firstParameters != null)
             {
-                numberOfParameters += firstsParameters.Length;
+                numberOfParameters += firstParameters.Length;
             }
             else
             {
-                return secondsParameters;
+                return secondParameters;
             }
 
-            if (secondsParameters != null)
+            if (secondParameters != null)
             {
-                numberOfParameters += secondsParameters.Length;
+                numberOfParameters += secondParameters.Length;
             }
             else
             {
-                return firstsParameters;
+                return firstParameters;
             }
 
             DbParameter[] joinedParameters = new DbParameter[numberOfParameters];
 
             int index = 0;
-            for (; index < firstsParameters.Length; index++)
+            for (; index < firstParameters.Length; index++)
             {
-                joinedParameters[index] = firstsParameters[index];
+                joinedParameters[index] = firstParameters[index];
             }
-            for (int i1 = 0; i1 < secondsParameters.Length; i1++)
+            for (int secondIndex = 0; secondIndex < secondParameters.Length; secondIndex++)
             {
-                joinedParameters[index + i1] = secondsParameters[i1];
+                joinedParameters[index + secondIndex] = secondParameters[secondIndex];
             }
 
             return joinedParameters;

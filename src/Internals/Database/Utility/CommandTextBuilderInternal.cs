@@ -496,21 +496,21 @@ namespace DataAccessLibrary.Internals.Database.Utility
             string sql = "SELECT * FROM " + tableName + " WHERE ";
             for (int i = 0; i <= parameters.Length - 1; i++)
             {
-                string fieldTail;
+                string fieldName;
                 if (!string.IsNullOrEmpty(parameters[i].SourceColumn))
                 {
-                    fieldTail = parameters[i].SourceColumn;
+                    fieldName = parameters[i].SourceColumn;
                 }
                 else if (parameters[i].ParameterName.Substring(0, 1) == ":" || parameters[i].ParameterName.Substring(0, 1) == "@")
                 {
-                    fieldTail = parameters[i].ParameterName.Substring(1, parameters[i].ParameterName.Length - 1);
+                    fieldName = parameters[i].ParameterName.Substring(1, parameters[i].ParameterName.Length - 1);
                 }
                 else
                 {
-                    fieldTail = parameters[i].ParameterName;
+                    fieldName = parameters[i].ParameterName;
                 }
 
-                sql = sql + fieldTail + "=" + parameters[i].ParameterName + " AND ";
+                sql = sql + fieldName + "=" + parameters[i].ParameterName + " AND ";
             }
 
             // Cuts the last "AND ", which leaves a trailing space.
@@ -590,7 +590,7 @@ namespace DataAccessLibrary.Internals.Database.Utility
             // old one are set.
             var oldFieldValuesToUse = this.ExtractUsedOldFieldValues(oldFieldValues, useOptimisticLocking, primaryKeys);
             sql = "UPDATE " + tableName;
-            DbParameter[] sqlUpdateSetParemeters;
+            DbParameter[] sqlUpdateSetParameters;
             var newFieldValuesToUpdate = new Hashtable();
             var valuesEnum = newFieldValues.Keys.GetEnumerator();
             valuesEnum.MoveNext();
@@ -623,22 +623,22 @@ namespace DataAccessLibrary.Internals.Database.Utility
                 throw new ExceptionThrower().CreateException(DataAccessLibrary.Utility.Base.StringResource.Instance.GetString("Non ci sono informazioni da aggiornare."));
             }
 
-            this.GetUpdateSetInternal(newFieldValuesToUpdate, ref sql, out sqlUpdateSetParemeters, primaryKeys, decodes, visualizations, isCounterField);
-            DbParameter[] sqlUpdateWhereParemeters = null;
+            this.GetUpdateSetInternal(newFieldValuesToUpdate, ref sql, out sqlUpdateSetParameters, primaryKeys, decodes, visualizations, isCounterField);
+            DbParameter[] sqlUpdateWhereParameters = null;
             // The WHERE clause is appended to the text, which GetUpdateSetInternal ended with "
             // WHERE ".
-            this.GetWhereInternal(oldFieldValuesToUse, ref sql, ref sqlUpdateWhereParemeters, visualizations, decodes);
+            this.GetWhereInternal(oldFieldValuesToUse, ref sql, ref sqlUpdateWhereParameters, visualizations, decodes);
             // SET parameters come first, then WHERE parameters, which is the same order as their
             // placeholders in the text.
-            parameters = new DbParameter[sqlUpdateSetParemeters.Length + sqlUpdateWhereParemeters.Length];
-            for (int i = 0; i <= sqlUpdateSetParemeters.Length - 1; i++)
+            parameters = new DbParameter[sqlUpdateSetParameters.Length + sqlUpdateWhereParameters.Length];
+            for (int i = 0; i <= sqlUpdateSetParameters.Length - 1; i++)
             {
-                parameters[i] = sqlUpdateSetParemeters[i];
+                parameters[i] = sqlUpdateSetParameters[i];
             }
 
-            for (int i = 0; i <= sqlUpdateWhereParemeters.Length - 1; i++)
+            for (int i = 0; i <= sqlUpdateWhereParameters.Length - 1; i++)
             {
-                parameters[i + sqlUpdateSetParemeters.Length] = sqlUpdateWhereParemeters[i];
+                parameters[i + sqlUpdateSetParameters.Length] = sqlUpdateWhereParameters[i];
             }
         }
 
@@ -724,7 +724,7 @@ namespace DataAccessLibrary.Internals.Database.Utility
             DbParameter[] newParameters = new DbParameter[fieldValues.Count];
             sql = sql + " SET ";
             int numberOfPrimaryKeys = 0;
-            bool okRunned = false;
+            bool anyFieldSet = false;
             for (int i = 0; i <= fieldValues.Count - 1; i++)
             {
                 bool primaryKey = false;
@@ -751,7 +751,7 @@ namespace DataAccessLibrary.Internals.Database.Utility
                     // packed without gaps. For example, with fields A(pk), B, C, B goes to slot 0
                     // and C to slot 1.
                     newParameters[i - numberOfPrimaryKeys] = parameters[i];
-                    okRunned = true;
+                    anyFieldSet = true;
                 }
                 else
                 {
@@ -760,7 +760,7 @@ namespace DataAccessLibrary.Internals.Database.Utility
             }
 
             // Every candidate was a primary key counter field, so there is nothing to set.
-            if (!okRunned)
+            if (!anyFieldSet)
             {
                 throw new ExceptionThrower().CreateException(DataAccessLibrary.Utility.Base.StringResource.Instance.GetString("Nessun dato da aggiornare"));
             }
@@ -879,7 +879,7 @@ namespace DataAccessLibrary.Internals.Database.Utility
             // Parameters for other fields and for DBNull values are removed from the result.
             parameters = ArrayHelper<DbParameter>.CopyArray(parameters, new DbParameter[fieldValues.Count]);
             this.GetParameters(fieldValues, ref sql, ref parameters, false, false);
-            int numState = 0;
+            int droppedCount = 0;
             for (int i = 0; i <= fieldValues.Count - 1; i++)
             {
                 if (this.HaveToProcessField(parameters, visualizations, i))
@@ -889,9 +889,9 @@ namespace DataAccessLibrary.Internals.Database.Utility
                     {
                         sql = sql + parameters[i].SourceColumn + " IS NULL AND ";
                         // "IS NULL" needs no parameter, so its slot is cleared and counted in
-                        // numState.
+                        // droppedCount.
                         parameters[i] = null;
-                        numState++;
+                        droppedCount++;
                     }
                     else
                     {
@@ -909,13 +909,13 @@ namespace DataAccessLibrary.Internals.Database.Utility
                     // Fields not marked true, or every field when visualizations is null, are
                     // dropped from both the text and the parameters.
                     parameters[i] = null;
-                    numState++;
+                    droppedCount++;
                 }
             }
 
             // The size is the field count minus the dropped entries. For example, 5 fields with 2
             // dropped gives 3.
-            DbParameter[] newParameters = new DbParameter[(fieldValues.Count - 1 - numState) + 1];
+            DbParameter[] newParameters = new DbParameter[fieldValues.Count - droppedCount];
             int newIndex = 0;
             for (int i = 0; i <= fieldValues.Count - 1; i++)
             {

@@ -137,9 +137,8 @@ namespace DataAccessLibrary.Internals.Database.Utility
             // The "where 0=1" filter returns no rows, so only the column schema of the target
             // table is fetched.
             dataSetContainingColumnNames = DataSetUtility.Instance.GetDataSet("select * from " + strTable + " where 0=1");
-            string oTableName = originalTableNames[i];
 
-            var fieldNamesInsertValuesDefaults = GetOtherFieldValues(oTableName, tableNames[i]);
+            var fieldNamesInsertValuesDefaults = GetOtherFieldValues(originalTableNames[i], tableNames[i]);
             foreach (var fieldNameValue in fieldNamesInsertValuesDefaults)
             {
                 // Columns filled from configured defaults are removed so the file reader does not
@@ -159,13 +158,13 @@ namespace DataAccessLibrary.Internals.Database.Utility
                 throw new ExceptionThrower().CreateException("You must give a value for ReadDataFromSourceDatabase!");
             }
 
-            DataTable dtf = DatabaseSynchronizerField.ReadDataFromSourceDatabase(allDataTableFiles[i], dataSetContainingColumnNames, DatabaseSynchronizerField);
+            DataTable sourceTable = DatabaseSynchronizerField.ReadDataFromSourceDatabase(allDataTableFiles[i], dataSetContainingColumnNames, DatabaseSynchronizerField);
 
             // required for catching inserted other fields default values.
-            dtf.TableName = originalTableNames[i];
+            sourceTable.TableName = originalTableNames[i];
 
             primaryKeysReadFromInsertOtherFieldsDefaults = GetCustomPrimaryKeys(originalTableNames[i], tableNames[i]);
-            return dtf;
+            return sourceTable;
         }
 
         /// <summary>
@@ -177,8 +176,8 @@ namespace DataAccessLibrary.Internals.Database.Utility
             List<string> originalTableNames = new List<string>();
             for (int iBackup = 0; iBackup < allDataTableFiles.Count; iBackup++)
             {
-                string[] tmp = allDataTableFiles[iBackup].Split('\\');
-                originalTableNames.Add(tmp[tmp.Length - 1].Split('.')[0]);
+                string[] pathParts = allDataTableFiles[iBackup].Split('\\');
+                originalTableNames.Add(pathParts[pathParts.Length - 1].Split('.')[0]);
             }
             return originalTableNames;
         }
@@ -271,8 +270,8 @@ namespace DataAccessLibrary.Internals.Database.Utility
                     }
                     else if (PropertyValueAsker.Items.GetKey(i)[0] != '_' && PropertyValueAsker.Items.GetPropertyValue(i) != "")
                     {
-                        string[] splited = PropertyValueAsker.Items.GetPropertyValue(i).Split('|');
-                        string dbBackupPath = splited[0];
+                        string[] settingParts = PropertyValueAsker.Items.GetPropertyValue(i).Split('|');
+                        string dbBackupPath = settingParts[0];
                         tableList.Add(ConfigurationManager.AppSettings.AllKeys[i], dbBackupPath);
                     }
                 }
@@ -285,7 +284,7 @@ namespace DataAccessLibrary.Internals.Database.Utility
             for (int j = 0; j < tableList.Count; j++)
             {
                 dictionaryKeysEnumerator.MoveNext();
-                string dbName = (String)dictionaryKeysEnumerator.Current ?? "";
+                string dbName = dictionaryKeysEnumerator.Current ?? "";
                 // Paths ending in ".DB", in any case, are taken as one file named after the
                 // setting key; any other path is treated as a folder.
                 if (tableList[dbName].Length > 3 && tableList[dbName].Substring(tableList[dbName].Length - 3).ToUpper() == ".DB")
@@ -329,7 +328,7 @@ namespace DataAccessLibrary.Internals.Database.Utility
         /// Removes NUL characters from string parameters before saving. Parameters are indexed by
         /// the source table's column positions, so both must share the same column order.
         /// </summary>
-        internal void ProcessDataRowBeforeSaveHandler(DataRow sourceDataReader, DbParameter[] fieldValues, string tableName, string[] primaryKeys)
+        internal void ProcessDataRowBeforeSaveHandler(DataRow sourceRow, DbParameter[] fieldValues, string tableName, string[] primaryKeys)
         {
             foreach (var fieldValue in fieldValues)
             {
@@ -342,16 +341,16 @@ namespace DataAccessLibrary.Internals.Database.Utility
             {
                 for (int iPrimaryKey = 0; iPrimaryKey < primaryKeys.Length; iPrimaryKey++)
                 {
-                    int oldMaxIdColumnIndex = sourceDataReader.Table.Columns.IndexOf(primaryKeys[iPrimaryKey]);
-                    if (oldMaxIdColumnIndex >= 0)
-                        if (fieldValues[oldMaxIdColumnIndex].Value == null || fieldValues[oldMaxIdColumnIndex].Value == DBNull.Value)
+                    int primaryKeyColumnIndex = sourceRow.Table.Columns.IndexOf(primaryKeys[iPrimaryKey]);
+                    if (primaryKeyColumnIndex >= 0)
+                        if (fieldValues[primaryKeyColumnIndex].Value == null || fieldValues[primaryKeyColumnIndex].Value == DBNull.Value)
                         {
-                            if (sourceDataReader.Table.Columns[oldMaxIdColumnIndex].DataType.IsValueType)
+                            if (sourceRow.Table.Columns[primaryKeyColumnIndex].DataType.IsValueType)
                             {
-                                fieldValues[oldMaxIdColumnIndex].Value = 0;
+                                fieldValues[primaryKeyColumnIndex].Value = 0;
                             }
                             else
-                                fieldValues[oldMaxIdColumnIndex].Value = "";
+                                fieldValues[primaryKeyColumnIndex].Value = "";
                         }
                 }
             }
@@ -376,9 +375,9 @@ namespace DataAccessLibrary.Internals.Database.Utility
                 List<string> primaryKeysList = new List<string>();
                 for (int k = 0; k < primaryKeys[i].Length; k++)
                 {
-                    string colNameTemp = new DatabaseSynchronizer().FixName(primaryKeys[i][k]);
-                    if (dataTableFromSourceDatabase.Columns.Contains(colNameTemp))
-                        primaryKeysList.Add(colNameTemp);
+                    string fixedKeyName = new DatabaseSynchronizer().FixName(primaryKeys[i][k]);
+                    if (dataTableFromSourceDatabase.Columns.Contains(fixedKeyName))
+                        primaryKeysList.Add(fixedKeyName);
                 }
                 primaryKeys[i] = primaryKeysList.ToArray();
             }

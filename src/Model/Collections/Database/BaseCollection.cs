@@ -50,7 +50,7 @@ namespace DataAccessLibrary.Model.Collections.Database
 
         public virtual bool Contains(T item)
         {
-            return (!(IndexOf(item) == -1));
+            return IndexOf(item) != -1;
         }
 
         public virtual int IndexOf(T item)
@@ -75,7 +75,7 @@ namespace DataAccessLibrary.Model.Collections.Database
         /// </summary>
         public virtual void RemoveAt(int index)
         {
-            ((CollectionBase)this).RemoveAt(index);
+            base.RemoveAt(index);
         }
     }
 }

@@ -37,51 +37,51 @@ namespace DataAccessLibrary.Utility.Database.DataAccessUtility
         public int[] ListEnumMembers(Type value)
         {
             // Get the members.
-            string[] tmp = Enum.GetNames(value);
-            int[] intToRet = new int[tmp.Length];
-            for (int i = 0; i < tmp.Length; i++)
+            string[] names = Enum.GetNames(value);
+            int[] values = new int[names.Length];
+            for (int i = 0; i < names.Length; i++)
             {
                 // The unboxing cast to int requires an int-based enum; any other underlying type
                 // throws InvalidCastException.
-                intToRet[i] = (int)Enum.Parse(value, tmp[i]);
+                values[i] = (int)Enum.Parse(value, names[i]);
             }
-            return intToRet;
+            return values;
         }
 
         internal string DoItInternal(string prefix, Enum value)
         {
             // Get the members.
-            string[] tmp = Enum.GetNames(value.GetType());
+            string[] names = Enum.GetNames(value.GetType());
             string retVal = "";
 
             string wantedValue = value.ToString();
-            foreach (string i in tmp)
+            foreach (string name in names)
             {
-                if (wantedValue == i)
-                    return prefix + i;
+                if (wantedValue == name)
+                    return prefix + name;
             }
 
 
             // Reached only when ToString gave no single name (digits, or "A, C" for a [Flags]
             // enum). Enum.GetNames lists names by ascending value, so the loop takes the largest
             // member that still fits, a zero member being no part. With A=1, B=2, C=4, 5 gives "C|A".
-            int I = Convert.ToInt32(value);
+            int remainder = Convert.ToInt32(value);
             // Get the array and order it to check the value from the Higher to Lower.
             // In this way the output is composed by more items rather than one.
             int[] members = ListEnumMembers(value.GetType());
             for (int i = members.Length - 1; i >= 0; i--)
             {
-                if (0 < members[i] && members[i] <= I)
+                if (0 < members[i] && members[i] <= remainder)
                 {
-                    retVal = retVal + "|" + prefix + tmp[i];
-                    I = I - members[i];
+                    retVal = retVal + "|" + prefix + names[i];
+                    remainder = remainder - members[i];
                 }
             }
 
             // When no member fitted, the first name is returned.
             if (retVal=="")
             {
-                return prefix + Enum.GetNames(value.GetType())[0]; 
+                return prefix + names[0];
             }
             return retVal.Substring(1);
         }

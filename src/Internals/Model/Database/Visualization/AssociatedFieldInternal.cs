@@ -198,21 +198,21 @@ namespace DataAccessLibrary.Internals.Model.Database.Visualization
         /// </summary>
         internal CodeStatement GenerateStatementInternal(CodeMemberMethod method, string tableType)
         {
-            List<CodeExpression> CodeExpressions = new List<CodeExpression>();
-            CodeExpressions.Add(
+            List<CodeExpression> codeExpressions = new List<CodeExpression>();
+            codeExpressions.Add(
                                 this.CreateAssociatedFieldInternal());
 
             for (int i = 0; i < this.OtherFields.Count; i++)
             {
-                CodeExpressions.Add(this.CreateAssociatedFieldInternal(this.OtherFields[i].OriginalFieldName));
+                codeExpressions.Add(this.CreateAssociatedFieldInternal(this.OtherFields[i].OriginalFieldName));
             }
 
-            CodeExpressions.Insert(0, ExpressionGenerator.Instance.TypeOfExpression(tableType));
+            codeExpressions.Insert(0, ExpressionGenerator.Instance.TypeOfExpression(tableType));
             return StatementGenerator.Instance.MethodInvocation(
                         method,
                         ExpressionGenerator.Instance.BaseExpression(),
                         "GenerateTableDecode",
-                        CodeExpressions.ToArray());
+                        codeExpressions.ToArray());
         }
 
         /// <summary>
