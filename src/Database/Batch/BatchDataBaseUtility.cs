@@ -258,10 +258,10 @@ namespace DataAccessLibrary.Database.Batch
             return this.GetPatchedIdentifier(identifier, skipPrefixLength, false);
         }
 
-        public string GetPatchedIdentifier(string identifier, int skipPrefixLength, bool addcounter)
+        public string GetPatchedIdentifier(string identifier, int skipPrefixLength, bool addCounter)
         {
             string patchedString = identifier;
-            DataBase.Instance.PatchIdentifier(ref patchedString, skipPrefixLength, addcounter);
+            DataBase.Instance.PatchIdentifier(ref patchedString, skipPrefixLength, addCounter);
             return patchedString;
         }
 
@@ -357,9 +357,9 @@ namespace DataAccessLibrary.Database.Batch
         {
             // Carriage returns are removed so splitting on "\n"-based separators works for CRLF
             // files.
-            var sr = File.OpenText(fileToOpen);
-            var fileContent = sr.ReadToEnd().Replace("\r", "");
-            sr.Close();
+            var reader = File.OpenText(fileToOpen);
+            var fileContent = reader.ReadToEnd().Replace("\r", "");
+            reader.Close();
             return fileContent;
         }
 

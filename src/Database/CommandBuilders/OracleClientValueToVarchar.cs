@@ -43,11 +43,8 @@ namespace DataAccessLibrary.Database.CommandBuilders
 
         public override string GetIdentityType(Type dataType)
         {
-            var actual = dataType.Name;
             // Every identity type maps to number, whatever the CLR type.
-            const string result = "number";
-
-            return result;
+            return "number";
         }
 
         public override string GetIdentityValue(string identityType)

@@ -39,7 +39,7 @@ namespace DataAccessLibrary.Database.ForeignKeys
         /// same session shares one stack. A name already on it is skipped, which stops recursion
         /// through cyclic foreign keys.
         /// </summary>
-        private Stack<string> m_TypesInProcessing
+        private Stack<string> TypesInProcessing
         {
 			get
 			{
@@ -65,8 +65,7 @@ namespace DataAccessLibrary.Database.ForeignKeys
                 string whereClause = BuildWhere(separator, mapping, keyValues);
                 // The template takes {0} as the table name and {1} as the WHERE clause plus
                 // separator, for example "DELETE FROM {0}{1}".
-                string here = String.Format(template, tableName.Item1, whereClause);
-                whole.Append(here);
+                whole.Append(String.Format(template, tableName.Item1, whereClause));
             }
             return whole.ToString();
         }
@@ -127,32 +126,32 @@ namespace DataAccessLibrary.Database.ForeignKeys
             firstMapping = mapping;
             // The walk removes each mapping once its table is placed, so it runs on a copy and
             // leaves the mappings used for the script unchanged.
-            TableMappingsType potentialClone = DuplicateTableMappings(mappings);
+            TableMappingsType mappingsToPlace = DuplicateTableMappings(mappings);
             // Repeats until every mapping has been removed, so tables that cannot be reached from
             // the first type are also placed.
             do
             {
                 if (useExportOrder)
                 {
-                    ProcessTableMappingForExport(mapping, tables, potentialClone, true);
+                    ProcessTableMappingForExport(mapping, tables, mappingsToPlace, true);
                 }
                 else
                 {
-                    ProcessTableMapping(mapping, tables, potentialClone, false);
+                    ProcessTableMapping(mapping, tables, mappingsToPlace, false);
                 }
 
                 string nextSourceTypeName;
-                if (potentialClone.Keys.Count > 0)
+                if (mappingsToPlace.Keys.Count > 0)
                 {
-                    IEnumerator keys=potentialClone.Keys.GetEnumerator();
+                    IEnumerator keys=mappingsToPlace.Keys.GetEnumerator();
                     keys.MoveNext();
                     // Takes the first remaining key and climbs to a mapping that no unplaced table
                     // points at, then starts the next pass from there.
                     nextSourceTypeName = (string)keys.Current ?? "";
-                    mapping = GetTopMapping(potentialClone[nextSourceTypeName], potentialClone, ref nextSourceTypeName,
+                    mapping = GetTopMapping(mappingsToPlace[nextSourceTypeName], mappingsToPlace, ref nextSourceTypeName,
                         tables);
                 }
-            } while (potentialClone.Count != 0);
+            } while (mappingsToPlace.Count != 0);
 
             if (tableOrderDiscovered != null)
             {
@@ -181,8 +180,7 @@ namespace DataAccessLibrary.Database.ForeignKeys
                 new TableMappingsType(tableMappingsType.ParentMergeTableFromObject);
             foreach (string key in tableMappingsType.Keys)
             {
-                TableMapping val = tableMappingsType[key];
-                returnValue.Add(key, val);
+                returnValue.Add(key, tableMappingsType[key]);
             }
             return returnValue;
         }
@@ -227,23 +225,23 @@ namespace DataAccessLibrary.Database.ForeignKeys
                             // shorter script would otherwise keep the old trailing text.
                             File.Delete(fileName);
                         }
-                        StreamWriter sw = new StreamWriter(File.OpenWrite(fileName));
-                        sw.Write(commandString);
-                        sw.Close();
+                        StreamWriter writer = new StreamWriter(File.OpenWrite(fileName));
+                        writer.Write(commandString);
+                        writer.Close();
                     }
                 }
 
-                BatchDataBaseUtility bdu = new BatchDataBaseUtility();
+                BatchDataBaseUtility batchDataBaseUtility = new BatchDataBaseUtility();
 
                 // The script runner gets no replace parts, and the key values collected while
                 // building the WHERE clauses fill their {0}..{n} placeholders.
-                bdu.ExecuteScriptStepByStep(whatToDo,  DataBase.Instance.BeginDelimiter, DataBase.Instance.EndDelimiter, commandString,
+                batchDataBaseUtility.ExecuteScriptStepByStep(whatToDo,  DataBase.Instance.BeginDelimiter, DataBase.Instance.EndDelimiter, commandString,
                     new BatchDataBaseUtility().LongSeparatorString, new BatchDataBaseUtility().ShortSeparatorString, null,
                     keyValues.ToArray());
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
-                throw new ExceptionThrower().CreateException("Error in GenerateAndExecuteScript", er);
+                throw new ExceptionThrower().CreateException("Error in GenerateAndExecuteScript", ex);
             }
         }
 
@@ -252,9 +250,9 @@ namespace DataAccessLibrary.Database.ForeignKeys
         {
             string whole = CreateScriptFromTableNames(template, separator, mappings, keyValues, tables);
             // File.Create truncates any existing file.
-            StreamWriter sw = new StreamWriter(File.Create(fileName));
-            sw.Write(whole);
-            sw.Close();
+            StreamWriter writer = new StreamWriter(File.Create(fileName));
+            writer.Write(whole);
+            writer.Close();
             return whole;
         }
 
@@ -437,11 +435,11 @@ namespace DataAccessLibrary.Database.ForeignKeys
             TableMappingsType tableMappingsType)
         {
             string sourceTypeName = mapping.SourceType.Name;
-            if (m_TypesInProcessing.Contains(sourceTypeName))
+            if (TypesInProcessing.Contains(sourceTypeName))
             {
                 return;
             }
-            m_TypesInProcessing.Push(sourceTypeName);
+            TypesInProcessing.Push(sourceTypeName);
             // The name leaves the stack whatever happens, or the session would skip its type.
             try
             {
@@ -455,7 +453,7 @@ namespace DataAccessLibrary.Database.ForeignKeys
             }
             finally
             {
-                m_TypesInProcessing.Pop();
+                TypesInProcessing.Pop();
             }
         }
 
@@ -463,11 +461,11 @@ namespace DataAccessLibrary.Database.ForeignKeys
             TableMappingsType tableMappingsType, bool useExportOrder)
         {
             string sourceTypeName = mapping.SourceType.Name;
-            if (m_TypesInProcessing.Contains(sourceTypeName))
+            if (TypesInProcessing.Contains(sourceTypeName))
             {
                 return;
             }
-            m_TypesInProcessing.Push(sourceTypeName);
+            TypesInProcessing.Push(sourceTypeName);
             try
             {
                 foreach (ForeignKeyDefinition def in mapping.ForeignKeys.Values)
@@ -488,7 +486,7 @@ namespace DataAccessLibrary.Database.ForeignKeys
             }
             finally
             {
-                m_TypesInProcessing.Pop();
+                TypesInProcessing.Pop();
             }
         }
 

@@ -24,12 +24,12 @@ namespace DataAccessLibrary.Internals.Database.DatabaseHelpers
             var tablesDump = new StringBuilder();
             DataBase.Instance.ConnectionStringToRead = connectionStringToRead;
 
-            foreach (var tName in new SqlExportOrderDiscoverer().GetTablesInRightOrderForExport())
+            foreach (var table in new SqlExportOrderDiscoverer().GetTablesInRightOrderForExport())
             {
                 // Schema and table are each wrapped in the provider's delimiters so that names with
                 // spaces or reserved words still work.
-                DbDataReader reader = DataReaderUtility.Instance.GetDataReader($"select * from {NameCleaner.Instance.PatchNamePutDelimiters(tName.Item1)}");
-                tablesDump.Append(new SqlInsertGenerator().MakeInsertsFromDataReader(reader, tName.Item1));
+                DbDataReader reader = DataReaderUtility.Instance.GetDataReader($"select * from {NameCleaner.Instance.PatchNamePutDelimiters(table.Item1)}");
+                tablesDump.Append(new SqlInsertGenerator().MakeInsertsFromDataReader(reader, table.Item1));
             }
             return tablesDump.ToString();
         }

@@ -50,9 +50,9 @@ namespace DataAccessLibrary.Internals.Database.DbGenerationUtility
             }
             // If the provider name matches nothing, or the factory returns null, commandType stays
             // null and is passed on as null.
-            CodeVariableDeclarationStatement codeVariableDeclarationStatementCommand = StatementGenerator.Instance.Variable(null, commandType, commandName);
-            codeVariableDeclarationStatementCommand.InitExpression = ExpressionGenerator.Instance.ObjectInstantiation(commandType);
-            return codeVariableDeclarationStatementCommand;
+            CodeVariableDeclarationStatement commandVariable = StatementGenerator.Instance.Variable(null, commandType, commandName);
+            commandVariable.InitExpression = ExpressionGenerator.Instance.ObjectInstantiation(commandType);
+            return commandVariable;
         }
 
         internal CodeMemberField ConnectionFieldInternal(CodeTypeDeclaration codeTypeDeclaration, string providerName)
@@ -123,24 +123,24 @@ namespace DataAccessLibrary.Internals.Database.DbGenerationUtility
         internal CodeStatement ParameterAddToCommandInternal(string providerName, string commandName, string parameterAssocietedField, CodeExpression value)
         {
             string parameterTypeString = null;
-            string parameterNamePrefix = null;
+            string parameterName = null;
             if (providerName == "System.Data.SqlClient")
             {
                 parameterTypeString = "System.Data.SqlClient.SqlParameter";
                 // SqlClient uses named parameters: field "Id" gives "@WId".
-                parameterNamePrefix = "@W" + parameterAssocietedField;
+                parameterName = "@W" + parameterAssocietedField;
             }
             else if (providerName == "System.Data.OleDb")
             {
                 parameterTypeString = "System.Data.OleDb.OleDbParameter";
                 // OleDb and Odbc bind parameters by position, so each placeholder is the bare "?"
                 // and the field name is not used.
-                parameterNamePrefix = "?";
+                parameterName = "?";
             }
             else if (providerName == "System.Data.Odbc")
             {
                 parameterTypeString = "System.Data.Odbc.OdbcParameter";
-                parameterNamePrefix = "?";
+                parameterName = "?";
             }
             else if (providerName != null && DataBase.Instance.AddedProviders.ContainsKey(providerName))
             {
@@ -152,7 +152,7 @@ namespace DataAccessLibrary.Internals.Database.DbGenerationUtility
 
                 // Added providers build the name from their registered prefix; prefix ":" and
                 // field "Id" give ":WId".
-                parameterNamePrefix = DataBase.Instance.AddedProviders[providerName].ParameterPrefix + "W" + parameterAssocietedField;
+                parameterName = DataBase.Instance.AddedProviders[providerName].ParameterPrefix + "W" + parameterAssocietedField;
             }
 
             CodeStatement codeStatement;
@@ -167,7 +167,7 @@ namespace DataAccessLibrary.Internals.Database.DbGenerationUtility
                                 ExpressionGenerator.Instance.VariableReferenceExpression(commandName), "Parameters"),
                             "Add", ExpressionGenerator.Instance.ObjectInstantiation(
                                 UtilityGenerator.Instance.TypeReference(parameterTypeString),
-                                ExpressionGenerator.Instance.ValueExpression(parameterNamePrefix), value)));
+                                ExpressionGenerator.Instance.ValueExpression(parameterName), value)));
             }
             else
             {
@@ -178,7 +178,7 @@ namespace DataAccessLibrary.Internals.Database.DbGenerationUtility
                                 ExpressionGenerator.Instance.VariableReferenceExpression(commandName), "Parameters"),
                             "Add", ExpressionGenerator.Instance.ObjectInstantiation(
                                 UtilityGenerator.Instance.TypeReference(parameterTypeString),
-                                ExpressionGenerator.Instance.ValueExpression(parameterNamePrefix))));
+                                ExpressionGenerator.Instance.ValueExpression(parameterName))));
             }
             return codeStatement;
         }

@@ -20,12 +20,12 @@ namespace DataAccessLibrary.Internals.Database.Ddl
         /// </summary>
         internal string BuildCreateStatementInternal(string tableName, List<TableField> fields)
         {
-            var tableName2 = RemoveNamePrefix(tableName);
-            DataBase.Instance.PatchIdentifier(ref tableName2, 0, false);
-            var result = "CREATE TABLE " + tableName2 + "\n(\n";
+            var patchedTableName = RemoveNamePrefix(tableName);
+            DataBase.Instance.PatchIdentifier(ref patchedTableName, 0, false);
+            var result = "CREATE TABLE " + patchedTableName + "\n(\n";
             for (var i = 0; i < fields.Count; i++)
             {
-                result = result + " " + Convert.ToString(fields[i]);
+                result = result + " " + fields[i];
                 result += i < fields.Count - 1 ? ", \n" : "\n";
             }
 
@@ -42,38 +42,38 @@ namespace DataAccessLibrary.Internals.Database.Ddl
             // patching.
             var foreignKeyName = "FK_" + RemoveNamePrefix(tableName) + RemoveNamePrefix(sourceField) +
                                  RemoveNamePrefix(targetTableName) + RemoveNamePrefix(targetTableField);
-            var tableName2 = RemoveNamePrefix(tableName);
-            var sourceField2 = RemoveNamePrefix(sourceField);
-            var targetTableName2 = RemoveNamePrefix(targetTableName);
-            var targetTableField2 = RemoveNamePrefix(targetTableField);
+            var patchedTableName = RemoveNamePrefix(tableName);
+            var patchedSourceField = RemoveNamePrefix(sourceField);
+            var patchedTargetTableName = RemoveNamePrefix(targetTableName);
+            var patchedTargetTableField = RemoveNamePrefix(targetTableField);
             DataBase.Instance.PatchIdentifier(ref foreignKeyName, 3, true);
-            DataBase.Instance.PatchIdentifier(ref tableName2, 0, false);
-            DataBase.Instance.PatchIdentifier(ref sourceField2, 0, false);
-            DataBase.Instance.PatchIdentifier(ref targetTableName2, 0, false);
-            DataBase.Instance.PatchIdentifier(ref targetTableField2, 0, false);
+            DataBase.Instance.PatchIdentifier(ref patchedTableName, 0, false);
+            DataBase.Instance.PatchIdentifier(ref patchedSourceField, 0, false);
+            DataBase.Instance.PatchIdentifier(ref patchedTargetTableName, 0, false);
+            DataBase.Instance.PatchIdentifier(ref patchedTargetTableField, 0, false);
 
             // The source table and field are stripped and patched as the target ones are.
-            var result = "ALTER TABLE " + tableName2 + " ADD CONSTRAINT " + foreignKeyName +
-                         " FOREIGN KEY (" + sourceField2 +
-                         ") REFERENCES " + targetTableName2 + "(" + targetTableField2 + ")";
+            var result = "ALTER TABLE " + patchedTableName + " ADD CONSTRAINT " + foreignKeyName +
+                         " FOREIGN KEY (" + patchedSourceField +
+                         ") REFERENCES " + patchedTargetTableName + "(" + patchedTargetTableField + ")";
 
             return result;
         }
 
         internal string BuildPrimaryKeyInternal(string tableName, string primaryKeyColumn)
         {
-            var tableName2 = RemoveNamePrefix(tableName);
+            var patchedTableName = RemoveNamePrefix(tableName);
 
-            DataBase.Instance.PatchIdentifier(ref tableName2, 0, false);
+            DataBase.Instance.PatchIdentifier(ref patchedTableName, 0, false);
 
             var primaryKeyName = "PK_" + RemoveNamePrefix(tableName);
 
             DataBase.Instance.PatchIdentifier(ref primaryKeyName, 3, false);
 
-            var primaryKeyColumn2 = RemoveNamePrefix(primaryKeyColumn);
-            DataBase.Instance.PatchIdentifier(ref primaryKeyColumn2, 0, false);
+            var patchedPrimaryKeyColumn = RemoveNamePrefix(primaryKeyColumn);
+            DataBase.Instance.PatchIdentifier(ref patchedPrimaryKeyColumn, 0, false);
 
-            var result = "ALTER TABLE " + tableName2 + " ADD CONSTRAINT " + primaryKeyName + " PRIMARY KEY (" + primaryKeyColumn2 +
+            var result = "ALTER TABLE " + patchedTableName + " ADD CONSTRAINT " + primaryKeyName + " PRIMARY KEY (" + patchedPrimaryKeyColumn +
                          ")";
 
             return result;
@@ -81,8 +81,8 @@ namespace DataAccessLibrary.Internals.Database.Ddl
 
         internal string BuildUniqueConstraintInternal(string tableName, string primaryKeyColumns)
         {
-            var tableName2 = RemoveNamePrefix(tableName);
-            DataBase.Instance.PatchIdentifier(ref tableName2, 0, false);
+            var patchedTableName = RemoveNamePrefix(tableName);
+            DataBase.Instance.PatchIdentifier(ref patchedTableName, 0, false);
 
             // Column commas are removed for the name, but the whole string is stripped only once,
             // at its first underscore.
@@ -93,11 +93,11 @@ namespace DataAccessLibrary.Internals.Database.Ddl
             // Each column is stripped and patched on its own.
             var uniqueKeyColumns = string.Join(", ", Array.ConvertAll(primaryKeyColumns.Split(new[] { ", " }, StringSplitOptions.None), column =>
             {
-                var column2 = RemoveNamePrefix(column);
-                DataBase.Instance.PatchIdentifier(ref column2, 0, false);
-                return column2;
+                var patchedColumn = RemoveNamePrefix(column);
+                DataBase.Instance.PatchIdentifier(ref patchedColumn, 0, false);
+                return patchedColumn;
             }));
-            var result = "ALTER TABLE " + tableName2 + " ADD CONSTRAINT " + uniqueKeyName + " UNIQUE (" + uniqueKeyColumns +
+            var result = "ALTER TABLE " + patchedTableName + " ADD CONSTRAINT " + uniqueKeyName + " UNIQUE (" + uniqueKeyColumns +
                          ")";
             return result;
         }

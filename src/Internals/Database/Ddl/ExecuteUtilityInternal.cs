@@ -24,11 +24,11 @@ namespace DataAccessLibrary.Internals.Database.Ddl
             // the constraint, the tail names the referenced table. If "REFERENCES" is absent,
             // LastIndexOf returns -1 and Substring throws.
             string statement = foreignKeyStatement.Substring(0, foreignKeyStatement.LastIndexOf("REFERENCES", StringComparison.Ordinal));
-            string statementCodaForeign = foreignKeyStatement.Substring(foreignKeyStatement.LastIndexOf("REFERENCES", StringComparison.Ordinal));
+            string referencesPart = foreignKeyStatement.Substring(foreignKeyStatement.LastIndexOf("REFERENCES", StringComparison.Ordinal));
 
-            // tId viene impostato uguale a -1 se non sono stato passati i nomi delle
-            // tabelle. Se invece sono stati passati devo fare il check della presenza di tId nella lista
-            int tId = SchemaUtility.Instance.SearchTableName(databaseTableNames, statement);
+            // tableIndex viene impostato uguale a -1 se non sono stato passati i nomi delle
+            // tabelle. Se invece sono stati passati devo fare il check della presenza di tableIndex nella lista
+            int tableIndex = SchemaUtility.Instance.SearchTableName(databaseTableNames, statement);
             // With no table list there is nothing to check against, so the statement is run
             // straight away.
             if (databaseTableNames == null)
@@ -36,21 +36,21 @@ namespace DataAccessLibrary.Internals.Database.Ddl
                 SetUtility.Instance.SetData(foreignKeyStatement);
             }
 
-            // When the list is null, tId is whatever SearchTableName returns; if it is not
+            // When the list is null, tableIndex is whatever SearchTableName returns; if it is not
             // negative, the block below still runs but skips the existence checks.
-            if (tId >= 0)
+            if (tableIndex >= 0)
             {
-                int tIdForeign = 0;
+                int foreignTableIndex = 0;
 
                 if (databaseTableNames != null)
                 {
-                    // tId sta per table id; tIdForeign sta per la tabella principale alla quale
+                    // foreignTableIndex sta per la tabella principale alla quale
                     // la statement fa riferimento
-                    statement = databaseTableNames[tId];
+                    statement = databaseTableNames[tableIndex];
                     // The referenced table is looked up in the same list, so both ends of the key
                     // must be among the listed names.
-                    tIdForeign = SchemaUtility.Instance.SearchTableName(databaseTableNames, statementCodaForeign);
-                    if (tIdForeign >= 0)
+                    foreignTableIndex = SchemaUtility.Instance.SearchTableName(databaseTableNames, referencesPart);
+                    if (foreignTableIndex >= 0)
                     {
                         // e' necessario cancellare la cache se ho creato la tabella o e' stata aggiunta una colonna
                         DbSchema.Instance.TablesInDatabase = null;
@@ -60,17 +60,17 @@ namespace DataAccessLibrary.Internals.Database.Ddl
 
                 // sposto l'indice subito dopo "constraint " per trovare la posizione
                 // del nome effettivo del vincolo
-                int tCons = foreignKeyStatement.ToLower().LastIndexOf("constraint ", StringComparison.Ordinal) + 11;
+                int constraintNameStart = foreignKeyStatement.ToLower().LastIndexOf("constraint ", StringComparison.Ordinal) + 11;
 
                 // il "- 1" e' per togliere un carattere in piu' alla fine
-                string tForeignId = foreignKeyStatement.Substring(tCons, foreignKeyStatement.ToLower().LastIndexOf("foreign key", StringComparison.Ordinal) - tCons - 1);
+                string foreignKeyName = foreignKeyStatement.Substring(constraintNameStart, foreignKeyStatement.ToLower().LastIndexOf("foreign key", StringComparison.Ordinal) - constraintNameStart - 1);
 
                 // se sono state passati i nomi delle tabelle devo effettuare i controlli di esistenza della tabella e delle chiavi
-                if (databaseTableNames != null && SchemaUtility.Instance.CheckTableExistance(databaseTableNames[tId]) && tIdForeign >= 0 && SchemaUtility.Instance.CheckTableExistance(databaseTableNames[tIdForeign]))
+                if (databaseTableNames != null && SchemaUtility.Instance.CheckTableExistance(databaseTableNames[tableIndex]) && foreignTableIndex >= 0 && SchemaUtility.Instance.CheckTableExistance(databaseTableNames[foreignTableIndex]))
                 {
                     // The statement runs only when both tables exist and no key with this name is
                     // on the table, so repeated calls do not duplicate the constraint.
-                    if (!SchemaUtility.Instance.CheckForeignKeyExistance(statement, tForeignId))
+                    if (!SchemaUtility.Instance.CheckForeignKeyExistance(statement, foreignKeyName))
                     {
                         SetUtility.Instance.SetData(foreignKeyStatement);
                     }
@@ -80,28 +80,28 @@ namespace DataAccessLibrary.Internals.Database.Ddl
 
         internal void ExecuteCreatePrimaryKeyInternal(List<string> databaseTableNames, string primaryKeyStatement)
         {
-            int tId = -1;
+            int tableIndex = -1;
 
             if (databaseTableNames != null)
             {
-                // tId viene impostato uguale a -1 se non sono stato passati i nomi delle
-                // tabelle. Se invece sono stati passati devo fare il check della presenza di tId nella lista
-                tId = SchemaUtility.Instance.SearchTableName(databaseTableNames, primaryKeyStatement);
+                // tableIndex viene impostato uguale a -1 se non sono stato passati i nomi delle
+                // tabelle. Se invece sono stati passati devo fare il check della presenza di tableIndex nella lista
+                tableIndex = SchemaUtility.Instance.SearchTableName(databaseTableNames, primaryKeyStatement);
             }
 
             // The cache is cleared before the existence checks below, so they see the current
             // schema rather than a cached one.
-            if (databaseTableNames == null || tId >= 0)
+            if (databaseTableNames == null || tableIndex >= 0)
             {
                 // e' necessario cancellare la cache se ho creato la tabella o e' stata aggiunta una colonna
                 DbSchema.Instance.TablesInDatabase = null;
                 HttpContext.Instance.Cache.Clear();
             }
 
-            // tId viene impostato uguale a -1 se non sono stato passati i nomi delle
-            // tabelle. Se invece sono stati passati devo fare il check della presenza di tId nella lista
+            // tableIndex viene impostato uguale a -1 se non sono stato passati i nomi delle
+            // tabelle. Se invece sono stati passati devo fare il check della presenza di tableIndex nella lista
             // e se passati effettuo il check dell'esistenza della tabella e del vincolo
-            if (databaseTableNames == null || tId >= 0 && SchemaUtility.Instance.CheckTableExistance(databaseTableNames[tId]) && !SchemaUtility.Instance.CheckPrimaryKeyExistance(databaseTableNames[tId]))
+            if (databaseTableNames == null || tableIndex >= 0 && SchemaUtility.Instance.CheckTableExistance(databaseTableNames[tableIndex]) && !SchemaUtility.Instance.CheckPrimaryKeyExistance(databaseTableNames[tableIndex]))
             {
                 SetUtility.Instance.SetData(primaryKeyStatement);
             }
@@ -109,29 +109,29 @@ namespace DataAccessLibrary.Internals.Database.Ddl
 
         internal void ExecuteCreateTableInternal(List<string> databaseTableNames, string createTableStatement)
         {
-            int tId = -1;
+            int tableIndex = -1;
             if (databaseTableNames != null)
             {
-                // tId viene impostato uguale a -1 se non sono stato passati i nomi delle
-                // tabelle. Se invece sono stati passati devo fare il check della presenza di tId nella lista
-                tId = SchemaUtility.Instance.SearchTableName(databaseTableNames, createTableStatement);
+                // tableIndex viene impostato uguale a -1 se non sono stato passati i nomi delle
+                // tabelle. Se invece sono stati passati devo fare il check della presenza di tableIndex nella lista
+                tableIndex = SchemaUtility.Instance.SearchTableName(databaseTableNames, createTableStatement);
             }
 
-            if (databaseTableNames == null || tId >= 0)
+            if (databaseTableNames == null || tableIndex >= 0)
             {
                 // e' necessario cancellare la cache se ho creato la tabella o e' stata aggiunta una colonna
                 DbSchema.Instance.TablesInDatabase = null;
                 HttpContext.Instance.Cache.Clear();
             }
 
-            // tId viene impostato uguale a -1 se non sono stato passati i nomi delle
-            // tabelle. Se invece sono stati passati devo fare il check della presenza di tId nella lista
+            // tableIndex viene impostato uguale a -1 se non sono stato passati i nomi delle
+            // tabelle. Se invece sono stati passati devo fare il check della presenza di tableIndex nella lista
             // e se passati effettuo il check dell'esistenza della tabella
-            if (databaseTableNames == null || tId >= 0)
+            if (databaseTableNames == null || tableIndex >= 0)
             {
                 // A null list creates the table without checking; otherwise the statement runs
                 // only when the listed table does not already exist.
-                if (databaseTableNames == null || !SchemaUtility.Instance.CheckTableExistance(databaseTableNames[tId]))
+                if (databaseTableNames == null || !SchemaUtility.Instance.CheckTableExistance(databaseTableNames[tableIndex]))
                 {
                     SetUtility.Instance.SetData(createTableStatement);
                 }

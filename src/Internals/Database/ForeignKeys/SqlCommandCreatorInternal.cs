@@ -26,20 +26,20 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
         internal Hashtable ExtractUsedOldFieldValuesInternal(Hashtable oldFieldValues, bool useOptimisticLocking,
             string[] primaryKeys)
         {
-            Hashtable usedOldFieldValues2;
+            Hashtable usedOldFieldValues;
             if (useOptimisticLocking)
             {
-                usedOldFieldValues2 = oldFieldValues;
+                usedOldFieldValues = oldFieldValues;
             }
             else
             {
-                usedOldFieldValues2 = new Hashtable();
+                usedOldFieldValues = new Hashtable();
                 foreach (var primaryKey in primaryKeys)
                 {
-                    usedOldFieldValues2.Add(primaryKey, oldFieldValues[primaryKey]);
+                    usedOldFieldValues.Add(primaryKey, oldFieldValues[primaryKey]);
                 }
             }
-            return usedOldFieldValues2;
+            return usedOldFieldValues;
         }
 
         /// <summary>
@@ -63,14 +63,14 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
 
             // -1 means no match has been found yet; it stays -1 when matchingColumns is empty.
             var shortestColumn = -1;
-            var sMatchingColumnLength = int.MaxValue;
+            var shortestLength = int.MaxValue;
             for (var i = 0; i < matchingColumns.Count; i++)
             {
-                var iMatchingColumnLength = matchingColumns[i].Length;
-                if (iMatchingColumnLength < sMatchingColumnLength)
+                var columnLength = matchingColumns[i].Length;
+                if (columnLength < shortestLength)
                 {
                     shortestColumn = i;
-                    sMatchingColumnLength = iMatchingColumnLength;
+                    shortestLength = columnLength;
                 }
             }
 
@@ -97,9 +97,9 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
                 fields.Add(distinctValues.Rows[i].ItemArray);
             }
 
-            var oFields = new object[fields.Count][];
-            fields.CopyTo(oFields, 0);
-            return oFields;
+            var fieldArray = new object[fields.Count][];
+            fields.CopyTo(fieldArray, 0);
+            return fieldArray;
         }
 
         /// <summary>
@@ -120,8 +120,7 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
             // The value slots now hold parameter names, so the select gets parameter markers
             // rather than literal values.
             sqlSelect = string.Format(sqlSelect, parameterValues);
-            var returnValues = GetFieldArrayFromSelectInternal(sqlSelect, parameters);
-            return returnValues;
+            return GetFieldArrayFromSelectInternal(sqlSelect, parameters);
         }
 
         /// <summary>
@@ -188,23 +187,23 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
 
             for (var i = 0; i <= parameters.Length - 1; i++)
             {
-                string parmName;
+                string fieldName;
                 if (!string.IsNullOrEmpty(parameters[i].SourceColumn))
                 {
-                    parmName = parameters[i].SourceColumn;
+                    fieldName = parameters[i].SourceColumn;
                 }
                 else if (parameters[i].ParameterName.Substring(0, 1) == ":" ||
                          parameters[i].ParameterName.Substring(0, 1) == "@")
                 {
-                    parmName = parameters[i].ParameterName.Substring(1,
+                    fieldName = parameters[i].ParameterName.Substring(1,
                         parameters[i].ParameterName.Length - 1);
                 }
                 else
                 {
-                    parmName = parameters[i].ParameterName;
+                    fieldName = parameters[i].ParameterName;
                 }
 
-                sqlSelect = sqlSelect + parmName + "=" + parameters[i].ParameterName + " AND ";
+                sqlSelect = sqlSelect + fieldName + "=" + parameters[i].ParameterName + " AND ";
             }
 
             // Removes "AND " but keeps the space before it, so the text ends with a space.
@@ -238,18 +237,16 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
         /// </summary>
         internal string[] GetStringArrayFromSelectInternal(ref string sqlSelect, object[] parameterValues)
         {
-            var parameters1 = new DbParameter[parameterValues.Length];
-            for (var i1 = 0; i1 < parameterValues.Length; i1++)
+            var parameters = new DbParameter[parameterValues.Length];
+            for (var i = 0; i < parameterValues.Length; i++)
             {
-                parameters1[i1] = ParameterUtility.Instance.GetParameter<DbParameter>("Par" + i1, DbType.AnsiString,
-                    parameterValues[i1]);
-                parameterValues[i1] = parameters1[i1].ParameterName;
+                parameters[i] = ParameterUtility.Instance.GetParameter<DbParameter>("Par" + i, DbType.AnsiString,
+                    parameterValues[i]);
+                parameterValues[i] = parameters[i].ParameterName;
             }
 
             sqlSelect = string.Format(sqlSelect, parameterValues);
-            var result = new SqlCommandCreator().GetStringArrayFromSelect(sqlSelect, parameters1);
-
-            return result;
+            return new SqlCommandCreator().GetStringArrayFromSelect(sqlSelect, parameters);
         }
 
         internal string GetWhereInternal(string @operator, DbParameter[] parameters)
@@ -261,14 +258,14 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
             }
             else
             {
-                foreach (var parm in parameters)
+                foreach (var parameter in parameters)
                 {
                     if (where != " ")
                     {
                         where += @operator;
                     }
 
-                    where = where + parm.SourceColumn + "=" + parm.ParameterName;
+                    where = where + parameter.SourceColumn + "=" + parameter.ParameterName;
                 }
             }
 

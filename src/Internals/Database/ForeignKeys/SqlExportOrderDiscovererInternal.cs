@@ -33,14 +33,14 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
         /// </summary>
         internal WritableTuplet<string, string[]>[] GetAllTables()
         {
-            var scc = new SqlCommandCreator();
+            var sqlCommandCreator = new SqlCommandCreator();
             var selectAllTables = SqlSelectsField[DataBase.Instance.ProviderName].SelectAllTables;
-            var allTablesTemp = scc.GetStringArrayFromSelect(selectAllTables, new object[0]);
+            var tableNames = sqlCommandCreator.GetStringArrayFromSelect(selectAllTables, new object[0]);
             var allTables = new List<WritableTuplet<string, string[]>>();
-            for (var i = 0; i < allTablesTemp.Length; i++)
+            for (var i = 0; i < tableNames.Length; i++)
             {
-                allTables.Add(WritableTuplet<string, string[]>.Create(allTablesTemp[i],
-                    SchemaUtility.Instance.Metadata[allTablesTemp[i]].PrimaryKeys));
+                allTables.Add(WritableTuplet<string, string[]>.Create(tableNames[i],
+                    SchemaUtility.Instance.Metadata[tableNames[i]].PrimaryKeys));
             }
 
             return allTables.ToArray();
@@ -185,13 +185,13 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
         /// </summary>
         internal SqlExportOrderDiscoverer GetSqlExportOrderDiscoverer()
         {
-            var sqOrderDiscoverer = new SqlExportOrderDiscoverer();
-            using (var enm = SqlSelectsField.Keys.GetEnumerator())
+            var discoverer = new SqlExportOrderDiscoverer();
+            using (var providerNames = SqlSelectsField.Keys.GetEnumerator())
             {
                 var found = false;
-                while (enm.MoveNext())
+                while (providerNames.MoveNext())
                 {
-                    if (enm.Current != DataBase.Instance.ProviderName)
+                    if (providerNames.Current != DataBase.Instance.ProviderName)
                         continue;
                     found = true;
                     break;
@@ -201,7 +201,7 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
                     throw new ExceptionThrower().CreateException("Provider not Supported");
             }
 
-            return sqOrderDiscoverer;
+            return discoverer;
         }
 
         /// <summary>
@@ -215,7 +215,7 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
             var finalResult = new List<WritableTuplet<string, string[]>>();
 
             allTables.AddRange(GetAllTables());
-            List<WritableTuplet<string, string[]>> tablesLoopedorRemove = null;
+            List<WritableTuplet<string, string[]>> tablesToWaitFor = null;
             while (allTables.Count > 0)
             {
                 for (var i = 0; i < allTables.Count; i++)
@@ -228,7 +228,7 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
                     }
                     else
                     {
-                        tablesLoopedorRemove =
+                        tablesToWaitFor =
                             new List<WritableTuplet<string, string[]>>(referencingTables);
                     }
 
@@ -238,14 +238,14 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
                         // self-reference) or is already in the result. Contains compares tuples,
                         // which are separate instances, so this relies on the tuple's own
                         // equality.
-                        for (var j = 0; j < tablesLoopedorRemove.Count; j++)
+                        for (var j = 0; j < tablesToWaitFor.Count; j++)
                         {
-                            if (tablesLoopedorRemove[j].Item1 != allTables[i].Item1 &&
-                                !finalResult.Contains(tablesLoopedorRemove[j]))
+                            if (tablesToWaitFor[j].Item1 != allTables[i].Item1 &&
+                                !finalResult.Contains(tablesToWaitFor[j]))
                                 continue;
-                            tablesLoopedorRemove.RemoveAt(j);
+                            tablesToWaitFor.RemoveAt(j);
                             j--;
-                            if (tablesLoopedorRemove.Count != 0)
+                            if (tablesToWaitFor.Count != 0)
                                 continue;
                             toAdd = true;
                             break;
@@ -278,31 +278,31 @@ namespace DataAccessLibrary.Internals.Database.ForeignKeys
             allTables.AddRange(GetAllTables());
             while (allTables.Count > 0)
             {
-                List<WritableTuplet<string, string[]>> tablesLoopedorRemove = null;
+                List<WritableTuplet<string, string[]>> tablesToWaitFor = null;
                 for (var i = 0; i < allTables.Count; i++)
                 {
-                    var referencingTables = GetReferencedTablesInternal(allTables[i].Item1);
+                    var referencedTables = GetReferencedTablesInternal(allTables[i].Item1);
                     var toAdd = false;
-                    if (referencingTables == null || referencingTables.Length == 0)
+                    if (referencedTables == null || referencedTables.Length == 0)
                     {
                         toAdd = true;
                     }
                     else
                     {
-                        tablesLoopedorRemove =
-                            new List<WritableTuplet<string, string[]>>(referencingTables);
+                        tablesToWaitFor =
+                            new List<WritableTuplet<string, string[]>>(referencedTables);
                     }
 
                     if (!toAdd)
                     {
-                        for (var j = 0; j < tablesLoopedorRemove.Count; j++)
+                        for (var j = 0; j < tablesToWaitFor.Count; j++)
                         {
-                            if (tablesLoopedorRemove[j].Item1 != allTables[i].Item1 &&
-                                !finalResult.Contains(tablesLoopedorRemove[j]))
+                            if (tablesToWaitFor[j].Item1 != allTables[i].Item1 &&
+                                !finalResult.Contains(tablesToWaitFor[j]))
                                 continue;
-                            tablesLoopedorRemove.RemoveAt(j);
+                            tablesToWaitFor.RemoveAt(j);
                             j--;
-                            if (tablesLoopedorRemove.Count != 0)
+                            if (tablesToWaitFor.Count != 0)
                                 continue;
                             toAdd = true;
                             break;
