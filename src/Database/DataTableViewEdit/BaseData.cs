@@ -119,7 +119,7 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
 
             #endregion
 
-            #region Assocoated Table
+            #region Associated Table
 
                   /// <summary>
                   /// For a given dataTable (FdataTable or DataTable have to be instancied before for avoiding errors) returns the 

@@ -309,9 +309,7 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                   }
                   else if (dataSet != null && dataSet.Tables[0].TableName == TableName)
                   {
-                        var currentDataTable = dataSet.Tables[0];
-
-                        PagingHelper.LoadMinMaxValues(currentDataTable);
+                        PagingHelper.LoadMinMaxValues(dataSet.Tables[0]);
                   }
             }
 
@@ -410,10 +408,10 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
             }
 
             /// <summary>Move to the current item on the table</summary>
-            /// <param name="b">True if has to verified the existance of the item to OperationNotAccomplished log flag if not found</param>
-            public void MoveCurrent(bool b)
+            /// <param name="haveToResetPageValue">True to clear the page already loaded before moving</param>
+            public void MoveCurrent(bool haveToResetPageValue)
             {
-                  PagingHelper.MoveCurrent(b, PrimaryKeys, Decodes);
+                  PagingHelper.MoveCurrent(haveToResetPageValue, PrimaryKeys, Decodes);
             }
 
             /// <summary>See MoveCurrent. Does't move the DataTable record pointer. Used by UpdateCurrent</summary>
@@ -563,18 +561,18 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
 
                   if (dataReader != null)
                   {
-                        var space = dataReader.Read();
+                        var hasRow = dataReader.Read();
 
                         // Columns are added only when at least one row is returned, so an empty
                         // result gives a view with no columns.
-                        if (space)
+                        if (hasRow)
                         {
                               for (var i = 0; i <= dataReader.FieldCount - 1; i++)
                               {
                                     data.Columns.Add(new DataColumn(dataReader.GetName(i), dataReader.GetFieldType(i)));
                               }
 
-                              while (space)
+                              while (hasRow)
                               {
                                     var row = data.NewRow();
                                     for (var i = 0; i <= dataReader.FieldCount - 1; i++)
@@ -583,7 +581,7 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                                     }
 
                                     data.Rows.Add(row);
-                                    space = dataReader.Read();
+                                    hasRow = dataReader.Read();
                               }
                         }
                         dataReader.Close();

@@ -369,20 +369,20 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
         /// </summary>
         public string CompleteOrderBy(string[] primaryKeys, string orderBy)
         {
-            foreach (string primarykey in primaryKeys)
+            foreach (string primaryKey in primaryKeys)
             {
                 if (DataBase.Instance.ConvertNamesToUpperCase)
                 {
-                    if (!orderBy.ToUpper().Contains(primarykey.ToUpper()))
+                    if (!orderBy.ToUpper().Contains(primaryKey.ToUpper()))
                     {
-                        orderBy += ", " + primarykey.ToUpper();
+                        orderBy += ", " + primaryKey.ToUpper();
                     }
                 }
                 else
                 {
-                    if (!orderBy.Contains(primarykey))
+                    if (!orderBy.Contains(primaryKey))
                     {
-                        orderBy += ", " + primarykey;
+                        orderBy += ", " + primaryKey;
                     }
                 }
             }
@@ -410,8 +410,8 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
 
             DbParameter[] parameters = new DbParameter[primaryKeys.Length];
             // A dotted name is delimited per part, e.g. with [ and ]: "dbo.T" becomes "[dbo].[T]".
-            string tableNameTemp = TableName.Replace(".", DataBase.Instance.EndDelimiter + "." + DataBase.Instance.BeginDelimiter);
-            string statement = "DELETE FROM " + DataBase.Instance.BeginDelimiter + tableNameTemp + DataBase.Instance.EndDelimiter + " WHERE ";
+            string delimitedTableName = TableName.Replace(".", DataBase.Instance.EndDelimiter + "." + DataBase.Instance.BeginDelimiter);
+            string statement = "DELETE FROM " + DataBase.Instance.BeginDelimiter + delimitedTableName + DataBase.Instance.EndDelimiter + " WHERE ";
             for (int i = 0; i < primaryKeys.Length; i++)
             {
                 parameters[i] = ParameterUtility.Instance.GetParameter<DbParameter>(primaryKeys[i], DbType.AnsiString, primaryKeyValues[i]);
@@ -542,16 +542,16 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
         /// </summary>
         public void LoadMinMaxValues(DataTable dataTable)
         {
-            List<string> tmp = new List<string>();
+            List<string> presentFieldNames = new List<string>();
             foreach (string fieldName in FieldNames)
             {
                 if (dataTable.Columns.Contains(fieldName))
                 {
-                    tmp.Add(fieldName);
+                    presentFieldNames.Add(fieldName);
                 }
             }
 
-            FieldNames = tmp.ToArray();
+            FieldNames = presentFieldNames.ToArray();
             // Page value keys include the table name, and per-field keys the index too, e.g.
             // "MinValue0" + TableName, so several views on one page stay apart.
             PageValueType.Instance.PageValue["FieldNames" + TableName] = FieldNames;
@@ -583,17 +583,17 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
         /// </summary>
         public void MoveCurrent(bool haveToResetPageValue, string[] primaryKeys, Dictionary<string, AssociatedField> decodes)
         {
-            bool retVal = true;
+            bool allFieldsKnown = true;
             // ReSharper disable once LoopCanBeConvertedToQuery
             foreach (string fieldName in FieldNames)
             {
                 if (!DataCommonAreaUtility.Instance.DataCommonArea.ContainsKey(fieldName))
                 {
-                    retVal = false;
+                    allFieldsKnown = false;
                     break;
                 }
             }
-            if (retVal)
+            if (allFieldsKnown)
             {
                 MinValues = new object[FieldNames.Length];
                 MaxValues = new object[FieldNames.Length];
@@ -655,20 +655,20 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                 return (string)PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveCurrentCore" + TableName + Where];
             }
 
-            string strSelectTemp;
-            string tmpWh;
+            string baseSelect;
+            string extraWhere;
 
-            ArrangeSelect(Where, out strSelectTemp, out tmpWh, SqlSelectBase, TableName, primaryKeys);
+            ArrangeSelect(Where, out baseSelect, out extraWhere, SqlSelectBase, TableName, primaryKeys);
             // The column-qualified table name in the filter is moved to the derived table alias,
             // because the filter is applied outside the inner query.
-            tmpWh = tmpWh.Replace(TableName + ".", "BASE_SQL_TABLE.");
+            extraWhere = extraWhere.Replace(TableName + ".", "BASE_SQL_TABLE.");
 
             string tmpSelect = _tableUtil.GetCommandTextAndParameters(out parameters, MoveTo.Current, _tableUtil.MakeFieldListNoNull(GeneratedFieldNames),
-                FieldNames, decodes, MinValues, MaxValues, RowsPerPage, "§§§_TABLE_§§§", tmpWh);
+                FieldNames, decodes, MinValues, MaxValues, RowsPerPage, "§§§_TABLE_§§§", extraWhere);
             ReturnRefreshedParameters(parameters);
 
             // devo re-ordinare la riga del valore
-            tmpSelect = PostArrangeSelect(tmpSelect, strSelectTemp, false, primaryKeys);
+            tmpSelect = PostArrangeSelect(tmpSelect, baseSelect, false, primaryKeys);
 
             tmpSelect = tmpSelect.Replace("§§§_TABLE_§§§", "BASE_SQL_TABLE");
             // carico la variabile di sessione con la stringa creata

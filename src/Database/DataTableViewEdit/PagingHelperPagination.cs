@@ -20,47 +20,47 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
         /// qualifiers replaced by the table placeholder. The body is returned with its ORDER BY
         /// made total by primary keys.
         /// </summary>
-        private void ArrangeSelect(string where, out string strSelectTemp, out string tmpWh, string sqlSelectBase, string tableName, string[] primaryKeys)
+        private void ArrangeSelect(string where, out string baseSelect, out string extraWhere, string sqlSelectBase, string tableName, string[] primaryKeys)
         {
             string orderBy = "";
             if (sqlSelectBase.Contains(" ORDER BY "))
             {
-                strSelectTemp = sqlSelectBase.Substring(0, sqlSelectBase.LastIndexOf(" ORDER BY ", System.StringComparison.Ordinal));
+                baseSelect = sqlSelectBase.Substring(0, sqlSelectBase.LastIndexOf(" ORDER BY ", System.StringComparison.Ordinal));
                 orderBy = sqlSelectBase.Substring(sqlSelectBase.LastIndexOf(" ORDER BY ", System.StringComparison.Ordinal));
             }
             else
             {
-                strSelectTemp = sqlSelectBase;
+                baseSelect = sqlSelectBase;
             }
 
 
-            tmpWh = "";
+            extraWhere = "";
 
-            if (strSelectTemp.LastIndexOf(" WHERE ", System.StringComparison.Ordinal) >= 0)
+            if (baseSelect.LastIndexOf(" WHERE ", System.StringComparison.Ordinal) >= 0)
             {
-                tmpWh = strSelectTemp.Substring(strSelectTemp.LastIndexOf(" WHERE ", System.StringComparison.Ordinal) + " WHERE ".Length);
+                extraWhere = baseSelect.Substring(baseSelect.LastIndexOf(" WHERE ", System.StringComparison.Ordinal) + " WHERE ".Length);
             }
 
             // Removing by text means the filter must appear in where exactly as it was written
             // into the base query.
-            tmpWh = tmpWh != "" ? where.Replace(tmpWh, "") : where;
+            extraWhere = extraWhere != "" ? where.Replace(extraWhere, "") : where;
 
-            if (tmpWh.Length > 5 && tmpWh.Substring(0, 5) == " AND ")
+            if (extraWhere.Length > 5 && extraWhere.Substring(0, 5) == " AND ")
             {
                 //toglie and
-                tmpWh = tmpWh.Substring(5);
+                extraWhere = extraWhere.Substring(5);
             }
             // A filter given with its WHERE keyword leaves the bare keyword once its text is
             // taken out.
-            if (tmpWh.Trim() == "WHERE")
+            if (extraWhere.Trim() == "WHERE")
             {
-                tmpWh = "";
+                extraWhere = "";
             }
 
-            tmpWh = tmpWh.Replace(tableName + ".", "§§§_TABLE_§§§.");
+            extraWhere = extraWhere.Replace(tableName + ".", "§§§_TABLE_§§§.");
 
 
-            strSelectTemp += CompleteOrderBy(primaryKeys, orderBy);
+            baseSelect += CompleteOrderBy(primaryKeys, orderBy);
         }
 
         private void DoMoveCurrent(bool haveToResetPageValue, string[] primaryKeys, Dictionary<string, AssociatedField> decodes)
@@ -80,20 +80,16 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
         {
             PageValueUtility.Instance.PageValueDataSet = null;
 
-            DbParameter[] parametersTmp;
-            select = MoveFirstCore(out parametersTmp, where, sqlSelectBase, tableName, generatedFieldNames,
+            select = MoveFirstCore(out parameters, where, sqlSelectBase, tableName, generatedFieldNames,
                 keyNames, minValues, maxValues, numberOfRows, primaryKeys, decodes);
-            parameters = parametersTmp;
         }
 
         private void DoMoveLast(out string select, out DbParameter[] parameters, string where, string sqlSelectBase, string tableName, List<string> generatedFieldNames,
             string[] keyNames, object[] minValues, object[] maxValues, int numberOfRows, string[] primaryKeys, Dictionary<string, AssociatedField> decodes)
         {
             PageValueUtility.Instance.PageValueDataSet = null;
-            DbParameter[] parametersTmp;
-            select = MoveLastCore(out parametersTmp, where, sqlSelectBase, tableName, generatedFieldNames,
+            select = MoveLastCore(out parameters, where, sqlSelectBase, tableName, generatedFieldNames,
                 keyNames, minValues, maxValues, numberOfRows, primaryKeys, decodes);
-            parameters = parametersTmp;
         }
 
         private void DoMoveNext(bool includeCurrent, string[] primaryKeys, Dictionary<string, AssociatedField> decodes)
@@ -129,16 +125,16 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                 return (string)PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveFirstCore" + whereStatement];
             }
 
-            string strSelectTemp;
-            string tmpWh;
+            string baseSelect;
+            string extraWhere;
 
-            ArrangeSelect(whereStatement, out strSelectTemp, out tmpWh, sqlSelectBase, tableName, primaryKeys);
+            ArrangeSelect(whereStatement, out baseSelect, out extraWhere, sqlSelectBase, tableName, primaryKeys);
 
             string tmpSelect = _tableUtil.GetCommandTextAndParameters(out parameters, MoveTo.First, _tableUtil.MakeFieldListNoNull(generatedFieldNames), keyNames, decodes,
-                minValues, maxValues, numberOfRows, "§§§_TABLE_§§§", tmpWh);
+                minValues, maxValues, numberOfRows, "§§§_TABLE_§§§", extraWhere);
 
             //devo ri-ordinare la riga del valore
-            tmpSelect = PostArrangeSelect(tmpSelect, strSelectTemp, false, primaryKeys);
+            tmpSelect = PostArrangeSelect(tmpSelect, baseSelect, false, primaryKeys);
 
             // A registered provider with a custom value limits rows itself; otherwise the query is
             // wrapped in SELECT TOP n over the result, n being the rows per page.
@@ -174,16 +170,16 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                 return (string)PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveLastCore" + where];
             }
 
-            string strSelectTemp;
-            string tmpWh;
+            string baseSelect;
+            string extraWhere;
 
-            ArrangeSelect(where, out strSelectTemp, out tmpWh, sqlSelectBase, tableName, primaryKeys);
+            ArrangeSelect(where, out baseSelect, out extraWhere, sqlSelectBase, tableName, primaryKeys);
 
             string tmpSelect = _tableUtil.GetCommandTextAndParameters(out dbParameters, MoveTo.Last, _tableUtil.MakeFieldListNoNull(generatedFieldNames), keyNames, decodes,
-                minValues, maxValues, numberOfRows, "§§§_TABLE_§§§", tmpWh);
+                minValues, maxValues, numberOfRows, "§§§_TABLE_§§§", extraWhere);
 
             // devo ri-ordinare la riga del valore
-            tmpSelect = PostArrangeSelect(tmpSelect, strSelectTemp, true, primaryKeys);
+            tmpSelect = PostArrangeSelect(tmpSelect, baseSelect, true, primaryKeys);
 
             tmpSelect = tmpSelect.Replace("§§§_TABLE_§§§", "BASE_SQL_TABLE")
                 .Replace(" WHERE (1=1) WHERE ", " WHERE ");
@@ -209,20 +205,20 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                 return (string)PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MoveNextCore" + includeCurrent + Where];
             }
 
-            string strSelectTemp;
-            string tmpWh;
+            string baseSelect;
+            string extraWhere;
 
-            ArrangeSelect(Where, out strSelectTemp, out tmpWh, SqlSelectBase, TableName, primaryKeys);
+            ArrangeSelect(Where, out baseSelect, out extraWhere, SqlSelectBase, TableName, primaryKeys);
 
             string tmpSelect = _tableUtil.GetCommandTextAndParameters(out dbParameters, includeCurrent ? MoveTo.NextIncludeCurrent : MoveTo.Next, _tableUtil.MakeFieldListNoNull(GeneratedFieldNames),
-                FieldNames, decodes, MinValues, MaxValues, RowsPerPage, "§§§_TABLE_§§§", tmpWh);
+                FieldNames, decodes, MinValues, MaxValues, RowsPerPage, "§§§_TABLE_§§§", extraWhere);
             if (includeCurrent)
             {
                 ReturnRefreshedParameters(dbParameters);
             }
 
             // devo ri-ordinare la riga del valore
-            tmpSelect = PostArrangeSelect(tmpSelect, strSelectTemp, false, primaryKeys);
+            tmpSelect = PostArrangeSelect(tmpSelect, baseSelect, false, primaryKeys);
 
             tmpSelect = tmpSelect.Replace("§§§_TABLE_§§§", "BASE_SQL_TABLE");
             // carico la variabile di sessione con la stringa creata
@@ -245,20 +241,20 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
                 return (string)PageValueUtility.Instance.SessionValue[typeof(PagingHelper).FullName + "MovePreviousCore" + includeCurrent + Where];
             }
 
-            string strSelectTemp;
-            string tmpWh;
+            string baseSelect;
+            string extraWhere;
 
-            ArrangeSelect(Where, out strSelectTemp, out tmpWh, SqlSelectBase, TableName, primaryKeys);
+            ArrangeSelect(Where, out baseSelect, out extraWhere, SqlSelectBase, TableName, primaryKeys);
 
             string tmpSelect = _tableUtil.GetCommandTextAndParameters(out parameters, includeCurrent ? MoveTo.PreviousIncludeCurrent : MoveTo.Previous, _tableUtil.MakeFieldListNoNull(GeneratedFieldNames), FieldNames, decodes,
-                MinValues, MaxValues, RowsPerPage, "§§§_TABLE_§§§", tmpWh);
+                MinValues, MaxValues, RowsPerPage, "§§§_TABLE_§§§", extraWhere);
             if (includeCurrent)
             {
                 ReturnRefreshedParameters(parameters);
             }
 
             //devo ri-ordinare la riga del valore
-            tmpSelect = PostArrangeSelect(tmpSelect, strSelectTemp, false, primaryKeys);
+            tmpSelect = PostArrangeSelect(tmpSelect, baseSelect, false, primaryKeys);
 
             tmpSelect = tmpSelect.Replace("§§§_TABLE_§§§", "BASE_SQL_TABLE");
             // carico la variabile di sessione con la stringa creata
@@ -271,17 +267,17 @@ namespace DataAccessLibrary.Database.DataTableViewEdit
         /// Puts the ordered base query in place of the table placeholder as derived table
         /// BASE_SQL_TABLE, or lets a registered provider do it, then merges doubled WHERE keywords.
         /// </summary>
-        private string PostArrangeSelect(string selectToArrange, string strSelectTemp, bool orderDesc, string[] primaryKeys)
+        private string PostArrangeSelect(string selectToArrange, string baseSelect, bool orderDesc, string[] primaryKeys)
         {
-            string order2 = PutOrderBy(strSelectTemp, orderDesc, primaryKeys);
+            string orderedBaseSelect = PutOrderBy(baseSelect, orderDesc, primaryKeys);
 
             if (DataBase.Instance.AddedProviders.ContainsKey(DataBase.Instance.ProviderName) && DataBase.Instance.AddedProviders[DataBase.Instance.ProviderName].CustomValue != null)
             {
-                selectToArrange = DataBase.Instance.AddedProviders[DataBase.Instance.ProviderName].CustomPostArrangeSelect(selectToArrange, order2);
+                selectToArrange = DataBase.Instance.AddedProviders[DataBase.Instance.ProviderName].CustomPostArrangeSelect(selectToArrange, orderedBaseSelect);
             }
             else
             {
-                selectToArrange = selectToArrange.Replace("FROM " + DataBase.Instance.BeginDelimiter + "§§§_TABLE_§§§" + DataBase.Instance.EndDelimiter, "FROM (" + order2 + ") AS BASE_SQL_TABLE");
+                selectToArrange = selectToArrange.Replace("FROM " + DataBase.Instance.BeginDelimiter + "§§§_TABLE_§§§" + DataBase.Instance.EndDelimiter, "FROM (" + orderedBaseSelect + ") AS BASE_SQL_TABLE");
             }
             selectToArrange = selectToArrange.Replace("WHERE (1=1) WHERE ", "WHERE ");
             return selectToArrange;

@@ -89,13 +89,13 @@ namespace DataAccessLibrary.Database.Security
             }
             DbParameter usrName;
             DbParameter tblName;
-            DbParameter aplNmae;
-            string select = GetSecuritySelect(userName, tableName, applicationName, out usrName, out tblName, out aplNmae);
+            DbParameter aplName;
+            string select = GetSecuritySelect(userName, tableName, applicationName, out usrName, out tblName, out aplName);
             string ret = "";
             DbDataReader reader = null;
             try
             {
-                reader = aplNmae != null ? DataReaderUtility.Instance.GetDataReader(select, CommandType.Text, new object[] { usrName, tblName, aplNmae })
+                reader = aplName != null ? DataReaderUtility.Instance.GetDataReader(select, CommandType.Text, new object[] { usrName, tblName, aplName })
                     : DataReaderUtility.Instance.GetDataReader(select, CommandType.Text, new object[] { usrName, tblName });
                 if (reader == null)
                 {
@@ -173,9 +173,9 @@ namespace DataAccessLibrary.Database.Security
                 }
                 do
                 {
-                    bool? ret1;
-                    if ((ret1 = GetValue(userName, tableName, applicationName, action, ref ret, reader)) != null)
-                        return ret1.Value;
+                    bool? granted;
+                    if ((granted = GetValue(userName, tableName, applicationName, action, ref ret, reader)) != null)
+                        return granted.Value;
                 } while (reader.Read());
                 reader.Close();
             }
@@ -205,8 +205,7 @@ namespace DataAccessLibrary.Database.Security
             {
                 if (DbConvert.Instance.ToBoolean(reader["Tbr_UseWhereInIUD"]))
                 {
-                    string tmp;
-                    string where = WhereGetter(userName, tableName, applicationName, out tmp);
+                    string where = WhereGetter(userName, tableName, applicationName, out _);
                     ret &= DbConvert.Instance.ToBoolean(ValueUtility.Instance.GetValueFromTable(DbConvert.Instance.ToString(reader[reader.GetOrdinal("TbR_" + action)]), tableName, where));
                 }
                 else

@@ -20,11 +20,11 @@ namespace DataAccessLibrary.Database.Security
 			List< string > result = new List< string >();
 
 			// The scope path is built as \\server\root\cimv2; "." names the local machine.
-			ManagementScope msc = new ManagementScope( "\\\\" + servername + "\\root\\cimv2" );
-			ObjectQuery     oq = new ObjectQuery( "SELECT * FROM Win32_GroupUser WHERE (PartComponent = \"" +
+			ManagementScope scope = new ManagementScope( "\\\\" + servername + "\\root\\cimv2" );
+			ObjectQuery     query = new ObjectQuery( "SELECT * FROM Win32_GroupUser WHERE (PartComponent = \"" +
 												  "Win32_Account.Domain=\\\"" + EscapeWqlPathValue( domainName ) + "\\\",Name=\\\"" + EscapeWqlPathValue( userName ) + "\\\"" + "\" )" );
-			using ManagementObjectSearcher query = new ManagementObjectSearcher( msc, oq );
-			using ManagementObjectCollection groups = query.Get();
+			using ManagementObjectSearcher searcher = new ManagementObjectSearcher( scope, query );
+			using ManagementObjectCollection groups = searcher.Get();
 
 			foreach( var o in groups )
 			{
@@ -33,7 +33,7 @@ namespace DataAccessLibrary.Database.Security
 				// 20 is the length of Win32_Group.Domain=" so the text left starts at the group's
 				// domain value.
 				path = path.Substring( path.LastIndexOf( "Win32_Group.Domain=\"", System.StringComparison.Ordinal ) + 20 );
-				string part = path.Substring( 0, path.LastIndexOf( "\",Name", System.StringComparison.Ordinal ) ) + "\\";
+				string domainPrefix = path.Substring( 0, path.LastIndexOf( "\",Name", System.StringComparison.Ordinal ) ) + "\\";
 				// 7 is the length of ,Name=" so path now starts at the group name.
 				path = path.Substring( path.LastIndexOf( ",Name=\"", System.StringComparison.Ordinal ) + 7 );
 				// Cuts the name at its first double quote, which closes the key value in the
@@ -45,7 +45,7 @@ namespace DataAccessLibrary.Database.Security
 					break;
 				}
 				// Each entry has the form DOMAIN\GroupName.
-				path = part + path;
+				path = domainPrefix + path;
 				result.Add( path );
 			}
 

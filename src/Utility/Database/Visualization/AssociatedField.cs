@@ -98,18 +98,18 @@ namespace DataAccessLibrary.Utility.Database.Visualization
                 // DescriptionFields must be set, because a null value throws on Contains. Example:
                 // "Code: cast(P.Id as varchar(10))" loses everything up to the last ": " and
                 // becomes "cast(P.Id as varchar(10))", then "P.Id", whatever type it is cast to.
-                string tmp = _associatedFieldInternal.DescriptionFields;
-                if (tmp.Contains(": "))
+                string description = _associatedFieldInternal.DescriptionFields;
+                if (description.Contains(": "))
                 {
-                    tmp = tmp.Substring(tmp.LastIndexOf(": ", System.StringComparison.Ordinal) + 2);
+                    description = description.Substring(description.LastIndexOf(": ", System.StringComparison.Ordinal) + 2);
                 }
-                if (tmp.ToLower().Contains("cast("))
+                if (description.ToLower().Contains("cast("))
                 {
-                    tmp = tmp.Substring(tmp.ToLower().IndexOf("cast(", System.StringComparison.Ordinal) + "cast(".Length);
-                    tmp = tmp.Substring(0, tmp.Length - tmp.Substring(tmp.ToLower().LastIndexOf (" as ", System.StringComparison.Ordinal)).Length); 
+                    description = description.Substring(description.ToLower().IndexOf("cast(", System.StringComparison.Ordinal) + "cast(".Length);
+                    description = description.Substring(0, description.Length - description.Substring(description.ToLower().LastIndexOf (" as ", System.StringComparison.Ordinal)).Length); 
                 }
 
-                return tmp;
+                return description;
             }
         }
 
@@ -117,14 +117,14 @@ namespace DataAccessLibrary.Utility.Database.Visualization
         {
             get
             {
-                string tmp = DescriptionFieldNoCode;
+                string description = DescriptionFieldNoCode;
                 // A table name is taken to end with "}.", so "{ProgramPart}.RunningTitle" gives
                 // "RunningTitle". Text without "}." is returned unchanged.
-                if (tmp.Contains("}."))
+                if (description.Contains("}."))
                 {
-                    tmp = tmp.Substring(tmp.LastIndexOf("}.", System.StringComparison.Ordinal) + 2);
+                    description = description.Substring(description.LastIndexOf("}.", System.StringComparison.Ordinal) + 2);
                 }
-                return tmp;
+                return description;
             }
         }
 
@@ -180,27 +180,27 @@ namespace DataAccessLibrary.Utility.Database.Visualization
         /// </summary>
         public AssociatedField Create(string originalTableField, string associatedTable, string descriptionFields, string valueField)
         {
-            string tmp = "";
+            string descriptionSelect = "";
             // Only the empty string is tested here; an empty descriptionFields leaves the select
             // text empty.
             if (descriptionFields != "")
             {
                 // Delimiters come from DataBase.Instance and the top-1 wrapper from
                 // DataBaseUtility.Instance, so the text follows the configured database.
-                tmp = "SELECT " + DataBaseUtility.Instance.ToChar(
+                descriptionSelect = "SELECT " + DataBaseUtility.Instance.ToChar(
                     "tmp." + DataBase.Instance.BeginDelimiter + descriptionFields + DataBase.Instance.EndDelimiter)
                         + " FROM " + DataBase.Instance.BeginDelimiter + associatedTable + DataBase.Instance.EndDelimiter +
                                   " tmp where tmp." + DataBase.Instance.BeginDelimiter + valueField + DataBase.Instance.EndDelimiter + "=" +
                                     DataBase.Instance.BeginDelimiter + "{0}" + DataBase.Instance.EndDelimiter + "." + DataBase.Instance.BeginDelimiter + "{1}" + DataBase.Instance.EndDelimiter;
-                tmp = "case when " + DataBase.Instance.BeginDelimiter + "{0}" + DataBase.Instance.EndDelimiter + "." +
+                descriptionSelect = "case when " + DataBase.Instance.BeginDelimiter + "{0}" + DataBase.Instance.EndDelimiter + "." +
                       DataBase.Instance.BeginDelimiter + "{1}" +
-                      DataBase.Instance.EndDelimiter + " is not null then (" + DataBaseUtility.Instance.GetTopSql(tmp, 1) + ") else '' end";
+                      DataBase.Instance.EndDelimiter + " is not null then (" + DataBaseUtility.Instance.GetTopSql(descriptionSelect, 1) + ") else '' end";
             }
             // From here on, the stored DescriptionFields is the value field name. The description
             // column appears only inside the select text.
             descriptionFields = valueField;
             return new AssociatedField(associatedTable, descriptionFields,
-                                       tmp, valueField, originalTableField, null, null);
+                                       descriptionSelect, valueField, originalTableField, null, null);
         }
 
         public AssociatedField Create(string originalTableField, string associatedTable, string descriptionFields, string descriptionFieldsSelect, string valueField)
@@ -236,11 +236,11 @@ namespace DataAccessLibrary.Utility.Database.Visualization
         /// </summary>
         public string GenerateJoin(string mainTable, string mainField, string otherCondition)
         {
-            string tmp = "";
+            string extraCondition = "";
             // A null or empty otherCondition adds nothing; any other value is appended verbatim
             // after AND.
-            if (!string.IsNullOrEmpty(otherCondition)) tmp = " AND " + otherCondition;
-            return mainTable + " LEFT JOIN " + _associatedFieldInternal.AssociatedTable + " ON " + mainTable + "." + mainField + " = " + _associatedFieldInternal.AssociatedTable + "." + _associatedFieldInternal.ValueField + tmp;
+            if (!string.IsNullOrEmpty(otherCondition)) extraCondition = " AND " + otherCondition;
+            return mainTable + " LEFT JOIN " + _associatedFieldInternal.AssociatedTable + " ON " + mainTable + "." + mainField + " = " + _associatedFieldInternal.AssociatedTable + "." + _associatedFieldInternal.ValueField + extraCondition;
         }
 
         public List<CodeStatement> GenerateLoadedFieldsStatement(CodeMemberMethod method, string tableType)

@@ -32,7 +32,6 @@ namespace DataAccessLibrary.Utility.Database.Visualization.TableVisualization
         /// <param name="useInWhere">If this field is to be included in the where expression.</param>
         public OtherFieldDefinition(string otherFieldName, string originalFieldName, bool useInWhere)
         {
-            _useInWhere = true;
             _otherFieldName = otherFieldName;
             _originalFieldName = originalFieldName;
             _useInWhere = useInWhere;
