@@ -41,11 +41,10 @@ namespace DataAccessLibrary.Database.DataUtility
                         // The file is created or truncated before the query runs, so a failing
                         // query leaves an empty or partial file behind and the writer is not
                         // closed on that path.
-                        StreamWriter sw;
-                        sw = new StreamWriter(File.Create(fileName));
+                        StreamWriter writer = new StreamWriter(File.Create(fileName));
 
-                        DoExportToStream(workSheetName, sw, sqlSelect, parameterValues);
-                        sw.Close();
+                        DoExportToStream(workSheetName, writer, sqlSelect, parameterValues);
+                        writer.Close();
                         return fileName;
                   }
 
@@ -55,11 +54,10 @@ namespace DataAccessLibrary.Database.DataUtility
                   /// </summary>
                   public string DoExportToFile(string workSheetName, string fileName, string sqlSelect, params DbParameter [] parameters)
                   {
-                        StreamWriter sw;
-                        sw = new StreamWriter(File.Create(fileName));
+                        StreamWriter writer = new StreamWriter(File.Create(fileName));
 
-                        DoExportToStream(workSheetName, sw, sqlSelect, parameters);
-                        sw.Close();
+                        DoExportToStream(workSheetName, writer, sqlSelect, parameters);
+                        writer.Close();
                         return fileName;
                   }
 
@@ -69,18 +67,16 @@ namespace DataAccessLibrary.Database.DataUtility
                   public void DoExportToStream(string workSheetName, TextWriter outputFileStream, string sqlSelect,
                                                params object [] parameterValues)
                   {
-                        DbDataReader dr;
                         // The reader is handed straight to the internal exporter, so any closing
                         // of it happens there.
-                        dr = DataReaderUtility.Instance.GetDataReader(sqlSelect, parameterValues);
-                        ExcelExporterInternal.Instance.DoExportInternal(workSheetName, outputFileStream, dr);
+                        DbDataReader dataReader = DataReaderUtility.Instance.GetDataReader(sqlSelect, parameterValues);
+                        ExcelExporterInternal.Instance.DoExportInternal(workSheetName, outputFileStream, dataReader);
                   }
 
                   public void DoExportToStream(string workSheetName, TextWriter outputFileStream, string sqlSelect, params DbParameter [] parameters)
                   {
-                        DbDataReader dr;
-                        dr = DataReaderUtility.Instance.GetDataReaderWithDbParameters(sqlSelect, parameters);
-                        ExcelExporterInternal.Instance.DoExportInternal(workSheetName, outputFileStream, dr);
+                        DbDataReader dataReader = DataReaderUtility.Instance.GetDataReaderWithDbParameters(sqlSelect, parameters);
+                        ExcelExporterInternal.Instance.DoExportInternal(workSheetName, outputFileStream, dataReader);
                   }
 
                   /// <summary>

@@ -111,10 +111,10 @@ namespace DataAccessLibrary.Database.DataUtility
                   private string DumpMethodName(MethodBase callingMethod, object[] parameterValues)
                   {
                         var strParameters = "(";
-                        for (var num = 0; num < parameterValues.Length; ++num)
+                        for (var i = 0; i < parameterValues.Length; ++i)
                         {
                               strParameters = strParameters
-                                              + (parameterValues[num] != null ? parameterValues[num].ToString() : "") + ",";
+                                              + (parameterValues[i] != null ? parameterValues[i].ToString() : "") + ",";
                         }
                         strParameters = callingMethod.DeclaringType?.FullName + "." + callingMethod.Name
                                         + strParameters.Substring(0, strParameters.Length - (parameterValues.Length > 0 ? 1 : 0)) + ")";

@@ -13,7 +13,7 @@ namespace DataAccessLibrary.Interfaces.Database.Serialization
             List<string> generatedTables, bool useRecurtion, string prefixToExclude, string tableName);
 
         string CollectionTable(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet,
-                                        Type originalType, string tmpPrefixO, string tmpPrefixT, TableField[] tft, out string tableNameTmp);
+                                        Type originalType, string ownerPrefix, string itemPrefix, TableField[] tableFields, out string itemTableName);
 
         object DeserializeFromDatabase(object objectId, Type deserializationType, string sourceTableName);
 

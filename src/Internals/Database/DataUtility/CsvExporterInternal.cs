@@ -30,19 +30,19 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
         {
             string result;
             string connectionString;
-            DbConnection connToExcel = ExcelExporterInternal.Instance.GetExcelConnection(sourceFile, out connectionString);
-            if (connToExcel != null)
+            DbConnection excelConnection = ExcelExporterInternal.Instance.GetExcelConnection(sourceFile, out connectionString);
+            if (excelConnection != null)
             {
                 // Only the connection string is kept; the probing connection is released and the
                 // reader opens its own connection through OneTimeConnectionString.
-                var connStringSettings = new ConnectionStringSettings(DataBase.Instance.ConnectionStringToRead, connectionString, connToExcel.GetType().Namespace);
+                var connStringSettings = new ConnectionStringSettings(DataBase.Instance.ConnectionStringToRead, connectionString, excelConnection.GetType().Namespace);
                 if (DataBase.Instance.DoDisposeClosingConnections)
                 {
-                    connToExcel.Dispose();
+                    excelConnection.Dispose();
                 }
                 else
                 {
-                    connToExcel.Close();
+                    excelConnection.Close();
                 }
                 DataBase.Instance.OneTimeConnectionString = connStringSettings;
             }
@@ -50,27 +50,27 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
             StreamWriter stream = null;
             try
             {
-                var memStream = new MemoryStream();
-                stream = new StreamWriter(memStream);
+                var memoryStream = new MemoryStream();
+                stream = new StreamWriter(memoryStream);
                 // Closing brackets are removed from the sheet name so it cannot end the bracketed
                 // identifier early; a null name gives "[]".
                 using DbDataReader dataReader = DataReaderUtility.Instance.GetDataReader(@"SELECT * FROM [" + (worksheetName ?? string.Empty).Replace("]", string.Empty) + "]");
                 while (dataReader.Read())
                 {
-                    string lstr = "";
+                    string line = "";
                     for (int i = 0; i < dataReader.FieldCount; i++)
                     {
                         // Each field is quoted, with its quotes doubled, and every line ends with a
                         // trailing comma.
-                        lstr += "\"" + dataReader[i].ToString().Replace("\"", "\"\"") + "\",";
+                        line += "\"" + dataReader[i].ToString().Replace("\"", "\"\"") + "\",";
                     }
-                    stream.WriteLine(lstr);
+                    stream.WriteLine(line);
                 }
                 dataReader.Close();
                 stream.Close();
-                memStream.Close();
+                memoryStream.Close();
                 // Only the written bytes are read. Non-ASCII characters become "?".
-                result = Encoding.ASCII.GetString(memStream.ToArray());
+                result = Encoding.ASCII.GetString(memoryStream.ToArray());
             }
             catch (Exception e)
             {
@@ -78,14 +78,14 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
             }
             finally
             {
-                if (connToExcel != null)
+                if (excelConnection != null)
                 {
-                    if (connToExcel.State == ConnectionState.Open)
+                    if (excelConnection.State == ConnectionState.Open)
                     {
-                        connToExcel.Close();
+                        excelConnection.Close();
                     }
 
-                    connToExcel.Dispose();
+                    excelConnection.Dispose();
                 }
 
                 if (stream != null)

@@ -91,23 +91,23 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
 
         internal string ExcelStyles(string filename)
         {
-            var tmpStream = new MemoryStream();
+            var resourceStream = new MemoryStream();
             ResourcesHelper.Instance.LoadedAssembly = typeof(ExcelExporter).Assembly;
-            ResourcesHelper.Instance.SaveResource(filename, tmpStream);
-            tmpStream.Close();
+            ResourcesHelper.Instance.SaveResource(filename, resourceStream);
+            resourceStream.Close();
             // Only the written bytes of the resource are read.
-            var sry = new StringReader(Encoding.ASCII.GetString(tmpStream.ToArray()));
-            string line = sry.ReadLine();
+            var reader = new StringReader(Encoding.ASCII.GetString(resourceStream.ToArray()));
+            string line = reader.ReadLine();
             // The first line is kept without a newline, and the loop also appends the final null
             // line as an empty string followed by "\n".
             string html = line;
             while (line != null)
             {
-                line = sry.ReadLine();
+                line = reader.ReadLine();
                 html = html + line + "\n";
             }
 
-            sry.Close();
+            reader.Close();
             return html;
         }
 
@@ -119,51 +119,51 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
         {
             string connectionString;
 
-            OleDbConnection connToExcel = GetExcelConnection(excelFilePath, out connectionString);
+            OleDbConnection excelConnection = GetExcelConnection(excelFilePath, out connectionString);
             // The sheet name is read while the connection is still open; when no engine opened,
-            // connToExcel is null here.
-            string query = $"select * from [{new ExcelExporter().GetFirstExcelSheetName(connToExcel)}]";
-            if (connToExcel != null)
+            // excelConnection is null here.
+            string query = $"select * from [{new ExcelExporter().GetFirstExcelSheetName(excelConnection)}]";
+            if (excelConnection != null)
             {
-                var connStringSettings = new ConnectionStringSettings(DataBase.Instance.ConnectionStringToRead, connectionString, connToExcel.GetType().Namespace);
+                var connStringSettings = new ConnectionStringSettings(DataBase.Instance.ConnectionStringToRead, connectionString, excelConnection.GetType().Namespace);
                 if (DataBase.Instance.DoDisposeClosingConnections)
                 {
-                    connToExcel.Dispose();
+                    excelConnection.Dispose();
                 }
                 else
                 {
-                    connToExcel.Close();
+                    excelConnection.Close();
                 }
                 DataBase.Instance.OneTimeConnectionString = connStringSettings;
             }
 
 
-            OleDbDataReader dr = (OleDbDataReader)DataReaderUtility.Instance.GetDataReader(query);
+            OleDbDataReader dataReader = (OleDbDataReader)DataReaderUtility.Instance.GetDataReader(query);
 
             var dataToReadAndReturn = new StringBuilder();
-            while (dr.Read())
+            while (dataReader.Read())
             {
-                for (int i = 0; i <= dr.FieldCount - 1; i++)
+                for (int i = 0; i <= dataReader.FieldCount - 1; i++)
                 {
-                    dataToReadAndReturn.Append(dr[i]);
-                    if (i != dr.FieldCount - 1)
+                    dataToReadAndReturn.Append(dataReader[i]);
+                    if (i != dataReader.FieldCount - 1)
                     {
                         dataToReadAndReturn.Append(";");
                     }
                 }
                 dataToReadAndReturn.Append("\r\n");
             }
-            dr.Close();
+            dataReader.Close();
 
-            if (connToExcel != null)
+            if (excelConnection != null)
             {
                 if (DataBase.Instance.DoDisposeClosingConnections)
                 {
-                    connToExcel.Dispose();
+                    excelConnection.Dispose();
                 }
                 else
                 {
-                    connToExcel.Close();
+                    excelConnection.Close();
                 }
             }
 
@@ -199,24 +199,24 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
             string[] officeAccessEngine = { "Microsoft.Jet.OLEDB.4.0", "Microsoft.ACE.OLEDB.12.0" };
             connectionString = null;
             var index = 0;
-            OleDbConnection connToReturn = null;
+            OleDbConnection connection = null;
             while (index < officeAccessEngine.Length)
             {
                 // HDR=Yes takes the first row as column names; IMEX=1 reads mixed columns as text.
                 connectionString = new ConnectionStringInitializer().BuildConnectionString(null, null, excelFilePath, null, false, officeAccessEngine[index], @"""Excel 8.0;HDR=Yes;IMEX=1""");
-                connToReturn = new OleDbConnection { ConnectionString = connectionString };
+                connection = new OleDbConnection { ConnectionString = connectionString };
                 try
                 {
-                    connToReturn.Open();
+                    connection.Open();
                     break;
                 }
                 catch (Exception)
                 {
                     connectionString = new ConnectionStringInitializer().BuildConnectionString(null, null, excelFilePath, null, false, officeAccessEngine[index], @"""HTML Import;HDR=YES;IMEX=1""");
-                    connToReturn.ConnectionString = connectionString;
+                    connection.ConnectionString = connectionString;
                     try
                     {
-                        connToReturn.Open();
+                        connection.Open();
                         break;
                     }
                     catch (Exception)
@@ -225,18 +225,18 @@ namespace DataAccessLibrary.Internals.Database.DataUtility
                         // means every combination failed.
                         if (index == officeAccessEngine.Length - 1)
                         {
-                            connToReturn = null;
+                            connection = null;
                         }
                         index = index + 1;
                     }
                 }
             }
-            return connToReturn;
+            return connection;
         }
 
-        internal string GetFirstExcelSheetNameInternal(OleDbConnection connToExcel)
+        internal string GetFirstExcelSheetNameInternal(OleDbConnection excelConnection)
         {
-            DataTable metaData = connToExcel.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
+            DataTable metaData = excelConnection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
             if (metaData != null)
             {
                 var sheets = new List<string>(metaData.Rows.Count);

@@ -25,8 +25,8 @@ namespace DataAccessLibrary.Utility.Database.Serialization
         public TableField[] BuildDatabaseCollection(string tableName, string objectName, Type valueType, out bool requiresSerialize)
         {
             // The fields come back through the out argument and are returned as the result.
-            BuildHelperInternal.Instance.BuildDatabaseCollectionInternal(tableName, valueType, out requiresSerialize, out TableField[] tft);
-            return tft;
+            BuildHelperInternal.Instance.BuildDatabaseCollectionInternal(tableName, valueType, out requiresSerialize, out TableField[] tableFields);
+            return tableFields;
         }
 
         public TableField[] BuildDatabaseCollectionIds(string tableName)

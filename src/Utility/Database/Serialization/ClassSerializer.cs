@@ -29,9 +29,9 @@ namespace DataAccessLibrary.Utility.Database.Serialization
             return ClassSerializerInternal.Instance.BuildCreateTable(typeToSerialize, objectName, true, generatedTables, useRecurtion, prefixToExclude, tableName);
         }
 
-        public string CollectionTable(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType, string tmpPrefixO, string tmpPrefixT, TableField[] tft, out string tableNameTmp)
+        public string CollectionTable(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType, string ownerPrefix, string itemPrefix, TableField[] tableFields, out string itemTableName)
         {
-            ClassSerializerInternal.Instance.CollectionTableInternal(ref typeToSerialize, objectName, generatedTables, ref strOtherRet, originalType, tmpPrefixO, tmpPrefixT, tft, out tableNameTmp);
+            ClassSerializerInternal.Instance.CollectionTableInternal(ref typeToSerialize, objectName, generatedTables, ref strOtherRet, originalType, ownerPrefix, itemPrefix, tableFields, out itemTableName);
             // Returns the ref argument after the internal call has updated it, so the caller sees
             // the same text both ways.
             return strOtherRet;

@@ -23,18 +23,18 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             // least four characters long or Substring throws.
             string prefix = tableName.Substring(0, 4);
 
-            TableField[] tf = new[]
+            TableField[] tableFields = new[]
                                 {
                                     new TableField()
                                 };
 
-            tf[0].FieldName = prefix + "Id";
-            tf[0].FieldType = DatabaseTypes.Instance.IntType;
-            tf[0].AllowNull = false;
-            return tf;
+            tableFields[0].FieldName = prefix + "Id";
+            tableFields[0].FieldType = DatabaseTypes.Instance.IntType;
+            tableFields[0].AllowNull = false;
+            return tableFields;
         }
 
-        internal void BuildDatabaseCollectionInternal(string tableName, Type valueType, out bool requiresSerialize, out TableField[] tf)
+        internal void BuildDatabaseCollectionInternal(string tableName, Type valueType, out bool requiresSerialize, out TableField[] tableFields)
         {
             // Prefix of tableName is used for new columns. Only prefix is not sufficient because
             // it will not indicate the type of table.
@@ -43,32 +43,30 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
             // The columns are the owner id, the position and the element value, e.g. table
             // "ListOfItems" gives ListId, ListNum and ListValue.
-            tf = new TableField[3];
-            tf[0] = new TableField { FieldName = prefix + "Id", FieldType = DatabaseTypes.Instance.IntType };
-            tf[1] = new TableField { FieldName = prefix + "Num", FieldType = DatabaseTypes.Instance.DotNetToDbType(typeof(int), out requiresSerialize) };
+            tableFields = new TableField[3];
+            tableFields[0] = new TableField { FieldName = prefix + "Id", FieldType = DatabaseTypes.Instance.IntType };
+            tableFields[1] = new TableField { FieldName = prefix + "Num", FieldType = DatabaseTypes.Instance.DotNetToDbType(typeof(int), out requiresSerialize) };
             // requiresSerialize ends with the result for valueType, because this call overwrites
             // the one made for the Num column.
-            tf[2] = new TableField { FieldName = prefix + "Value", FieldType = DatabaseTypes.Instance.DotNetToDbType(valueType, out requiresSerialize) };
+            tableFields[2] = new TableField { FieldName = prefix + "Value", FieldType = DatabaseTypes.Instance.DotNetToDbType(valueType, out requiresSerialize) };
 
             // Since we are using schemaless strings. We must give a maximum string size to use.
-            if (tf[2].FieldType.ToString() == DatabaseTypes.Instance.StringType.ToString())
-                tf[2].StringSize = 800;
-            if (tf[2].FieldType.ToString() == DatabaseTypes.Instance.DecimalType.ToString())
+            if (tableFields[2].FieldType.ToString() == DatabaseTypes.Instance.StringType.ToString())
+                tableFields[2].StringSize = 800;
+            if (tableFields[2].FieldType.ToString() == DatabaseTypes.Instance.DecimalType.ToString())
             {
                 // Decimal values use precision 10 with 2 decimal places, so up to 8 integer
                 // digits.
-                tf[2].TotalDecimalSize = 10;
-                tf[2].DecimalPartSize = 2;
+                tableFields[2].TotalDecimalSize = 10;
+                tableFields[2].DecimalPartSize = 2;
             }
 
-            tf[2].AllowNull = false;
-            // Only this last assignment counts, so the Value column allows nulls.
-            tf[2].AllowNull = true;
+            tableFields[2].AllowNull = true;
         }
 
         internal void BuildForeignKeysDefinitionTableInternal()
         {
-            TableField[] paraNames = new[]
+            TableField[] fields = new[]
                                          {
                                              new TableField(),
                                              new TableField(),
@@ -77,30 +75,30 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                                              new TableField()
                                          };
 
-            paraNames[0].FieldName = "FKD_PointingTable";
-            paraNames[1].FieldName = "FKD_PointingField";
-            paraNames[2].FieldName = "FKD_PointedTable";
-            paraNames[3].FieldName = "FKD_PointedField";
-            paraNames[4].FieldName = "FKD_PointedType";
+            fields[0].FieldName = "FKD_PointingTable";
+            fields[1].FieldName = "FKD_PointingField";
+            fields[2].FieldName = "FKD_PointedTable";
+            fields[3].FieldName = "FKD_PointedField";
+            fields[4].FieldName = "FKD_PointedType";
 
-            paraNames[0].FieldType = DatabaseTypes.Instance.StringType;
-            paraNames[1].FieldType = DatabaseTypes.Instance.StringType;
-            paraNames[2].FieldType = DatabaseTypes.Instance.StringType;
-            paraNames[3].FieldType = DatabaseTypes.Instance.StringType;
-            paraNames[4].FieldType = DatabaseTypes.Instance.StringType;
+            fields[0].FieldType = DatabaseTypes.Instance.StringType;
+            fields[1].FieldType = DatabaseTypes.Instance.StringType;
+            fields[2].FieldType = DatabaseTypes.Instance.StringType;
+            fields[3].FieldType = DatabaseTypes.Instance.StringType;
+            fields[4].FieldType = DatabaseTypes.Instance.StringType;
 
             // allow table names, field names of sufficient length
-            paraNames[0].StringSize = 200;
-            paraNames[1].StringSize = 200;
-            paraNames[2].StringSize = 200;
-            paraNames[3].StringSize = 200;
+            fields[0].StringSize = 200;
+            fields[1].StringSize = 200;
+            fields[2].StringSize = 200;
+            fields[3].StringSize = 200;
             // The pointed type column gets 1000 characters, more than the 200 used for names.
-            paraNames[4].StringSize = 1000;
+            fields[4].StringSize = 1000;
 
             try
             {
                 // save all foreign keys on this db, 
-                SetUtility.Instance.SetData(new DdlUtility().BuildCreateStatement("FKD_ForeignKeysDefinitions", paraNames));
+                SetUtility.Instance.SetData(new DdlUtility().BuildCreateStatement("FKD_ForeignKeysDefinitions", fields));
             }
             catch (Exception e)
             {
@@ -113,7 +111,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
         /// </summary>
         internal TableField[] BuildGenericDictionaryInternal(string prefixDictionary, string prefixKey, string prefixValue)
         {
-            TableField[] tf = new[]
+            return new[]
                               {
                                   new TableField { FieldName = prefixDictionary + "Id", FieldType = DatabaseTypes.Instance.IntType },
                                   new TableField { FieldName = prefixKey + "Id_KeyId", FieldType = DatabaseTypes.Instance.IntType },
@@ -124,7 +122,6 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                                           AllowNull = true
                                       }
                               };
-            return tf;
         }
     }
 }

@@ -42,28 +42,28 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
              var type = originalType.GetItemType();
 
-             var tmpPrefix = $"{type.ExtractInversName("Item").PrefixFromName()}_";
+             var itemPrefix = $"{type.ExtractInversName("Item").PrefixFromName()}_";
     
 
 
 
-             var tft = BuildHelper.Instance.BuildDatabaseCollection(tableName, objectName, type, out var is_base);
+             var tableFields = BuildHelper.Instance.BuildDatabaseCollection(tableName, objectName, type, out var isBase);
 
 
              if (!ObjectSerializer.Instance.SerializedTypes.Contains(tableName))
              {
 				 // parentTable must be at least four characters long; its first four characters
 				 // plus "Id" form the key column used to link back to it.
-				 ObjectSerializer.Instance.MakeConstraints(tableName, parentTable, parentTable.Substring(0, 4) + "Id", originalType.FullName, null, tft, false, 0, 1);
+				 ObjectSerializer.Instance.MakeConstraints(tableName, parentTable, parentTable.Substring(0, 4) + "Id", originalType.FullName, null, tableFields, false, 0, 1);
 			 }
              
 
 
              // The owning table's CREATE and primary key are put ahead of the DDL gathered so far,
              // so the parent table comes before its children.
-             strOtherRet = ReturnOtherRet(strOtherRet, originalType, objectName, prefix, tft, out var tmpPrefixO);
+             strOtherRet = ReturnOtherRet(strOtherRet, originalType, objectName, prefix, tableFields, out var generatedTableName);
 
-             return  ClassSerializer.Instance.CollectionTable(ref typeToSerialize, objectName, generatedTables, ref strOtherRet, originalType, prefix, tmpPrefix, tft, out tmpPrefixO);
+             return  ClassSerializer.Instance.CollectionTable(ref typeToSerialize, objectName, generatedTables, ref strOtherRet, originalType, prefix, itemPrefix, tableFields, out generatedTableName);
          }
 
          internal string BuildCreateTable(Type typeToSerialize, string objectName, bool skipCheck, List<string> generatedTables, bool useRecurtion, string prefixToExclude)
@@ -72,7 +72,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
          }
 
 
-         internal string BuildCreateTable(Type typeToSerialize, string objectName, bool skipCheck, List<string> generatedTables, bool useRecurtion, string prefixToExclude, string tableNamePar)
+         internal string BuildCreateTable(Type typeToSerialize, string objectName, bool skipCheck, List<string> generatedTables, bool useRecurtion, string prefixToExclude, string tableName)
          {
              if (prefixToExclude != null)
              {
@@ -85,15 +85,14 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                  }
              }
 
-             var tableNameTmp = tableNamePar;
 
-             // tableNamePar must not be null and must be at least four characters long; its first
+             // tableName must not be null and must be at least four characters long; its first
              // four characters become the prefix of every column and of the Id key.
-             var tmpPrefix = tableNameTmp.Substring(0, 4);
+             var columnPrefix = tableName.Substring(0, 4);
 
              // A table name seen before yields no DDL, which also stops recursion on types that
              // refer to themselves.
-             if (ObjectSerializer.Instance.SerializedTypes.Contains(tableNameTmp))
+             if (ObjectSerializer.Instance.SerializedTypes.Contains(tableName))
              {
                  return "";
              }
@@ -103,7 +102,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
              // The name is marked as done before its fields are read, so a recursive call for the
              // same table returns at once.
-             ObjectSerializer.Instance.SerializedTypes.Add(tableNameTmp);
+             ObjectSerializer.Instance.SerializedTypes.Add(tableName);
 
              if (typeToSerialize == null)
              {
@@ -111,57 +110,57 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
              }
 
 
-             var fi = ReflectionHelper.Instance.GetAllFields(typeToSerialize, true, true, true, true);
+             var fields = ReflectionHelper.Instance.GetAllFields(typeToSerialize, true, true, true, true);
 
 
              // Slot 0 holds the Id key, so field i goes in slot i + 1.
-             var tft = new TableField[fi.Length + 1];
+             var tableFields = new TableField[fields.Length + 1];
 
-             tft[0] = new TableField
+             tableFields[0] = new TableField
              {
-                 FieldName = $"{tmpPrefix}Id",
+                 FieldName = $"{columnPrefix}Id",
                  FieldType = DatabaseTypes.Instance.IntType
 
              };
 
 
-             for (var i = 0; i < fi.Length; i++)
+             for (var i = 0; i < fields.Length; i++)
              {
 
-                 var strType = fi[i].FieldType.Name.Replace("'", "_").Replace("[]", "Array").Replace("`", "");
+                 var strType = fields[i].FieldType.Name.Replace("'", "_").Replace("[]", "Array").Replace("`", "");
 
 
-                 tft[i + 1] = new TableField { AllowNull = true };
+                 tableFields[i + 1] = new TableField { AllowNull = true };
 
-                 if (fi[i].Name.StartsWith("m_"))
+                 if (fields[i].Name.StartsWith("m_"))
                  {
                      // For an "m_" field the cut is made at the first underscore, so "m_count"
                      // becomes "count" before the prefix and type name are added.
                      var pos = 0;
-                     for (var j = 0; j < fi[i].Name.Length; j++)
+                     for (var j = 0; j < fields[i].Name.Length; j++)
                      {
-                         if (fi[i].Name[j] == '_')
+                         if (fields[i].Name[j] == '_')
                          {
                              pos = j;
                              break;
                          }
                      }
-                     tft[i + 1].FieldName =
-                         tmpPrefix + fi[i].Name.Substring(pos + 1) + strType;
+                     tableFields[i + 1].FieldName =
+                         columnPrefix + fields[i].Name.Substring(pos + 1) + strType;
                  }
                  else
                  {
-                     tft[i + 1].FieldName =
-                         tmpPrefix + fi[i].Name + strType;
+                     tableFields[i + 1].FieldName =
+                         columnPrefix + fields[i].Name + strType;
                  }
 
-                 bool is_base;
-                 tft[i + 1].FieldType = DatabaseTypes.Instance.DotNetToDbType(fi[i].FieldType, out is_base);
+                 bool isBase;
+                 tableFields[i + 1].FieldType = DatabaseTypes.Instance.DotNetToDbType(fields[i].FieldType, out isBase);
 
 
-                 if (is_base)
+                 if (isBase)
                  {
-                     var objType = fi[i].FieldType;
+                     var objType = fields[i].FieldType;
                      // Lists and dictionaries get their tables when they are serialized; their
                      // private fields are no part of the schema.
                      if (useRecurtion && objType.GetInterface("System.Collections.IEnumerable") == null)
@@ -169,52 +168,51 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 						 var realTableName = ObjectSerializer.Instance.GenerateTableName(objectName, objType, null); 
 						 strRet = strRet + BuildCreateTable(objType, objectName, false, generatedTables, true, prefixToExclude, realTableName) + "\n";
                      
-						 var newOjectName = strType.PrefixFromName() + "_";
+						 var childPrefix = strType.PrefixFromName() + "_";
 						 // The column is renamed to point at the child table, e.g. for a type
 						 // named Foo the prefix from PrefixFromName plus "_Id_" is placed before
 						 // the field part.
-						 tft[i + 1].FieldName = newOjectName + "Id_" + tft[i + 1].FieldName.Substring(tmpPrefix.Length);
+						 tableFields[i + 1].FieldName = childPrefix + "Id_" + tableFields[i + 1].FieldName.Substring(columnPrefix.Length);
    
 						// No foreign key is emitted from GenericCollection rows to their item
 						// tables. The column refers to the child table's key, once this table exists.
 						if (typeToSerialize != typeof(GenericCollection))
 						{
-							strFk += "\n" + new DdlUtility().BuildForeignKey(tableNameTmp, tft[i + 1].FieldName, realTableName, newOjectName + "Id") + new DdlUtility().StatementSeparator;
+							strFk += "\n" + new DdlUtility().BuildForeignKey(tableName, tableFields[i + 1].FieldName, realTableName, childPrefix + "Id") + new DdlUtility().StatementSeparator;
 						}
 
                      }
 
                      // A nested object is always stored as an int key, whether or not recursion
                      // built its table.
-                     tft[i + 1].FieldType = DatabaseTypes.Instance.IntType;
+                     tableFields[i + 1].FieldType = DatabaseTypes.Instance.IntType;
 
                  }
 
                  // Types are compared by their string form; strings get a width of 80 and decimals
                  // a (10,2) shape.
-                 if (tft[i + 1].FieldType.ToString() == DatabaseTypes.Instance.StringType.ToString())
+                 if (tableFields[i + 1].FieldType.ToString() == DatabaseTypes.Instance.StringType.ToString())
                  {
-                     tft[i + 1].StringSize = 80;
+                     tableFields[i + 1].StringSize = 80;
                  }
-                 else if (tft[i + 1].FieldType.ToString() == DatabaseTypes.Instance.DecimalType.ToString())
+                 else if (tableFields[i + 1].FieldType.ToString() == DatabaseTypes.Instance.DecimalType.ToString())
                  {
-                     tft[i + 1].TotalDecimalSize = 10;
-                     tft[i + 1].DecimalPartSize = 2;
+                     tableFields[i + 1].TotalDecimalSize = 10;
+                     tableFields[i + 1].DecimalPartSize = 2;
                  }
-                tft[i + 1].AllowNull = true;
+                tableFields[i + 1].AllowNull = true;
 
                  // Adds the same table name once per field, so generatedTables can hold
                  // duplicates.
-                 generatedTables.Add(tableNamePar);
+                 generatedTables.Add(tableName);
 
              }
 
-             string tableName = tableNamePar;
 
              // The primary key is emitted after the CREATE TABLE, child DDL comes before both and
              // the foreign keys to the children after them, so every table a statement refers to exists.
-             return strRet + new DdlUtility().BuildCreateStatement(tableName, tft) + new DdlUtility().StatementSeparator + "\n\n"
-                 + new DdlUtility().BuildPrimaryKey(tableNameTmp, $"{tmpPrefix}Id") + new DdlUtility().StatementSeparator + strFk;
+             return strRet + new DdlUtility().BuildCreateStatement(tableName, tableFields) + new DdlUtility().StatementSeparator + "\n\n"
+                 + new DdlUtility().BuildPrimaryKey(tableName, $"{columnPrefix}Id") + new DdlUtility().StatementSeparator + strFk;
          }
 
 
@@ -222,14 +220,14 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
          {
              var prefix = $"{originalType.ExtractInversName(objectName).PrefixFromName()}_";
 
-             var tmpPrefix = $"{originalType.GetKeyType().ExtractInversName("Key").PrefixFromName()}_";
-             var tmpPrefix2 = $"{originalType.GetValueType().ExtractInversName("Value").PrefixFromName()}_";
+             var keyPrefix = $"{originalType.GetKeyType().ExtractInversName("Key").PrefixFromName()}_";
+             var valuePrefix = $"{originalType.GetValueType().ExtractInversName("Value").PrefixFromName()}_";
 
-             var tft = BuildHelper.Instance.BuildGenericDictionary(prefix, tmpPrefix, tmpPrefix2);
+             var tableFields = BuildHelper.Instance.BuildGenericDictionary(prefix, keyPrefix, valuePrefix);
 
-             strOtherRet = ReturnOtherRet(strOtherRet, originalType, objectName, prefix, tft, out var tmpPrefixO);
+             strOtherRet = ReturnOtherRet(strOtherRet, originalType, objectName, prefix, tableFields, out var generatedTableName);
 
-             return DictionaryTable(ref typeToSerialize, objectName, generatedTables, ref strOtherRet, originalType, prefix, tmpPrefix, tmpPrefix2, tft);
+             return DictionaryTable(ref typeToSerialize, objectName, generatedTables, ref strOtherRet, originalType, prefix, keyPrefix, valuePrefix, tableFields);
          }
 
          internal bool CheckIfBaseType(Type typeToSerialize)
@@ -254,39 +252,39 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
          }
 
 
-         internal void CollectionTableInternal(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType, string tmpPrefixO, string tmpPrefixT, TableField[] tft, out string tableNameTmp)
+         internal void CollectionTableInternal(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType, string ownerPrefix, string itemPrefix, TableField[] tableFields, out string itemTableName)
          {
              ObjectSerializer.Instance.SerializedTypes.Add(originalType.ExtractFullName(objectName));
-             generatedTables.Add($"{tmpPrefixO}{originalType.ExtractName(objectName)}");
+             generatedTables.Add($"{ownerPrefix}{originalType.ExtractName(objectName)}");
 
 
              // Collection items always get a table named from "Item", whatever the member name is.
-             tableNameTmp = ObjectSerializer.Instance.GenerateTableName("Item", typeToSerialize, null); 
+             itemTableName = ObjectSerializer.Instance.GenerateTableName("Item", typeToSerialize, null); 
 
-             strOtherRet = strOtherRet + BuildCreateTable(typeToSerialize, "Item", false, generatedTables, true, null, tableNameTmp);
+             strOtherRet = strOtherRet + BuildCreateTable(typeToSerialize, "Item", false, generatedTables, true, null, itemTableName);
        
              // Items typed as object get no foreign key, as no single table can be referenced.
              if (typeToSerialize.ExtractName(objectName) != "System.Object")
              {
-				 CreateForeignKeyForCollection(ref typeToSerialize, objectName, generatedTables, ref strOtherRet, originalType, tmpPrefixO, tmpPrefixT, tft);
+				 CreateForeignKeyForCollection(ref typeToSerialize, objectName, generatedTables, ref strOtherRet, originalType, ownerPrefix, itemPrefix, tableFields);
 			 }
         }
-        internal string CreateForeignKeyForCollection(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet,  Type originalType, string tmpPrefixO, string tmpPrefixT, TableField[] tft  )
+        internal string CreateForeignKeyForCollection(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet,  Type originalType, string ownerPrefix, string itemPrefix, TableField[] tableFields  )
         {
             // The item table is the one the foreign key below refers to.
-            strOtherRet = strOtherRet + BuildCreateTable(typeToSerialize, objectName, false, generatedTables, true, null, $"{tmpPrefixT}{typeToSerialize.ExtractName(objectName)}");
+            strOtherRet = strOtherRet + BuildCreateTable(typeToSerialize, objectName, false, generatedTables, true, null, $"{itemPrefix}{typeToSerialize.ExtractName(objectName)}");
 
             ObjectSerializer.Instance.SerializedTypes.Add(originalType.ExtractFullName(objectName));
 
-            // Column 1 of tft is taken as the item reference, so tft needs at least two entries.
-            strOtherRet += $"ALTER TABLE {tmpPrefixO}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
-                                    + $" FK_{tft[1].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
-                                    + $" ({tft[1].FieldName.Replace("'", "_")}) REFERENCES " +
-                                    $"{tmpPrefixT}{typeToSerialize.ExtractName(objectName)}" +
-                                    $"({tmpPrefixT}Id){new DdlUtility().StatementSeparator}" +
+            // Column 1 of tableFields is taken as the item reference, so tableFields needs at least two entries.
+            strOtherRet += $"ALTER TABLE {ownerPrefix}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
+                                    + $" FK_{tableFields[1].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
+                                    + $" ({tableFields[1].FieldName.Replace("'", "_")}) REFERENCES " +
+                                    $"{itemPrefix}{typeToSerialize.ExtractName(objectName)}" +
+                                    $"({itemPrefix}Id){new DdlUtility().StatementSeparator}" +
                                     "\n\n";
 
-            generatedTables.Add($"{tmpPrefixT}{originalType.ExtractName(objectName)}");
+            generatedTables.Add($"{itemPrefix}{originalType.ExtractName(objectName)}");
 
             // The ref parameter is set back to the collection type, so the caller sees
             // originalType after this call.
@@ -296,13 +294,13 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
         }
 
         internal string CreateForeignKeyKeys(string objectName, List<string> generatedTables, ref string strOtherRet,
-            Type originalType, string tmpPrefixO, string tmpPrefixT, TableField[] tft,
+            Type originalType, string ownerPrefix, string keyPrefix, TableField[] tableFields,
             PropertyInfo keys        )
         {
-            var kT = keys.PropertyType;
-            var tableNameKey = ObjectSerializer.Instance.GenerateTableName("Keys", kT, null);
+            var keyType = keys.PropertyType;
+            var tableNameKey = ObjectSerializer.Instance.GenerateTableName("Keys", keyType, null);
 
-            strOtherRet = strOtherRet + BuildCreateTable(kT, "Keys", false, generatedTables, true, null, tableNameKey);
+            strOtherRet = strOtherRet + BuildCreateTable(keyType, "Keys", false, generatedTables, true, null, tableNameKey);
 
             // The constraint is emitted only when a key table name was produced.
             if (tableNameKey != null)
@@ -310,45 +308,45 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 if (keys.PropertyType.FullName != null)
                     ObjectSerializer.Instance.SerializedTypes.Add(keys.PropertyType.FullName.Replace("'", "_"));
                 // The dictionary table's key column refers to the key table's id.
-                strOtherRet += $"ALTER TABLE {tmpPrefixO}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
-                                + $" FK_{tft[1].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
-                                + $" ({tft[1].FieldName.Replace("'", "_")})"
+                strOtherRet += $"ALTER TABLE {ownerPrefix}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
+                                + $" FK_{tableFields[1].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
+                                + $" ({tableFields[1].FieldName.Replace("'", "_")})"
                                 + $" REFERENCES {tableNameKey}"
                                 + $"({tableNameKey.Substring(0, 4)}Id){new DdlUtility().StatementSeparator}" + "\n\n";
 
-                generatedTables.Add($"{tmpPrefixT}{keys.PropertyType.Name.Replace("'", "_")}");
+                generatedTables.Add($"{keyPrefix}{keys.PropertyType.Name.Replace("'", "_")}");
             }
 
             return tableNameKey;
         }
         internal string CreateForeignKeyValues(string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType,   
-            string tmpPrefixO, string tmpPrefixT, string tmpPrefixD, TableField[] tft,    
+            string ownerPrefix, string keyPrefix, string valuePrefix, TableField[] tableFields,    
             PropertyInfo values  
             )
         {
-            var vT = values.PropertyType;
-            var tableNameVal = ObjectSerializer.Instance.GenerateTableName("Values", vT, null); 
+            var valueType = values.PropertyType;
+            var tableNameValue = ObjectSerializer.Instance.GenerateTableName("Values", valueType, null); 
 
-            strOtherRet = strOtherRet + BuildCreateTable(vT, "Values", false, generatedTables, true, null, tableNameVal);
+            strOtherRet = strOtherRet + BuildCreateTable(valueType, "Values", false, generatedTables, true, null, tableNameValue);
 
-            if (tableNameVal != null)
+            if (tableNameValue != null)
             {
                 if (values.PropertyType.FullName != null)
                     ObjectSerializer.Instance.SerializedTypes.Add(values.PropertyType.FullName.Replace("'", "_"));
                 // The dictionary table's value column, column 2, refers to the value table's id.
-                strOtherRet += $"ALTER TABLE {tmpPrefixO}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
-                                + $" FK_{tft[2].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
-                                + $" ({tft[2].FieldName.Replace("'", "_")})"
-                                + $" REFERENCES {tableNameVal}"
-                                + $"({tableNameVal.Substring(0, 4)}Id){new DdlUtility().StatementSeparator}{"\n\n"}";
+                strOtherRet += $"ALTER TABLE {ownerPrefix}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
+                                + $" FK_{tableFields[2].FieldName.Replace("'", "_")}{originalType.ExtractName(objectName)} FOREIGN KEY"
+                                + $" ({tableFields[2].FieldName.Replace("'", "_")})"
+                                + $" REFERENCES {tableNameValue}"
+                                + $"({tableNameValue.Substring(0, 4)}Id){new DdlUtility().StatementSeparator}{"\n\n"}";
 
-                generatedTables.Add($"{tmpPrefixT}{values.PropertyType.Name.Replace("'", "_")}");
+                generatedTables.Add($"{keyPrefix}{values.PropertyType.Name.Replace("'", "_")}");
             }
 
-            return tableNameVal;
+            return tableNameValue;
         }
 
-        internal string DictionaryTable(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType, string tmpPrefixO, string tmpPrefixT, string tmpPrefixD, TableField[] tft)
+        internal string DictionaryTable(ref Type typeToSerialize, string objectName, List<string> generatedTables, ref string strOtherRet, Type originalType, string ownerPrefix, string keyPrefix, string valuePrefix, TableField[] tableFields)
          {
 
                // Dictionary types are expected to expose Keys and Values properties; a missing one
@@ -358,13 +356,13 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
 
              ObjectSerializer.Instance.SerializedTypes.Add(originalType.ExtractFullName(objectName));
-             generatedTables.Add($"{tmpPrefixO}{originalType.ExtractName(objectName)}");
+             generatedTables.Add($"{ownerPrefix}{originalType.ExtractName(objectName)}");
             
              // Keys or Values typed as object get no table or key.
              if (keys.PropertyType.FullName != null && keys.PropertyType.FullName.Replace("'", "_") != "System.Object")
-                 CreateForeignKeyKeys(objectName, generatedTables, ref strOtherRet, originalType, tmpPrefixO, tmpPrefixT, tft, keys);
+                 CreateForeignKeyKeys(objectName, generatedTables, ref strOtherRet, originalType, ownerPrefix, keyPrefix, tableFields, keys);
              if (values.PropertyType.FullName != null && values.PropertyType.FullName.Replace("'", "_") != "System.Object")
-                 CreateForeignKeyValues(objectName, generatedTables, ref strOtherRet, originalType, tmpPrefixO, tmpPrefixT, tmpPrefixD, tft, values);
+                 CreateForeignKeyValues(objectName, generatedTables, ref strOtherRet, originalType, ownerPrefix, keyPrefix, valuePrefix, tableFields, values);
             
              return strOtherRet;
          }
@@ -418,16 +416,16 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
          }
 
 
-         internal string ReturnOtherRet(string strOtherRet, Type originalType, string objectName, string tmpPrefixO, TableField[] tft , out string tableName)
+         internal string ReturnOtherRet(string strOtherRet, Type originalType, string objectName, string ownerPrefix, TableField[] tableFields , out string tableName)
          {
              tableName = ObjectSerializer.Instance.GenerateTableName(objectName, originalType, null); 
 
              // The new table's DDL goes before the text passed in, so the parent statements run
              // first.
-             strOtherRet = new DdlUtility().BuildCreateStatement(tableName, tft) 
+             strOtherRet = new DdlUtility().BuildCreateStatement(tableName, tableFields) 
                  + new DdlUtility().StatementSeparator + "\n\n"
-                 + $"ALTER TABLE {tmpPrefixO}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
-                 + $" PK_{tmpPrefixO}{originalType.ExtractName(objectName)} PRIMARY KEY ({tmpPrefixO}Id)"
+                 + $"ALTER TABLE {ownerPrefix}{originalType.ExtractName(objectName)} ADD CONSTRAINT"
+                 + $" PK_{ownerPrefix}{originalType.ExtractName(objectName)} PRIMARY KEY ({ownerPrefix}Id)"
                  + $"{new DdlUtility().StatementSeparator}\n\n" + strOtherRet;
 
              return strOtherRet;

@@ -158,10 +158,10 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                     serializationBuilt = typeFound;
                     // The nested table's key column is its four-character prefix plus "Id". This
                     // constraint is only collected here; it is created elsewhere.
-                    var fetValueTypeTableFkConstraint = new DdlUtility().BuildForeignKey(tableName, cleanFieldName, serializedIn, serializedIn.Substring(0, 4) + "Id");
-                    if (!ObjectSerializer.Instance.ForeignKeyConstraints.Contains(fetValueTypeTableFkConstraint))
+                    var valueTypeTableFkConstraint = new DdlUtility().BuildForeignKey(tableName, cleanFieldName, serializedIn, serializedIn.Substring(0, 4) + "Id");
+                    if (!ObjectSerializer.Instance.ForeignKeyConstraints.Contains(valueTypeTableFkConstraint))
                     {
-                        ObjectSerializer.Instance.ForeignKeyConstraints.Add(fetValueTypeTableFkConstraint);
+                        ObjectSerializer.Instance.ForeignKeyConstraints.Add(valueTypeTableFkConstraint);
                     }
                 }
             }
@@ -218,20 +218,20 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 {
                     return rowsAffected;
                 }
-                string fkPreconstraint;
+                string foreignKeyConstraint;
                 Type originalType = objectToSerialize.GetType();
                 // The dictionary test must come before the IEnumerable test, because every
                 // IDictionary is also IEnumerable and would otherwise be stored as a flat list.
                 if (objectToSerialize.GetType().GetInterface("System.Collections.IDictionary") != null)
                 {
                     serializationDone = SerializationType.Dictionary;
-                    var spk = ObjectSerializer.Instance.SerializeDictionary(ObjectSerializer.Instance.SerializedId, ObjectSerializer.Instance.SerializedTypes, objectToSerialize, objectName, originalType, tableToSerialize, parentTable, parentField, out generated);
-                    fkPreconstraint = new DdlUtility().BuildForeignKey(parentTable, parentField, tableToSerialize, tableToSerialize.Substring(0, 4) + "Id");
-                    if (!ObjectSerializer.Instance.ForeignKeyConstraints.Contains(fkPreconstraint))
+                    var dictionaryId = ObjectSerializer.Instance.SerializeDictionary(ObjectSerializer.Instance.SerializedId, ObjectSerializer.Instance.SerializedTypes, objectToSerialize, objectName, originalType, tableToSerialize, parentTable, parentField, out generated);
+                    foreignKeyConstraint = new DdlUtility().BuildForeignKey(parentTable, parentField, tableToSerialize, tableToSerialize.Substring(0, 4) + "Id");
+                    if (!ObjectSerializer.Instance.ForeignKeyConstraints.Contains(foreignKeyConstraint))
                     {
-                        ObjectSerializer.Instance.ForeignKeyConstraints.Add(fkPreconstraint);
+                        ObjectSerializer.Instance.ForeignKeyConstraints.Add(foreignKeyConstraint);
                     }
-                    return spk;
+                    return dictionaryId;
                 }
                 if (objectToSerialize.GetType().GetInterface("System.Collections.IEnumerable") != null)
                 {
@@ -239,22 +239,22 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                     int pk = ObjectSerializer.Instance.SerializeEnumerable(ObjectSerializer.Instance.SerializedId, ObjectSerializer.Instance.SerializedTypes, objectToSerialize, objectName, originalType, tableToSerialize, parentTable, parentField, out generated, out typeFound);
                     // A list is referenced through its companion "Ids" table, not through the item
                     // table itself.
-                    fkPreconstraint = new DdlUtility().BuildForeignKey(parentTable, parentField, tableToSerialize + "Ids", tableToSerialize.Substring(0, 4) + "Id");
-                    if (!ObjectSerializer.Instance.ForeignKeyConstraints.Contains(fkPreconstraint))
+                    foreignKeyConstraint = new DdlUtility().BuildForeignKey(parentTable, parentField, tableToSerialize + "Ids", tableToSerialize.Substring(0, 4) + "Id");
+                    if (!ObjectSerializer.Instance.ForeignKeyConstraints.Contains(foreignKeyConstraint))
                     {
-                        ObjectSerializer.Instance.ForeignKeyConstraints.Add(fkPreconstraint);
+                        ObjectSerializer.Instance.ForeignKeyConstraints.Add(foreignKeyConstraint);
                     }
                     serializationDone = SerializationType.Enumerable;
                     return pk;
                 }
-                int serliazedId = ObjectSerializer.Instance.SerializeOther(ObjectSerializer.Instance.SerializedId, ObjectSerializer.Instance.SerializedTypes, objectToSerialize, objectName, originalType, tableToSerialize, parentField, out generated);
+                int serializedId = ObjectSerializer.Instance.SerializeOther(ObjectSerializer.Instance.SerializedId, ObjectSerializer.Instance.SerializedTypes, objectToSerialize, objectName, originalType, tableToSerialize, parentField, out generated);
                 // The type is reported as Other only when a new row was written. An object that
                 // was already stored keeps BaseType here.
                 if (generated)
                 {
                     serializationDone = SerializationType.Other;
                 }
-                return serliazedId;
+                return serializedId;
 
 
             }
@@ -471,8 +471,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 else if (typeName != "System.String")
                 {
                     SerializationType embedded;
-                    bool tmpGenerated;
-                    value = ObjectSerializer.Instance.DoSerialize(value, objectName, tableName, parentTable, parentField, 1, out tmpGenerated, out embedded);
+                    value = ObjectSerializer.Instance.DoSerialize(value, objectName, tableName, parentTable, parentField, 1, out _, out embedded);
                     // A negative id from a nested write, such as an empty dictionary returning -1,
                     // is stored as DBNull so no foreign key points at a row that does not exist.
                     if (DbConvert.Instance.ToInt32(value) < 0 && embedded != SerializationType.BaseType)
@@ -559,7 +558,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 int settingId = 1;
                 if (ObjectSerializer.Instance.SerializedId[tableName].Values.Count > 0)
                 {
-                    var elem1 =
+                    var serializedIds =
                         ObjectSerializer.Instance.SerializedId[tableName];
                     var elements =
                         (IEnumerator)
@@ -567,7 +566,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                             Keys.GetEnumerator();
                     elements.MoveNext();
                     int result = 0;
-                    foreach (object key in elem1.Keys)
+                    foreach (object key in serializedIds.Keys)
                     {
                         object objectType = elements.Current;
                         if (objectType != null && objectType.GetType().FullName == objectToSerialize.GetType().FullName)
@@ -641,7 +640,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 return;
             }
             string fieldsName = GetFields(uniqueFields);
-            string createPca = new DdlUtility().BuildUniqueConstraint(tableName, fieldsName);
+            string uniqueConstraint = new DdlUtility().BuildUniqueConstraint(tableName, fieldsName);
             foreach (TableField fieldName in uniqueFields)
             {
                 if (SchemaUtility.Instance.CheckUniqueKeyExistance(tableName, fieldName.FieldName))
@@ -651,7 +650,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             }
             try
             {
-                SetUtility.Instance.SetData(createPca);
+                SetUtility.Instance.SetData(uniqueConstraint);
             }
             catch (Exception err)
             {
@@ -665,7 +664,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
         internal void MakeUniqueConstraint(string tableName, TableField[] tableFields, params int[] uniquekeyIndexes)
         {
             string fieldsName = GetFields(tableFields, uniquekeyIndexes);
-            string createPca = new DdlUtility().BuildUniqueConstraint(tableName, fieldsName);
+            string uniqueConstraint = new DdlUtility().BuildUniqueConstraint(tableName, fieldsName);
             foreach (int i in uniquekeyIndexes)
             {
                 if (SchemaUtility.Instance.CheckUniqueKeyExistance(tableName, tableFields[i].FieldName))
@@ -675,7 +674,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
             }
             try
             {
-                SetUtility.Instance.SetData(createPca);
+                SetUtility.Instance.SetData(uniqueConstraint);
             }
             catch (Exception err)
             {
@@ -688,7 +687,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
         /// dictionaries that share the table reuse them, so the column layout stays the same. An
         /// empty first dictionary fixes both types as object.
         /// </summary>
-        internal void PrepareforDictionaryContentSerialization(string tableName, Array keyElements, Array valueElements, out Type keyType, out Type valueType, out string tmpPrefixK, out string tmpPrefixV)
+        internal void PrepareforDictionaryContentSerialization(string tableName, Array keyElements, Array valueElements, out Type keyType, out Type valueType, out string keyPrefix, out string valuePrefix)
         {
             if (keyElements != null && keyElements.Length > 0)
             {                //any object: we use the element class name
@@ -701,7 +700,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                     keyType = keyElements.GetValue(0).GetType();
                     ObjectSerializer.Instance.KeyTypes.Add(tableName, keyType);
                 }
-                tmpPrefixK = StringHelper.PrefixFromName(SerializationUtility.ExtractInversName(keyType, "Key"), 3) + "_";
+                keyPrefix = StringHelper.PrefixFromName(SerializationUtility.ExtractInversName(keyType, "Key"), 3) + "_";
                 if (ObjectSerializer.Instance.ValueTypes.ContainsKey(tableName))
                 {
                     valueType = ObjectSerializer.Instance.ValueTypes[tableName];
@@ -712,7 +711,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                     valueType = valueElements.GetType().GetElementType();
                     ObjectSerializer.Instance.ValueTypes.Add(tableName, valueType);
                 }
-                tmpPrefixV = StringHelper.PrefixFromName(SerializationUtility.ExtractInversName(valueType, "Value"), 3) + "_";
+                valuePrefix = StringHelper.PrefixFromName(SerializationUtility.ExtractInversName(valueType, "Value"), 3) + "_";
             }
             else
             {
@@ -725,7 +724,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                     keyType = typeof(object);
                     ObjectSerializer.Instance.KeyTypes.Add(tableName, keyType);
                 }
-                tmpPrefixK = StringHelper.PrefixFromName(SerializationUtility.ExtractInversName(keyType, "Key"), 3) + "_";
+                keyPrefix = StringHelper.PrefixFromName(SerializationUtility.ExtractInversName(keyType, "Key"), 3) + "_";
                 if (ObjectSerializer.Instance.ValueTypes.ContainsKey(tableName))
                 {
                     valueType = ObjectSerializer.Instance.ValueTypes[tableName];
@@ -735,7 +734,7 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                     valueType = typeof(object);
                     ObjectSerializer.Instance.ValueTypes.Add(tableName, valueType);
                 }
-                tmpPrefixV = StringHelper.PrefixFromName(SerializationUtility.ExtractInversName(valueType, "Value"), 3) + "_";
+                valuePrefix = StringHelper.PrefixFromName(SerializationUtility.ExtractInversName(valueType, "Value"), 3) + "_";
             }
         }
 
@@ -780,11 +779,11 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                 var tableTypePrefix = tableName.Substring(0, 4);
                 Type keyType;
                 Type valueType;
-                string tmpPrefixK, tmpPrefixV;
+                string keyPrefix, valuePrefix;
                 PrepareforDictionaryContentSerialization(tableName, keyElements, valueElements,
                     out keyType, out valueType,
-                    out tmpPrefixK, out tmpPrefixV);
-                var dictionaryTable = BuildHelper.Instance.BuildGenericDictionary(tableTypePrefix, tmpPrefixK, tmpPrefixV);
+                    out keyPrefix, out valuePrefix);
+                var dictionaryTable = BuildHelper.Instance.BuildGenericDictionary(tableTypePrefix, keyPrefix, valuePrefix);
                 if (!serializedTypes.Contains(tableName))
                 {
                     // The schema and constraints are built only the first time this table is seen
@@ -798,7 +797,6 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
 
                 fkKey = ObjectSerializer.Instance.BuildTableName(keyElements, "Keys" + tableName.Substring(4), dictionaryTable[1].FieldName.Substring(0, 4));
                 fkValue = ObjectSerializer.Instance.BuildTableName(valueElements, "Values" + tableName.Substring(4), dictionaryTable[2].FieldName.Substring(0, 4));
-                bool tmpGenerated;
                 SerializationType keyTypeSerialized, valueTypeSerialized;
                 
                 // Keys and values are stored as two separate arrays. Their ids fill columns 1 and
@@ -807,13 +805,13 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                                                                             fkKey,
                                                                             tableName,
                                                                             dictionaryTable[1].FieldName, pk,
-                                                                            out tmpGenerated, out keyTypeSerialized);
+                                                                            out _, out keyTypeSerialized);
                 int pkSerializedValue = ObjectSerializer.Instance.DoSerialize(valueElements,
                                                                               "Values" + tableName.Substring(4),
                                                                               fkValue,
                                                                               tableName,
                                                                               dictionaryTable[2].FieldName, pk,
-                                                                              out tmpGenerated,
+                                                                              out _,
                                                                               out valueTypeSerialized);
                 
                 DbParameter keyTypeParam = ParameterUtility.Instance.GetParameter<DbParameter>(dictionaryTable[1].FieldName, DbType.AnsiString, pkSerializedKey);
@@ -893,9 +891,9 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                         if (listFields != null)
                             if (elements.Current != null)
                             {
-                                int tmp;
+                                int listId;
 
-                                DbParameter parameter = AppendRightValueType(objectToSerialize, originalType, originalTableName, listFields[2].FieldName, elements.Current.GetType(), false, elements.Current, out tmp, out _, out serializedDone);
+                                DbParameter parameter = AppendRightValueType(objectToSerialize, originalType, originalTableName, listFields[2].FieldName, elements.Current.GetType(), false, elements.Current, out listId, out _, out serializedDone);
                                 if (j == 0)
                                 {
                                     //first row gets fk ids : ids can be added only after they has been inserted for ensuring existence of pointed row
@@ -913,16 +911,16 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                                     serializedTables.Add(originalTableName);
                                 }
 
-                                tmp = ObjectSerializer.Instance.GetNextObjectSerializationId(objectToSerialize, originalTableName);
+                                listId = ObjectSerializer.Instance.GetNextObjectSerializationId(objectToSerialize, originalTableName);
                                 if (j == 0)
                                 {
                                     // The "Ids" row is written once per list, before its first
                                     // item, so item rows have a row to reference.
                                     SetUtility.Instance.SetData("INSERT INTO " + originalTableName + "Ids VALUES (" +
-                                                                tmp + ")");
+                                                                listId + ")");
                                 }
                                 j++;
-                                SetUtility.Instance.SetData("INSERT INTO " + originalTableName + " VALUES (" + tmp + ", " + j + ", " + parameter.ParameterName + ")", parameter);
+                                SetUtility.Instance.SetData("INSERT INTO " + originalTableName + " VALUES (" + listId + ", " + j + ", " + parameter.ParameterName + ")", parameter);
                             }
                         ObjectSerializer.Instance.SerializedObjects.Add(elements.Current);
                     }
@@ -1009,8 +1007,8 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                                      pk + ", ");
                 MemberInfo[] fields = ReflectionHelper.Instance.GetAllFields(originalType, true, true,
                     true, false);
-                int tmp;
-                SerializationType typeinbtable;
+                int insertedId;
+                SerializationType fieldSerializationType;
                 DbParameter[] allDbParameters = new DbParameter[fields.Length];
                 var fieldNames = new StringBuilder();
                 fieldNames.Append("(");
@@ -1021,13 +1019,13 @@ namespace DataAccessLibrary.Internals.Database.Utility.Serialization
                     string fieldEmbeddedType;
                     
                     FieldInfo field = (FieldInfo)fields[i];
-                    allDbParameters[i] = AppendRightValueType(objectToSerialize, originalType, tableName, field.Name, field.FieldType, true, null, out tmp, out fieldEmbeddedType, out typeinbtable);
+                    allDbParameters[i] = AppendRightValueType(objectToSerialize, originalType, tableName, field.Name, field.FieldType, true, null, out insertedId, out fieldEmbeddedType, out fieldSerializationType);
                     if (fieldEmbeddedType != null)
                     {
                         string fk;
                         // A list field points the other way: the list's "Ids" table references
                         // this row's column, instead of this column referencing the nested table.
-                        if (typeinbtable == SerializationType.Enumerable)
+                        if (fieldSerializationType == SerializationType.Enumerable)
                         {
                             fk = new DdlUtility().BuildForeignKey(fieldEmbeddedType, fieldEmbeddedType.Substring(0, 4) + "Id",
                                                                   tableName,
