@@ -337,9 +337,9 @@ namespace DataAccessLibrary.Database.FromXml
 														   .FindFieldNameByPropertyName( kvListProp.Value.Item2
 																														 .PropertyTableFields[ 1 ].Item1 );
 
-						ForeignKeyDefinition fkv = fkEnumerator.Current;
+						ForeignKeyDefinition foreignKey = fkEnumerator.Current;
 						ExtractTargetMappingKeyValues( kvListProp.Value.Item2, kvListProp.Value.Item2
-													 , keyField, fkv, sourceFieldName, keyField, primaryKeyPropertyName );
+													 , keyField, foreignKey, sourceFieldName, keyField, primaryKeyPropertyName );
 						// Removes entries from the front: count is the list size right after the
 						// add, so this drops the temporary key together with all earlier entries,
 						// leaving only rows that ExtractTargetMappingKeyValues appended.
@@ -383,9 +383,8 @@ namespace DataAccessLibrary.Database.FromXml
 						ExtractTargetMappingKeyValues
 								( mapping, targetMapping, fkSourcePropertyNameNew, fk
 								, primaryKeyField, null, targetTablePropertyName );
-						string targetTableTypeName = targetTableType;
 						// Recurses into the referenced table using the key values just collected.
-						ProcessTopMapping( mappings, tables, targetTableTypeName, targetMapping );
+						ProcessTopMapping( mappings, tables, targetTableType, targetMapping );
 					}
 				}
 			}

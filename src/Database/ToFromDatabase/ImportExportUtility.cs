@@ -77,10 +77,9 @@ namespace DataAccessLibrary.Database.ToFromDatabase
             var tableName = parMergeTableFromObject.TableMappings[sourceType.Name].TableName;
             try
             {
-                TableMapping mapping;
                 new SqlCommandCreator().GenerateAndExecuteScript(whatToDo,
                     null, default(bool?), defaultFileName, sql, mergeTableFromObjectTablesCreated,
-                    parMergeTableFromObject, tableOrderDiscovered, out mapping,
+                    parMergeTableFromObject, tableOrderDiscovered, out _,
                     NameSuggester.Instance.NamesToExcludeInPrefixes);
             }
             catch (Exception exc)
@@ -92,8 +91,7 @@ namespace DataAccessLibrary.Database.ToFromDatabase
 
             // Primary keys are read from the schema metadata after the script has run, so that
             // metadata has to hold the new table.
-            var ret = GetTablePrimaryKeys(tableName);
-            return ret;
+            return GetTablePrimaryKeys(tableName);
         }
 
         public bool CreateTablesAndImport(string fileName, Type sourceType,
@@ -120,8 +118,8 @@ namespace DataAccessLibrary.Database.ToFromDatabase
                 ret = null;
                 return true;
             }
-            object c = initializeLocalMergeTableFromObject.Invoke(fileName, sourceType, parMergeTableFromObject);
-            if (c == null)
+            object sourceObject = initializeLocalMergeTableFromObject.Invoke(fileName, sourceType, parMergeTableFromObject);
+            if (sourceObject == null)
             {
                 ret = null;
                 return true;
@@ -129,7 +127,7 @@ namespace DataAccessLibrary.Database.ToFromDatabase
             // Reset so the merge runs its checks again for this import.
             parMergeTableFromObject.CheckDone = false;
 
-            ret = parMergeTableFromObject.ProcessTableGivenNames(c, sourceType, true);
+            ret = parMergeTableFromObject.ProcessTableGivenNames(sourceObject, sourceType, true);
             return false;
         }
 
@@ -140,8 +138,8 @@ namespace DataAccessLibrary.Database.ToFromDatabase
             {
                 string after;
                 string before;
-                List<WritableTuplet<string, string, bool>> strsOut = new List<WritableTuplet<string, string, bool>>();
-                string createUserScript = new CreateUserUtility().BuildCreateUserStatement(strsOut,"CreateUser.sql", user, password,
+                List<WritableTuplet<string, string, bool>> replaceParts = new List<WritableTuplet<string, string, bool>>();
+                string createUserScript = new CreateUserUtility().BuildCreateUserStatement(replaceParts,"CreateUser.sql", user, password,
                     databaseNameToCreate, out before, out after);
                 // Saved connections are closed before and after the script, so none stay open on
                 // the database the user is created for.
@@ -149,7 +147,7 @@ namespace DataAccessLibrary.Database.ToFromDatabase
                 new BatchDataBaseUtility().ExecuteScriptStepByStep(whatToDo, DataBase.Instance.BeginDelimiter, DataBase.Instance.EndDelimiter,
                     createUserScript,
                     before,
-                    after, strsOut.ToArray());
+                    after, replaceParts.ToArray());
 
                 // The script is saved only after it has run, so an exception while running leaves
                 // no file.
@@ -174,10 +172,9 @@ namespace DataAccessLibrary.Database.ToFromDatabase
                 // When a script file is being written, the old file is removed first so this
                 // script does not add to an earlier one.
                 DeleteFileIfExixting(defaultFileName, whatToDo);
-                TableMapping mapping;
                 new SqlCommandCreator().GenerateAndExecuteScript(whatToDo,
                     sourceType, true, defaultFileName, "delete from ", mergeTableFromObjectTablesCreated,
-                    mergeTableFromObject, tableOrderDiscovered, out mapping, namesToExcludeInPrefixes);
+                    mergeTableFromObject, tableOrderDiscovered, out _, namesToExcludeInPrefixes);
 
             }
             catch (Exception exc)
@@ -192,10 +189,9 @@ namespace DataAccessLibrary.Database.ToFromDatabase
             try
             {
                 DeleteFileIfExixting(defaultFileName, whatToDo);
-                TableMapping mapping;
                 new SqlCommandCreator().GenerateAndExecuteScript(whatToDo,
                     sourceType, true, defaultFileName, "drop table", null, mergeTableFromObject, 
-                    null, out mapping, namesToExcludeInPrefixes);
+                    null, out _, namesToExcludeInPrefixes);
                 // Dropped tables make the cached schema stale, so it is cleared.
                 SchemaUtility.Instance.Clear();
                 
@@ -211,14 +207,14 @@ namespace DataAccessLibrary.Database.ToFromDatabase
         /// </summary>
         public WritableTuplet<string, Type>[] GetTablePrimaryKeys(string tableName)
         {
-            var ret = SchemaUtility.Instance.Metadata[tableName].PrimaryKeys;
-            WritableTuplet<string, Type>[] retType = new WritableTuplet<string, Type>[ret.Length];
-            for (int i = 0; i < ret.Length; i++)
+            var primaryKeys = SchemaUtility.Instance.Metadata[tableName].PrimaryKeys;
+            WritableTuplet<string, Type>[] keyTypes = new WritableTuplet<string, Type>[primaryKeys.Length];
+            for (int i = 0; i < primaryKeys.Length; i++)
             {
-                retType[i] =
-                    new WritableTuplet<string, Type>(ret[i], SchemaUtility.Instance.Metadata[tableName].FieldType[ret[i]]);
+                keyTypes[i] =
+                    new WritableTuplet<string, Type>(primaryKeys[i], SchemaUtility.Instance.Metadata[tableName].FieldType[primaryKeys[i]]);
             }
-            return retType;
+            return keyTypes;
         }
 
         private void DeleteFileIfExixting(string defaultFileName, WhatToDo whatToDo)
@@ -239,9 +235,9 @@ namespace DataAccessLibrary.Database.ToFromDatabase
             // directory, so Out.sql becomes <current>/Out.sql.
             if (!Path.IsPathRooted(fileName)) fileName = Path.Combine(Environment.CurrentDirectory, fileName);
             if (File.Exists(fileName)) File.Delete(fileName);
-            StreamWriter wr = new StreamWriter(File.OpenWrite(fileName));
-            wr.Write(new BatchDataBaseUtility().GetCreatedScript());
-            wr.Close();
+            StreamWriter writer = new StreamWriter(File.OpenWrite(fileName));
+            writer.Write(new BatchDataBaseUtility().GetCreatedScript());
+            writer.Close();
         }
     }
 

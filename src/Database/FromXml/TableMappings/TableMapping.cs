@@ -161,21 +161,21 @@ namespace DataAccessLibrary.Database.FromXml.TableMappings
             {
                 // Both names go through RemoveDups before comparing, so the same column written in
                 // two forms still matches.
-                string fieldName1 = new MergeTableFromObjectUtility().RemoveDups(fieldName);
-                string tupletItem21 = new MergeTableFromObjectUtility().RemoveDups(tuplet.Item2);
+                string cleanFieldName = new MergeTableFromObjectUtility().RemoveDups(fieldName);
+                string cleanMappedFieldName = new MergeTableFromObjectUtility().RemoveDups(tuplet.Item2);
 
                 // Upper-case comparison only when the database setting asks for it; otherwise the
                 // match is case-sensitive.
                 if (DataBase.Instance.ConvertNamesToUpperCase)
                 {
-                    if (fieldName1.ToUpper() == tupletItem21.ToUpper())
+                    if (cleanFieldName.ToUpper() == cleanMappedFieldName.ToUpper())
                     {
                         return tuplet.Item4;
                     }
                 }
                 else
                 {
-                    if (fieldName1 == tupletItem21)
+                    if (cleanFieldName == cleanMappedFieldName)
                     {
                         return tuplet.Item4;
                     }
@@ -234,19 +234,19 @@ namespace DataAccessLibrary.Database.FromXml.TableMappings
         {
             foreach (WritableTuplet<string, string, DbType, int> tuplet in this.PropertyTableFields)
             {
-                string fieldName1 = new MergeTableFromObjectUtility().RemoveDups(fieldName);
-                string tupletItem21 = new MergeTableFromObjectUtility().RemoveDups(tuplet.Item2);
+                string cleanFieldName = new MergeTableFromObjectUtility().RemoveDups(fieldName);
+                string cleanMappedFieldName = new MergeTableFromObjectUtility().RemoveDups(tuplet.Item2);
 
                 if (DataBase.Instance.ConvertNamesToUpperCase)
                 {
-                    if (fieldName1.ToUpper() == tupletItem21.ToUpper())
+                    if (cleanFieldName.ToUpper() == cleanMappedFieldName.ToUpper())
                     {
                         return tuplet.Item3;
                     }
                 }
                 else
                 {
-                    if (fieldName1 == tupletItem21)
+                    if (cleanFieldName == cleanMappedFieldName)
                     {
                         return tuplet.Item3;
                     }
@@ -305,20 +305,20 @@ namespace DataAccessLibrary.Database.FromXml.TableMappings
             // is not reordered.
             for (int index = 0; index < this.PropertyTableFields.Count; index++)
             {
-                string fieldName1 = new MergeTableFromObjectUtility().RemoveDups(fieldName);
-                string propertyTableFields1 =
+                string cleanFieldName = new MergeTableFromObjectUtility().RemoveDups(fieldName);
+                string cleanPropertyFieldName =
                     new MergeTableFromObjectUtility().RemoveDups(this.PropertyTableFields[index].Item2);
 
                 if (DataBase.Instance.ConvertNamesToUpperCase)
                 {
-                    if (fieldName1.ToUpper() == propertyTableFields1.ToUpper())
+                    if (cleanFieldName.ToUpper() == cleanPropertyFieldName.ToUpper())
                     {
                         return index;
                     }
                 }
                 else
                 {
-                    if (fieldName1 == propertyTableFields1)
+                    if (cleanFieldName == cleanPropertyFieldName)
                     {
                         return index;
                     }

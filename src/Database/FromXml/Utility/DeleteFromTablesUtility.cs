@@ -117,25 +117,25 @@ namespace DataAccessLibrary.Database.FromXml.Utility
             object sender,
             TableOrderArgs e)
         {
-            FromXml.TableMappings.TableMappingsType mappings2 = new Database.ForeignKeys.SqlCommandCreator()
+            FromXml.TableMappings.TableMappingsType mappingsCopy = new Database.ForeignKeys.SqlCommandCreator()
                 .DuplicateTableMappings(e.Mappings);
 
             // Throws KeyNotFoundException if the source type's name is not a key of the mappings.
-            FromXml.TableMappings.TableMapping tableMapping = mappings2[this._sourceType.Name];
+            FromXml.TableMappings.TableMapping tableMapping = mappingsCopy[this._sourceType.Name];
 
-            List<WritableTuplet<string, string[]>> tables1 = e.Tables;
-            string typeName1 = this._sourceType.Name;
-            // May change typeName1 through ref; the later Remove uses that updated name, so the
+            List<WritableTuplet<string, string[]>> tables = e.Tables;
+            string topTypeName = this._sourceType.Name;
+            // May change topTypeName through ref; the later Remove uses that updated name, so the
             // top mapping is the one taken out.
             tableMapping = new Database.ForeignKeys.SqlCommandCreator()
-                .GetTopMapping(tableMapping, mappings2, ref typeName1, tables1);
-            string tableName2 = tableMapping.TableName;
+                .GetTopMapping(tableMapping, mappingsCopy, ref topTypeName, tables);
+            string topTableName = tableMapping.TableName;
 
             // With no callback or with asking turned off, nothing further happens, and the event
             // mappings are left as they came.
             if (this._askPrimaryKeyValues && this._getValues != null)
             {
-                WritableTuplet<string, object>[] keyValues = this._getValues.Invoke(tableName2);
+                WritableTuplet<string, object>[] keyValues = this._getValues.Invoke(topTableName);
                 // A null answer keeps the existing key values but still runs the select generation
                 // below.
                 if (keyValues != null)
@@ -158,8 +158,8 @@ namespace DataAccessLibrary.Database.FromXml.Utility
 
                 // The top mapping is removed from the copy so it is passed only as the root and
                 // not processed a second time among the others.
-                mappings2.Remove(typeName1);
-                new MergeTableFromObject().ProcessMappingGenerateSelects(mappings2, tableMapping, tables1);
+                mappingsCopy.Remove(topTypeName);
+                new MergeTableFromObject().ProcessMappingGenerateSelects(mappingsCopy, tableMapping, tables);
 
                 this.CompleteKeyValuesOfNonReferencedTables(e);
             }

@@ -218,13 +218,13 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 				index++;
 				if (sourceType.Name != sourceTypeName)
 				{
-					Array objects3 = objects;
+					Array previousObjects = objects;
 					objects = Array.CreateInstance (elementType ?? typeof (object), index);
-					if (objects3 != null)
+					if (previousObjects != null)
 					{
-						for (int j = 0; j < objects3.Length; j++)
+						for (int j = 0; j < previousObjects.Length; j++)
 						{
-							objects.SetValue (objects3.GetValue (j), j);
+							objects.SetValue (previousObjects.GetValue (j), j);
 						}
 					}
 				}
@@ -719,7 +719,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 			}
 			foreach (string key in TablesMappingsField[sourceTypeName].ForeignKeys.Keys)
 			{
-				string patchedSourceFieldNme;
+				string patchedSourceFieldName;
 				string targetFieldName;
 
 				Type type = TablesMappingsField[sourceTypeName].ForeignKeys[key].TargetTableType;
@@ -732,23 +732,23 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 				if (sourceTypeName.EndsWith ("ListType") || sourceTypeName.EndsWith ("List"))
 				{
 					bool checkTableExistance = SchemaUtility.Instance.CheckTableExistance (tableName);
-					patchedSourceFieldNme = TablesMappingsField[sourceTypeName].FindFieldNameByPropertyName (fieldName, false);
-					if ((patchedSourceFieldNme == null) && fieldName.EndsWith ("_" + NameSuggester.Instance.IdSuffix))
+					patchedSourceFieldName = TablesMappingsField[sourceTypeName].FindFieldNameByPropertyName (fieldName, false);
+					if ((patchedSourceFieldName == null) && fieldName.EndsWith ("_" + NameSuggester.Instance.IdSuffix))
 					{
 						if (!UsePrefixField)
 						{
-							patchedSourceFieldNme = fieldName;
+							patchedSourceFieldName = fieldName;
 						}
 						else
 						{
-							patchedSourceFieldNme = TablesMappingsField[sourceTypeName].FindFieldNameByPropertyName (fieldName.Substring (0, 
+							patchedSourceFieldName = TablesMappingsField[sourceTypeName].FindFieldNameByPropertyName (fieldName.Substring (0, 
 								fieldName.Length - NameSuggester.Instance.IdSuffix.Length - 1));
 						}
 					}
 					else
 					{
-						patchedSourceFieldNme = new MergeTableFromObjectUtility ().GetFieldNameBasedOnProperty (
-							TablesMappingsField, patchedSourceFieldNme, tableName, checkTableExistance, 
+						patchedSourceFieldName = new MergeTableFromObjectUtility ().GetFieldNameBasedOnProperty (
+							TablesMappingsField, patchedSourceFieldName, tableName, checkTableExistance, 
 							sourceTypeName, fieldName, true);
 					}
 
@@ -758,15 +758,15 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 					targetFieldName = TablesMappingsField[entityListTypeNameInLoop].FindFieldNameByPropertyName (targetName, false);
 					if ((targetFieldName == null) && targetName.EndsWith ("_" + NameSuggester.Instance.IdSuffix))
 					{
-						string targetNameTemp = targetName.Substring (0, 
+						string targetNameWithoutIdSuffix = targetName.Substring (0, 
 							targetName.Length - NameSuggester.Instance.IdSuffix.Length - 1);
-						targetFieldName = TablesMappingsField[entityListTypeNameInLoop].FindFieldNameByPropertyName (targetNameTemp, 
+						targetFieldName = TablesMappingsField[entityListTypeNameInLoop].FindFieldNameByPropertyName (targetNameWithoutIdSuffix, 
 							false);
 						if (targetFieldName == null)
 						{
 							for (int t = 0; t < NameSuggester.Instance.NamesToExcludeInPrefixes.Count; t++)
 							{
-								targetFieldName = TablesMappingsField[entityListTypeNameInLoop].FindFieldNameByPropertyName (targetNameTemp + NameSuggester.Instance.NamesToExcludeInPrefixes[t], 
+								targetFieldName = TablesMappingsField[entityListTypeNameInLoop].FindFieldNameByPropertyName (targetNameWithoutIdSuffix + NameSuggester.Instance.NamesToExcludeInPrefixes[t], 
 									t <= NameSuggester.Instance.NamesToExcludeInPrefixes.Count - 1);
 
 								if (targetFieldName != null)
@@ -785,11 +785,11 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 				else
 				{
 					if (TablesMappingsField[sourceTypeName].FindIndexByFieldName (fieldName, false) >= 0)
-						patchedSourceFieldNme = fieldName;
+						patchedSourceFieldName = fieldName;
 					else
 					{
-						patchedSourceFieldNme = TablesMappingsField[childEntityNameInLoop].FindFieldNameByPropertyName (fieldName, false);
-						if (patchedSourceFieldNme == null)
+						patchedSourceFieldName = TablesMappingsField[childEntityNameInLoop].FindFieldNameByPropertyName (fieldName, false);
+						if (patchedSourceFieldName == null)
 						{
 							throw new ExceptionThrower().CreateException("Unable to find " + fieldName);
 						}
@@ -805,7 +805,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 				}
 				if (TablesMappingsField[sourceTypeName].ForeignKeys[key].ManyToManyType == null)
 				{
-					strSql = new DdlUtility ().BuildForeignKey (tableName, patchedSourceFieldNme,
+					strSql = new DdlUtility ().BuildForeignKey (tableName, patchedSourceFieldName,
 						TablesMappingsField[entityListTypeName].TableName, targetFieldName);
 
 					string targetTableName = TablesMappingsField[entityListTypeName].TableName;
@@ -949,15 +949,15 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 			}
 			if (!found)
 			{
-				string strSqlT = new DdlUtility ().BuildUniqueConstraint (targetTableName, targetFieldName);
+				string uniqueConstraint = new DdlUtility ().BuildUniqueConstraint (targetTableName, targetFieldName);
 				if (CreateImmediatlyField)
-					SetUtility.Instance.SetData (strSqlT);
+					SetUtility.Instance.SetData (uniqueConstraint);
 				else
 				{
 					// Each unique constraint is buffered only once. It is ended with a batch
 					// separator of its own.
-					if (!SqlBufferField.ToString ().Contains (strSqlT))
-						SqlBufferField.Append (strSqlT + "\nGO\n\n");
+					if (!SqlBufferField.ToString ().Contains (uniqueConstraint))
+						SqlBufferField.Append (uniqueConstraint + "\nGO\n\n");
 				}
 			}
 		}
@@ -1188,8 +1188,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 				out _, out _, out _, out _, out _);
 			List <int> primaryKeyInserted = CompletePrimaryKeyValues (item, fieldTypes, primaryKeys, fieldNames, values);
 
-			string strTableName;
-			SaveToDatabase(sourceObject.GetType(), values, primaryKeyInserted, out strTableName);
+			SaveToDatabase(sourceObject.GetType(), values, primaryKeyInserted, out _);
 
 			// Array children are saved after the parent row, because each child row needs the
 			// parent's key value from values.
@@ -1581,8 +1580,8 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 							// setting a string longer than MaxLength on a DataRow throws. A
 							// MaxLength of -1 sets no limit. The matching ALTER statement is only
 							// appended to the buffer.
-							string strSqlT = EnsureFieldSize (values, tableName, dataRow, key);
-							SqlBufferField.Append (strSqlT);
+							string alterStatement = EnsureFieldSize (values, tableName, dataRow, key);
+							SqlBufferField.Append (alterStatement);
 						}
 					}
 					object origValue = dataRow[key];
@@ -1594,8 +1593,8 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 					{
 						if (dataRow[key] != DBNull.Value)
 						{
-							string strSqlT = "delete from " + tableName + " where " + key + " = {0}";
-							SetUtility.Instance.SetData (strSqlT, origValue);
+							string deleteStatement = "delete from " + tableName + " where " + key + " = {0}";
+							SetUtility.Instance.SetData (deleteStatement, origValue);
 						}
 					}
 				}
@@ -1641,16 +1640,16 @@ namespace DataAccessLibrary.Internals.Database.FromXml
 						// / 25 + 1) * 25 = 75, and a 50-character string gives 75 as well, never
 						// exactly 50.
 						int columnSize = (((string) value).Length / StringSizeProperty + 1) * StringSizeProperty;
-						string strSqlT = SetUtility.Instance.AlterColumnSize (tableName, fieldNames[i], typeof (string), columnSize);
+						string alterStatement = SetUtility.Instance.AlterColumnSize (tableName, fieldNames[i], typeof (string), columnSize);
 						// Run at once, the ALTER also drops the cached schema, so the next value
 						// is compared with the grown size.
 						if (CreateImmediatlyField)
 						{
-							SetUtility.Instance.SetData (strSqlT);
+							SetUtility.Instance.SetData (alterStatement);
 							SchemaUtility.Instance.Clear ();
 						}
 						else
-							SqlBufferField.Append (strSqlT);
+							SqlBufferField.Append (alterStatement);
 					}
 				}
 			}

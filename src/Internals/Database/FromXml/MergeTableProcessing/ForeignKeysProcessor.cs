@@ -72,18 +72,18 @@ namespace DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing
                     }
                     string newSelectedPrimaryKeyFieldName = new TablesMappingsInitializer().InitializeTablesMappings(new MergeTableFromObjectUtility().CheckIfTypeProcessed(tablesMappings, targetType), out string targetPrimaryKeyPropertyName, true, usePrefix, tablesMappings, tables, infoMessage, sender, ref tablesToCreate, useProperties, out List<Type> newArrayTypes);
                     new DeleteFromTablesUtility().AddArrayTypesToReturnCollectionOfArrayTypes(ref arrayTypes, newArrayTypes);
-                    string targetTableTypePropertyName2 = null;
+                    string targetKeyPropertyName = null;
                     // A null table name from the call indicates targetType was null when passed
                     // in, so the existing mapping's key is read.
                     if (newSelectedPrimaryKeyFieldName == null && targetType != null)
                     {
-                        targetTableTypePropertyName2 = tablesMappings[targetType.Name].PrimaryKeyPropertyName;
+                        targetKeyPropertyName = tablesMappings[targetType.Name].PrimaryKeyPropertyName;
                     }
                     if (targetType != null && targetPrimaryKeyPropertyName == tablesMappings[targetType.Name].PrimaryKeyPropertyName)
                     {
-                        targetTableTypePropertyName2 = tablesMappings[targetType.Name].PrimaryKeyPropertyName;
+                        targetKeyPropertyName = tablesMappings[targetType.Name].PrimaryKeyPropertyName;
                     }
-                    targetTableTypePropertyName = targetTableTypePropertyName2;
+                    targetTableTypePropertyName = targetKeyPropertyName;
                 }
             }
             Type tableTypeType = foreignKeyAttribute.TargetTableType;
@@ -113,9 +113,9 @@ namespace DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing
                 }
             }
             // Maps the target or link type; a null return means it was mapped already.
-            string newSelectedPrimaryKeyFieldName2 = new TablesMappingsInitializer().InitializeTablesMappings(new MergeTableFromObjectUtility().CheckIfTypeProcessed(tablesMappings, tableTypeType), out string selectedPrimaryKeyPropertyName2, true, usePrefix, tablesMappings, tables, infoMessage, sender, ref tablesToCreate, useProperties, out List<Type> newArrayTypes2);
-            new DeleteFromTablesUtility().AddArrayTypesToReturnCollectionOfArrayTypes(ref arrayTypes, newArrayTypes2);
-            if (newSelectedPrimaryKeyFieldName2 == null)
+            string tableTypePrimaryKeyFieldName = new TablesMappingsInitializer().InitializeTablesMappings(new MergeTableFromObjectUtility().CheckIfTypeProcessed(tablesMappings, tableTypeType), out string tableTypePrimaryKeyPropertyName, true, usePrefix, tablesMappings, tables, infoMessage, sender, ref tablesToCreate, useProperties, out List<Type> tableTypeArrayTypes);
+            new DeleteFromTablesUtility().AddArrayTypesToReturnCollectionOfArrayTypes(ref arrayTypes, tableTypeArrayTypes);
+            if (tableTypePrimaryKeyFieldName == null)
             {
                 if (targetTableTypePropertyName == null)
                 {
@@ -129,7 +129,7 @@ namespace DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing
             }
             else
             {
-                targetTableTypePropertyName = foreignKeyAttribute.TargetTableTypePropertyName != null ? foreignKeyAttribute.TargetTableTypePropertyName : selectedPrimaryKeyPropertyName2;
+                targetTableTypePropertyName = foreignKeyAttribute.TargetTableTypePropertyName != null ? foreignKeyAttribute.TargetTableTypePropertyName : tableTypePrimaryKeyPropertyName;
             }
             string typeHavingArrayTypeName = foreignKeyAttribute.TypeHavingArray.Name;
             TableMapping targetTableTypeMapping = tablesMappings[tableTypeType.Name];
@@ -153,28 +153,28 @@ namespace DataAccessLibrary.Internals.Database.FromXml.MergeTableProcessing
             {
                 if (tablesMappings.ContainsKey(foreignKeyAttribute.TargetTableType.Name))
                 {
-                    string sourceTablePropertyName2 = foreignKeyAttribute.TargetTableTypePropertyName;
+                    string sourceFieldName = foreignKeyAttribute.TargetTableTypePropertyName;
                     // Without a name in the attribute, the target property found above names it.
-                    if (sourceTablePropertyName2 == null)
+                    if (sourceFieldName == null)
                     {
-                        sourceTablePropertyName2 = targetTableTypePropertyName;
-                        sourceTablePropertyName2 = new BatchDataBaseUtility().GetPatchedIdentifier(sourceTablePropertyName2, 0);
-                        sourceTablePropertyName2 = new MergeTableFromObjectUtility().GetFieldNameRemovingCollision(thisTableMappingPropertyTableFields, sourceTablePropertyName2);
-                        thisTableMappingPropertyTableFields.Add(new WritableTuplet<string, string, System.Data.DbType, int>(foreignKeyAttribute.SourceTypePropertyName, sourceTablePropertyName2, targetTableTypeMapping.FindFieldTypeByPropertyName(tablesMappings[foreignKeyAttribute.TargetTableType.Name].PrimaryKeyPropertyName), targetTableTypeMapping.FindFieldSizeByPropertyName(tablesMappings[foreignKeyAttribute.TargetTableType.Name].PrimaryKeyPropertyName)));
+                        sourceFieldName = targetTableTypePropertyName;
+                        sourceFieldName = new BatchDataBaseUtility().GetPatchedIdentifier(sourceFieldName, 0);
+                        sourceFieldName = new MergeTableFromObjectUtility().GetFieldNameRemovingCollision(thisTableMappingPropertyTableFields, sourceFieldName);
+                        thisTableMappingPropertyTableFields.Add(new WritableTuplet<string, string, System.Data.DbType, int>(foreignKeyAttribute.SourceTypePropertyName, sourceFieldName, targetTableTypeMapping.FindFieldTypeByPropertyName(tablesMappings[foreignKeyAttribute.TargetTableType.Name].PrimaryKeyPropertyName), targetTableTypeMapping.FindFieldSizeByPropertyName(tablesMappings[foreignKeyAttribute.TargetTableType.Name].PrimaryKeyPropertyName)));
                     }
                     else {
-                        sourceTablePropertyName2 = new BatchDataBaseUtility().GetPatchedIdentifier(sourceTablePropertyName2, 0);
-                        sourceTablePropertyName2 = new MergeTableFromObjectUtility().GetFieldNameRemovingCollision(thisTableMappingPropertyTableFields, sourceTablePropertyName2);
+                        sourceFieldName = new BatchDataBaseUtility().GetPatchedIdentifier(sourceFieldName, 0);
+                        sourceFieldName = new MergeTableFromObjectUtility().GetFieldNameRemovingCollision(thisTableMappingPropertyTableFields, sourceFieldName);
                         // Uses the first field of the target mapping, normally its primary key.
-                        thisTableMappingPropertyTableFields.Add(new WritableTuplet<string, string, System.Data.DbType, int>(foreignKeyAttribute.SourceTypePropertyName, sourceTablePropertyName2, targetTableTypeMapping.FindFieldTypeByPropertyName(targetTableTypeMapping.PropertyTableFields[0].Item1), targetTableTypeMapping.FindFieldSizeByPropertyName(targetTableTypeMapping.PropertyTableFields[0].Item1)));
+                        thisTableMappingPropertyTableFields.Add(new WritableTuplet<string, string, System.Data.DbType, int>(foreignKeyAttribute.SourceTypePropertyName, sourceFieldName, targetTableTypeMapping.FindFieldTypeByPropertyName(targetTableTypeMapping.PropertyTableFields[0].Item1), targetTableTypeMapping.FindFieldSizeByPropertyName(targetTableTypeMapping.PropertyTableFields[0].Item1)));
                     }
                 }
                 else
                 {
-                    string sourceTablePropertyName3 = new MergeTableFromObjectUtility().GetTableOrFieldNameWithEventualPrefix(usePrefix, targetSourceTableName, sourceTablePropertyName);
-                    sourceTablePropertyName3 = new BatchDataBaseUtility().GetPatchedIdentifier(sourceTablePropertyName3, 0);
-                    sourceTablePropertyName3 = new MergeTableFromObjectUtility().GetFieldNameRemovingCollision(thisTableMappingPropertyTableFields, sourceTablePropertyName3);
-                    thisTableMappingPropertyTableFields.Add(new WritableTuplet<string, string, System.Data.DbType, int>(foreignKeyAttribute.SourceTypePropertyName, sourceTablePropertyName3, targetTableTypeMapping.FindFieldTypeByPropertyName(targetTableTypeMapping.PropertyTableFields[0].Item1), targetTableTypeMapping.FindFieldSizeByPropertyName(targetTableTypeMapping.PropertyTableFields[0].Item1)));
+                    string sourceFieldName = new MergeTableFromObjectUtility().GetTableOrFieldNameWithEventualPrefix(usePrefix, targetSourceTableName, sourceTablePropertyName);
+                    sourceFieldName = new BatchDataBaseUtility().GetPatchedIdentifier(sourceFieldName, 0);
+                    sourceFieldName = new MergeTableFromObjectUtility().GetFieldNameRemovingCollision(thisTableMappingPropertyTableFields, sourceFieldName);
+                    thisTableMappingPropertyTableFields.Add(new WritableTuplet<string, string, System.Data.DbType, int>(foreignKeyAttribute.SourceTypePropertyName, sourceFieldName, targetTableTypeMapping.FindFieldTypeByPropertyName(targetTableTypeMapping.PropertyTableFields[0].Item1), targetTableTypeMapping.FindFieldSizeByPropertyName(targetTableTypeMapping.PropertyTableFields[0].Item1)));
                 }
             }
 
